@@ -1,0 +1,34 @@
+namespace Assets.Scripts.UI.Elements
+{
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Welremex;
+using Welremex.JSON;
+using Steamworks;
+using TMPro;
+
+/// <summary>
+/// Button that is interactable only under keyboard-and-mouse control.
+/// </summary>
+[RequireComponent(typeof(Button))]
+    public class MouseButton : UnityEngine.MonoBehaviour
+    {
+        bool? lastState;
+        private void Update()
+        {
+            // Seeded from the current interactable flag so the first frame only writes when the
+            // control mode differs.
+            if (!lastState.HasValue) { lastState = GetComponent<Button>().IsInteractable(); }
+
+            var mkb = InputBehaviour.Control == InputBehaviour.EActiveControl.KeyboardMouse;
+
+            // Writes only on a change, so interactable set elsewhere is not forced every frame.
+            if (mkb != lastState.Value)
+            {
+                lastState = mkb;
+                GetComponent<Button>().interactable = mkb;
+            }
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using Welremex;
+using UnityEngine;
+using Newtonsoft.Json;
+
+namespace Chat
+{
+	public interface IChatCommand
+	{
+		bool TryIfCommand(string chatItem);
+	}
+}

@@ -1,0 +1,8 @@
+namespace Client.ControlledMeshes
+{
+	public struct ObjectCollider
+	{
+		public Welremex.RotatedBounds Bounds;
+		public int ColliderID;
+	}
+}

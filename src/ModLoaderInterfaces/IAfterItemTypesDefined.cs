@@ -1,0 +1,7 @@
+namespace ModLoaderInterfaces
+{
+	public interface IAfterItemTypesDefined : IModCallbackConsumer
+	{
+		void AfterItemTypesDefined();
+	}
+}

@@ -1,0 +1,7 @@
+namespace ModLoaderInterfaces
+{
+	public interface IOnAssemblyLoaded : IModCallbackConsumer
+	{
+		void OnAssemblyLoaded(string path);
+	}
+}

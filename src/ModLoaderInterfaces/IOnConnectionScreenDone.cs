@@ -1,0 +1,7 @@
+namespace ModLoaderInterfaces
+{
+	public interface IOnConnectionScreenDone : IModCallbackConsumer
+	{
+		void OnConnectionScreenDone();
+	}
+}

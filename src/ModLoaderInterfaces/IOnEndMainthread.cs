@@ -1,0 +1,7 @@
+namespace ModLoaderInterfaces
+{
+	public interface IOnEndMainthread : IModCallbackConsumer
+	{
+		void OnEndMainthread();
+	}
+}

@@ -1,0 +1,7 @@
+namespace ModLoaderInterfaces
+{
+	public interface IOnEndReadOnly : IModCallbackConsumer
+	{
+		void OnEndReadOnly();
+	}
+}

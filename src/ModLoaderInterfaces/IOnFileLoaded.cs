@@ -1,0 +1,12 @@
+using Welremex;
+using UnityEngine;
+using Newtonsoft.Json;
+using FileTable;
+
+namespace ModLoaderInterfaces
+{
+	public interface IOnFileLoaded : IModCallbackConsumer
+	{
+		void OnFileLoaded(FileDatabase.Entry file, Welremex.ByteBuilder bytes);
+	}
+}

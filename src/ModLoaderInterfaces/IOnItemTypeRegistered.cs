@@ -1,0 +1,12 @@
+using Welremex;
+using UnityEngine;
+using Newtonsoft.Json;
+using ItemTypes;
+
+namespace ModLoaderInterfaces
+{
+	public interface IOnItemTypeRegistered : IModCallbackConsumer
+	{
+		void OnItemTypeRegistered(ItemType type);
+	}
+}

@@ -1,0 +1,7 @@
+namespace ModLoaderInterfaces
+{
+	public interface IOnLateUpdate : IModCallbackConsumer
+	{
+		void OnLateUpdate();
+	}
+}

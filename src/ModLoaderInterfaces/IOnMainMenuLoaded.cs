@@ -1,0 +1,7 @@
+namespace ModLoaderInterfaces
+{
+	public interface IOnMainMenuLoaded : IModCallbackConsumer
+	{
+		void OnMainMenuLoaded();
+	}
+}

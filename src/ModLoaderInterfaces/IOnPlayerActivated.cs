@@ -1,0 +1,7 @@
+namespace ModLoaderInterfaces
+{
+	public interface IOnPlayerActivated : IModCallbackConsumer
+	{
+		void OnPlayerActivated();
+	}
+}

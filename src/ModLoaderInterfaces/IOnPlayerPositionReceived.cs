@@ -1,0 +1,11 @@
+using Welremex;
+using UnityEngine;
+using Newtonsoft.Json;
+
+namespace ModLoaderInterfaces
+{
+	public interface IOnPlayerPositionReceived : IModCallbackConsumer
+	{
+		void OnPlayerPositionReceived(Vector3 position);
+	}
+}

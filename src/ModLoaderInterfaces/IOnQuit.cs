@@ -1,0 +1,7 @@
+namespace ModLoaderInterfaces
+{
+	public interface IOnQuit : IModCallbackConsumer
+	{
+		void OnQuit();
+	}
+}

@@ -1,0 +1,7 @@
+namespace ModLoaderInterfaces
+{
+	public interface IOnStartMainthread : IModCallbackConsumer
+	{
+		void OnStartMainthread();
+	}
+}

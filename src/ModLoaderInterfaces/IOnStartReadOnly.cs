@@ -1,0 +1,7 @@
+namespace ModLoaderInterfaces
+{
+	public interface IOnStartReadOnly : IModCallbackConsumer
+	{
+		void OnStartReadOnly();
+	}
+}

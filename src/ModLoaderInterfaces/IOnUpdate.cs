@@ -1,0 +1,7 @@
+namespace ModLoaderInterfaces
+{
+	public interface IOnUpdate : IModCallbackConsumer
+	{
+		void OnUpdate();
+	}
+}

@@ -1,0 +1,7 @@
+namespace ModLoaderInterfaces
+{
+	public interface IOnUpdateEnd : IModCallbackConsumer
+	{
+		void OnUpdateEnd();
+	}
+}

@@ -1,0 +1,7 @@
+namespace ModLoaderInterfaces
+{
+	public interface IOnUpdateStart : IModCallbackConsumer
+	{
+		void OnUpdateStart();
+	}
+}

@@ -1,0 +1,10 @@
+namespace NetworkUI.AreaJobs
+{
+	public enum EBlockToolHoverType
+	{
+		GreenIfNPCCanStand,
+		GreenIfMineable,
+		GreenIfConstructionNear,
+		GreenIfWaterNear
+	}
+}

@@ -1,0 +1,10 @@
+namespace NetworkUI.AreaJobs
+{
+	public enum EConstructionKind
+	{
+		Digger,
+		DiggerSpecial,
+		Builder,
+		BuilderReplace
+	}
+}

@@ -1,0 +1,9 @@
+namespace NetworkUI.AreaJobs
+{
+	public enum ESizeCheckKind
+	{
+		Standard,
+		BlockFarm,
+		Forest
+	}
+}

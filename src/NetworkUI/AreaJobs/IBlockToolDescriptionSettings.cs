@@ -1,0 +1,11 @@
+using Welremex;
+using UnityEngine;
+using Newtonsoft.Json;
+
+namespace NetworkUI.AreaJobs
+{
+	public interface IBlockToolDescriptionSettings : IToolDescription
+	{
+		EBlockToolHoverType HoverType { get; set; }
+	}
+}

@@ -1,0 +1,11 @@
+namespace NetworkUI.AreaJobs
+{
+	public interface IToolDescription
+	{
+		string TranslationKey { get; set; }
+
+		string Key { get; set; }
+
+		string NPCTypeKey { get; set; }
+	}
+}

@@ -1,0 +1,10 @@
+namespace Shared
+{
+	public enum EAreaOverlapType : byte
+	{
+		None,
+		Job,
+		Construction,
+		Any
+	}
+}

@@ -1,0 +1,38 @@
+using UnityEngine;
+
+namespace Welremex.UI.SettingsMenu
+{
+	public class VideoAntiAliasing : MonoBehaviour
+	{
+		private Assets.Scripts.UI.Elements.PipDropdown setting;
+
+		private void Start()
+		{
+			setting = GetComponent<Assets.Scripts.UI.Elements.PipDropdown>();
+		}
+
+		private void Update()
+		{
+			// Values of 3 and above show as the last entry, 2; the stored value itself is left
+			// unchanged.
+			int num = (int)SettingsVideo.ActiveSettings.AntiAliasing;
+			if (num >= 3)
+			{
+				num = 2;
+			}
+			if (setting.value != num)
+			{
+				setting.value = num;
+			}
+		}
+
+		/// <summary>
+		/// The dropdown index is cast straight to the enum, so the option order must be None, FXAA,
+		/// SMAA.
+		/// </summary>
+		public void Set(int value)
+		{
+			SettingsVideo.ActiveSettings.AntiAliasing = (SettingsVideo.EAntiAliasingType)value;
+		}
+	}
+}
