@@ -328,7 +328,7 @@ public struct Chunk : IDisposable {
         if (_uniformChunk >= 0) {
             for (index = 0; index < multiQueryChunk.ChunkQueries.Count; index++) {
                 ref World.QueryEntry qe = ref multiQueryChunk.ChunkQueries.GetRef(index);
-                qe.ResultType = ChunkType.Data;
+                qe.ResultType = World.QueryEntry.ResultReady;
                 qe.ResultItemType = (ushort)_uniformChunk;
             }
         } else {
@@ -343,7 +343,7 @@ public struct Chunk : IDisposable {
                 // beyond its end.
                 while (runningIndex > query.ChunkLocalIndex) {
                     query.ResultItemType = _rleChunk.GetRef(i).Type;
-                    query.ResultType = ChunkType.Data;
+                    query.ResultType = World.QueryEntry.ResultReady;
                     if ((++index) == queries.Count)
                         return;
                     query = ref queries.GetRef(index);

@@ -111,8 +111,8 @@ public static class GameAction {
         if (!flag) {
             return;
         }
-        // Chunks below FullyLoaded are skipped.
-        if (chunk.ChunkType >= Chunk.Type.FullyLoaded) {
+        // Chunks below Data are skipped.
+        if (chunk.ChunkType >= ChunkType.Data) {
             ushort num;
             // num receives the previous type, which decides the mesh update and which special is
             // removed.

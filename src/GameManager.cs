@@ -1,7 +1,6 @@
 using ModLoader;
 using Newtonsoft.Json;
 using Welremex;
-using Welremex.AssetLoading;
 using Welremex.Collections;
 using Welremex.Helpers;
 using Scenes.ConnectionScreen;
@@ -214,7 +213,7 @@ public class GameManager : MonoBehaviour
         VersionTrackerClient.CheckVersion();
 
         Welremex.Application.OnQuit(0, () => ModLoader.Callbacks.OnQuit.Invoke(), "OnQuit");
-        ModLoader.Initialize();
+        ModLoader.ModLoader.Initialize();
         Welremex.Application.OnQuit(-1000000, () => ThreadPhase.StartCleanupPhase(), "Start cleanup phase");
 
         // The settings have to be loaded before leak detection, worker count and fonts are set up,

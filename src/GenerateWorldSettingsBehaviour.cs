@@ -109,7 +109,7 @@ public class GenerateWorldSettingsBehaviour : MonoBehaviour
         _DifficultyDropdown.SetValueWithoutNotify(saveFile.DifficultyOptions.GetIndex(DifficultyKey));
 
         // Blocks on the mod settings task with .Result, so the load finishes on this frame.
-        ModState = ModLoader.GetModSettings(null, SteamManager.GetWorkshopFolders()).Result;
+        ModState = ModLoader.ModLoader.GetModSettings(null, SteamManager.GetWorkshopFolders()).Result;
 
         _ParentMenu.ClearModSettings(_ModMenuParent);
         _ParentMenu.SpawnModSettings(_ModMenuParent, this.ModState, true);

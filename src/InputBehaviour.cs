@@ -18,6 +18,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.UI;
 using UnityEngine.UI;
+using Time = UnityEngine.Time;
 
 public class InputBehaviour : MonoBehaviour
 {
@@ -616,13 +617,13 @@ public class InputBehaviour : MonoBehaviour
 
 		public void OnOpenQuickstart(InputAction.CallbackContext context)
 		{
-			// The same key closes QuickStart, even if it is protected, or opens it when no menu is
+			// The same key closes QuickStart, or opens it when no menu is
 			// open.
 			if (context.ReadValueAsButton() && InGameMenu.HasInstance)
 			{
 				if (InGameMenu.Instance.IsActivePopup("QuickStart"))
 				{
-					InGameMenu.Instance.TryClosePopups(evenIfProtected: true);
+					InGameMenu.Instance.TryClosePopups(true);
 				}
 				else if (!ManagementObject.IsMenu)
 				{

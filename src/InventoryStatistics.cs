@@ -12,7 +12,7 @@ using Welremex.UI.Localization;
 using Shared;
 using Shared.Networking;
 using Shared.Stats;
-using SteamManager;
+using static SteamManager;
 using TMPro;
 using Unity.Collections;
 using UnityEngine;

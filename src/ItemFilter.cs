@@ -1,4 +1,4 @@
-using ItemTypes;
+using static ItemTypes;
 using Welremex;
 using Welremex.Collections;
 using System;

@@ -600,7 +600,7 @@ public static class ItemTypesClient
 					return false;
 				}
 			}
-			GameAction.MakeBlock(data, destrutible: true);
+			GameAction.MakeBlock(data, isRemove: true);
 		}
 		else if (onRemoveItems != null)
 		{

@@ -239,14 +239,14 @@ public class LoadingMenu : MonoBehaviour
 					SetNewSelectedItem(null, null);
 				});
 
-				netMenu.Items.Add(new NetworkUI.Items.Toggle(new LabelData("singleplayermenu.cloudsync", ELabelAlignment.Default, 16, LabelData.ELocalizationType.NONE), "client.cloudsyncstate"));
+				netMenu.Items.Add(new NetworkUI.Items.Toggle(new LabelData("singleplayermenu.cloudsync", ELabelAlignment.Default, 16, LabelData.ELocalizationType.None), "client.cloudsyncstate"));
 
 			}
 		}
 		
 		netMenu.Spawn(this.WorldDetailsContentParent, out scrollPosition);
 
-		this.MenuParent.SpawnModSettings(this.WorldDetailsContentParent, selectedState.Mods);
+		this.MenuParent.SpawnModSettings(this.WorldDetailsContentParent, selectedState.Mods, false);
 	}
 
 	/// <summary>
@@ -441,7 +441,7 @@ public class LoadingMenu : MonoBehaviour
 			}
 			// Blocks on the async mod lookup, so selecting a row waits until mod settings for that
 			// world are read.
-			this.Mods = ModLoader.GetModSettings(worldPath, SteamManager.GetWorkshopFolders()).Result;
+			this.Mods = ModLoader.ModLoader.GetModSettings(worldPath, SteamManager.GetWorkshopFolders()).Result;
 		}
 
 		public void Reset()

@@ -1,3 +1,4 @@
+using ColonySurvival.Client;
 using Client.NPCs;
 using ModLoader;
 using Welremex.Collections;

@@ -1,3 +1,4 @@
+using ColonySurvival.Client;
 using System;
 using System.Collections.Generic;
 using Client.NPCs;

@@ -2,6 +2,7 @@ using Welremex;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using Time = UnityEngine.Time;
 
 [ModLoader.ModManager]
 public class Projectile : MonoBehaviour

@@ -10,6 +10,7 @@ using Welremex.UI.SettingsMenu;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.Rendering;
+using Application = UnityEngine.Application;
 
 public static class SavedVariables
 {

@@ -13,7 +13,7 @@ using System.Text;
 using System.Linq;
 using ModLoader;
 using Newtonsoft.Json;
-using Shared.WorldConfigFile;
+using static Shared.WorldConfigFile;
 using Welremex.UI.Localization;
 using TMPro;
 
@@ -42,6 +42,15 @@ public class SingleplayerMenu : MonoBehaviour
 	{
 		Singleplayer = 1,
 		Multiplayer = 2
+	}
+
+	/// <summary>
+	/// The SetSubMenuIndex values of the sub-menus.
+	/// </summary>
+	public enum ESubMenuType
+	{
+		LoadWorld = 1,
+		Delete = 3
 	}
 
 	ModMenuManager ModListMenu;

@@ -12,7 +12,7 @@ public class Stockpile {
   /// Scratch list reused by LoadFromBytes; it keeps keys between loads so their values are zeroed
   /// rather than the list rebuilt.
   /// </summary>
-  private readonly Welremex.Collections.SortedList<ushort, int> newSpots = new Welremex.Collections.SortedList<ushort, int>(100, (IComparer<ushort>)null);
+  private readonly Welremex.Collections.SortedList<ushort, int> newSpots = new Welremex.Collections.SortedList<ushort, int>(100, null);
 
   public Stockpile() {
     // Starts at -1 so the first Reset or change brings it to 0.

@@ -5,7 +5,7 @@ using Newtonsoft.Json.Linq;
 using Welremex;
 using Scenes.ConnectionScreen;
 using UnityEngine;
-using static ModLoader;
+using ModLoader;
 
 /// <summary>
 /// Builds one texture array per map kind (albedo, normal, height, emissive) from server mappings,

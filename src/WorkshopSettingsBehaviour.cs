@@ -193,7 +193,7 @@ public class WorkshopSettingsBehaviour : MonoBehaviour
 		this._SelectedWorldDescription.SetText(Locale.GetTranslation(WorldDescription.description));
 
 		// Blocks the main thread until mod settings for this scenario have loaded.
-		this.ModState = ModLoader.GetModSettings(WorldDescription.folder, SteamManager.GetWorkshopFolders()).Result;
+		this.ModState = ModLoader.ModLoader.GetModSettings(WorldDescription.folder, SteamManager.GetWorkshopFolders()).Result;
 
 		_ParentMenu.ClearModSettings(_ModMenuParent);
 		_ParentMenu.SpawnModSettings(_ModMenuParent, this.ModState, false);
@@ -204,16 +204,17 @@ public class WorkshopSettingsBehaviour : MonoBehaviour
 			LabelData labelData = new LabelData(
 				text: "<color=yellow>" + Locale.GetTranslation("singleplayermenu.legacyworldhint") + "</color>",
 				alignment: ELabelAlignment.Default,
-				fontSize: 16,
-				localizationType: LabelData.ELocalizationType.DirectText);
+				maxFont: 16,
+				localizationType: LabelData.ELocalizationType.None);
 			var (rectTransform, _) = CommonMethods.CreateLabel(
-				color: Color.white,
-				data: labelData,
+				fallbackTextColor: Color.white,
+				labelData: labelData,
 				parent: _ModMenuParent,
-				xAnchor: 0f,
-				xSize: 4f,
-				yPos: -1f,
-				ySize: _ModMenuParent.sizeDelta.y);
+				insetTop: 0f,
+				insetSide: 4f,
+				height: -1f,
+				width: _ModMenuParent.sizeDelta.x,
+				allowShrinking: false);
 			rectTransform.GetComponent<TextMeshProUGUI>().margin = new Vector4(6f, 0f, 6f, 0f);
 			// Moved first so the hint shows above the mod settings.
 			rectTransform.SetAsFirstSibling();

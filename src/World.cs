@@ -46,9 +46,9 @@ public partial class World : IDisposable
 	public bool IsChunkLoadedAndReady(Vector3Int chunkPosition)
 	{
 		ref Chunk chunk = ref GetChunk(chunkPosition, out bool isSuccess);
-		// A chunk counts as ready only once its type has reached MeshChangedNotify or later, so
+		// A chunk counts as ready only once its type has reached Data, so
 		// enum order matters here.
-		return isSuccess && chunk.ChunkType >= ChunkType.MeshChangedNotify;
+		return isSuccess && chunk.ChunkType >= ChunkType.Data;
 	}
 
 	public bool TryGetTypeAt(Vector3Int position, out ushort type)

@@ -245,7 +245,7 @@ public partial class World
 			WorldArray = default;
 		}
 
-		public void ProcessQuery<TAlloc>(ref MultiQueryWorld<TAlloc> query) where TAlloc : struct, IUnsafeAllocator
+		public void ProcessQuery<TAlloc>(ref MultiQueryWorld<TAlloc> query) where TAlloc : unmanaged, IUnsafeAllocator
 		{
 			var batchEnumerator = query.ChunkQueries.GetEnumeratorRaw();
 			while (batchEnumerator.MoveNext())

@@ -512,7 +512,7 @@ public static class ChunkRequests
 
             if (!queuedAreasRef.IsAllocated)
             {
-                queuedAreasRef = new UnsafeReference<UnsafeNativeDictionary<int3, QueuedArea, UnsafeInt3Hasher, UnsafePersistentAllocator>, UnsafePersistentAllocator>(new(1000));
+                queuedAreasRef = new UnsafeReference<UnsafeNativeDictionary<int3, QueuedArea, UnsafeInt3Hasher, UnsafePersistentAllocator>, UnsafePersistentAllocator>(new UnsafeNativeDictionary<int3, QueuedArea, UnsafeInt3Hasher, UnsafePersistentAllocator>(1000));
             }
             
             // Each area owns its bit array, so every area is disposed before the map is cleared.

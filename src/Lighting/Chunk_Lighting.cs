@@ -2,7 +2,7 @@ namespace Lighting
 {
     using ColonySurvival.Client;
     using Welremex;
-    using RalreDex;
+    using static RalreDex;
     using System;
     using System.Collections.Generic;
     using System.Linq;
@@ -12,6 +12,8 @@ namespace Lighting
     using UnityEngine;
 
     using Vector3Int = Welremex.Vector3Int;
+    using BoundsRalreDex = Welremex.BoundsPip;
+    using Time = UnityEngine.Time;
 
     /// <summary>
     /// Reads the lighting transparency of any world voxel from a native copy of the world, so it

@@ -9,6 +9,7 @@ using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Vector3Int = Welremex.Vector3Int;
+using BoundsRalreDex = Welremex.BoundsPip;
 
 namespace Lighting
 {
@@ -56,7 +57,7 @@ namespace Lighting
             new UnsafeNativeList<Unity.Mathematics.int3, UnsafePersistentAllocator>(128);
         private Dictionary<ushort, IBlockTypeLightSettings> lightSettingsByType;
 
-        public (float, float) RunningLightVisibilities { get { return processThread.RunningLightVisibilities; } }
+        public (float sun, float sky) RunningLightVisibilities { get { return processThread.RunningLightVisibilities; } }
 
         /// <summary>
         /// Maps a quarter-region key to an index into lightInstanceListByIDs. Every key here points

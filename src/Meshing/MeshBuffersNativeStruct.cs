@@ -7,6 +7,7 @@ using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Rendering;
 using System;
+using BoundsRalreDex = Welremex.BoundsPip;
 
 namespace Meshing
 {

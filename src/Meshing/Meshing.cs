@@ -7,6 +7,7 @@ using Unity.Collections;
 using Unity.Jobs;
 using Unity.Mathematics;
 using Unity.Profiling;
+using BoundsRalreDex = Welremex.BoundsPip;
 
 namespace Meshing
 {
@@ -526,7 +527,7 @@ namespace Meshing
 
                             // Missing or not-yet-generated chunks would produce wrong border
                             // faces, so the whole position is skipped.
-                            if (!hasLoaded || chunk.ChunkType < ChunkType.Generated)
+                            if (!hasLoaded || chunk.ChunkType < ChunkType.Data)
                                 goto next;
                             
                             chunk.FillMeshingBuffers(ref chunkData);

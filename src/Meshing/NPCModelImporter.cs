@@ -1,3 +1,4 @@
+using ColonySurvival.Client;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -140,11 +141,11 @@ namespace Meshing
             bool hasUv = false;
             foreach (var filter in meshFilters)
             {
-                Mesh mesh = filter.sharedMesh;
-                hasColors |= mesh.HasVertexAttribute(VertexAttribute.Color);
-                hasUv |= mesh.HasVertexAttribute(VertexAttribute.TexCoord0);
-                totalVertexCount += mesh.vertexCount;
-                totalTriangleCount += (int)mesh.GetIndexCount(0);
+                Mesh filterMesh = filter.sharedMesh;
+                hasColors |= filterMesh.HasVertexAttribute(VertexAttribute.Color);
+                hasUv |= filterMesh.HasVertexAttribute(VertexAttribute.TexCoord0);
+                totalVertexCount += filterMesh.vertexCount;
+                totalTriangleCount += (int)filterMesh.GetIndexCount(0);
             }
             Color[] colors = hasColors ? new Color[totalVertexCount] : null;
             Vector3[] verts = new Vector3[totalVertexCount];

@@ -1,7 +1,7 @@
 using Welremex;
 using UnityEngine;
 using Newtonsoft.Json;
-using World.Callbacks;
+using static World.Callbacks;
 
 namespace ModLoaderInterfaces
 {

@@ -1,7 +1,7 @@
 using Welremex;
 using UnityEngine;
 using Newtonsoft.Json;
-using FileTable;
+using static FileTable;
 
 namespace ModLoaderInterfaces
 {

@@ -1,7 +1,7 @@
 using Welremex;
 using UnityEngine;
 using Newtonsoft.Json;
-using ItemTypes;
+using static ItemTypes;
 
 namespace ModLoaderInterfaces
 {

@@ -1,3 +1,4 @@
+using ColonySurvival.Client;
 using Welremex;
 using Welremex.Collections;
 using Welremex.Jobs;
@@ -399,6 +400,47 @@ namespace NPC
                 public static void Reset()
                 {
                     DrawsVertex.Clear();
+                }
+
+                /// <summary>
+                /// Each texture draw joins the batch pair of its material; a batch that fills up is
+                /// drawn at once, the rest in FlushDraws.
+                /// </summary>
+                public void ProcessTextureDraws()
+                {
+                    for (int i = 0; i < NPCDrawsTexture.Count; i++)
+                    {
+                        ref DrawcallTexture draw = ref NPCDrawsTexture.GetAt(i);
+                        if (!DrawsByMaterialID.TryGetValue(draw.Material.Index, out BatchedDrawTextureDouble batches))
+                            batches = BatchedDrawTextureDouble.Create();
+                        if (draw.Shadowed)
+                            batches.Shadowed.Queue(ref draw);
+                        else
+                            batches.Unshadowed.Queue(ref draw);
+                        DrawsByMaterialID.Insert(draw.Material.Index, batches);
+                    }
+                    NPCDrawsTexture.ClearBlittables();
+                }
+
+                /// <summary>
+                /// Vertex draws are batched per animated mesh index; a pair is created on its first use.
+                /// </summary>
+                public void ProcessVertexDraws()
+                {
+                    for (int i = 0; i < NPCDrawsVertex.Count; i++)
+                    {
+                        ref DrawcallVertex draw = ref NPCDrawsVertex.GetAt(i);
+                        while (DrawsVertex.Count <= draw.AnimMeshIdx)
+                            DrawsVertex.Add(default);
+                        ref BatchedDrawVertexDouble batches = ref DrawsVertex.GetAt(draw.AnimMeshIdx);
+                        if (!batches.Shadowed.IsAllocated)
+                            batches = BatchedDrawVertexDouble.Create(new AnimationManager.MeshID(draw.AnimMeshIdx));
+                        if (draw.Shadowed)
+                            batches.Shadowed.Queue(ref draw);
+                        else
+                            batches.Unshadowed.Queue(ref draw);
+                    }
+                    NPCDrawsVertex.ClearBlittables();
                 }
 
                 public void ProcessNPCRemovals()

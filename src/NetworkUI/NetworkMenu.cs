@@ -9,6 +9,7 @@ using Shared.Networking;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
+using Toggle = NetworkUI.Items.Toggle;
 
 namespace NetworkUI
 {

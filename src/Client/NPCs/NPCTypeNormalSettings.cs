@@ -1,3 +1,4 @@
+using ColonySurvival.Client;
 using Welremex;
 using UnityEngine;
 

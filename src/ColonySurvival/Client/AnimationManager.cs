@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Runtime.InteropServices;
 using ColonySurvival.Client.Debug;
-using ColonySurvival.Client.NPCs;
+using Client.NPCs;
 using ColonySurvival.Client.Physics;
 using ColonySurvival.Client.UI.Ingame;
 using Welremex.Collections;

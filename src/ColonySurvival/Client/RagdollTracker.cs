@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 using Vector3Int = Welremex.Vector3Int;
+using Time = UnityEngine.Time;
 
 namespace ColonySurvival.Client
 {

@@ -43,7 +43,7 @@ namespace NetworkUI.Items
         {
             // Field order here must match Deserialize exactly, with the child written after its
             // presence flag.
-            b.Write((byte)ENetworkBlockType.BackgroundColor32);
+            b.Write((byte)ENetworkBlockType.BackgroundColor);
             b.WriteVariable(Width);
             b.WriteVariable(Height);
             b.Write(InsetLeft);

@@ -61,7 +61,7 @@ namespace NetworkUI.Items
         {
             // The write order must match Deserialize, including the flag that comes before the
             // optional payload.
-            b.Write((byte)ENetworkBlockType.Button);
+            b.Write((byte)ENetworkBlockType.ButtonCallback);
             b.WriteVariable(Height);
             b.WriteVariable(Width);
             b.Write(UniqueIdentifier);
@@ -209,7 +209,8 @@ namespace NetworkUI.Items
         { 
             None = 0, 
             ClosePopup = 1,
-            DisableAllInteractive = 2, 
+            DisableAllInteractive = 2,
+            SendBackSlider = 3,
         }
     }
 }

@@ -55,7 +55,7 @@ namespace NetworkUI.Items
             childRectTF.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, 0, size);
             childRectTF.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, 0, size);
 
-            Toggle toggle = instance.GetComponent<Toggle>();
+            UnityEngine.UI.Toggle toggle = instance.GetComponent<UnityEngine.UI.Toggle>();
             toggle.isOn = rootMenu.LocalStorage.Value<bool>(StorageIndexer);
             if (rootMenu.IsInteractive)
             {
@@ -88,7 +88,7 @@ namespace NetworkUI.Items
             RectTF.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, marginLeft, netWidth);
             RectTF.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, marginVertical, height);
 
-            InputField inputField = instance.GetComponent<InputField>();
+            TMP_InputField inputField = instance.GetComponent<TMP_InputField>();
             JToken previous;
             // A previously stored value is restored so the text survives a respawn; without a
             // stored entry the prefab's own text stays.

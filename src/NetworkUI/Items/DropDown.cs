@@ -33,7 +33,7 @@ namespace NetworkUI.Items
         /// <summary>
         /// A string label is treated as a localization key at font size 16.
         /// </summary>
-        public DropDown(string label, string storageIndexer, List<string> options) : this(new LabelData(label, ELabelAlignment.Default, 16, LabelData.ELocalizationType.Key), storageIndexer, options, 30, 4, 2)
+        public DropDown(string label, string storageIndexer, List<string> options) : this(new LabelData(label, ELabelAlignment.Default, 16, LabelData.ELocalizationType.Sentence), storageIndexer, options, 30, 4, 2)
         { }
         public DropDown(LabelData label, string storageIndexer, List<string> options, int height = 30, int marginHorizontal = 4, int marginVertical = 2)
         {
@@ -59,7 +59,7 @@ namespace NetworkUI.Items
 
         public DropDown SetLabel(string label)
         {
-            this.Label = new LabelData(label, ELabelAlignment.Default, 16, LabelData.ELocalizationType.Key);
+            this.Label = new LabelData(label, ELabelAlignment.Default, 16, LabelData.ELocalizationType.Sentence);
             return this;
         }
 
@@ -95,6 +95,12 @@ namespace NetworkUI.Items
 
         public void Serialize(ByteBuilder b)
         {
+        }
+
+        public SpawnResult Spawn(NetworkMenu rootMenu, RectTransform parent, float insetTop, float insetLeft, float maxWidth)
+        {
+            var row = new List<(IItem, int)>(2) { (new Label(Label, Height), 100), (new DropDownNoLabel(StorageIndexer, Options, Height), 100) };
+            return new HorizontalRow(row, Height, 0f, MarginVertical, MarginHorizontal).Spawn(rootMenu, parent, insetTop, insetLeft, maxWidth);
         }
     }
 
@@ -132,7 +138,7 @@ namespace NetworkUI.Items
 
         public void Serialize(ByteBuilder b)
         {
-            b.Write((byte)ENetworkBlockType.DropDown);
+            b.Write((byte)ENetworkBlockType.DropdownNoLabel);
             b.WriteVariable(Height);
             b.Write(StorageIndexer);
             b.Write(Width);

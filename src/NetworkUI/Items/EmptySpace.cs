@@ -20,7 +20,7 @@ namespace NetworkUI.Items
 
         public void Serialize(ByteBuilder b)
         {
-            b.Write((byte)ENetworkBlockType.Spacer);
+            b.Write((byte)ENetworkBlockType.EmptySpace);
             b.WriteVariable(Height);
         }
 

@@ -42,7 +42,11 @@ namespace NetworkUI.Items
             this.MarginInternal = MarginInternal;
         }
 
-        public void Serialize(ByteBuilder b)
+        public void Serialize(ByteBuilder b) => ToRow().Serialize(b);
+
+        public SpawnResult Spawn(NetworkMenu rootMenu, RectTransform parent, float insetTop, float insetLeft, float maxWidth) => ToRow().Spawn(rootMenu, parent, insetTop, insetLeft, maxWidth);
+
+        HorizontalRow ToRow()
         {
             // The row is built on every call, so only the row format ever goes out, never a split
             // block.
@@ -63,7 +67,7 @@ namespace NetworkUI.Items
                 horiz.Items.Add((LeftItem, 100));
                 horiz.Items.Add((RightItem, 100));
             }
-            horiz.Serialize(b);
+            return horiz;
         }
     }
 }

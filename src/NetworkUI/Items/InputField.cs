@@ -72,7 +72,7 @@ namespace NetworkUI.Items
 		/// </summary>
 		public void Serialize(ByteBuilder b)
 		{
-			b.Write((byte) ENetworkBlockType.Inputfield);
+			b.Write((byte) ENetworkBlockType.InputField);
 			b.WriteVariable(Height);
 			b.WriteVariable(Width);
 			b.Write(InsetLeft);

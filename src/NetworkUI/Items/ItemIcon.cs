@@ -99,7 +99,7 @@ namespace NetworkUI.Items
 		/// </summary>
 		public void Serialize(ByteBuilder b)
 		{
-			b.Write((byte) ENetworkBlockType.Itemicon);
+			b.Write((byte) ENetworkBlockType.ItemIcon);
 			b.WriteVariable(Size);
 			b.WriteVariable(ItemIndex);
 			b.Write(InsetLeft);

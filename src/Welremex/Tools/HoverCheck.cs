@@ -151,7 +151,7 @@ namespace Welremex.Tools
             {
                 if (hit.hitType == PlayerClickedData.EHitType.Block)
                 {
-                    ToolJobs.OnHover(hit.voxelHit.PositionBuild, hit.voxelHit.VoxelPositionHit);
+                    ToolJobs.OnHover(hit.voxelHit.PositionBuild, hit.voxelHit.BlockHit);
                 }
                 else
                 {

@@ -214,7 +214,7 @@ namespace Welremex.Tools
                 // over the same box each frame keeps the previous isValid and text.
                 if (selectionObject.box != box)
                 {
-                    selectionObject = new Area(-1, box, EAreaMeshType.CubeInclusive, Shared.EServerAreaType.Job, true, true, Color.green, false, -1, EAreaOverlapType.Allowed, EAreaOverlapType.Disallowed);
+                    selectionObject = new Area(-1, box, EAreaMeshType.ThreeD, Shared.EServerAreaType.Job, true, true, Color.green, false, -1, EAreaOverlapType.Any, EAreaOverlapType.None);
 
                     //set the highlight to be valid or not
                     int x, y, z;
@@ -265,7 +265,7 @@ namespace Welremex.Tools
 
                 if (selectionObject.box != box)
                 {
-                    selectionObject = new Area(-1, box, EAreaMeshType.OutsideFacesInverse, Shared.EServerAreaType.Job, true, true, Color.green, false, -1, EAreaOverlapType.Allowed, EAreaOverlapType.Disallowed);
+                    selectionObject = new Area(-1, box, EAreaMeshType.ThreeD, Shared.EServerAreaType.Job, true, true, Color.green, false, -1, EAreaOverlapType.Any, EAreaOverlapType.None);
                     // Unlike the other area tools, validity here is decided entirely by the
                     // construction tool for the whole box.
                     isValid = constructionTool.OnHover(box);
@@ -321,7 +321,7 @@ namespace Welremex.Tools
 
                     // The area is created after the checks so its outline colour matches the
                     // validity just computed.
-                    selectionObject = new Area(-1, box, EAreaMeshType.CubeInclusive, Shared.EServerAreaType.Job, true, true, isValid ? Color.green : Color.red, false, -1, EAreaOverlapType.Allowed, EAreaOverlapType.Disallowed);
+                    selectionObject = new Area(-1, box, EAreaMeshType.ThreeD, Shared.EServerAreaType.Job, true, true, isValid ? Color.green : Color.red, false, -1, EAreaOverlapType.Any, EAreaOverlapType.None);
                 }
 
             }

@@ -118,8 +118,8 @@ namespace Client.UI.Science
 
           switch (lastState)
           {
-            case EResearchableState.Unlocked:
-            case EResearchableState.Unknown:
+            case EResearchableState.Complete:
+            case EResearchableState.Available:
               Image.material = GameManager.Instance.UIDefault;
               break;
             default:

@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 using Unity.Burst;
 using Unity.Mathematics;
 using UnityEngine;
-using World;
+using static World;
 using Vector3Int = Welremex.Vector3Int;
 using BoundsInt = Welremex.BoundsInt;
 using Time = Welremex.Time;
@@ -69,7 +69,7 @@ namespace ColonySurvival.Client.Physics
     }
 
 
-    public static void SpawnAround(World.World world, BoundsInt bounds, EBlockSpawnReason reason)
+    public static void SpawnAround(World world, BoundsInt bounds, EBlockSpawnReason reason)
     {
       for (int x = bounds.min.x; x <= bounds.max.x; x++)
       {

@@ -9,7 +9,7 @@ using Shared;
 using Shared.Networking;
 using UnityEngine;
 using UnityEngine.Rendering;
-using static ModLoader;
+using ModLoader;
 
 namespace Welremex.AI.Areas
 {

@@ -29,6 +29,10 @@ namespace Welremex.Collections.Native
             }
         }
 
+        public UnsafeReference(NativeArrayOptions clearOptions) : this(1, clearOptions)
+        {
+        }
+
         /// <summary>
         /// Dispose passes this pointer to TAlloc.Free, so it should come from that allocator.
         /// </summary>

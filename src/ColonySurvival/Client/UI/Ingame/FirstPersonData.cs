@@ -3,7 +3,7 @@ using Welremex.Helpers;
 using Welremex.UI.Localization;
 using Shared;
 using Shared.Networking;
-using SteamManager;
+using static SteamManager;
 using System;
 using TMPro;
 using UnityEngine;

@@ -10,6 +10,7 @@ using Shared;
 using Shared.Networking;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using Application = UnityEngine.Application;
 namespace ColonySurvival.Client.UI.Ingame
 {
   public class InventoryHover : MonoBehaviour
@@ -110,7 +111,7 @@ namespace ColonySurvival.Client.UI.Ingame
           menu.Items.Add((IItem) new HorizontalRow(new List<(IItem, int)>()
           {
             ((IItem) new ItemIcon(requirement.Type, 40), 48),
-            ((IItem) new NetworkUI.Items.Label(new LabelData("popup.inventory.availableamount2", ELabelAlignment.Default, 15, LabelData.ELocalizationType.Translate), 44), 142),
+            ((IItem) new NetworkUI.Items.Label(new LabelData("popup.inventory.availableamount2", ELabelAlignment.Default, 15, LabelData.ELocalizationType.Sentence), 44), 142),
             ((IItem) new NetworkUI.Items.Label(new LabelData((stockpile?.GetAmount(requirement.Type) ?? 0).ToString(), ELabelAlignment.Default, 15, LabelData.ELocalizationType.None), 44), 46)
           }, -1, 0f, 0f, 4f));
           break;
@@ -316,7 +317,7 @@ namespace ColonySurvival.Client.UI.Ingame
       menu.Items.Add((IItem) new HorizontalRow(new List<(IItem, int)>()
       {
         ((IItem) new ItemIcon(type.ItemIndex, 40), 48),
-        ((IItem) new NetworkUI.Items.Label(new LabelData(translationFormat, ELabelAlignment.Default, 15, LabelData.ELocalizationType.Translate), 44), 188)
+        ((IItem) new NetworkUI.Items.Label(new LabelData(translationFormat, ELabelAlignment.Default, 15, LabelData.ELocalizationType.Sentence), 44), 188)
       }, -1, 0f, 0f, 4f));
       menu.Items.Add((IItem) new EmptySpace(5));
     }

@@ -205,7 +205,7 @@ namespace ColonySurvival.Client.UI.Ingame
                 InGameMenu.Instance.GetPopup<InventoryBar>().InventorySpots[index].GetComponent<Selectable>().Select();
                 return;
             }
-            else if (item.Type == StockpileItem.StockPileItemType.InInventory)
+            else if (item.Type == StockpileItem.StockPileItemType.Inventory)
             {
                 var rect = item.GetComponent<RectTransform>().rect;
                 var screenSpaceTransformPoint = item.transform.TransformPoint(rect.center);

@@ -4,7 +4,7 @@ namespace ColonySurvival.Client.UI.Ingame
     using System.Collections.Generic;
     using ColonySurvival.Client.GUI.Ingame;
     using ColonySurvival.Client.Scenes.Ingame.FirstPerson;
-    using ColonySurvival.Shared.Networking;
+    using Shared.Networking;
     using Crafting;
     using global::Client.NPCs;
     using Welremex;

@@ -8,6 +8,7 @@ namespace ColonySurvival.Client.UI.Ingame
     using TMPro;
     using UnityEngine;
     using UnityEngine.UI;
+    using Time = UnityEngine.Time;
 
     public class PopupCraftingLimitItem : HoverScannable
     {

@@ -159,7 +159,7 @@ namespace ColonySurvival.Client.Scenes.MainMenu.Base
 					if (!File.Exists("gamedata/savegames/" + worldName + "/worldconfig.json")) return null;
 					
 					// Blocks on .Result inside the worker task, so the main thread is not stalled.
-					var modSettings = ModLoader.GetModSettings("gamedata/savegames/" + worldName + "/", SteamManager.GetWorkshopFolders()).Result;
+					var modSettings = ModLoader.ModLoader.GetModSettings("gamedata/savegames/" + worldName + "/", SteamManager.GetWorkshopFolders()).Result;
 
 					// Mods whose names start with "Colony Survival" are skipped here and in the
 					// config check below.

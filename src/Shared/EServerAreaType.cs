@@ -1,0 +1,11 @@
+namespace Shared
+{
+	/// <summary>
+	/// Kind of an area the server sends; a byte on the wire.
+	/// </summary>
+	public enum EServerAreaType : byte
+	{
+		Job,
+		ConstructionArea,
+	}
+}

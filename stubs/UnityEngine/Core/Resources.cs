@@ -1,0 +1,35 @@
+// Stand-in for Unity's Resources: there are no packed assets, so Load gives a blank placeholder of the asked type (a prefab-like GameObject for GameObject).
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+	public static class Resources
+	{
+		static readonly Dictionary<(string, Type), Object> loaded = new Dictionary<(string, Type), Object>();
+
+		public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
+
+		/// <summary>The same placeholder for the same path and type; null for types without a parameterless constructor.</summary>
+		public static Object Load(string path, Type systemTypeInstance)
+		{
+			if (loaded.TryGetValue((path, systemTypeInstance), out Object o) && o != null)
+			{
+				return o;
+			}
+			string name = path.Substring(path.LastIndexOf('/') + 1);
+			if (systemTypeInstance == typeof(GameObject) || typeof(Component).IsAssignableFrom(systemTypeInstance))
+			{
+				GameObject go = new GameObject(name, true);
+				o = systemTypeInstance == typeof(GameObject) ? go : EngineLoop.AddComponent(go, systemTypeInstance, false);
+			}
+			else if (systemTypeInstance.GetConstructor(Type.EmptyTypes) != null && !systemTypeInstance.IsAbstract)
+			{
+				o = (Object)Activator.CreateInstance(systemTypeInstance);
+				o.name = name;
+			}
+			loaded[(path, systemTypeInstance)] = o;
+			return o;
+		}
+	}
+}
