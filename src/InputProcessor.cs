@@ -1,5 +1,4 @@
 using ColonySurvival.Client;
-using ColonySurvival.Client.Scenes.Ingame.Camera.FirstPerson;
 using ColonySurvival.Client.Scenes.Ingame.FirstPerson;
 using Welremex;
 using Shared;

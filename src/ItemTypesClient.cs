@@ -8,7 +8,7 @@ using Welremex;
 using Welremex.Collections;
 using Welremex.Collections.Native;
 using Scenes.ConnectionScreen;
-using Scenes.Ingame.FirstPerson;
+using ColonySurvival.Client.Scenes.Ingame.FirstPerson;
 using Shared;
 using Unity.Collections;
 using UnityEngine;

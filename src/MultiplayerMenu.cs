@@ -13,7 +13,6 @@ using Welremex.UI.Localization;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using VersionTracker;
 using Version = VersionTracker.Version;
 
 public class MultiplayerMenu : MonoBehaviour

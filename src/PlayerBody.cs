@@ -7,7 +7,6 @@ using Welremex;
 using Welremex.Collections.Native;
 using Welremex.Threading;
 using Shared;
-using Shared.GPU;
 using Shared.Networking;
 using System;
 using Unity.Mathematics;

@@ -61,6 +61,22 @@ public static class Rendering
 
 	public static int TotalLUTIndices => BlockLUT.Count;
 
+	/// <summary>
+	/// Gives one side of a block type its LUT entry (colour and texture UVs); equal entries are shared.
+	/// </summary>
+	public static unsafe void AddMapping(ushort type, BlockSide side, Color32 color, Vector4 uvs)
+	{
+		int index = BlockLUT.IndexOf((color, uvs));
+		if (index < 0)
+		{
+			index = BlockLUT.Count;
+			BlockLUT.Add((color, uvs));
+		}
+		BlockTypeLUTMapping.TryGetValue(type, out UShort6 mapping);
+		mapping.Data[(int)side] = (ushort)index;
+		BlockTypeLUTMapping.Insert(type, mapping);
+	}
+
 	[MethodImpl(MethodImplOptions.AggressiveInlining)]
 	public static float CompressUV(float x, float y)
 	{

@@ -3,7 +3,7 @@ using Shared.Options;
 using UnityEngine;
 using UnityEngine.UI;
 using Scenes.ConnectionScreen;
-using Scenes.MainMenu.Base;
+using ColonySurvival.Client.Scenes.MainMenu.Base;
 using Steamworks;
 using System.Collections.Generic;
 using System;

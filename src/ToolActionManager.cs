@@ -1,6 +1,5 @@
 using BlockTypes;
 using ColonySurvival.Client;
-using ColonySurvival.Client.Crafting.Tools;
 using ColonySurvival.Client.Scenes.Ingame.FirstPerson;
 using ColonySurvival.Client.UI.Ingame;
 using Newtonsoft.Json.Linq;
@@ -14,6 +13,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Welremex.Collections;
 using Welremex.Tools;
+using Client.UI.Ingame;
 using Ray = Welremex.RayPip;
 
 public static class ToolActionManager
@@ -378,7 +378,7 @@ public static class ToolActionManager
                             if (Time.MillisecondsSinceStartThisFrame > lastVoxelHitEndTime)
                             {
                                 lastVoxelHitPosition = Vector3Int.invalidPos;
-                                if (ColonySurvival.Client.ControlledMeshes.ControlledMeshes.DoesVehicleAllowBlockEditing())
+                                if (Client.ControlledMeshes.ControlledMeshes.DoesVehicleAllowBlockEditing())
                                 {
                                     if (ItemTypesClient.OnDestroy(data))
                                     {
@@ -663,7 +663,7 @@ public static class ToolActionManager
                     Inventory.GetSelectedAmount() > 0 &&
                     hitData.PositionBuild.y >= 0 &&
                     typeData.IsPlaceable &&
-                    ColonySurvival.Client.ControlledMeshes.ControlledMeshes.DoesVehicleAllowBlockEditing())
+                    Client.ControlledMeshes.ControlledMeshes.DoesVehicleAllowBlockEditing())
                 {
                     data.ConsumedType = PlayerClickedData.EConsumedType.ChangedBlock;
                     GameAction.MakeBlock(data, false);

@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using ColonySurvival.Client;
 using ColonySurvival.Client.Scenes.MainMenu.Base;
-using SquadManager.Scenes.SceneGroups.MainMenu.Managements.ChangelogMenu;
-using ColonySurvival.Client.Scenes.SceneGroups.MainMenu.Managements.InfoMenu;
 
 public static class VersionTrackerClient
 {

@@ -1,5 +1,4 @@
 using System;
-using ExtensionMethods;
 using ModLoader;
 using ModLoaderInterfaces;
 using Newtonsoft.Json;

@@ -1,15 +1,11 @@
 using System;
 using System.Runtime.CompilerServices;
-using BlockTypes.Control.NPCGive;
 using Chat;
-using Chat.TextProvider;
-using ChatDataProviders;
 using Client.NPCs;
 using ColonySurvival.Client;
 using ModLoaderInterfaces;
 using Welremex;
 using Welremex.Helpers;
-using Welremex.Json;
 using Steamworks;
 using Unity.Burst;
 using Unity.Mathematics;

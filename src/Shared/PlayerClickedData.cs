@@ -181,6 +181,27 @@ namespace Shared
 				}
 			}
 
+			/// <summary>
+			/// The outline to show for the hit: the ray colliders of the hit type joined, or the whole voxel.
+			/// </summary>
+			public void GetColliderData(out BoundsPip bounds, out Welremex.Vector3Int voxel)
+			{
+				voxel = BlockHit;
+				bounds = new BoundsPip(new Unity.Mathematics.float3(-0.5f), new Unity.Mathematics.float3(0.5f));
+				List<ItemTypes.ItemType.Collider> colliders = ItemTypes.GetType(TypeHit).Colliders;
+				bool first = true;
+				for (int i = 0; colliders != null && i < colliders.Count; i++)
+				{
+					if (!colliders[i].ImpactsRayCasts)
+						continue;
+					if (first)
+						bounds = colliders[i].Box;
+					bounds.Encapsulate(colliders[i].Box.Min);
+					bounds.Encapsulate(colliders[i].Box.Max);
+					first = false;
+				}
+			}
+
 			public void SetData(float distance, Welremex.Vector3Int blockHit, VoxelSide sideHit, ushort typeHit, int hitIndex)
 			{
 				Distance = distance;

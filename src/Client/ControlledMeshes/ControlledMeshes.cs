@@ -3,7 +3,7 @@ using ModLoader;
 using Welremex;
 using Shared;
 using Shared.Networking;
-using VoxelPhysics;
+using static VoxelPhysics;
 using Vector3 = UnityEngine.Vector3;
 
 namespace Client.ControlledMeshes

@@ -1,12 +1,10 @@
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
-using ColonySurvival.Client.Debug;
 using Client.NPCs;
 using ColonySurvival.Client.Physics;
 using ColonySurvival.Client.UI.Ingame;
 using Welremex.Collections;
-using Sources.Client.Textures;
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Rendering;

@@ -33,7 +33,8 @@ namespace UnityEngine
     {
         private Vector3[] verts, norms;
         private Vector4[] tans;
-        private Vector2[] uv0;
+        /// <summary>UV channels 0..7.</summary>
+        private Vector2[][] uvs = new Vector2[8][];
         private Color[] cols;
         private BoneWeight[] weights;
         private Matrix4x4[] poses;
@@ -42,8 +43,9 @@ namespace UnityEngine
         private byte[][] streams = Array.Empty<byte[]>();
         private int rawVertexCount;
         private int[] indices = Array.Empty<int>();
-        private readonly List<SubMeshDescriptor> subMeshes = new List<SubMeshDescriptor>();
+        private readonly List<SubMeshDescriptor> subMeshes = new List<SubMeshDescriptor> { new SubMeshDescriptor(0, 0) };
 
+        /// <summary>An empty mesh with one empty sub-mesh.</summary>
         public Mesh()
         {
         }
@@ -73,8 +75,8 @@ namespace UnityEngine
 
         public Vector2[] uv
         {
-            get => Copy(uv0);
-            set => uv0 = Copy(value);
+            get => Copy(uvs[0]);
+            set => uvs[0] = Copy(value);
         }
 
         public Color[] colors
@@ -131,11 +133,7 @@ namespace UnityEngine
         public void SetTangents(List<Vector4> inTangents) => tans = inTangents.ToArray();
         public void SetColors(List<Color32> inColors) => cols = inColors.ConvertAll(Texture.ToColor).ToArray();
 
-        public void SetUVs(int channel, List<Vector2> uvs)
-        {
-            if (channel == 0)
-                uv0 = uvs.ToArray();
-        }
+        public void SetUVs(int channel, List<Vector2> uvs) => this.uvs[channel] = uvs.ToArray();
 
         public bool HasVertexAttribute(VertexAttribute attr)
         {
@@ -145,7 +143,7 @@ namespace UnityEngine
                 VertexAttribute.Normal => norms?.Length > 0,
                 VertexAttribute.Tangent => tans?.Length > 0,
                 VertexAttribute.Color => cols?.Length > 0,
-                VertexAttribute.TexCoord0 => uv0?.Length > 0,
+                >= VertexAttribute.TexCoord0 and <= VertexAttribute.TexCoord7 => uvs[attr - VertexAttribute.TexCoord0]?.Length > 0,
                 VertexAttribute.BlendWeight or VertexAttribute.BlendIndices => weights?.Length > 0,
                 _ => false,
             };
@@ -223,7 +221,7 @@ namespace UnityEngine
         {
             verts = norms = null;
             tans = null;
-            uv0 = null;
+            uvs = new Vector2[8][];
             cols = null;
             layout = (VertexAttributeDescriptor[])attributes.Clone();
             rawVertexCount = vertexCount;
@@ -298,6 +296,7 @@ namespace UnityEngine
             var tan = new Vector3[n];
             var bitan = new Vector3[n];
             int[] tris = triangles;
+            Vector2[] uv0 = uvs[0];
             bool hasUv = uv0 != null && uv0.Length == n;
             for (int i = 0; hasUv && i + 2 < tris.Length; i += 3)
             {
@@ -358,7 +357,7 @@ namespace UnityEngine
                 Mesh m = meshes[i];
                 m.verts = m.norms = null;
                 m.tans = null;
-                m.uv0 = null;
+                m.uvs = new Vector2[8][];
                 m.cols = null;
                 m.layout = s.layout;
                 m.rawVertexCount = s.vertexCount;

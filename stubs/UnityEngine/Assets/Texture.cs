@@ -25,6 +25,8 @@ namespace UnityEngine
         internal TextureFormat texFormat = TextureFormat.RGBA32;
         /// <summary>Pixels of every slice, each slice holding its mip chain; pinned so views can point into it.</summary>
         internal byte[] data = Array.Empty<byte>();
+        /// <summary>Byte offset of each mip level within a slice; the last entry is the slice size.</summary>
+        private int[] mipOffsets = { 0, 0 };
 
         public int width => texWidth;
         public int height => texHeight;
@@ -42,6 +44,9 @@ namespace UnityEngine
             texFormat = format;
             int full = 1 + (int)Math.Log2(Math.Max(texWidth, texHeight));
             mips = mipCount < 0 ? full : Math.Clamp(mipCount, 1, full);
+            mipOffsets = new int[mips + 1];
+            for (int m = 0; m < mips; m++)
+                mipOffsets[m + 1] = mipOffsets[m] + MipWidth(m) * MipHeight(m) * BytesPerPixel;
             data = GC.AllocateArray<byte>(slices * SliceSize, pinned: true);
         }
 
@@ -56,15 +61,9 @@ namespace UnityEngine
             _ => 4,
         };
 
-        internal int MipOffset(int mip)
-        {
-            int offset = 0;
-            for (int m = 0; m < mip; m++)
-                offset += MipWidth(m) * MipHeight(m) * BytesPerPixel;
-            return offset;
-        }
+        internal int MipOffset(int mip) => mipOffsets[mip];
 
-        internal int SliceSize => MipOffset(mips);
+        internal int SliceSize => mipOffsets[mips];
 
         /// <summary>Byte offset of pixel (x, y) of a slice's mip level; y = 0 is the bottom row.</summary>
         internal int Offset(int slice, int mip, int x, int y) => slice * SliceSize + MipOffset(mip) + (y * MipWidth(mip) + x) * BytesPerPixel;

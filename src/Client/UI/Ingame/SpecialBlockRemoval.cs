@@ -1,5 +1,4 @@
 using BlockTypes;
-using BlockTypes.Builtin;
 using ColonySurvival.Client.Scenes.Ingame.FirstPerson;
 using ColonySurvival.Client.UI.Ingame;
 using Welremex;

@@ -19,7 +19,7 @@ namespace ColonySurvival.Client.UI
             for (int i = 0; i < LocalizationKeys.Length; i++)
             {
                 var key = LocalizationKeys[i];
-                localLabels.Add(ColonySurvival.Client.UI.Ingame.InventoryHover.GetLabelItem(Localization.Locale.GetTranslation(key), 15, LabelData.ELocalizationType.Sentence));
+                localLabels.Add(ColonySurvival.Client.UI.Ingame.InventoryHover.GetLabelItem(Welremex.UI.Localization.Locale.GetTranslation(key), 15, LabelData.ELocalizationType.Sentence));
             }
 
             // The version returned is kept so the end of hover only clears this tooltip, not one

@@ -3,7 +3,6 @@ using Assets.Scripts;
 using Cinemachine;
 using ModLoader;
 using ModLoaderInterfaces;
-using NetworkingV3;
 using Welremex;
 using Welremex.Helpers;
 using Steamworks;

@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using Welremex.UI.Localization;
 using System.Collections.Generic;
 using System.Linq;
-using Welremex.UI.SettingsMenu.Mouse;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -1,9 +1,7 @@
 using NetworkUI;
 using NetworkUI.Items;
 using Welremex;
-using Welremex.Mods.APIProvider.Jobs;
 using Welremex.Threading;
-using Recipes;
 using Shared.Networking;
 using TMPro;
 using UnityEngine;

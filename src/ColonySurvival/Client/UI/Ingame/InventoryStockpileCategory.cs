@@ -2,10 +2,7 @@ using NetworkUI;
 using NetworkUI.Items;
 using Welremex;
 using Welremex.Collections;
-using Welremex.Mods.APIProvider.Interfaces;
-using Welremex.Mods.APIProvider.Jobs;
 using Welremex.Threading;
-using Recipes;
 using Shared;
 using Shared.Networking;
 using System.Collections.Generic;
@@ -14,7 +11,6 @@ using System;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using Welremex.Mods.BaseClientMenus.GUI;
 using ModLoaderInterfaces;
 using TMPro;
 

@@ -7,7 +7,6 @@ using UnityEngine.EventSystems;
 using Shared;
 using TMPro;
 using System;
-using Server.NPCs.Fauna;
 using Assets.Scripts.UI.Elements;
 using static ColonySurvival.Client.UI.Ingame.InventoryStockpileMenu;
 
@@ -73,7 +72,7 @@ namespace ColonySurvival.Client.UI.Ingame
         {
             UpdateDraggedPosition();
 
-            var activeGroup = ColonySurvival.GameManager.WorldContext.GetActiveGroup();
+            var activeGroup = GameManager.WorldContext.GetActiveGroup();
             if (activeGroup == null)
                 return;
 
@@ -148,7 +147,7 @@ namespace ColonySurvival.Client.UI.Ingame
 
             // Closing the menu while holding items returns the whole held stack to the stockpile,
             // so nothing is left on the cursor.
-            if (ColonySurvival.GameManager.WorldContext.InventoryDraggedItem.Amount > 0)
+            if (GameManager.WorldContext.InventoryDraggedItem.Amount > 0)
             {
                 InventoryStockpileMenu.ClearGrabbedItems(false);
             }
@@ -249,17 +248,17 @@ namespace ColonySurvival.Client.UI.Ingame
         /// </summary>
         public static bool ClearGrabbedItems(bool isRedo)
         {
-            var stockpile = ColonySurvival.GameManager.WorldContext.GetActiveGroup()?.Stockpile;
+            var stockpile = GameManager.WorldContext.GetActiveGroup()?.Stockpile;
             if(stockpile == null)
                 return false;
 
-            var data = ColonySurvival.GameManager.WorldContext.InventoryDraggedItem;
+            var data = GameManager.WorldContext.InventoryDraggedItem;
             if(data.Amount <= 0)
                 return false;
 
             // The held stack is cleared before it is added to the stockpile, and data keeps the
             // copy that was read earlier.
-            ColonySurvival.GameManager.WorldContext.SetGrabbedItems(InventoryItem.Empty);
+            GameManager.WorldContext.SetGrabbedItems(InventoryItem.Empty);
             stockpile.Add(data);
 
             // Redo replays only the local change (isRedo=true). That way it neither registers a
@@ -332,7 +331,7 @@ namespace ColonySurvival.Client.UI.Ingame
 
         private void InstanceRefresh()
         {
-            var active = ColonySurvival.GameManager.WorldContext.GetActiveGroup();
+            var active = GameManager.WorldContext.GetActiveGroup();
             if (active == null)
                 return;
 
@@ -503,7 +502,7 @@ namespace ColonySurvival.Client.UI.Ingame
         public static void UpdateDragged()
         {
             if (instance != null)
-                instance.InstanceSetDragging(ColonySurvival.GameManager.WorldContext.InventoryDraggedItem);
+                instance.InstanceSetDragging(GameManager.WorldContext.InventoryDraggedItem);
         }
 
         void OnSecondaryAction(InputAction.CallbackContext obj)
@@ -518,7 +517,7 @@ namespace ColonySurvival.Client.UI.Ingame
             // different item type.
             var rewardStack = recipe.Results[0];
             var result = rewardStack.item;
-            var grabbedItem = ColonySurvival.GameManager.WorldContext.InventoryDraggedItem;
+            var grabbedItem = GameManager.WorldContext.InventoryDraggedItem;
             if (grabbedItem.Type != 0 && grabbedItem.Type != result.Type)
                 return false;
 
@@ -531,13 +530,13 @@ namespace ColonySurvival.Client.UI.Ingame
                     // Stack crafting takes as many crafts as the requirements allow, and the held
                     // stack becomes result times that count.
                     var totalCrafted = recipe.TakeRequirementsStacked();
-                    ColonySurvival.GameManager.WorldContext.SetGrabbedItems(result * totalCrafted);
+                    GameManager.WorldContext.SetGrabbedItems(result * totalCrafted);
                     action = ItemManagementAction.CreateMadeRecipe(grabbedItem, recipe.Key, totalCrafted);
                 }
                 else if (recipe.HasRequirements)
                 {
                     recipe.TakeRequirements(1);
-                    ColonySurvival.GameManager.WorldContext.SetGrabbedItems(result);
+                    GameManager.WorldContext.SetGrabbedItems(result);
                     action = ItemManagementAction.CreateMadeRecipe(grabbedItem, recipe.Key, 1);
                 }
                 else
@@ -554,7 +553,7 @@ namespace ColonySurvival.Client.UI.Ingame
                 if (recipe.HasRequirements)
                 {
                     recipe.TakeRequirements(1);
-                    ColonySurvival.GameManager.WorldContext.SetGrabbedItems(grabbedItem + result.Amount);
+                    GameManager.WorldContext.SetGrabbedItems(grabbedItem + result.Amount);
                     action = ItemManagementAction.CreateMadeRecipe(grabbedItem, recipe.Key, 1);
                 }
                 else return false;
@@ -574,7 +573,7 @@ namespace ColonySurvival.Client.UI.Ingame
         public static bool OnClickInventory(int index, bool isPrimaryButton, bool isRedo, bool isInventoryQuickMove)
         {
             var data = Inventory.GetAt(index);
-            var grabbedItem = ColonySurvival.GameManager.WorldContext.InventoryDraggedItem;
+            var grabbedItem = GameManager.WorldContext.InventoryDraggedItem;
             ItemManagementAction action;
             if (isInventoryQuickMove)
             {
@@ -582,7 +581,7 @@ namespace ColonySurvival.Client.UI.Ingame
                 // secondary button. Example: 7 sends 3 and keeps 4.
                 if (data.Amount > 0)
                 {
-                    var stockpile = ColonySurvival.GameManager.WorldContext.GetActiveGroup()?.Stockpile;
+                    var stockpile = GameManager.WorldContext.GetActiveGroup()?.Stockpile;
                     if(stockpile == null)
                         return false;
                     int moveAmount = data.Amount;
@@ -617,7 +616,7 @@ namespace ColonySurvival.Client.UI.Ingame
                     return false;
                 }
                 Inventory.SetAt(index, transferAmount == data.Amount ? InventoryItem.Empty : data - transferAmount);
-                ColonySurvival.GameManager.WorldContext.SetGrabbedItems(new InventoryItem(data.Type, transferAmount));
+                GameManager.WorldContext.SetGrabbedItems(new InventoryItem(data.Type, transferAmount));
                 action = ItemManagementAction.CreateInventoryToDragged(data, index, transferAmount, grabbedItem);
             }
             else if (data.Amount == 0)
@@ -638,11 +637,11 @@ namespace ColonySurvival.Client.UI.Ingame
                 Inventory.SetAt(index, grabbedItem.Type, transferAmount);
                 if (grabbedItem.Amount > transferAmount)
                 {
-                    ColonySurvival.GameManager.WorldContext.SetGrabbedItems(grabbedItem - transferAmount);
+                    GameManager.WorldContext.SetGrabbedItems(grabbedItem - transferAmount);
                 }
                 else
                 {
-                    ColonySurvival.GameManager.WorldContext.SetGrabbedItems(InventoryItem.Empty);
+                    GameManager.WorldContext.SetGrabbedItems(InventoryItem.Empty);
                 }
                 action = ItemManagementAction.CreateDraggedToInventory(grabbedItem, transferAmount, index, data);
             }
@@ -657,9 +656,9 @@ namespace ColonySurvival.Client.UI.Ingame
                 transferAmount = Welremex.Math.Min(transferAmount, maxStack - data.Amount);
 
                 if (transferAmount < grabbedItem.Amount)
-                    ColonySurvival.GameManager.WorldContext.SetGrabbedItems(grabbedItem - transferAmount);
+                    GameManager.WorldContext.SetGrabbedItems(grabbedItem - transferAmount);
                 else
-                    ColonySurvival.GameManager.WorldContext.SetGrabbedItems(InventoryItem.Empty);
+                    GameManager.WorldContext.SetGrabbedItems(InventoryItem.Empty);
                 Inventory.SetAt(index, data + transferAmount);
                 action = ItemManagementAction.CreateDraggedToInventory(grabbedItem, transferAmount, index, data);
             }
@@ -667,7 +666,7 @@ namespace ColonySurvival.Client.UI.Ingame
             {
                 // swap
                 Inventory.SetAt(index, grabbedItem);
-                ColonySurvival.GameManager.WorldContext.SetGrabbedItems(data);
+                GameManager.WorldContext.SetGrabbedItems(data);
                 action = ItemManagementAction.CreateSwapInventoryDragged(grabbedItem, index, data);
             }
 
@@ -685,7 +684,7 @@ namespace ColonySurvival.Client.UI.Ingame
 
         public static bool OnClickStockpile(ushort type, int amount, bool isPrimaryButton, bool isRedo, bool isInventoryQuickMove)
         {
-            var stockpile = ColonySurvival.GameManager.WorldContext.GetActiveGroup()?.Stockpile;
+            var stockpile = GameManager.WorldContext.GetActiveGroup()?.Stockpile;
             if(stockpile == null)
                 return false;
             ItemManagementAction action;
@@ -713,7 +712,7 @@ namespace ColonySurvival.Client.UI.Ingame
             }
             else
             {
-                var grabbedItem = ColonySurvival.GameManager.WorldContext.InventoryDraggedItem;
+                var grabbedItem = GameManager.WorldContext.InventoryDraggedItem;
                 if (grabbedItem.Amount > 0)
                 {
                     int transferred;
@@ -723,9 +722,9 @@ namespace ColonySurvival.Client.UI.Ingame
                         transferred = 1;
                     else return false;
                     if (transferred < grabbedItem.Amount)
-                        ColonySurvival.GameManager.WorldContext.SetGrabbedItems(grabbedItem - transferred);
+                        GameManager.WorldContext.SetGrabbedItems(grabbedItem - transferred);
                     else
-                        ColonySurvival.GameManager.WorldContext.SetGrabbedItems(InventoryItem.Empty);
+                        GameManager.WorldContext.SetGrabbedItems(InventoryItem.Empty);
                     stockpile.Add(new InventoryItem(grabbedItem.Type, transferred));
                     action = ItemManagementAction.CreateDraggedItemToStockpile(grabbedItem, transferred);
                 }
@@ -741,7 +740,7 @@ namespace ColonySurvival.Client.UI.Ingame
                         transferAmount = Welremex.Math.Max(1, transferAmount / 2);
                     var invItem = new InventoryItem(type, transferAmount);
                     stockpile.Remove(invItem);
-                    ColonySurvival.GameManager.WorldContext.SetGrabbedItems(invItem);
+                    GameManager.WorldContext.SetGrabbedItems(invItem);
                     action = ItemManagementAction.CreateStockpileToDraggedItem(new InventoryItem(type, amount), transferAmount, grabbedItem);
                 }
             }
@@ -759,7 +758,7 @@ namespace ColonySurvival.Client.UI.Ingame
 
         public static bool OnClickTrash(bool isPrimaryButton, bool isRedo = false)
         {
-            var grabbedItem = ColonySurvival.GameManager.WorldContext.InventoryDraggedItem;
+            var grabbedItem = GameManager.WorldContext.InventoryDraggedItem;
             if (grabbedItem.Amount <= 0)
                 return false;
 
@@ -772,9 +771,9 @@ namespace ColonySurvival.Client.UI.Ingame
                 transferred = 1;
             else return false;
             if (transferred < grabbedItem.Amount)
-                ColonySurvival.GameManager.WorldContext.SetGrabbedItems(grabbedItem - transferred);
+                GameManager.WorldContext.SetGrabbedItems(grabbedItem - transferred);
             else
-                ColonySurvival.GameManager.WorldContext.SetGrabbedItems(InventoryItem.Empty);
+                GameManager.WorldContext.SetGrabbedItems(InventoryItem.Empty);
             var action = ItemManagementAction.CreateDraggedItemToTrash(grabbedItem, transferred);
 
             if (!isRedo)

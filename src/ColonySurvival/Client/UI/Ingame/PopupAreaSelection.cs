@@ -1,7 +1,5 @@
 namespace ColonySurvival.Client.UI.Ingame;
 
-using ColonySurvival.Client.GUI.Ingame;
-using ColonySurvival.Client.World;
 using global::Client.NPCs;
 using Welremex;
 using Welremex.AI.Areas;

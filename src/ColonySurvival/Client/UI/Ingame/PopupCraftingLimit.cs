@@ -2,10 +2,9 @@ namespace ColonySurvival.Client.UI.Ingame
 {
     using System;
     using System.Collections.Generic;
-    using ColonySurvival.Client.GUI.Ingame;
     using ColonySurvival.Client.Scenes.Ingame.FirstPerson;
     using Shared.Networking;
-    using Crafting;
+    using static Crafting;
     using global::Client.NPCs;
     using Welremex;
     using Welremex.Collections;

@@ -1,7 +1,6 @@
 namespace ColonySurvival.Client.UI.Ingame
 {
-    using Crafting;
-    using ColonySurvival.Client.GUI.Ingame;
+    using static Crafting;
     using Welremex;
     using Welremex.Helpers;
     using Welremex.UI;

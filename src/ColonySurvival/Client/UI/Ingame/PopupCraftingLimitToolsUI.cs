@@ -1,7 +1,5 @@
 namespace ColonySurvival.Client.UI.Ingame
 {
-    using ColonySurvival.Client.GUI.Ingame;
-    using global::Jobs;
     using Newtonsoft.Json.Linq;
     using Welremex;
     using Welremex.UI;
