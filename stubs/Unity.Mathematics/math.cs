@@ -31,7 +31,9 @@ namespace Unity.Mathematics
         public static float abs(float v) => MathF.Abs(v);
         public static int3 abs(int3 v) => new int3(Math.Abs(v.x), Math.Abs(v.y), Math.Abs(v.z));
         public static float3 abs(float3 v) => new float3(MathF.Abs(v.x), MathF.Abs(v.y), MathF.Abs(v.z));
-        public static float3 sign(float3 v) => new float3(MathF.Sign(v.x), MathF.Sign(v.y), MathF.Sign(v.z));
+        /// <summary>-1, 0 or 1 per component; NaN gives 0.</summary>
+        public static float3 sign(float3 v) => new float3(sign(v.x), sign(v.y), sign(v.z));
+        static float sign(float v) => (v > 0f ? 1f : 0f) - (v < 0f ? 1f : 0f);
         public static float3 floor(float3 v) => new float3(MathF.Floor(v.x), MathF.Floor(v.y), MathF.Floor(v.z));
         public static float3 ceil(float3 v) => new float3(MathF.Ceiling(v.x), MathF.Ceiling(v.y), MathF.Ceiling(v.z));
         public static int cmax(int3 v) => Math.Max(v.x, Math.Max(v.y, v.z));

@@ -469,6 +469,7 @@ namespace Welremex.Tools
                                         }
                                     }
 
+                                    discountedResult.Dispose();
                                     PopupItemSelector.Show(640, 480, discountedTypes, (ushort typeIdx) =>
                                     {
                                         SelectedItems.Add(typeIdx);
@@ -575,6 +576,7 @@ namespace Welremex.Tools
                                         }
                                     }
                                 }
+                                result.Dispose();
                                 PopupItemSelector.Show(640, 480, items, (ushort typeIdx) =>
                                 {
                                     SelectedItems.Add(typeIdx);

@@ -58,7 +58,7 @@ namespace UnityEngine
 		/// <summary>Set by Application.Quit; the loop ends after this frame.</summary>
 		public static bool QuitRequested { get; internal set; }
 
-		/// <summary>Runs frames until Application.Quit (or maxFrames when not negative), then quits as the player does on exit (OnApplicationQuit, every object destroyed); returns the exit code.</summary>
+		/// <summary>Runs frames until Application.Quit (or maxFrames when not negative), then quits as the player does on exit (OnApplicationQuit, every object destroyed); returns the exit code. A later Run starts on an empty world.</summary>
 		public static int Run(int maxFrames = -1)
 		{
 			for (int n = 0; !QuitRequested && (maxFrames < 0 || n < maxFrames); n++)
@@ -66,6 +66,8 @@ namespace UnityEngine
 				Frame();
 			}
 			Quit();
+			quitDone = false;
+			QuitRequested = false;
 			return 0;
 		}
 
@@ -139,6 +141,8 @@ namespace UnityEngine
 			{
 				DestroyNow(go);
 			}
+			Operations.Clear();
+			destroyQueue.Clear();
 		}
 
 		internal static MessageSet Messages(Type t)
@@ -433,7 +437,7 @@ namespace UnityEngine
 			return co;
 		}
 
-		/// <summary>Runs a coroutine to its next wait; nested enumerators run in place.</summary>
+		/// <summary>Runs a coroutine to its next wait; nested enumerators run in place, and coroutines waiting on a finished one go on at once.</summary>
 		static void Step(Coroutine co)
 		{
 			while (true)
@@ -460,6 +464,13 @@ namespace UnityEngine
 					if (co.stack.Count == 0)
 					{
 						co.done = true;
+						foreach (Coroutine waiter in coroutines.ToArray())
+						{
+							if (!waiter.done && waiter.waitOn == co && Time.frameCount > waiter.waitFrame)
+							{
+								Step(waiter);
+							}
+						}
 						return;
 					}
 					continue;

@@ -12,6 +12,10 @@ namespace colonyclient.Assets.Scripts.UI.Ingame.UIGeneration
 	public class WorldMarker : MonoBehaviour
 	{
 		private static readonly List<WorldMarker> markers = new List<WorldMarker>();
+		/// <summary>
+		/// The held type at the last CalculateToggles, which markers made later start from.
+		/// </summary>
+		private static string heldTypeName;
 
 		/// <summary>
 		/// Item type names, as the server registers them.
@@ -21,7 +25,7 @@ namespace colonyclient.Assets.Scripts.UI.Ingame.UIGeneration
 		private void Awake()
 		{
 			markers.Add(this);
-			SetToggle(ItemTypes.IndexLookup.GetName(Inventory.GetSelectedType()));
+			SetToggle(heldTypeName);
 		}
 
 		private void OnDestroy()
@@ -31,22 +35,20 @@ namespace colonyclient.Assets.Scripts.UI.Ingame.UIGeneration
 
 		public static void CalculateToggles()
 		{
-			if (markers.Count == 0)
-				return;
-			string held = ItemTypes.IndexLookup.GetName(Inventory.GetSelectedType());
+			heldTypeName = ItemTypes.IndexLookup.GetName(Inventory.GetSelectedType());
 			for (int i = markers.Count - 1; i >= 0; i--)
 			{
 				// Markers destroyed together with their scene are dropped here.
 				if (markers[i] == null)
 					markers.RemoveAt(i);
 				else
-					markers[i].SetToggle(held);
+					markers[i].SetToggle(heldTypeName);
 			}
 		}
 
-		private void SetToggle(string heldTypeName)
+		private void SetToggle(string held)
 		{
-			bool show = ShowWhileHolding.Length == 0 || Array.IndexOf(ShowWhileHolding, heldTypeName) >= 0;
+			bool show = ShowWhileHolding.Length == 0 || Array.IndexOf(ShowWhileHolding, held) >= 0;
 			if (gameObject.activeSelf != show)
 				gameObject.SetActive(show);
 		}
