@@ -166,9 +166,10 @@ public class GameManager : MonoBehaviour
                     logWriter = new System.IO.StreamWriter(path);
                     Console.ClientLogPath = path;
                 }
-                // The queue is drained completely before the flush, and then the thread waits
-                // until the log handler signals that new text has arrived. Blank entries are
-                // dropped.
+                // The thread waits until the log handler signals that new text has arrived, and
+                // then the queue is drained completely before the flush, so the Join at quit still
+                // writes what came before it. Blank entries are dropped.
+                thisThread.AutoResetEvent.WaitOne();
                 while (logs.TryDequeue(out var text))
                 {
                     if (!string.IsNullOrWhiteSpace(text))
@@ -177,7 +178,6 @@ public class GameManager : MonoBehaviour
                     }
                 }
                 logWriter.Flush();
-                thisThread.AutoResetEvent.WaitOne();
                 return true;
             }, Welremex.Threading.ThreadSafeQuitWrapper.EQuitType.Manual, System.Threading.ThreadPriority.BelowNormal);
         

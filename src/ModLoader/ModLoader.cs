@@ -152,6 +152,7 @@ namespace ModLoader
 			}
 			assemblyLoaded.Sort();
 			assemblyLoaded.Invoke(path);
+			Log.Write($"Loaded callbacks of {assembly.GetName().Name}: {Handlers.Values.Sum(handler => handler.Callbacks.Count)} in {Handlers.Count} handlers");
 		}
 
 		/// <summary>

@@ -138,6 +138,7 @@ public static class VersionTracker
 				Log.WriteWarning($"Unreadable client version in {path}");
 			}
 		}
+		Log.Write($"Client version {current}, last run {(stored[0] < 0 ? "none" : stored.ToString())}");
 		foreach (KeyValuePair<Version, Action> updater in updaters)
 		{
 			if (updater.Key.IsNewerThan(stored) && !updater.Key.IsNewerThan(current))

@@ -27,6 +27,10 @@ namespace Welremex.LZ4
             {
                 Log.WriteError("LZ4 self-test failed");
             }
+            else
+            {
+                Log.Write("LZ4 initialised");
+            }
         }
 
         /// <summary>

@@ -1,4 +1,4 @@
-// Stand-in for Unity's ColorUtility and ScreenCapture: HTML colour parsing for real; there is no screen to capture.
+// Stand-in for Unity's ColorUtility and ScreenCapture: HTML colour parsing for real; a screen capture is a blank PNG of the screen's size.
 using System.Globalization;
 
 namespace UnityEngine
@@ -70,8 +70,6 @@ namespace UnityEngine
 
 	public static class ScreenCapture
 	{
-		public static void CaptureScreenshot(string filename, int superSize)
-		{
-		}
+		public static void CaptureScreenshot(string filename, int superSize) => Png.WriteBlankScreenshot(filename, superSize);
 	}
 }
