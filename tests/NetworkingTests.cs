@@ -128,6 +128,14 @@ public class NetworkingTests
 			Assert.Equal(TCPWrapper.ESocketReadResult.Success, Poll(tcp, out data));
 			Assert.Equal(0, data.Length);
 			data.Dispose();
+			// A frame larger than the receive buffer grows it.
+			byte[] large = new byte[200_004];
+			BitConverter.GetBytes(200_000).CopyTo(large, 0);
+			large[^1] = 7;
+			peer.Send(large);
+			Assert.Equal(TCPWrapper.ESocketReadResult.Success, Poll(tcp, out data));
+			Assert.Equal((200_000, 7), (data.Length, data.Array[199_999]));
+			data.Dispose();
 			peer.Shutdown(SocketShutdown.Both);
 		}
 		Assert.Equal(TCPWrapper.ESocketReadResult.Disconnected, Poll(tcp, out _));
