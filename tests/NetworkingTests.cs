@@ -244,6 +244,11 @@ public class NetworkingTests
 				using ByteReader leave = ReadFrame(server);
 				Assert.Equal(8, leave.ReadU8());
 			}
+			// A local address whose direct connection fails is not tried again as an online one.
+			listener.Stop();
+			GameManager.Instance.ClientSettings.NetworkSettings.AllowDirectConnectionOnline = true;
+			ConnectionScreenManager.SetConnection(EConnectionType.LocalHost);
+			Assert.Equal(NetworkSteam.ConnectionState.None, Assert.IsType<NetworkSteam>(ClientWrapper.Network).GameServerConnection);
 		}
 		finally
 		{
