@@ -5,6 +5,7 @@ using System.Linq;
 using ModLoader;
 using Shared;
 using Shared.Options;
+using Assets.Scripts.UI.Elements;
 using Welremex;
 using Xunit;
 
@@ -112,5 +113,28 @@ public class ModLoaderTests
 			Assert.Equal(("w1", "42", "hard", 2, null), (read.GetWorldName(), read.NewOptions.Seed, read.NewOptions.DifficultyKey, read.NewOptions.WorldType, read.LoadOptions));
 			Assert.Equal((7UL, "/mods/seven"), read.ModLocations.Single());
 		});
+	}
+
+	[Fact]
+	public void HostPanelStartsFromTheHostingDefaultsOfAnEmptyJsonObject()
+	{
+		WelremexTests.InTempDirectory(dir =>
+		{
+			SavedVariables.Reload();
+			var go = new UnityEngine.GameObject("host");
+			try
+			{
+				var host = go.AddComponent<HostingSettingsBehaviour>();
+				(host.serverName, host.serverPort, host.serverPassword) = (go.AddComponent<PipInputField>(), go.AddComponent<PipInputField>(), go.AddComponent<PipInputField>());
+				host.Reload();
+				Assert.Equal(("27016", (ushort)27016, "", EServerNetworkType.SteamListen), (host.serverPort.text, host.SettingsHost.ServerGamePort, host.SettingsHost.ServerPassword, host.SettingsHost.NetworkType));
+				Assert.StartsWith("Co-op ", host.serverName.text);
+			}
+			finally
+			{
+				UnityEngine.Object.DestroyImmediate(go);
+			}
+		});
+		SavedVariables.Reload();
 	}
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.ComponentModel;
 
 namespace Shared.Options
 {
@@ -38,13 +39,17 @@ namespace Shared.Options
 	}
 
 	/// <summary>
-	/// How the server is reached; "{}" gives the defaults.
+	/// How the server is reached; "{}" gives the defaults (JSONHelper fills missing members from [DefaultValue]).
 	/// </summary>
 	public class HostingSettingsData
 	{
+		[DefaultValue(EServerNetworkType.Singleplayer)]
 		public EServerNetworkType NetworkType = EServerNetworkType.Singleplayer;
+		[DefaultValue("")]
 		public string ServerName = "";
+		[DefaultValue("")]
 		public string ServerPassword = "";
+		[DefaultValue(27016)]
 		public ushort ServerGamePort = 27016;
 	}
 
