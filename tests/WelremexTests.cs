@@ -61,7 +61,8 @@ public class WelremexTests
 			var ran = new List<string>();
 			foreach (var (order, name) in new[] { (500000, "Quit logging"), (0, "OnQuit"), (-1000000, "Start cleanup phase"), (0, "second at 0") })
 			{
-				app.GetMethod("OnQuit").Invoke(null, new object[] { order, (Action)(() => ran.Add(name)), name });
+				// One failing action doesn't stop the rest.
+				app.GetMethod("OnQuit").Invoke(null, new object[] { order, (Action)(() => { ran.Add(name); if (order == 0) throw new InvalidOperationException(name); }), name });
 			}
 			app.GetMethod("Kill").Invoke(null, null);
 			app.GetMethod("Kill").Invoke(null, null);
