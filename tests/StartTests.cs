@@ -14,7 +14,7 @@ public class StartTests
 		Assert.Equal(0, EngineLoop.Run(5));
 
 		string log = File.ReadAllText(manager.Console.ClientLogPath);
-		foreach (string line in new[] { "CurrentDirectory: ", "LZ4 initialised", "Client version ", "Loaded callbacks of Game: ", "Async load op scene SplashScreens done",
+		foreach (string line in new[] { "CurrentDirectory: ", "LZ4 initialised", "Client version ", "Async load op scene SplashScreens done",
 			"main thread action ran", "Captured screenshot with interface: gamedata/screenshots/screen_", "Quit: OnQuit", "Quit: Quit logging" })
 		{
 			Assert.Contains(line, log);

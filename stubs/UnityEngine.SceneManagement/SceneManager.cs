@@ -60,6 +60,13 @@ namespace UnityEngine.SceneManagement
 
 		public static int sceneCount => scenes.Count;
 
+		/// <summary>Back to the first scene alone, as a new start of the player finds it.</summary>
+		internal static void Reset()
+		{
+			scenes.RemoveAll(s => s.handle != 1);
+			ActiveHandle = 1;
+		}
+
 		internal static Record Find(int handle) => handle == DontDestroyHandle ? dontDestroy : scenes.Find(s => s.handle == handle);
 
 		public static Scene GetActiveScene() => new Scene(ActiveHandle);

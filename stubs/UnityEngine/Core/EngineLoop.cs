@@ -143,6 +143,7 @@ namespace UnityEngine
 			}
 			Operations.Clear();
 			destroyQueue.Clear();
+			UnityEngine.SceneManagement.SceneManager.Reset();
 		}
 
 		internal static MessageSet Messages(Type t)
