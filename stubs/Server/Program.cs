@@ -1,0 +1,263 @@
+// Game-server stand-in: a loopback TCP server in the client's wire format, enough for the client's own code to connect, load and play.
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Newtonsoft.Json;
+using Shared.Networking;
+using Shared.Options;
+using Welremex;
+
+namespace ServerStandIn
+{
+	/// <summary>
+	/// Started as `colonyserver.x86_64 -batchmode -nographics +server.config &lt;path&gt;`: reads that
+	/// ServerLaunchArguments JSON, listens on 127.0.0.1 at its SinglePlayerPort for one client (holding the server lock), and exits when the
+	/// client leaves or disconnects, or the parent process is gone. Logs to gamedata/logs/server/.
+	/// </summary>
+	public static class Program
+	{
+		static StreamWriter log;
+		static TCPWrapper client;
+		static Content world;
+		static readonly Stopwatch clock = Stopwatch.StartNew();
+
+		public static int Main(string[] args)
+		{
+			int at = Array.IndexOf(args, "+server.config");
+			if (at < 0 || at + 1 >= args.Length)
+			{
+				Console.Error.WriteLine("usage: colonyserver.x86_64 [-batchmode -nographics] +server.config <path>");
+				return 2;
+			}
+			string logPath = $"gamedata/logs/server/{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.txt";
+			Directory.CreateDirectory(Path.GetDirectoryName(logPath));
+			log = new StreamWriter(logPath, true) { AutoFlush = true };
+			// Held while the server runs: GameManager.StartServer refuses to start a second one.
+			Directory.CreateDirectory("gamedata/savegames");
+			using FileStream serverLock = File.Open("gamedata/savegames/serverLock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+			var options = JsonConvert.DeserializeObject<ServerLaunchArguments>(File.ReadAllText(args[at + 1]));
+			int port = options.AutoLaunchArguments.SinglePlayerPort, parent = options.AutoLaunchArguments.ParentProcessID;
+			world = new Content(options.NewOptions?.Seed ?? options.GetWorldName());
+			Log($"World '{options.GetWorldName()}', surface at y = {world.Surface}; parent process {parent}");
+
+			var listener = new TcpListener(IPAddress.Loopback, port);
+			listener.Start();
+			Log($"Listening on 127.0.0.1:{port}");
+			while (!listener.Pending())
+			{
+				if (!ParentAlive(parent))
+				{
+					return 0;
+				}
+				Thread.Sleep(20);
+			}
+			Socket socket = listener.AcceptSocket();
+			listener.Stop();
+			socket.NoDelay = true;
+			client = TCPWrapper.FromAccepted(socket);
+			Log($"Client connected from {socket.RemoteEndPoint}");
+
+			double nextSecond = 0;
+			bool playing = false;
+			while (true)
+			{
+				TCPWrapper.ESocketReadResult result = client.TryReadPacket(out ByteBuilder data);
+				if (result == TCPWrapper.ESocketReadResult.Disconnected)
+				{
+					Log("Connection closed");
+					return 0;
+				}
+				if (result == TCPWrapper.ESocketReadResult.Success)
+				{
+					using (data)
+					using (ByteReader reader = ByteReader.Get(data.Array, 0, data.Length))
+					{
+						if (!Handle(reader, ref playing))
+						{
+							client.Close();
+							return 0;
+						}
+					}
+					continue;
+				}
+				if (clock.Elapsed.TotalSeconds >= nextSecond)
+				{
+					nextSecond = clock.Elapsed.TotalSeconds + 1;
+					if (!ParentAlive(parent))
+					{
+						return 0;
+					}
+					if (playing)
+					{
+						SendHeartbeat();
+					}
+				}
+				Thread.Sleep(5);
+			}
+		}
+
+		/// <summary>
+		/// Answers one client message; false when the client leaves.
+		/// </summary>
+		static bool Handle(ByteReader reader, ref bool playing)
+		{
+			var type = (ServerMessageType)reader.ReadU8();
+			switch (type)
+			{
+				case ServerMessageType.Login:
+					Log($"Login: version {reader.ReadU8()}.{reader.ReadU8()}.{reader.ReadU8()}, id {reader.ReadU64()}, password of {reader.ReadString().Length} characters");
+					VersionTracker.Version version = VersionTrackerClient.CurrentVersion;
+					Send(ClientMessageType.ConnectionHandshake, b =>
+					{
+						b.Write((int)version.Major);
+						b.Write((int)version.Minor);
+						b.Write((int)version.Build);
+						b.Write(false); // no ticket required
+					});
+					break;
+				case ServerMessageType.AuthTicket:
+					Log($"Auth ticket of {reader.ReadS32()} bytes; accepted");
+					Send(ClientMessageType.ConnectionAccepted, b =>
+					{
+						b.Write(0UL);
+						b.Write(0x7F000001u);
+						b.Write((ushort)0);
+					});
+					SendLoadingData();
+					break;
+				case ServerMessageType.FileTableRequestIDs:
+					Log($"Client asks for {reader.ReadVariableInt()} files; the table is empty");
+					SendPlayer();
+					playing = true;
+					break;
+				case ServerMessageType.RequestChunks:
+					SendChunks(reader);
+					break;
+				case ServerMessageType.Disconnect:
+					Log("Client disconnected");
+					return false;
+				default:
+					Log($"{type}: {reader.Length - 1} bytes");
+					break;
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// What the client reads before its file table completes: settings, terrain materials, item types, audio and
+		/// the (empty) file table. The materials come before the types: registering a type looks up its materials.
+		/// </summary>
+		static void SendLoadingData()
+		{
+			SendCompressed(ClientMessageType.ServerSettings, b => b.Write("{\"BuildDistance\":10,\"Gravity\":9.81,\"JumpPower\":5,\"JumpCooldown\":0.3,\"MovePower\":5,"
+				+ "\"MovePowerCrouch\":2,\"MovePowerSprint\":8,\"FlySpeedBase\":10,\"FlySpeedBoost\":30,\"FlySpeedSlower\":3,\"FootStepCooldown\":0.4,"
+				+ "\"FallDamageSafeSpeed\":15,\"FallDamageBaseDamage\":5,\"FallDamagePerUnit\":2}"));
+			Send(ClientMessageType.TerrainMaterials, Content.WriteTerrainMaterials);
+			SendCompressed(ClientMessageType.ItemTypes, Content.WriteItemTypes);
+			SendCompressed(ClientMessageType.AudioMapping, b => b.Write("{\"Entries\":{},\"AudioNameMapping\":{},\"AmbientEntries\":[]}"));
+			SendCompressed(ClientMessageType.FileTable, b => b.WriteVariable(0));
+			Log("Sent the loading data and the file table");
+		}
+
+		/// <summary>
+		/// The player stands on the surface at the origin, with an empty inventory and no colony.
+		/// </summary>
+		static void SendPlayer()
+		{
+			Send(ClientMessageType.PlayerPosition, b =>
+			{
+				b.Write(new UnityEngine.Vector3(0.5f, world.Surface + 1, 0.5f));
+				b.Write(false);
+			});
+			Send(ClientMessageType.Inventory, b =>
+			{
+				for (int i = 0; i <= Inventory.SIZE; i++)
+				{
+					b.WriteVariable(0);
+					b.WriteVariable(0);
+				}
+			});
+			Send(ClientMessageType.ColonyData, b => b.WriteVariable(0));
+			SendHeartbeat();
+			Log("Sent the player's position, inventory and colony");
+		}
+
+		/// <summary>
+		/// Server time, game time (ticks from 08:00 of the first day, one game second a second), time scale, flight allowed.
+		/// </summary>
+		static void SendHeartbeat() => Send(ClientMessageType.Heartbeat, b =>
+		{
+			b.Write((DateTime.UtcNow - DateTime.UnixEpoch).TotalSeconds);
+			b.WriteVariable(TimeSpan.FromHours(8).Ticks + clock.Elapsed.Ticks);
+			b.WriteVariable(1);
+			b.Write(true);
+		});
+
+		/// <summary>
+		/// A request is the area's origin and the chunks' indices in the 8x8x8 area (64 x + 8 y + z) as
+		/// differences, ended by -1; all come back in one chunk batch.
+		/// </summary>
+		static void SendChunks(ByteReader message)
+		{
+			int count = 0;
+			using (ByteReader reader = message.ReadCompressed())
+			using (ByteBuilder batch = ByteBuilder.Get())
+			using (ByteBuilder chunk = ByteBuilder.Get())
+			{
+				Vector3Int area = reader.ReadChunkPosition();
+				for (int index = 0, delta; (delta = reader.ReadVariableInt()) != -1; count++)
+				{
+					index += delta;
+					chunk.SetLength(0);
+					world.WriteChunk(chunk, new Vector3Int(area.x + index / 64 * 16, area.y + index / 8 % 8 * 16, area.z + index % 8 * 16));
+					batch.WriteVariable(chunk.Length);
+					batch.Write(chunk.Array, 0, chunk.Length);
+				}
+				batch.WriteVariable(0);
+				Send(ClientMessageType.ChunkMeta, b => b.WriteCompressed(batch));
+				Log($"Sent {count} chunks of area {area}");
+			}
+		}
+
+		static void Send(ClientMessageType type, Action<ByteBuilder> write)
+		{
+			using ByteBuilder b = ByteBuilder.Get();
+			b.Write(type);
+			write(b);
+			client.TrySendPacket(b.Array, b.Length);
+		}
+
+		static void SendCompressed(ClientMessageType type, Action<ByteBuilder> write) => Send(type, b =>
+		{
+			using ByteBuilder inner = ByteBuilder.Get();
+			write(inner);
+			b.WriteCompressed(inner);
+		});
+
+		static bool ParentAlive(int id)
+		{
+			if (id == 0)
+			{
+				return true;
+			}
+			try
+			{
+				using Process parent = Process.GetProcessById(id);
+				if (!parent.HasExited)
+				{
+					return true;
+				}
+			}
+			catch (ArgumentException)
+			{
+			}
+			Log($"Parent process {id} is gone");
+			return false;
+		}
+
+		static void Log(string text) => log.WriteLine($"[{DateTime.Now:HH:mm:ss}] {text}");
+	}
+}
