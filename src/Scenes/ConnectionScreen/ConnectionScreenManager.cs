@@ -17,7 +17,7 @@ namespace Scenes.ConnectionScreen
 	/// </summary>
 	public static class ConnectionScreenManager
 	{
-		private class Callbacks : IOnUpdate, IOnMainMenuLoaded, IModCallbackConsumer
+		private class Callbacks : IOnUpdate, IOnMainMenuLoaded, IOnPlayerActivated, IModCallbackConsumer
 		{
 			[ModLoader.ModCallbackDependsOn("clientwrapper.receive")]
 			public void OnUpdate()
@@ -28,6 +28,17 @@ namespace Scenes.ConnectionScreen
 			public void OnMainMenuLoaded()
 			{
 				Reset(EConnectionType.Invalid);
+			}
+
+			/// <summary>
+			/// The FirstPerson scene's player body starts after the swap is done; it takes the received position then.
+			/// </summary>
+			public void OnPlayerActivated()
+			{
+				if (IsDone && ClientWrapper.ReceivedPosition.HasValue)
+				{
+					PlayerBody.SetPosition(ClientWrapper.ReceivedPosition.Value, ClientWrapper.ReceivedRotation);
+				}
 			}
 		}
 
