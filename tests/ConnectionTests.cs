@@ -14,22 +14,15 @@ using Xunit;
 public class ConnectionTests
 {
 	/// <summary>
-	/// What the start and the main menu scene do before a connection: GameManager on its object (with its
-	/// DevConsole), started by the frame loop with the settings the game ships, and the main menu's
+	/// What the start and the main menu scene do before a connection: the player's start-up objects, started
+	/// by the frame loop with the settings the game ships, and the main menu's
 	/// OnMainMenuLoaded, which allocates the world and chunk queues and releases an old connection.
 	/// </summary>
 	static void StartGameAtMainMenu()
 	{
 		if (GameManager.Instance == null)
 		{
-			if (!File.Exists("gamedata/settings/client.json"))
-			{
-				Directory.CreateDirectory("gamedata/settings");
-				File.WriteAllText("gamedata/settings/client.json", "{\"NetworkSettings\":{},\"AdvancedVideo\":{\"TextureQualities\":[{}]}}");
-			}
-			var consoleObject = new GameObject("DevConsole");
-			consoleObject.SetActive(false);
-			new GameObject("GameManager").AddComponent<GameManager>().Console = consoleObject.AddComponent<DevConsole>();
+			PlayerStart.Boot();
 		}
 		Assert.True(FramesUntil(() => GameSceneManager.IsSplashOrMainMenu));
 		ModLoader.Callbacks.OnMainMenuLoaded.Invoke();

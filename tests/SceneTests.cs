@@ -12,6 +12,16 @@ public class SceneTests
 	[Fact]
 	public void SwapsUnloadEveryOldSceneBeforeLoadingTheNewOnesThenComplete()
 	{
+		// Scenes an earlier test left loaded go first, so the swaps start from the first scene alone.
+		for (EScene scene = EScene.SplashScreens; scene < EScene.TOTAL; scene++)
+		{
+			if (IsLoaded(scene))
+			{
+				SceneManager.UnloadSceneAsync((int)scene);
+			}
+		}
+		EngineLoop.Frame();
+		EngineLoop.Frame();
 		var events = new List<string>();
 		Action<Scene> unloaded = s => events.Add("-" + (EScene)s.buildIndex);
 		Action<Scene, LoadSceneMode> loaded = (s, m) => events.Add("+" + (EScene)s.buildIndex);

@@ -1,24 +1,37 @@
+using System;
+using System.Diagnostics;
 using System.IO;
-using UnityEngine;
+using System.Linq;
 using Xunit;
 
 public class StartTests
 {
+	/// <summary>
+	/// The player itself, in its own process as a start always is: it ends by itself after the frames given, its log
+	/// holds the start-up and quit steps, and the game's [ModCallback] OnQuit (ClearCache) emptied the temp cache.
+	/// </summary>
 	[Fact]
-	public void StartLogsItsStepsRunsModCallbacksAndQuits()
+	public void PlayerStartsLogsItsStepsRunsModCallbacksAndQuits()
 	{
-		GameManager manager = PlayerStart.Boot();
-		ThreadManager.InvokeOnMainThread(() => Welremex.Log.Write("main thread action ran"));
-		GameManager.TakeScreenShot = true;
+		string cache = Path.GetTempPath() + "pip_cs_cache";
+		Directory.CreateDirectory(cache);
+		DateTime started = DateTime.Now.AddSeconds(-1);
+		var info = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Player.dll")}\" 5") { RedirectStandardOutput = true };
+		using (Process player = Process.Start(info))
+		{
+			player.StandardOutput.ReadToEnd();
+			Assert.True(player.WaitForExit(60000));
+			Assert.Equal(0, player.ExitCode);
+		}
 
-		Assert.Equal(0, EngineLoop.Run(5));
-
-		string log = File.ReadAllText(manager.Console.ClientLogPath);
-		foreach (string line in new[] { "CurrentDirectory: ", "LZ4 initialised", "Client version ", "Async load op scene SplashScreens done",
-			"main thread action ran", "Captured screenshot with interface: gamedata/screenshots/screen_", "Quit: OnQuit", "Quit: Quit logging" })
+		FileInfo logFile = new DirectoryInfo(Path.Combine(AppContext.BaseDirectory, "gamedata/logs/client")).GetFiles("*.txt")
+			.Where(f => f.LastWriteTime >= started).OrderBy(f => f.LastWriteTime).Last();
+		string log = File.ReadAllText(logFile.FullName);
+		foreach (string line in new[] { "CurrentDirectory: ", "LZ4 initialised", "Client version ", "Loaded callbacks of Game: ",
+			"Async load op scene SplashScreens done", "Quit: OnQuit", "Found 0 leaks", "Quit: Quit logging" })
 		{
 			Assert.Contains(line, log);
 		}
-		Assert.NotEmpty(Directory.GetFiles("gamedata/screenshots", "screen_*.png"));
+		Assert.False(Directory.Exists(cache));
 	}
 }
