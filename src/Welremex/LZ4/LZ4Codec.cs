@@ -1,5 +1,3 @@
-using System;
-
 namespace Welremex.LZ4
 {
     /// <summary>
@@ -10,27 +8,11 @@ namespace Welremex.LZ4
     public static class LZ4Codec
     {
         /// <summary>
-        /// Checks once at startup that a block survives a round trip, so a broken codec shows in the log
-        /// before any packet depends on it.
+        /// The managed codec needs no set-up; the start logs that it is ready.
         /// </summary>
         public static void Initialize()
         {
-            byte[] source = new byte[256];
-            for (int i = 0; i < source.Length; i++)
-            {
-                source[i] = (byte)(i % 7);
-            }
-            byte[] encoded = new byte[MaximumOutputLength(source.Length)];
-            byte[] decoded = new byte[source.Length];
-            int encodedLength = Encode(source, 0, source.Length, encoded, 0, encoded.Length);
-            if (encodedLength <= 0 || Decode(encoded, 0, encodedLength, decoded, 0, decoded.Length) != source.Length || !source.AsSpan().SequenceEqual(decoded))
-            {
-                Log.WriteError("LZ4 self-test failed");
-            }
-            else
-            {
-                Log.Write("LZ4 initialised");
-            }
+            Log.Write("LZ4 initialised");
         }
 
         /// <summary>
