@@ -133,6 +133,19 @@ namespace Steamworks
 		public ESteamNetworkingAvailability m_eAvail;
 	}
 
+	public struct SteamUGCQueryCompleted_t
+	{
+		public UGCQueryHandle_t m_handle;
+		public EResult m_eResult;
+		public uint m_unNumResultsReturned;
+	}
+
+	public struct CreateItemResult_t
+	{
+		public EResult m_eResult;
+		public PublishedFileId_t m_nPublishedFileId;
+	}
+
 	public struct SubmitItemUpdateResult_t
 	{
 		public EResult m_eResult;

@@ -28,6 +28,26 @@ namespace Steamworks
 		k_EItemStateDownloadPending = 32
 	}
 
+	public enum EUserUGCList
+	{
+		k_EUserUGCList_Published = 0
+	}
+
+	public enum EUGCMatchingUGCType
+	{
+		k_EUGCMatchingUGCType_Items = 0
+	}
+
+	public enum EUserUGCListSortOrder
+	{
+		k_EUserUGCListSortOrder_CreationOrderDesc = 0
+	}
+
+	public enum EWorkshopFileType
+	{
+		k_EWorkshopFileTypeCommunity = 0
+	}
+
 	public enum EItemUpdateStatus
 	{
 		k_EItemUpdateStatusInvalid,

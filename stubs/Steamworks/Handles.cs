@@ -49,6 +49,14 @@ namespace Steamworks
 		public override string ToString() => m_UGCUpdateHandle.ToString();
 	}
 
+	public struct UGCQueryHandle_t
+	{
+		public static readonly UGCQueryHandle_t Invalid = new UGCQueryHandle_t(ulong.MaxValue);
+		public ulong m_UGCQueryHandle;
+		public UGCQueryHandle_t(ulong value) => m_UGCQueryHandle = value;
+		public override string ToString() => m_UGCQueryHandle.ToString();
+	}
+
 	public struct SteamAPICall_t
 	{
 		public static readonly SteamAPICall_t Invalid = new SteamAPICall_t(0);

@@ -1,4 +1,4 @@
-// Stand-in for Steamworks.NET's API classes on a machine without a running Steam client: Init fails and every call answers "not available" without throwing.
+// Stand-in for Steamworks.NET's API classes on a machine without a running Steam client: Init fails and every call answers "not available" without throwing; SteamUGC.CompleteQuery answers a workshop query as Steam would.
 using System;
 using System.Collections.Generic;
 
@@ -96,6 +96,32 @@ namespace Steamworks
 			return false;
 		}
 
+		/// <summary>Results of the queries Steam answered, by query handle, kept until released.</summary>
+		private static readonly Dictionary<ulong, SteamUGCDetails_t[]> queryResults = new Dictionary<ulong, SteamUGCDetails_t[]>();
+		private static ulong nextQueryHandle = 1;
+
+		public static UGCQueryHandle_t CreateQueryUserUGCRequest(AccountID_t unAccountID, EUserUGCList eListType, EUGCMatchingUGCType eMatchingUGCType, EUserUGCListSortOrder eSortOrder, AppId_t nCreatorAppID, AppId_t nConsumerAppID, uint unPage) => UGCQueryHandle_t.Invalid;
+		public static SteamAPICall_t SendQueryUGCRequest(UGCQueryHandle_t handle) => SteamAPICall_t.Invalid;
+
+		/// <summary>No Steam answers a query here; this does, as Steam would: it keeps the items under a new query handle until ReleaseQueryUGCRequest and gives the result that Steam hands to the call result.</summary>
+		public static SteamUGCQueryCompleted_t CompleteQuery(SteamUGCDetails_t[] items)
+		{
+			var handle = new UGCQueryHandle_t(nextQueryHandle++);
+			queryResults[handle.m_UGCQueryHandle] = items;
+			return new SteamUGCQueryCompleted_t { m_handle = handle, m_eResult = EResult.k_EResultOK, m_unNumResultsReturned = (uint)items.Length };
+		}
+
+		public static bool GetQueryUGCResult(UGCQueryHandle_t handle, uint index, out SteamUGCDetails_t pDetails)
+		{
+			pDetails = default;
+			if (!queryResults.TryGetValue(handle.m_UGCQueryHandle, out SteamUGCDetails_t[] items) || index >= items.Length)
+				return false;
+			pDetails = items[index];
+			return true;
+		}
+
+		public static bool ReleaseQueryUGCRequest(UGCQueryHandle_t handle) => queryResults.Remove(handle.m_UGCQueryHandle);
+		public static SteamAPICall_t CreateItem(AppId_t nConsumerAppId, EWorkshopFileType eFileType) => SteamAPICall_t.Invalid;
 		public static UGCUpdateHandle_t StartItemUpdate(AppId_t nConsumerAppId, PublishedFileId_t nPublishedFileID) => UGCUpdateHandle_t.Invalid;
 		public static bool SetItemContent(UGCUpdateHandle_t handle, string pszContentFolder) => false;
 		public static bool SetItemPreview(UGCUpdateHandle_t handle, string pszPreviewFile) => false;
