@@ -1,11 +1,20 @@
-// Stands in for the engine's loading of the first scene: the objects GameManager's start reads, their fields set before Awake.
+// Stands in for the engine's loading of the first scene: the objects the code finds there, their fields set before Awake.
+using ColonySurvival.Client;
+using InputIcons;
+using MelroRia;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Welremex.UI;
+using Welremex.UI.Localization;
 
 public static class PlayerStart
 {
-	/// <summary>Creates the start-up scene's GameManager and its DevConsole, wakes them as the engine does, and returns the GameManager.</summary>
+	/// <summary>
+	/// Creates the start-up scene's objects: the GameManager (with its DebugManager and AnimationManager), its DevConsole
+	/// and version label, the Locale, the AudioManager and the InputBehaviour; wakes them as the engine does, and returns
+	/// the GameManager.
+	/// </summary>
 	public static GameManager Boot()
 	{
 		GameObject consoleObject = Create("DevConsole", null);
@@ -14,18 +23,42 @@ public static class PlayerStart
 		GameObject prototype = Create("Prototype", textParent);
 		prototype.AddComponent<TMPro.TextMeshProUGUI>();
 		prototype.SetActive(false);
-		textParent.AddComponent<ScrollRect>().content = Create("Content", textParent).GetComponent<RectTransform>();
+		ScrollRect scroll = textParent.AddComponent<ScrollRect>();
+		scroll.viewport = Create("Viewport", textParent).GetComponent<RectTransform>();
+		scroll.content = Create("Content", scroll.viewport.gameObject).GetComponent<RectTransform>();
 		PooledScrollRectText text = textParent.AddComponent<PooledScrollRectText>();
 		text.Prototype = prototype;
 		DevConsole console = consoleObject.AddComponent<DevConsole>();
 		console.ConsoleCanvas = canvas.AddComponent<Canvas>();
 		console.TextParent = text;
+		canvas.AddComponent<UIScaling>();
 
 		GameObject managerObject = Create("GameManager", null);
 		GameManager manager = managerObject.AddComponent<GameManager>();
 		manager.Console = console;
-		consoleObject.SetActive(true);
-		managerObject.SetActive(true);
+		GameAssets.Fill(manager);
+		managerObject.AddComponent<DebugManager>().enabled = false;
+		GameAssets.Fill(managerObject.AddComponent<AnimationManager>());
+
+		GameObject overlay = Create("Canvas", null);
+		overlay.AddComponent<Canvas>();
+		overlay.AddComponent<UIScaling>();
+		GameObject version = Create("VersionText", overlay);
+		manager.VersionText = version.AddComponent<TMPro.TextMeshProUGUI>();
+		version.SetActive(false);
+
+		GameObject locale = Create("Locale", null);
+		locale.AddComponent<Locale>();
+		GameObject audio = Create("AudioManager", null);
+		GameAssets.Fill(audio.AddComponent<AudioManager>());
+		GameObject input = Create("Input", null);
+		input.AddComponent<PlayerInput>();
+		input.AddComponent<InputBehaviour>().InputIconsSO = new InputIconsManagerSO();
+
+		foreach (GameObject root in new[] { consoleObject, managerObject, overlay, locale, audio, input })
+		{
+			root.SetActive(true);
+		}
 		return manager;
 	}
 
