@@ -1,22 +1,48 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using ModLoader.Helpers;
+using NPC;
 using Scenes.ConnectionScreen;
 using Shared.Networking;
 using Shared.Options;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.Rendering.PostProcessing;
 using Welremex;
 using Xunit;
 
 public class ConnectionTests
 {
+	/// <summary>Exceptions logged from any thread.</summary>
+	static readonly ConcurrentQueue<string> exceptions = new ConcurrentQueue<string>();
+
+	static ConnectionTests()
+	{
+		UnityEngine.Application.logMessageReceivedThreaded += (text, stack, type) =>
+		{
+			if (type == LogType.Exception)
+			{
+				exceptions.Enqueue(text + "\n" + stack);
+			}
+		};
+	}
+
+	static void AssertNoException()
+	{
+		Assert.True(exceptions.IsEmpty, string.Join("\n", exceptions));
+	}
+
 	/// <summary>
 	/// What the start and the main menu scene do before a connection: the player's start-up objects, started
 	/// by the frame loop with the settings the game ships, and the main menu's
-	/// OnMainMenuLoaded, which allocates the world and chunk queues and releases an old connection.
+	/// OnMainMenuLoaded, which allocates the world and chunk queues, bakes the NPC mesh, reads the locale
+	/// and releases an old connection, logging no exception.
 	/// </summary>
 	static void StartGameAtMainMenu()
 	{
@@ -25,7 +51,9 @@ public class ConnectionTests
 			PlayerStart.Boot();
 		}
 		Assert.True(FramesUntil(() => GameSceneManager.IsSplashOrMainMenu));
+		exceptions.Clear();
 		ModLoader.Callbacks.OnMainMenuLoaded.Invoke();
+		AssertNoException();
 	}
 
 	static bool FramesUntil(Func<bool> done, double seconds = 60)
@@ -62,17 +90,83 @@ public class ConnectionTests
 		GameManager.StartNetworking(EConnectionType.Singleplayer);
 
 		Assert.True(FramesUntil(() => GameSceneManager.IsFirstPersonSceneLoaded), $"stuck in {ConnectionScreenManager.connectionState}");
-		// The FirstPerson scene's sky, main camera and player body, which the in-game code uses.
+		// The FirstPerson scene's sky and player body with its controller and the main camera on it, fields set
+		// before Awake.
 		new GameObject("Sky").AddComponent<TOD_Sky>();
+		var player = new GameObject("Player");
+		player.SetActive(false);
+		var body = player.AddComponent<PlayerBody>();
+		body.CharController = player.AddComponent<OpenCharacterController>();
+		body.CharCollider = player.AddComponent<CapsuleCollider>();
 		var camera = new GameObject("Main Camera", typeof(Camera));
+		camera.transform.SetParent(player.transform, false);
 		camera.AddComponent<WaterCamera>().ResolveMaterial = new Material(Shader.Find("Water"));
-		new GameObject("Player").AddComponent<PlayerBody>().CameraObject = camera.transform;
+		camera.AddComponent<PostProcessVolume>().profile.AddSettings<DepthOfField>();
+		typeof(PlayerController).GetField("body", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(camera.AddComponent<PlayerController>(), body);
+		body.CameraObject = camera.transform;
+		player.SetActive(true);
 		Vector3 position = ClientWrapper.ReceivedPosition.Value;
 		var below = new Welremex.Vector3Int((int)position.x, (int)position.y - 1, (int)position.z);
 		ushort type = 0;
 		Assert.True(FramesUntil(() => GameManager.WorldContext.World.TryGetTypeAt(below, out type) && type != 0), "no chunk under the player");
 		Assert.Equal("grass", ItemTypes.GetType(type).Name);
 		Assert.False(ServerLockFree());
+		Assert.True(FramesUntil(() => WorldRenderer.RootChunkRendererObject != null && WorldRenderer.RootChunkRendererObject.GetComponentsInChildren<MeshFilter>().Any(f => f.sharedMesh != null && f.sharedMesh.vertexCount > 0)), "no chunk mesh");
+
+		// The Move action walks the body forward.
+		Assert.True(FramesUntil(() => PlayerBody.IsLoaded));
+		exceptions.Clear();
+		Vector3 start = player.transform.position;
+		InputAction move = InputBehaviour.Instance.Actions.Player.Get().FindAction("MoveKeyboard");
+		Assert.True(move.Raise(InputActionPhase.Performed, Vector2.up));
+		Assert.True(FramesUntil(() => Vector3.Distance(player.transform.position, start) > 0.5f, 10), "the body did not move");
+		move.Raise(InputActionPhase.Canceled, Vector2.zero);
+
+		// An NPC type, then a stream placing one NPC of it, through the client's dispatch.
+		using (ByteBuilder types = ByteBuilder.Get())
+		{
+			types.Write(ClientMessageType.NPCTypes);
+			using (ByteBuilder settings = ByteBuilder.Get())
+			{
+				// No albedo, normal or special texture, and no mesh of its own: the baked base NPC mesh.
+				for (int i = 0; i < 3; i++)
+				{
+					settings.WriteVariable(-1);
+				}
+				// One normal type, 1.
+				settings.Write(1);
+				settings.Write((ushort)1);
+				settings.Write("colonist");
+				settings.Write((byte)0);
+				settings.Write(1f);
+				settings.Write(new Color32(255, 0, 0, 255));
+				settings.Write(new Color32(0, 0, 255, 255));
+				settings.WriteVariable(-1);
+				settings.Write(0f);
+				types.WriteCompressed(settings);
+			}
+			using ByteReader reader = ByteReader.Get(types.Array, 0, types.Length);
+			ClientWrapper.ProcessMessage(reader);
+		}
+		using (ByteBuilder stream = ByteBuilder.Get())
+		{
+			stream.Write(ClientMessageType.NPCStream);
+			// Around the player: NPC 7 of type 1 (a whole-position record with its type), one block off; the end.
+			stream.WriteVariable(new Welremex.Vector3Int(position));
+			stream.Write((byte)2);
+			stream.WriteVariable(1);
+			stream.WriteVariable(7);
+			stream.WriteVariable(new Welremex.Vector3Int(0, 0, 1));
+			stream.Write((byte)(31 << 3));
+			using ByteReader reader = ByteReader.Get(stream.Array, 0, stream.Length);
+			ClientWrapper.ProcessMessage(reader);
+		}
+		Assert.True(NPCManager.Exists(new NPCID(7)));
+		for (int i = 0; i < 10; i++)
+		{
+			EngineLoop.Frame();
+		}
+		AssertNoException();
 
 		GameManager.QueueReloadToMainMenu();
 		Assert.True(FramesUntil(() => GameSceneManager.IsMainMenuLoaded));

@@ -7,8 +7,9 @@ using Xunit;
 public class StartTests
 {
 	/// <summary>
-	/// The player itself, in its own process as a start always is: it ends by itself after the frames given, its log
-	/// holds the start-up and quit steps, and the game's [ModCallback] OnQuit (ClearCache) emptied the temp cache.
+	/// The player itself, in its own process as a start always is, run for 300 frames as the README says: it ends by
+	/// itself, its log holds the start-up and quit steps and no exception, and the game's [ModCallback] OnQuit
+	/// (ClearCache) emptied the temp cache.
 	/// </summary>
 	[Fact]
 	public void PlayerStartsLogsItsStepsRunsModCallbacksAndQuits()
@@ -16,7 +17,7 @@ public class StartTests
 		string cache = Path.GetTempPath() + "pip_cs_cache";
 		Directory.CreateDirectory(cache);
 		DateTime started = DateTime.Now.AddSeconds(-1);
-		var info = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Player.dll")}\" 5") { RedirectStandardOutput = true };
+		var info = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Player.dll")}\" 300") { RedirectStandardOutput = true };
 		using (Process player = Process.Start(info))
 		{
 			player.StandardOutput.ReadToEnd();
@@ -32,6 +33,7 @@ public class StartTests
 		{
 			Assert.Contains(line, log);
 		}
+		Assert.DoesNotContain("Exception", log);
 		Assert.False(Directory.Exists(cache));
 	}
 }
