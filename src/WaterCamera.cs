@@ -33,8 +33,7 @@ public class WaterCamera : MonoBehaviour
     }
 
     /// <summary>
-    /// This must be called before the first LateUpdate: LateUpdate attaches lightsRender once and
-    /// never rebuilds it.
+    /// LateUpdate attaches lightsRender once this has made it, and never rebuilds it.
     /// </summary>
     public CommandBuffer GetLightsBuffer()
     {
@@ -151,7 +150,7 @@ public class WaterCamera : MonoBehaviour
         // resizing needs no special handling.
         SetupWaterDrawing(Screen.width, Screen.height);
 
-        if (!lightsRenderAdded)
+        if (!lightsRenderAdded && lightsRender != null)
         {
             lightsRenderAdded = true;
             mainCamera.AddCommandBuffer(CameraEvent.BeforeForwardAlpha, lightsRender);

@@ -255,8 +255,10 @@ public struct WorldContext
         // Set first so that nothing loaded after the clear can register achievements until this
         // flag is reset.
         AreAchievementsDisabled = true; // Make sure no world loads after we clear it can register acheivements
-        World?.Dispose();
+        // Nothing reads the world once its disposal has begun, even a disposal that stops halfway.
+        World world = World;
         World = null;
+        world?.Dispose();
         Files?.Dispose();
         Files = null;
         for (int i = 0; i < Colonies.Count; i++)
