@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -53,35 +54,79 @@ public class ConnectionTests
 		}
 	}
 
-	[Fact]
-	public void SingleplayerStartsTheServerLoadsTheWorldAndReceivesChunks()
+	/// <summary>
+	/// Singleplayer from the main menu to the FirstPerson scene, with the scene's sky and main camera as it holds them.
+	/// </summary>
+	static GameObject EnterSingleplayerWorld()
 	{
 		StartGameAtMainMenu();
 		GameManager.QueuedNewOptions = new NewWorldOptions { WorldName = "test", Seed = "test" };
 		GameManager.QueuedHostOptions = new HostingSettingsData();
 		GameManager.StartNetworking(EConnectionType.Singleplayer);
-
 		Assert.True(FramesUntil(() => GameSceneManager.IsFirstPersonSceneLoaded), $"stuck in {ConnectionScreenManager.connectionState}");
-		// The FirstPerson scene's sky, main camera and player body, which the in-game code uses.
 		new GameObject("Sky").AddComponent<TOD_Sky>();
 		var camera = new GameObject("Main Camera", typeof(Camera));
 		camera.AddComponent<WaterCamera>().ResolveMaterial = new Material(Shader.Find("Water"));
-		new GameObject("Player").AddComponent<PlayerBody>().CameraObject = camera.transform;
-		Vector3 position = ClientWrapper.ReceivedPosition.Value;
-		var below = new Welremex.Vector3Int((int)position.x, (int)position.y - 1, (int)position.z);
-		ushort type = 0;
-		Assert.True(FramesUntil(() => GameManager.WorldContext.World.TryGetTypeAt(below, out type) && type != 0), "no chunk under the player");
-		Assert.Equal("grass", ItemTypes.GetType(type).Name);
-		Assert.False(ServerLockFree());
+		return camera;
+	}
 
-		GameManager.QueueReloadToMainMenu();
-		Assert.True(FramesUntil(() => GameSceneManager.IsMainMenuLoaded));
+	/// <summary>
+	/// Back to the main menu; nothing may log an exception or an error on the way, and the server exits.
+	/// </summary>
+	static void ReloadToMainMenuCleanly()
+	{
+		var logged = new List<string>();
+		UnityEngine.Application.LogCallback onLog = (text, stack, type) =>
+		{
+			if (type == LogType.Exception || type == LogType.Error)
+			{
+				logged.Add(text + "\n" + stack);
+			}
+		};
+		UnityEngine.Application.logMessageReceived += onLog;
+		bool loaded;
+		try
+		{
+			GameManager.QueueReloadToMainMenu();
+			loaded = FramesUntil(() => logged.Count > 0 || GameSceneManager.IsMainMenuLoaded);
+		}
+		finally
+		{
+			UnityEngine.Application.logMessageReceived -= onLog;
+		}
+		Assert.True(logged.Count == 0, string.Join("\n", logged));
+		Assert.True(loaded);
 		StartGameAtMainMenu();
 		Assert.False(ClientWrapper.IsAlive);
 		Assert.True(FramesUntil(ServerLockFree, 10), "the server did not exit");
-		FileInfo serverLog = new DirectoryInfo("gamedata/logs/server").GetFiles("*.txt").OrderBy(f => f.LastWriteTimeUtc).Last();
-		Assert.Contains("PlayerUpdate", File.ReadAllText(serverLog.FullName));
-		Assert.Contains("Client disconnected", File.ReadAllText(serverLog.FullName));
+	}
+
+	[Fact]
+	public void SingleplayerStartsTheServerLoadsTheWorldAndReceivesChunks()
+	{
+		// Twice in one process: the world with its chunks drawn, then back to the main menu.
+		for (int round = 0; round < 2; round++)
+		{
+			GameObject camera = EnterSingleplayerWorld();
+			// The FirstPerson scene's player body, which the in-game code uses.
+			new GameObject("Player").AddComponent<PlayerBody>().CameraObject = camera.transform;
+			Vector3 position = ClientWrapper.ReceivedPosition.Value;
+			var below = new Welremex.Vector3Int((int)position.x, (int)position.y - 1, (int)position.z);
+			ushort type = 0;
+			Assert.True(FramesUntil(() => GameManager.WorldContext.World.TryGetTypeAt(below, out type) && type != 0), "no chunk under the player");
+			Assert.Equal("grass", ItemTypes.GetType(type).Name);
+			Assert.True(FramesUntil(() => WorldRenderer.RootChunkRendererObject != null), "no chunk renderers");
+			Assert.False(ServerLockFree());
+
+			ReloadToMainMenuCleanly();
+			FileInfo serverLog = new DirectoryInfo("gamedata/logs/server").GetFiles("*.txt").OrderBy(f => f.LastWriteTimeUtc).Last();
+			Assert.Contains("PlayerUpdate", File.ReadAllText(serverLog.FullName));
+			Assert.Contains("Client disconnected", File.ReadAllText(serverLog.FullName));
+		}
+
+		// Leaving right after the FirstPerson scene loaded, before any player body exists.
+		EnterSingleplayerWorld();
+		ReloadToMainMenuCleanly();
 	}
 
 	[Fact]
