@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -81,101 +82,143 @@ public class ConnectionTests
 		}
 	}
 
-	[Fact]
-	public void SingleplayerStartsTheServerLoadsTheWorldAndReceivesChunks()
+	/// <summary>
+	/// Singleplayer from the main menu to the FirstPerson scene, with the scene's sky and main camera as it holds them.
+	/// </summary>
+	static GameObject EnterSingleplayerWorld()
 	{
 		StartGameAtMainMenu();
 		GameManager.QueuedNewOptions = new NewWorldOptions { WorldName = "test", Seed = "test" };
 		GameManager.QueuedHostOptions = new HostingSettingsData();
 		GameManager.StartNetworking(EConnectionType.Singleplayer);
-
 		Assert.True(FramesUntil(() => GameSceneManager.IsFirstPersonSceneLoaded), $"stuck in {ConnectionScreenManager.connectionState}");
-		// The FirstPerson scene's sky and player body with its controller and the main camera on it, fields set
-		// before Awake.
 		new GameObject("Sky").AddComponent<TOD_Sky>();
-		var player = new GameObject("Player");
-		player.SetActive(false);
-		var body = player.AddComponent<PlayerBody>();
-		body.CharController = player.AddComponent<OpenCharacterController>();
-		body.CharCollider = player.AddComponent<CapsuleCollider>();
 		var camera = new GameObject("Main Camera", typeof(Camera));
-		camera.transform.SetParent(player.transform, false);
 		camera.AddComponent<WaterCamera>().ResolveMaterial = new Material(Shader.Find("Water"));
-		camera.AddComponent<PostProcessVolume>().profile.AddSettings<DepthOfField>();
-		typeof(PlayerController).GetField("body", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(camera.AddComponent<PlayerController>(), body);
-		body.CameraObject = camera.transform;
-		player.SetActive(true);
-		Vector3 position = ClientWrapper.ReceivedPosition.Value;
-		var below = new Welremex.Vector3Int((int)position.x, (int)position.y - 1, (int)position.z);
-		ushort type = 0;
-		Assert.True(FramesUntil(() => GameManager.WorldContext.World.TryGetTypeAt(below, out type) && type != 0), "no chunk under the player");
-		Assert.Equal("grass", ItemTypes.GetType(type).Name);
-		Assert.False(ServerLockFree());
-		Assert.True(FramesUntil(() => WorldRenderer.RootChunkRendererObject != null && WorldRenderer.RootChunkRendererObject.GetComponentsInChildren<MeshFilter>().Any(f => f.sharedMesh != null && f.sharedMesh.vertexCount > 0)), "no chunk mesh");
+		return camera;
+	}
 
-		// The Move action walks the body forward.
-		Assert.True(FramesUntil(() => PlayerBody.IsLoaded));
-		exceptions.Clear();
-		Vector3 start = player.transform.position;
-		InputAction move = InputBehaviour.Instance.Actions.Player.Get().FindAction("MoveKeyboard");
-		Assert.True(move.Raise(InputActionPhase.Performed, Vector2.up));
-		Assert.True(FramesUntil(() => Vector3.Distance(player.transform.position, start) > 0.5f, 10), "the body did not move");
-		move.Raise(InputActionPhase.Canceled, Vector2.zero);
-
-		// An NPC type, then a stream placing one NPC of it, through the client's dispatch.
-		using (ByteBuilder types = ByteBuilder.Get())
+	/// <summary>
+	/// Back to the main menu; nothing may log an exception or an error on the way, and the server exits.
+	/// </summary>
+	static void ReloadToMainMenuCleanly()
+	{
+		var logged = new List<string>();
+		UnityEngine.Application.LogCallback onLog = (text, stack, type) =>
 		{
-			types.Write(ClientMessageType.NPCTypes);
-			using (ByteBuilder settings = ByteBuilder.Get())
+			if (type == LogType.Exception || type == LogType.Error)
 			{
-				// No albedo, normal or special texture, and no mesh of its own: the baked base NPC mesh.
-				for (int i = 0; i < 3; i++)
-				{
-					settings.WriteVariable(-1);
-				}
-				// One normal type, 1.
-				settings.Write(1);
-				settings.Write((ushort)1);
-				settings.Write("colonist");
-				settings.Write((byte)0);
-				settings.Write(1f);
-				settings.Write(new Color32(255, 0, 0, 255));
-				settings.Write(new Color32(0, 0, 255, 255));
-				settings.WriteVariable(-1);
-				settings.Write(0f);
-				types.WriteCompressed(settings);
+				logged.Add(text + "\n" + stack);
 			}
-			using ByteReader reader = ByteReader.Get(types.Array, 0, types.Length);
-			ClientWrapper.ProcessMessage(reader);
-		}
-		using (ByteBuilder stream = ByteBuilder.Get())
+		};
+		UnityEngine.Application.logMessageReceived += onLog;
+		bool loaded;
+		try
 		{
-			stream.Write(ClientMessageType.NPCStream);
-			// Around the player: NPC 7 of type 1 (a whole-position record with its type), one block off; the end.
-			stream.WriteVariable(new Welremex.Vector3Int(position));
-			stream.Write((byte)2);
-			stream.WriteVariable(1);
-			stream.WriteVariable(7);
-			stream.WriteVariable(new Welremex.Vector3Int(0, 0, 1));
-			stream.Write((byte)(31 << 3));
-			using ByteReader reader = ByteReader.Get(stream.Array, 0, stream.Length);
-			ClientWrapper.ProcessMessage(reader);
+			GameManager.QueueReloadToMainMenu();
+			loaded = FramesUntil(() => logged.Count > 0 || GameSceneManager.IsMainMenuLoaded);
 		}
-		Assert.True(NPCManager.Exists(new NPCID(7)));
-		for (int i = 0; i < 10; i++)
+		finally
 		{
-			EngineLoop.Frame();
+			UnityEngine.Application.logMessageReceived -= onLog;
 		}
-		AssertNoException();
-
-		GameManager.QueueReloadToMainMenu();
-		Assert.True(FramesUntil(() => GameSceneManager.IsMainMenuLoaded));
+		Assert.True(logged.Count == 0, string.Join("\n", logged));
+		Assert.True(loaded);
 		StartGameAtMainMenu();
 		Assert.False(ClientWrapper.IsAlive);
 		Assert.True(FramesUntil(ServerLockFree, 10), "the server did not exit");
-		FileInfo serverLog = new DirectoryInfo("gamedata/logs/server").GetFiles("*.txt").OrderBy(f => f.LastWriteTimeUtc).Last();
-		Assert.Contains("PlayerUpdate", File.ReadAllText(serverLog.FullName));
-		Assert.Contains("Client disconnected", File.ReadAllText(serverLog.FullName));
+	}
+
+	[Fact]
+	public void SingleplayerStartsTheServerLoadsTheWorldAndReceivesChunks()
+	{
+		// Twice in one process: the world with its chunks drawn, the body walked and an NPC placed, then back to the main menu.
+		for (int round = 0; round < 2; round++)
+		{
+			GameObject camera = EnterSingleplayerWorld();
+			// The FirstPerson scene's player body with its controller and the main camera on it, fields set before Awake.
+			var player = new GameObject("Player");
+			player.SetActive(false);
+			var body = player.AddComponent<PlayerBody>();
+			body.CharController = player.AddComponent<OpenCharacterController>();
+			body.CharCollider = player.AddComponent<CapsuleCollider>();
+			camera.transform.SetParent(player.transform, false);
+			camera.AddComponent<PostProcessVolume>().profile.AddSettings<DepthOfField>();
+			typeof(PlayerController).GetField("body", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(camera.AddComponent<PlayerController>(), body);
+			body.CameraObject = camera.transform;
+			player.SetActive(true);
+			Vector3 position = ClientWrapper.ReceivedPosition.Value;
+			var below = new Welremex.Vector3Int((int)position.x, (int)position.y - 1, (int)position.z);
+			ushort type = 0;
+			Assert.True(FramesUntil(() => GameManager.WorldContext.World.TryGetTypeAt(below, out type) && type != 0), "no chunk under the player");
+			Assert.Equal("grass", ItemTypes.GetType(type).Name);
+			Assert.False(ServerLockFree());
+			Assert.True(FramesUntil(() => WorldRenderer.RootChunkRendererObject != null && WorldRenderer.RootChunkRendererObject.GetComponentsInChildren<MeshFilter>().Any(f => f.sharedMesh != null && f.sharedMesh.vertexCount > 0)), "no chunk mesh");
+
+			// The Move action walks the body forward.
+			Assert.True(FramesUntil(() => PlayerBody.IsLoaded));
+			exceptions.Clear();
+			Vector3 start = player.transform.position;
+			InputAction move = InputBehaviour.Instance.Actions.Player.Get().FindAction("MoveKeyboard");
+			Assert.True(move.Raise(InputActionPhase.Performed, Vector2.up));
+			Assert.True(FramesUntil(() => Vector3.Distance(player.transform.position, start) > 0.5f, 10), "the body did not move");
+			move.Raise(InputActionPhase.Canceled, Vector2.zero);
+
+			// An NPC type, then a stream placing one NPC of it, through the client's dispatch.
+			using (ByteBuilder types = ByteBuilder.Get())
+			{
+				types.Write(ClientMessageType.NPCTypes);
+				using (ByteBuilder settings = ByteBuilder.Get())
+				{
+					// No albedo, normal or special texture, and no mesh of its own: the baked base NPC mesh.
+					for (int i = 0; i < 3; i++)
+					{
+						settings.WriteVariable(-1);
+					}
+					// One normal type, 1.
+					settings.Write(1);
+					settings.Write((ushort)1);
+					settings.Write("colonist");
+					settings.Write((byte)0);
+					settings.Write(1f);
+					settings.Write(new Color32(255, 0, 0, 255));
+					settings.Write(new Color32(0, 0, 255, 255));
+					settings.WriteVariable(-1);
+					settings.Write(0f);
+					types.WriteCompressed(settings);
+				}
+				using ByteReader reader = ByteReader.Get(types.Array, 0, types.Length);
+				ClientWrapper.ProcessMessage(reader);
+			}
+			using (ByteBuilder stream = ByteBuilder.Get())
+			{
+				stream.Write(ClientMessageType.NPCStream);
+				// Around the player: NPC 7 of type 1 (a whole-position record with its type), one block off; the end.
+				stream.WriteVariable(new Welremex.Vector3Int(position));
+				stream.Write((byte)2);
+				stream.WriteVariable(1);
+				stream.WriteVariable(7);
+				stream.WriteVariable(new Welremex.Vector3Int(0, 0, 1));
+				stream.Write((byte)(31 << 3));
+				using ByteReader reader = ByteReader.Get(stream.Array, 0, stream.Length);
+				ClientWrapper.ProcessMessage(reader);
+			}
+			Assert.True(NPCManager.Exists(new NPCID(7)));
+			for (int i = 0; i < 10; i++)
+			{
+				EngineLoop.Frame();
+			}
+			AssertNoException();
+
+			ReloadToMainMenuCleanly();
+			FileInfo serverLog = new DirectoryInfo("gamedata/logs/server").GetFiles("*.txt").OrderBy(f => f.LastWriteTimeUtc).Last();
+			Assert.Contains("PlayerUpdate", File.ReadAllText(serverLog.FullName));
+			Assert.Contains("Client disconnected", File.ReadAllText(serverLog.FullName));
+		}
+
+		// Leaving right after the FirstPerson scene loaded, before any player body exists.
+		EnterSingleplayerWorld();
+		ReloadToMainMenuCleanly();
 	}
 
 	[Fact]
