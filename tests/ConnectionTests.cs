@@ -62,8 +62,11 @@ public class ConnectionTests
 		GameManager.StartNetworking(EConnectionType.Singleplayer);
 
 		Assert.True(FramesUntil(() => GameSceneManager.IsFirstPersonSceneLoaded), $"stuck in {ConnectionScreenManager.connectionState}");
-		// The FirstPerson scene's sky, main camera and player body, which the in-game code uses.
-		new GameObject("Sky").AddComponent<TOD_Sky>();
+		string skyErrors = "";
+		UnityEngine.Application.LogCallback onLog = (text, stack, type) => skyErrors += type == LogType.Exception && (text + stack).Contains("SkySettingsManager") ? text : "";
+		UnityEngine.Application.logMessageReceived += onLog;
+		// The FirstPerson scene's sky with its lighting settings, main camera and player body, which the in-game code uses.
+		new GameObject("Sky", typeof(TOD_Sky)).AddComponent<Assets.Scripts.SkySettingsManager>();
 		var camera = new GameObject("Main Camera", typeof(Camera));
 		camera.AddComponent<WaterCamera>().ResolveMaterial = new Material(Shader.Find("Water"));
 		new GameObject("Player").AddComponent<PlayerBody>().CameraObject = camera.transform;
@@ -72,6 +75,8 @@ public class ConnectionTests
 		ushort type = 0;
 		Assert.True(FramesUntil(() => GameManager.WorldContext.World.TryGetTypeAt(below, out type) && type != 0), "no chunk under the player");
 		Assert.Equal("grass", ItemTypes.GetType(type).Name);
+		UnityEngine.Application.logMessageReceived -= onLog;
+		Assert.Equal("", skyErrors);
 		Assert.False(ServerLockFree());
 
 		GameManager.QueueReloadToMainMenu();

@@ -1,10 +1,14 @@
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using Assets.Scripts.UI.Elements;
+using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.UI;
 using UnityEngine.UI;
+using Welremex.UI.Localization;
 using Welremex.UI.SettingsMenu;
 using Xunit;
 
@@ -83,6 +87,68 @@ public class UiTests
 			foreach (var c in new Component[] { tab.uiMouseSensitivity, tab.uiMouseSensitivityInvertY, tab.uiMouseSmoothing, tab.uiMouseSwapAction })
 				Object.DestroyImmediate(c.gameObject);
 			Object.DestroyImmediate(page);
+			File.Delete("gamedata/savegames/client.json");
+			SavedVariables.Reload();
+		}
+	}
+
+	[Fact]
+	public void LanguagePageCreditsAndChangelogShowTheShippedGamedata()
+	{
+		// The first scene's Locale, which the start does not create yet.
+		var locale = new GameObject("Locale").AddComponent<Locale>();
+		GameObject Page(string name)
+		{
+			var go = new GameObject(name);
+			go.SetActive(false);
+			return go;
+		}
+		var languagePage = Page("Language");
+		var language = languagePage.AddComponent<SettingsLanguage>();
+		var dropdown = new GameObject("Languages").AddComponent<Dropdown>();
+		typeof(SettingsLanguage).GetField("languages", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(language, dropdown);
+		language.coverageText = new GameObject("Coverage").AddComponent<TextMeshProUGUI>();
+		var creditsPage = Page("Credits");
+		var image = new GameObject("Image").AddComponent<RawImage>();
+		typeof(CreditsMenuManager).GetField("image", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(creditsPage.AddComponent<CreditsMenuManager>(), image);
+		var changelogPage = Page("Changelog");
+		var changelog = changelogPage.AddComponent<ChangelogMenuManager>();
+		changelog.changelogText = new GameObject("Text").AddComponent<TextMeshProUGUI>();
+		string Shown() => changelog.changelogText.text.Trim();
+		try
+		{
+			// Another language was saved; the user picks en-US and applies it.
+			SavedVariables.Get.Localization = "xx-XX";
+			SavedVariables.Get.Serialize();
+			language.SetActive(true);
+			Assert.Equal(new[] { "en-US" }, dropdown.options.Select(o => o.text));
+			language.SetIndex(dropdown.value);
+			language.InstanceApply();
+			Assert.Equal("en-US", SavedVariables.Reload().Localization);
+			Assert.Equal("Translated: 100%", language.coverageText.text);
+
+			creditsPage.SetActive(true);
+			Assert.NotNull(image.texture);
+
+			// As VersionTrackerClient queues it after an update.
+			ChangelogMenuManager.QueuedLog = "0.9.0.0";
+			changelogPage.SetActive(true);
+			Assert.Equal("Version 0.9.0.0", Shown());
+			Assert.Null(ChangelogMenuManager.QueuedLog);
+			changelog.IncreaseIndex();
+			Assert.Equal("Version 0.10.0.0", Shown());
+			changelog.DecreaseIndex();
+			changelog.DecreaseIndex();
+			changelog.DecreaseIndex();
+			Assert.Equal("Version 0.7.0.0", Shown());
+		}
+		finally
+		{
+			foreach (var c in new Component[] { locale, dropdown, language.coverageText, image, changelog.changelogText })
+				Object.DestroyImmediate(c.gameObject);
+			Object.DestroyImmediate(languagePage);
+			Object.DestroyImmediate(creditsPage);
+			Object.DestroyImmediate(changelogPage);
 			File.Delete("gamedata/savegames/client.json");
 			SavedVariables.Reload();
 		}
