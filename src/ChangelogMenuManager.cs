@@ -7,7 +7,7 @@ using UnityEngine;
 public class ChangelogMenuManager : MonoBehaviour
 {
     public TextMeshProUGUI changelogText;
-    private int index;
+    private int index = -1;
     private List<string> versionIndex;
     public static string QueuedLog;
 
@@ -37,8 +37,8 @@ public class ChangelogMenuManager : MonoBehaviour
     {
         // Clamping keeps the browse buttons from stepping past the first or last changelog.
         i = Mathf.Clamp(i, 0, versionIndex.Count - 1);
-        // Skips the file read when the index is unchanged; index starts at 0, so the first entry
-        // is never loaded by a fresh menu.
+        // Skips the file read when the index is unchanged; index starts at -1, so a fresh menu
+        // loads whichever entry it opens on.
         if (i != index)
         {
             index = i;

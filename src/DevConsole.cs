@@ -45,7 +45,7 @@ public class DevConsole : MonoBehaviour
             if (!Directory.Exists("gamedata/logs/server/"))
                 Directory.CreateDirectory("gamedata/logs/server/");
             logWatcher = new FileSystemWatcher("gamedata/logs/server/", "*.txt");
-            logWatcher.NotifyFilter = NotifyFilters.CreationTime;
+            logWatcher.NotifyFilter = NotifyFilters.FileName;
             logWatcher.Created += LogWatcher_Created;
             logWatcher.EnableRaisingEvents = true;
         }

@@ -163,15 +163,9 @@ public class ItemFilter
                 return true;
             }
 
-            // Items without categories fail here, never reaching the name checks.
-            if (categories is null)
-            {
-                return false;
-            }
-
             // Translated category names are tried first, then the raw type name, then the
             // localised name.
-            for (int i = 0; i < categories.Count; i++)
+            for (int i = 0; i < (categories?.Count ?? 0); i++)
             {
                 if (Welremex.UI.Localization.Locale.GetTranslation("category", categories[i])
                            .Contains(

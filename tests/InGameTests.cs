@@ -3,8 +3,11 @@ using Client.UI.Ingame;
 using ColonySurvival.Client.Scenes.Ingame.FirstPerson;
 using ColonySurvival.Client.UI.Ingame;
 using InputIcons;
+using Shared;
+using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using Welremex.AI.Areas;
 using Xunit;
 
 public class InGameTests
@@ -28,6 +31,8 @@ public class InGameTests
 		var bar = Child("InventoryBar", false).AddComponent<InventoryBar>();
 		var removal = Child("Removal", false).AddComponent<SpecialBlockRemoval>();
 		var death = Child("Death", false).AddComponent<PopupDeath>();
+		var areaPopup = Child("AreaSelection", false).AddComponent<PopupAreaSelection>();
+		areaPopup.TextField = Child("AreaText", true).AddComponent<TextMeshProUGUI>();
 		var crosshair = Child("Crosshair", true);
 		const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 		typeof(InGameMenu).GetField("crosshair", Private).SetValue(menu, crosshair);
@@ -41,6 +46,11 @@ public class InGameTests
 			Assert.True(ManagementObject.ClosePopup(false));
 			Assert.False(removal.gameObject.activeSelf || ManagementObject.IsMenu);
 			Assert.True(crosshair.activeSelf && bar.gameObject.activeSelf);
+			// An area made without an NPC type shows its description and size, and no worker.
+			PopupAreaSelection.SetArea(new Area(0, new Welremex.BoundsInt(new Welremex.Vector3Int(0, 0, 0), new Welremex.Vector3Int(3, 0, 2)), EAreaMeshType.AutoSelect, EServerAreaType.Job, false, true, Color.green));
+			ManagementObject.ActivatePopup("AreaSelection");
+			Assert.Equal(2, areaPopup.TextField.text.Split('\n', System.StringSplitOptions.RemoveEmptyEntries).Length);
+			Assert.True(ManagementObject.ClosePopup(false));
 			// The death popup refuses to close: the menu stays open.
 			ManagementObject.ActivatePopup("Death");
 			Assert.False(ManagementObject.ClosePopup(false));

@@ -111,10 +111,15 @@ public class UiTests
 		var creditsPage = Page("Credits");
 		var image = new GameObject("Image").AddComponent<RawImage>();
 		typeof(CreditsMenuManager).GetField("image", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(creditsPage.AddComponent<CreditsMenuManager>(), image);
-		var changelogPage = Page("Changelog");
-		var changelog = changelogPage.AddComponent<ChangelogMenuManager>();
-		changelog.changelogText = new GameObject("Text").AddComponent<TextMeshProUGUI>();
+		ChangelogMenuManager Changelog()
+		{
+			var menu = Page("Changelog").AddComponent<ChangelogMenuManager>();
+			menu.changelogText = menu.gameObject.AddComponent<TextMeshProUGUI>();
+			return menu;
+		}
+		var changelog = Changelog();
 		string Shown() => changelog.changelogText.text.Trim();
+		string index = File.ReadAllText("gamedata/changelogs/index.json");
 		try
 		{
 			// Another language was saved; the user picks en-US and applies it.
@@ -132,7 +137,7 @@ public class UiTests
 
 			// As VersionTrackerClient queues it after an update.
 			ChangelogMenuManager.QueuedLog = "0.9.0.0";
-			changelogPage.SetActive(true);
+			changelog.gameObject.SetActive(true);
 			Assert.Equal("Version 0.9.0.0", Shown());
 			Assert.Null(ChangelogMenuManager.QueuedLog);
 			changelog.IncreaseIndex();
@@ -141,14 +146,20 @@ public class UiTests
 			changelog.DecreaseIndex();
 			changelog.DecreaseIndex();
 			Assert.Equal("Version 0.7.0.0", Shown());
+			// A fresh menu over a one-entry index shows that entry.
+			File.WriteAllText("gamedata/changelogs/index.json", "[\"0.11.0.6\"]");
+			Object.DestroyImmediate(changelog.gameObject);
+			changelog = Changelog();
+			changelog.gameObject.SetActive(true);
+			Assert.Equal("Version 0.11.0.6", Shown());
 		}
 		finally
 		{
-			foreach (var c in new Component[] { locale, dropdown, language.coverageText, image, changelog.changelogText })
+			foreach (var c in new Component[] { locale, dropdown, language.coverageText, image, changelog })
 				Object.DestroyImmediate(c.gameObject);
 			Object.DestroyImmediate(languagePage);
 			Object.DestroyImmediate(creditsPage);
-			Object.DestroyImmediate(changelogPage);
+			File.WriteAllText("gamedata/changelogs/index.json", index);
 			File.Delete("gamedata/savegames/client.json");
 			SavedVariables.Reload();
 		}

@@ -64,9 +64,8 @@ namespace Welremex.AI.Areas
         {
             TriggerLimitsUI = triggersLimitsUI;
             AreaJobIndex = areaJobIndex;
-            // Values below zero map to 0, not null. So this field is never null when it is set
-            // through this constructor.
-            AssociatedNPCType = associatedNPCType >= 0 ? (ushort)associatedNPCType : (ushort)0;
+            // Values below zero mean no NPC type.
+            AssociatedNPCType = associatedNPCType >= 0 ? (ushort)associatedNPCType : null;
             OverlapTypeSource = overlapTypeSource;
             OverlapTypeAllowed = overlapTypeAllowed;
             
