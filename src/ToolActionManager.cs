@@ -16,6 +16,7 @@ using Welremex.Tools;
 using Client.UI.Ingame;
 using Ray = Welremex.RayPip;
 
+[ModLoader.ModManager]
 public static class ToolActionManager
 {
     static Dictionary<ushort, List<ToolAction>> onHitToolsHit       = new Dictionary<ushort, List<ToolAction>>();
@@ -169,6 +170,7 @@ public static class ToolActionManager
         ToolActionManager.AddToolOnBuild(blockType, ToolAction.TriggerType.HitType, new System.Action<PlayerClickedData>(ToolActionManager.Implementations.OnBuild.OnLimitsInterface));
     }
 
+    [ModLoader.ModCallback(ModLoader.EModCallbackType.AfterItemTypesDefined, "welremex.client.initializetools")]
     public static void InitializeTools()
     {
         AddToolOnHit(BuiltinBlocks.Indices.commandtool, ToolAction.TriggerType.SelectedType, Implementations.OnHit.OnToolJobs);

@@ -136,6 +136,15 @@ namespace ServerStandIn
 				case ServerMessageType.RequestChunks:
 					SendChunks(reader);
 					break;
+				case ServerMessageType.ChangeBlock:
+					// Every change is granted, with no items handed back; the terrain stays as generated.
+					Log($"ChangeBlock: {reader.Length - 1} bytes");
+					Send(ClientMessageType.MakeBlockResult, b =>
+					{
+						b.Write(true);
+						b.Write(0);
+					});
+					break;
 				case ServerMessageType.Disconnect:
 					Log("Client disconnected");
 					return false;
