@@ -10,6 +10,7 @@ using System.Reflection;
 using ModLoader.Helpers;
 using NPC;
 using Scenes.ConnectionScreen;
+using Shared;
 using Shared.Networking;
 using Shared.Options;
 using UnityEngine;
@@ -92,10 +93,30 @@ public class ConnectionTests
 		GameManager.QueuedHostOptions = new HostingSettingsData();
 		GameManager.StartNetworking(EConnectionType.Singleplayer);
 		Assert.True(FramesUntil(() => GameSceneManager.IsFirstPersonSceneLoaded), $"stuck in {ConnectionScreenManager.connectionState}");
-		new GameObject("Sky").AddComponent<TOD_Sky>();
+		new GameObject("Sky", typeof(TOD_Sky)).AddComponent<Assets.Scripts.SkySettingsManager>();
 		var camera = new GameObject("Main Camera", typeof(Camera));
 		camera.AddComponent<WaterCamera>().ResolveMaterial = new Material(Shader.Find("Water"));
 		return camera;
+	}
+
+	/// <summary>
+	/// The FirstPerson scene's player: the body with its collider and controller, and on it the main camera with the
+	/// mouse look, the controller that moves the body and the post-processing volume, fields set before Awake.
+	/// </summary>
+	static GameObject CreatePlayer(GameObject camera)
+	{
+		var player = new GameObject("Player");
+		player.SetActive(false);
+		var body = player.AddComponent<PlayerBody>();
+		body.CharController = player.AddComponent<OpenCharacterController>();
+		body.CharCollider = player.AddComponent<CapsuleCollider>();
+		camera.transform.SetParent(player.transform, false);
+		camera.AddComponent<SmoothMouseLook>();
+		camera.AddComponent<PostProcessVolume>().profile.AddSettings<DepthOfField>();
+		typeof(PlayerController).GetField("body", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(camera.AddComponent<PlayerController>(), body);
+		body.CameraObject = camera.transform;
+		player.SetActive(true);
+		return player;
 	}
 
 	/// <summary>
@@ -136,17 +157,7 @@ public class ConnectionTests
 		for (int round = 0; round < 2; round++)
 		{
 			GameObject camera = EnterSingleplayerWorld();
-			// The FirstPerson scene's player body with its controller and the main camera on it, fields set before Awake.
-			var player = new GameObject("Player");
-			player.SetActive(false);
-			var body = player.AddComponent<PlayerBody>();
-			body.CharController = player.AddComponent<OpenCharacterController>();
-			body.CharCollider = player.AddComponent<CapsuleCollider>();
-			camera.transform.SetParent(player.transform, false);
-			camera.AddComponent<PostProcessVolume>().profile.AddSettings<DepthOfField>();
-			typeof(PlayerController).GetField("body", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(camera.AddComponent<PlayerController>(), body);
-			body.CameraObject = camera.transform;
-			player.SetActive(true);
+			GameObject player = CreatePlayer(camera);
 			Vector3 position = ClientWrapper.ReceivedPosition.Value;
 			var below = new Welremex.Vector3Int((int)position.x, (int)position.y - 1, (int)position.z);
 			ushort type = 0;
@@ -157,7 +168,6 @@ public class ConnectionTests
 
 			// The Move action walks the body forward.
 			Assert.True(FramesUntil(() => PlayerBody.IsLoaded));
-			exceptions.Clear();
 			Vector3 start = player.transform.position;
 			InputAction move = InputBehaviour.Instance.Actions.Player.Get().FindAction("MoveKeyboard");
 			Assert.True(move.Raise(InputActionPhase.Performed, Vector2.up));
@@ -249,6 +259,64 @@ public class ConnectionTests
 		{
 			GameManager.QueuedServerIP = null;
 			listener.Stop();
+		}
+	}
+
+	[Fact]
+	public void InTheWorldHittingAndBuildingReachTheServer()
+	{
+		GameObject player = CreatePlayer(EnterSingleplayerWorld());
+		Transform camera = player.GetComponent<PlayerBody>().CameraObject;
+		// Looking down ahead.
+		camera.localRotation = Quaternion.Euler(30f, 90f, 0f);
+		InputAction Action(string name) => InputBehaviour.Instance.GetComponent<PlayerInput>().actions.FindAction(name);
+		// The server allows flight with its next heartbeat; flying, the body stays where the server puts it.
+		Assert.True(FramesUntil(() => PlayerController.AllowsFlight, 5));
+		Action("ToggleFly").Raise(InputActionPhase.Performed);
+		Action("ToggleFly").Raise(InputActionPhase.Canceled);
+		PlayerBody.SetPosition(ClientWrapper.ReceivedPosition.Value, null);
+		VoxelPhysics.RayHit aim = default;
+		Assert.True(FramesUntil(() => PlayerBody.TryRaycast(VoxelPhysics.RayCastType.BUILD_RAY, out aim) && aim.hitType == PlayerClickedData.EHitType.Block, 5));
+		var hit = aim.voxelHit.BlockHit;
+		string serverLog = new DirectoryInfo("gamedata/logs/server").GetFiles("*.txt").OrderBy(f => f.LastWriteTimeUtc).Last().FullName;
+		string ServerLog()
+		{
+			using var reader = new StreamReader(new FileStream(serverLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+			return reader.ReadToEnd();
+		}
+		try
+		{
+			Action("FirePrimary").Raise(InputActionPhase.Performed);
+			Assert.True(FramesUntil(() => GameManager.WorldContext.World.TryGetTypeAt(hit, out ushort type) && type == 0, 5), "the block was not broken");
+			Action("FirePrimary").Raise(InputActionPhase.Canceled);
+			// The server stand-in logs what it receives, and answers the change.
+			Assert.True(FramesUntil(() => ServerLog().Contains("BlockAction") && ServerLog().Contains("ChangeBlock") && !GameAction.HasActionQueued, 5));
+
+			// Stone in the selected slot (the server stand-in hands out an empty inventory).
+			ushort stone = ItemTypes.GetType("stone").ItemIndex;
+			Inventory.SetAt(0, stone, 5);
+			Assert.True(PlayerBody.TryRaycast(VoxelPhysics.RayCastType.BUILD_RAY, out aim));
+			var build = aim.voxelHit.PositionBuild;
+			Action("FireSecondary").Raise(InputActionPhase.Performed);
+			Assert.True(FramesUntil(() => GameManager.WorldContext.World.TryGetTypeAt(build, out ushort type) && type == stone, 5), "the block was not placed");
+			Action("FireSecondary").Raise(InputActionPhase.Canceled);
+
+			// A stockpile search finds grass, which has no categories, by its name.
+			var search = new ItemFilter();
+			ItemFilter.TryParse("gras", search);
+			Assert.True(search.PassesFilter(ItemTypes.GetType("grass"), 1));
+
+			// The console cycles closed, client log, server log: the server's new log file was picked up.
+			SavedVariables.Get.EnableAdvancedFunctionKeys = true;
+			Action("ToggleDevConsole").Raise(InputActionPhase.Performed);
+			Action("ToggleDevConsole").Raise(InputActionPhase.Performed);
+			Assert.True(GameManager.Instance.Console.ConsoleCanvas.gameObject.activeSelf);
+			Action("ToggleDevConsole").Raise(InputActionPhase.Performed);
+		}
+		finally
+		{
+			SavedVariables.Get.EnableAdvancedFunctionKeys = false;
+			ReloadToMainMenuCleanly();
 		}
 	}
 }
