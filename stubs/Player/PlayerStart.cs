@@ -8,6 +8,7 @@ public static class PlayerStart
 	/// <summary>Creates the start-up scene's GameManager and its DevConsole, wakes them as the engine does, and returns the GameManager.</summary>
 	public static GameManager Boot()
 	{
+		Prefabs.Register();
 		GameObject consoleObject = Create("DevConsole", null);
 		GameObject canvas = Create("ConsoleCanvas", consoleObject);
 		GameObject textParent = Create("TextParent", canvas);

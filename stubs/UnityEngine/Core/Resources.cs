@@ -1,4 +1,4 @@
-// Stand-in for Unity's Resources: there are no packed assets, so Load gives a blank placeholder of the asked type (a prefab-like GameObject for GameObject).
+// Stand-in for Unity's Resources: Load gives the game's own prefabs the player added by name, else a blank placeholder of the asked type (a prefab-like GameObject for GameObject).
 using System;
 using System.Collections.Generic;
 
@@ -9,6 +9,18 @@ namespace UnityEngine
 		static readonly Dictionary<(string, Type), Object> loaded = new Dictionary<(string, Type), Object>();
 
 		public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
+
+		/// <summary>The player's hook for a prefab of the game: built inactive, it becomes an asset out of the scene, handed out by Load(path).</summary>
+		public static void Add(string path, GameObject prefab)
+		{
+			EngineLoop.Roots.Remove(prefab);
+			foreach (GameObject go in prefab.Walk(true))
+			{
+				go.isAsset = true;
+			}
+			prefab.activeSelfFlag = true;
+			loaded[(path, typeof(GameObject))] = prefab;
+		}
 
 		/// <summary>The same placeholder for the same path and type; null for types without a parameterless constructor.</summary>
 		public static Object Load(string path, Type systemTypeInstance)
