@@ -1,5 +1,6 @@
-// Stand-in for Unity's physics (Physics, colliders, Rigidbody): shapes and bodies keep their settings; there is no simulation and queries hit nothing.
+// Stand-in for Unity's physics (Physics, colliders, Rigidbody): shapes and bodies keep their settings; each fixed step moves a non-kinematic body by its velocity and gravity, nothing collides and queries hit nothing.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -83,6 +84,10 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
+        static readonly List<Rigidbody> bodies = new List<Rigidbody>();
+
+        public Rigidbody() => bodies.Add(this);
+
         public float mass { get; set; } = 1f;
         public float drag { get; set; }
         public float angularDrag { get; set; } = 0.05f;
@@ -90,6 +95,23 @@ namespace UnityEngine
         public bool freezeRotation { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
+        public bool isKinematic { get; set; }
+        public bool useGravity { get; set; } = true;
+
+        /// <summary>The physics of a fixed step: each live, non-kinematic body gains gravity (where useGravity is set), then moves by its velocity.</summary>
+        internal static void Step(float dt)
+        {
+            bodies.RemoveAll(b => b.destroyed);
+            foreach (Rigidbody b in bodies)
+            {
+                if (!b.isKinematic && b.gameObject.activeInHierarchy)
+                {
+                    if (b.useGravity)
+                        b.velocity += new Vector3(0f, -9.81f, 0f) * dt;
+                    b.transform.position += b.velocity * dt;
+                }
+            }
+        }
 
         /// <summary>Changes velocity as one physics step of the force would.</summary>
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
@@ -103,7 +125,7 @@ namespace UnityEngine
             };
         }
 
-        /// <summary>There is no physics step to wait for, so the rotation is set right away.</summary>
+        /// <summary>The rotation is set right away, not at the next physics step.</summary>
         public void MoveRotation(Quaternion rot) => transform.rotation = rot;
     }
 }

@@ -71,7 +71,7 @@ namespace UnityEngine
 			return 0;
 		}
 
-		/// <summary>One frame: finished async operations, Start, FixedUpdate, Update, coroutines, LateUpdate, end of frame, Destroy.</summary>
+		/// <summary>One frame: finished async operations, Start, FixedUpdate and the physics step, Update, coroutines, LateUpdate, end of frame, Destroy.</summary>
 		public static void Frame()
 		{
 			if (quitDone)
@@ -96,6 +96,7 @@ namespace UnityEngine
 			while (Time.StepFixed())
 			{
 				Phase(m => m.FixedUpdate);
+				Rigidbody.Step(Time.fixedDeltaTime);
 				Resume(2);
 			}
 			Time.EndFixed();
