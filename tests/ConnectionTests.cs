@@ -1,15 +1,28 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using Assets.Scripts.UI.Elements;
+using ColonySurvival.Client.UI.Ingame;
+using NetworkUI;
+using NetworkUI.Items;
 using Scenes.ConnectionScreen;
+using Shared;
 using Shared.Networking;
 using Shared.Options;
+using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 using Welremex;
+using Welremex.UI.Localization;
 using Xunit;
+using Application = UnityEngine.Application;
+using Object = UnityEngine.Object;
 
 public class ConnectionTests
 {
@@ -113,5 +126,235 @@ public class ConnectionTests
 			GameManager.QueuedServerIP = null;
 			listener.Stop();
 		}
+	}
+
+	/// <summary>
+	/// In the world through the server stand-in: a projectile fired at the ground a few metres below flies and hits it, an
+	/// indicator from the server shows, and a server menu holding every item kind opens in PopupServer, whose button the
+	/// server hears.
+	/// </summary>
+	[Fact]
+	public void ProjectilesIndicatorsAndServerMenusWorkInTheWorld()
+	{
+		StartGameAtMainMenu();
+		GameManager.QueuedNewOptions = new NewWorldOptions { WorldName = "test", Seed = "test" };
+		GameManager.QueuedHostOptions = new HostingSettingsData();
+		GameManager.StartNetworking(EConnectionType.Singleplayer);
+		EnterWorld();
+		World world = GameManager.WorldContext.World;
+		Vector3 start = ClientWrapper.ReceivedPosition.Value + 2f * Vector3.up;
+		var ground = new Welremex.Vector3Int(start + 3f * Vector3.down);
+		ushort air = 1, grass = 0;
+		Assert.True(FramesUntil(() => world.TryGetTypeAt(new Welremex.Vector3Int(start), out air) && air == 0 && world.TryGetTypeAt(ground, out grass) && grass != 0));
+		Projectile.New(new Projectile.WeaponData { WeaponItemType = ItemTypes.GetType(grass) }, FloatingOrigin.RealToFake(start), 10f * Vector3.down);
+		Assert.True(FramesUntil(() => Object.FindObjectOfType<Projectile>() == null, 5));
+
+		int errors = 0;
+		Application.LogCallback count = (text, trace, type) => errors += type == LogType.Exception || type == LogType.Error ? 1 : 0;
+		Application.logMessageReceived += count;
+		InGameMenu popups = InGameMenuScene(out RectTransform content);
+		try
+		{
+			// GameManager's indicator material, an inspector field of the first scene, which the start does not set yet.
+			GameManager.Instance.NPCIndicator ??= new Material(Shader.Find("NPCIndicator"));
+			Process(b =>
+			{
+				b.Write(ClientMessageType.NPCStateIndicator);
+				b.Write((byte)(IndicatorState.EFlags.Internal_PositionAbsolute | IndicatorState.EFlags.IndicatorIcon));
+				b.Write(start);
+				b.WriteVariable(0); // no icon
+				b.WriteVariable(5000); // shown for 5 s
+			});
+			NPCIndicator shown = Object.FindObjectOfType<NPCIndicator>();
+			Assert.Equal(FloatingOrigin.RealToFake(start), shown.transform.position);
+
+			var menu = new NetworkMenu { Identifier = "test" };
+			menu.Items.AddRange(new IItem[] { new Label("label"), new NetworkUI.Items.Toggle("toggle", "toggle"), new EmptySpace(10),
+				new Line(Color.white, 2, -1, 4, 4), new DropDownNoLabel("dropdown", new List<string> { "a", "b" }), new ToggleNoLabel("box"),
+				new ItemIcon(grass, 32), new HorizontalRow(new List<(IItem, int)> { (new Label("cell"), 100) }), new NetworkUI.Items.InputField("input"),
+				new SliderInt("slider", 1, 0, 5), new BackgroundColor(new Label("inside")), new Table(300, 100) { Header = new Label("header"), Rows = new List<IItem> { new Label("row") } },
+				new ButtonCallback("test.click", new LabelData("click", TextAnchor.MiddleCenter, 16, LabelData.ELocalizationType.None), 100, 30, ButtonCallback.EOnClickActions.None, null) });
+			Process(b =>
+			{
+				b.Write(ClientMessageType.NetworkMenu);
+				menu.Serialize(b);
+			});
+			Assert.True(popups.IsActivePopup("Server"));
+			Assert.Equal(menu.Items.Count + 2, content.childCount); // an item each, between the top and bottom margins
+			content.GetComponentInChildren<Button>().onClick.Invoke();
+			Assert.Equal(0, errors);
+		}
+		finally
+		{
+			Application.logMessageReceived -= count;
+			Object.DestroyImmediate(popups.gameObject);
+		}
+		LeaveWorld();
+		string serverLog = File.ReadAllText(new DirectoryInfo("gamedata/logs/server").GetFiles("*.txt").OrderBy(f => f.LastWriteTimeUtc).Last().FullName);
+		Assert.Contains("ProjectileHit", serverLog);
+		Assert.Contains("NetworkPopupEvents", serverLog);
+	}
+
+	/// <summary>
+	/// Two worlds made through the main menu's new-world panel, each played and left; the load list then shows both, and
+	/// deleting the selected one removes its folder and its row.
+	/// </summary>
+	[Fact]
+	public void LoadListShowsTheWorldsMadeInTheNewWorldPanelAndDeletesOne()
+	{
+		StartGameAtMainMenu();
+		string[] names = { "panelworld1", "panelworld2" };
+		try
+		{
+			foreach (string name in names)
+			{
+				SingleplayerMenu panel = MainMenuScene();
+				panel.SetSubMenuIndex(0);
+				panel.settingsGenerate.SetColonyName(name);
+				panel.CompleteWorldSettings();
+				EnterWorld();
+				LeaveWorld();
+			}
+			LoadingMenu list = MainMenuScene().loadWorldMenu;
+			list.MenuParent.SetSubMenuIndex(1);
+			string[] Listed() => list.ItemContainer.GetComponentsInChildren<LoadingMenuItem>().Select(item => Path.GetFileName(item.Path)).ToArray();
+			Assert.Equal(names, Listed().Intersect(names).OrderBy(n => n));
+			string deleted = list.SelectedWorldPath;
+			list.DeleteWorld();
+			list.ConfirmDeleteWorld();
+			EngineLoop.Frame();
+			Assert.False(Directory.Exists(deleted));
+			Assert.Equal(names.Except(new[] { Path.GetFileName(deleted) }), Listed().Intersect(names));
+			Object.DestroyImmediate(list.transform.root.gameObject);
+		}
+		finally
+		{
+			foreach (string name in names.Where(n => Directory.Exists("gamedata/savegames/" + n)))
+			{
+				Directory.Delete("gamedata/savegames/" + name, true);
+			}
+		}
+	}
+
+	/// <summary>
+	/// Waits for the FirstPerson scene and creates its sky, main camera and player body, which the in-game code uses.
+	/// </summary>
+	static void EnterWorld()
+	{
+		Assert.True(FramesUntil(() => GameSceneManager.IsFirstPersonSceneLoaded), $"stuck in {ConnectionScreenManager.connectionState}");
+		new GameObject("Sky").AddComponent<TOD_Sky>();
+		var camera = new GameObject("Main Camera", typeof(Camera));
+		camera.AddComponent<WaterCamera>().ResolveMaterial = new Material(Shader.Find("Water"));
+		new GameObject("Player").AddComponent<PlayerBody>().CameraObject = camera.transform;
+	}
+
+	/// <summary>
+	/// Back to the main menu, whose start releases the connection; then the server exits.
+	/// </summary>
+	static void LeaveWorld()
+	{
+		GameManager.QueueReloadToMainMenu();
+		Assert.True(FramesUntil(() => GameSceneManager.IsMainMenuLoaded));
+		StartGameAtMainMenu();
+		Assert.True(FramesUntil(ServerLockFree, 10), "the server did not exit");
+	}
+
+	/// <summary>
+	/// The FirstPerson scene's in-game menu, fields set before Awake: the hover, the inventory and the server popup with
+	/// its content list, the crosshair and the selection size overlay.
+	/// </summary>
+	static InGameMenu InGameMenuScene(out RectTransform content)
+	{
+		var root = new GameObject("InGameMenu");
+		root.SetActive(false);
+		var menu = root.AddComponent<InGameMenu>();
+		Add<InventoryHover>("Hover", root);
+		Add<InventoryMenu>("Inventory", root, false);
+		Set(menu, "crosshair", Add<RectTransform>("Crosshair", root).gameObject);
+		Set(menu, "sizeOverlay", Add<SelectionSizeOverlay>("Size", root, false));
+		var popup = Add<PopupServer>("Server", root, false);
+		Set(popup, "SizeParent", popup.transform);
+		Set(popup, "HeaderText", Add<TextMeshProUGUI>("Header", popup.gameObject));
+		Set(popup, "ViewPortScrollbar", Add<Scrollbar>("Scrollbar", popup.gameObject));
+		content = (RectTransform)Add<VerticalLayoutGroup>("Content", popup.gameObject).transform;
+		Set(popup, "ViewPortContent", content.gameObject);
+		root.SetActive(true);
+		return menu;
+	}
+
+	/// <summary>
+	/// The main menu scene's objects that the singleplayer menus use, fields set before Awake: the base menu with its
+	/// buttons, and the singleplayer menu (closed, as the Singleplayer button opens it) with its new-world panel and load
+	/// list; the base menu has started.
+	/// </summary>
+	static SingleplayerMenu MainMenuScene()
+	{
+		var root = new GameObject("MainMenu");
+		root.SetActive(false);
+		root.AddComponent<EventSystem>();
+		var main = root.AddComponent<ColonySurvival.Client.Scenes.MainMenu.Base.ManagementObject>();
+		main.MainMenuButtons = Add<RectTransform>("Buttons", root).gameObject;
+		main.ContinueButton = Add<Button>("Continue", main.MainMenuButtons);
+		main.SteamOnlyButtons = new Button[0];
+		SingleplayerMenu menu = main.SinglePlayerParent = Add<SingleplayerMenu>("Singleplayer", root, false);
+		menu.MainMenuSceneManager = main;
+		menu.mainButtons = main.MainMenuButtons;
+		menu.newWorldMenu = Add<RectTransform>("NewWorld", menu.gameObject, false).gameObject;
+		menu.newWorldExistsWarning = Add<TextMeshProUGUI>("Warning", menu.gameObject, false).gameObject;
+		menu.newWorldExistsWarning.AddComponent<LocalizedText>();
+		menu.hostSettingsParent = Add<RectTransform>("HostSettings", menu.gameObject, false).gameObject;
+		menu.confirmDelete = Add<RectTransform>("ConfirmDelete", menu.gameObject, false).gameObject;
+		menu.newWorldSingleplayer = Add<Button>("Create", menu.newWorldMenu);
+		menu.newWorldCoop = Add<Button>("CreateCoop", menu.newWorldMenu);
+		menu.settingsWorkshop = Add<WorkshopSettingsBehaviour>("Workshop", menu.newWorldMenu, false);
+		GenerateWorldSettingsBehaviour generate = menu.settingsGenerate = Add<GenerateWorldSettingsBehaviour>("Generate", menu.newWorldMenu);
+		generate._ParentMenu = menu;
+		generate.BaseManagementObject = main;
+		generate._ModMenuParent = Add<RectTransform>("Mods", generate.gameObject);
+		generate._SeedField = Add<PipInputField>("Seed", generate.gameObject);
+		generate._WorldNameField = Add<PipInputField>("Name", generate.gameObject);
+		generate._DifficultyDropdown = Add<PipDropdown>("Difficulty", generate.gameObject);
+		generate.DifficultyLockedToggle = Add<PipToggle>("Locked", generate.gameObject);
+		generate.CloudSyncToggle = Add<PipToggle>("Cloud", generate.gameObject);
+		LoadingMenu list = menu.loadWorldMenu = Add<LoadingMenu>("LoadWorld", menu.gameObject, false);
+		list.MenuParent = menu;
+		var scroll = Add<ScrollRect>("Scroll", list.gameObject);
+		scroll.verticalScrollbar = Add<Scrollbar>("Scrollbar", scroll.gameObject);
+		list.ItemContainer = Add<RectTransform>("Items", scroll.gameObject);
+		list.ItemPrototype = Add<LoadingMenuItem>("Item", list.gameObject, false);
+		Add<TextMeshProUGUI>("Name", list.ItemPrototype.gameObject);
+		Add<TextMeshProUGUI>("Date", list.ItemPrototype.gameObject);
+		list.NameSortIndicator = Add<Image>("ByName", list.gameObject);
+		list.DateSortIndicator = Add<Image>("ByDate", list.gameObject);
+		list.WorldDeleteSubject = Add<Text>("Subject", menu.confirmDelete);
+		list.ButtonWorldDelete = Add<Button>("Delete", list.gameObject);
+		list.ButtonLoadSingleplayer = Add<Button>("Load", list.gameObject);
+		list.ButtonLoadMultiplayer = Add<Button>("Host", list.gameObject);
+		list.WorldDetailsContentParent = (RectTransform)Add<VerticalLayoutGroup>("Details", list.gameObject).transform;
+		root.SetActive(true);
+		EngineLoop.Frame();
+		menu.gameObject.SetActive(true);
+		return menu;
+	}
+
+	/// <summary>
+	/// A UI object under parent, with one component.
+	/// </summary>
+	static T Add<T>(string name, GameObject parent, bool active = true) where T : Component
+	{
+		var go = new GameObject(name, typeof(RectTransform));
+		go.transform.SetParent(parent.transform, false);
+		go.SetActive(active);
+		return go.GetComponent<T>() ?? go.AddComponent<T>();
+	}
+
+	static void Set(object target, string field, object value) => target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
+
+	static void Process(Action<ByteBuilder> write)
+	{
+		using ByteBuilder b = ByteBuilder.Get();
+		write(b);
+		using ByteReader reader = ByteReader.Get(b.Array, 0, b.Length);
+		ClientWrapper.ProcessMessage(reader);
 	}
 }
