@@ -17,6 +17,7 @@ public static class PlayerStart
 	/// </summary>
 	public static GameManager Boot()
 	{
+		Prefabs.Register();
 		GameObject consoleObject = Create("DevConsole", null);
 		GameObject canvas = Create("ConsoleCanvas", consoleObject);
 		GameObject textParent = Create("TextParent", canvas);
