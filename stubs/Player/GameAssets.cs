@@ -94,16 +94,13 @@ public static class GameAssets
 
 	static Material Material(string shader) => new Material(Shader.Find(shader)) { name = shader };
 
-	static readonly HashSet<GameObject> built = new HashSet<GameObject>();
-
-	/// <summary>A prefab asset (the engine's blank one, built once for the process): never active itself; Instantiate places an active copy.</summary>
+	/// <summary>A prefab asset, built inactive and made an asset out of the scene; Instantiate places an active copy.</summary>
 	static GameObject Prefab(string name, System.Action<GameObject> build)
 	{
-		GameObject prefab = Resources.Load<GameObject>("PlayerStart/" + name);
-		if (built.Add(prefab))
-		{
-			build(prefab);
-		}
+		var prefab = new GameObject(name);
+		prefab.SetActive(false);
+		build(prefab);
+		Resources.Add(name, prefab);
 		return prefab;
 	}
 
