@@ -167,6 +167,9 @@ public static class ClientWrapper
             case ClientMessageType.LocaleFromServer:
                 Welremex.UI.Localization.Locale.ReceiveLocaleFromServer(reader);
                 break;
+            case ClientMessageType.Recipes:
+                Crafting.ReadRecipes(reader);
+                break;
             case ClientMessageType.ScienceData:
                 GameManager.WorldContext.Science = new Client.Science.ScienceManager(reader);
                 break;

@@ -128,6 +128,9 @@ public class ColonyGroup
 		ScienceData.ScienceMask = mask;
 		ScienceData.Completed = completed;
 		ScienceData.DataVersion++;
+		Crafting.UnlockResearched(this);
+		// The crafting grid shows what the stockpile and the research allow.
+		InventoryCraftingMenu.SetDirty();
 	}
 
 	/// <summary>

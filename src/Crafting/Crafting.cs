@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using ColonySurvival.Client.UI.Ingame;
+using Shared;
 using Welremex.UI.Localization;
 
 /// <summary>
@@ -33,7 +35,10 @@ public static class Crafting
 		public int DefaultResultLimit { get; set; }
 		public int DefaultPriority { get; set; }
 
-		public bool HasRequirements => Requirements.Count > 0;
+		/// <summary>
+		/// Whether the active group's stockpile holds every requirement; a recipe without requirements always has them.
+		/// </summary>
+		public bool HasRequirements => Requirements.Count == 0 || (GameManager.WorldContext.GetActiveGroup()?.Stockpile.Contains(Requirements) ?? false);
 
 		/// <summary>
 		/// Total amount of the type among the requirements.
@@ -95,6 +100,79 @@ public static class Crafting
 			}
 			TakeRequirements(count);
 			return count;
+		}
+	}
+
+	/// <summary>
+	/// Replaces the recipes and their lists with the server's, and forgets the unlocks of an earlier world. Wire
+	/// form, compressed: the recipe count (var int); per recipe its key (var uint), name, requirements (count, then
+	/// type var ushort and amount var int each), results (count, then ItemTypeDrops each), cooldown and sort weight
+	/// (f32), required research count, default result limit and default priority (var int); then the player recipes
+	/// and the point recipes (count, then keys), and the NPC types with limited recipes (count, then per type its
+	/// index var ushort and its keys as above).
+	/// </summary>
+	public static void ReadRecipes(Welremex.ByteReader compressed)
+	{
+		using Welremex.ByteReader reader = compressed.ReadCompressed();
+		List<RecipeKey> ReadKeys()
+		{
+			var keys = new List<RecipeKey>();
+			for (int count = reader.ReadVariableInt(); count > 0; count--)
+			{
+				keys.Add(new RecipeKey(reader.ReadVariableUInt()));
+			}
+			return keys;
+		}
+		All.Clear();
+		for (int count = reader.ReadVariableInt(); count > 0; count--)
+		{
+			var recipe = new Recipe { Key = new RecipeKey(reader.ReadVariableUInt()), Name = reader.ReadString() };
+			for (int items = reader.ReadVariableInt(); items > 0; items--)
+			{
+				recipe.Requirements.Add(new InventoryItem(reader));
+			}
+			for (int items = reader.ReadVariableInt(); items > 0; items--)
+			{
+				recipe.Results.Add(new ItemTypes.ItemTypeDrops(reader));
+			}
+			recipe.Cooldown = reader.ReadF32();
+			recipe.SortWeight = reader.ReadF32();
+			recipe.RequiredResearchCount = reader.ReadVariableInt();
+			recipe.DefaultResultLimit = reader.ReadVariableInt();
+			recipe.DefaultPriority = reader.ReadVariableInt();
+			All[recipe.Key] = recipe;
+		}
+		PlayerRecipes = ReadKeys();
+		PointRecipes = ReadKeys();
+		NPCLimitRecipes.Clear();
+		for (int count = reader.ReadVariableInt(); count > 0; count--)
+		{
+			var recipes = new Welremex.Collections.SortedSet<RecipeKey>(4, null);
+			NPCLimitRecipes[reader.ReadVariableUShort()] = recipes;
+			ReadKeys().ForEach(recipes.AddIfUnique);
+		}
+		Unlocked.Clear();
+		InventoryCraftingMenu.SetDirty();
+	}
+
+	/// <summary>
+	/// Unlocks the recipes that the group's completed researches unlock, as the science data lists them.
+	/// </summary>
+	public static void UnlockResearched(ColonyGroup group)
+	{
+		if (GameManager.WorldContext.Science == null)
+		{
+			return;
+		}
+		foreach (Client.Science.ScienceKey key in group.ScienceData.Completed)
+		{
+			foreach (ScienceUnlockClient unlock in GameManager.WorldContext.Science.GetResearchable(key)?.RecipeUnlocks ?? Array.Empty<ScienceUnlockClient>())
+			{
+				if (unlock.UnlockType == ScienceUnlockClient.EType.Recipe)
+				{
+					Unlocked.Add(new RecipeKey(unlock.Payload));
+				}
+			}
 		}
 	}
 

@@ -1,7 +1,8 @@
-// Game-server stand-in: the world it serves, its item types (the builtin blocks first) and a plain terrain generated from the seed.
+// Game-server stand-in: the world it serves, its item types (the builtin blocks first), NPC types and recipes, and a plain terrain generated from the seed.
 using System;
 using System.Linq;
 using BlockTypes;
+using Server.NPCs;
 using Shared.Networking;
 using Welremex;
 
@@ -85,6 +86,84 @@ namespace ServerStandIn
 			Each(i => b.Write(false)); // colliders
 			Each(i => b.Write(false)); // attachment providers
 			Each(i => b.Write(false)); // attachment requirements
+		}
+
+		/// <summary>
+		/// The NPCTypes message body, as NPCType.ParseSettings reads it: no shared textures, two worker types and a
+		/// monster, none with a mesh.
+		/// </summary>
+		public static void WriteNPCTypes(ByteBuilder b)
+		{
+			b.WriteVariable(0); // albedo, normal and special textures
+			b.WriteVariable(0);
+			b.WriteVariable(0);
+			string[] keys = { "laborer", "crafter", "zombie" };
+			b.Write(keys.Length);
+			for (ushort type = 0; type < keys.Length; type++)
+			{
+				b.Write(type);
+				b.Write(keys[type]);
+				bool monster = keys[type] == "zombie";
+				b.Write((byte)(monster ? NPCSynchronizer.ENPCType.Monster : NPCSynchronizer.ENPCType.Normal));
+				b.Write(monster ? 2.5f : 4f); // movement speed
+				if (!monster)
+				{
+					b.Write(new UnityEngine.Color32(120, 80, 40, 255)); // mask colours
+					b.Write(new UnityEngine.Color32(200, 200, 200, 255));
+				}
+				b.WriteVariable(-1); // mesh: none
+				b.Write(0f); // root offset
+			}
+		}
+
+		/// <summary>
+		/// The crafter's NPC type, whose recipes have crafting limits.
+		/// </summary>
+		public const ushort Crafter = 1;
+
+		/// <summary>
+		/// The Recipes message body, as Crafting.ReadRecipes reads it: player recipes 1-3 (3 behind a research),
+		/// merchant recipes 4 (buy) and 5 (sell), and the crafter's recipe 6.
+		/// </summary>
+		public static void WriteRecipes(ByteBuilder b)
+		{
+			var recipes = new (string name, ushort need, int needed, ushort make, int research)[]
+			{
+				("grass", Dirt, 2, Grass, 0),
+				("stone", Dirt, 8, Stone, 0),
+				("stonefromgrass", Grass, 2, Stone, 1),
+				("buystone", BuiltinBlocks.Indices.points, 10, Stone, 0),
+				("selldirt", Dirt, 5, BuiltinBlocks.Indices.points, 0),
+				("crafter.grass", Dirt, 1, Grass, 0),
+			};
+			b.WriteVariable(recipes.Length);
+			for (int i = 0; i < recipes.Length; i++)
+			{
+				b.WriteVariable(i + 1);
+				b.Write(recipes[i].name);
+				b.WriteVariable(1);
+				b.WriteVariable(recipes[i].need);
+				b.WriteVariable(recipes[i].needed);
+				b.WriteVariable(1);
+				b.WriteVariable(recipes[i].make);
+				b.WriteVariable(1);
+				b.Write(1f); // chance
+				b.Write(2f); // cooldown
+				b.Write((float)i); // sort weight
+				b.WriteVariable(recipes[i].research);
+				b.WriteVariable(100); // default limit and priority
+				b.WriteVariable(1);
+			}
+			void Keys(params int[] keys)
+			{
+				b.WriteVariable(keys.Length);
+				Array.ForEach(keys, key => b.WriteVariable(key));
+			}
+			Keys(1, 2, 3);
+			Keys(4, 5);
+			b.WriteVariable(1);
+			b.WriteVariable(Crafter);
+			Keys(6);
 		}
 
 		/// <summary>

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Newtonsoft.Json;
+using Shared;
 using Shared.Networking;
 using Shared.Options;
 using Welremex;
@@ -22,6 +23,7 @@ namespace ServerStandIn
 		static StreamWriter log;
 		static TCPWrapper client;
 		static Content world;
+		static string folder, seed;
 		static readonly Stopwatch clock = Stopwatch.StartNew();
 
 		public static int Main(string[] args)
@@ -40,8 +42,13 @@ namespace ServerStandIn
 			using FileStream serverLock = File.Open("gamedata/savegames/serverLock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
 			var options = JsonConvert.DeserializeObject<ServerLaunchArguments>(File.ReadAllText(args[at + 1]));
 			int port = options.AutoLaunchArguments.SinglePlayerPort, parent = options.AutoLaunchArguments.ParentProcessID;
-			world = new Content(options.NewOptions?.Seed ?? options.GetWorldName());
-			Log($"World '{options.GetWorldName()}', surface at y = {world.Surface}; parent process {parent}");
+			// A new world saves its seed; a loaded one is made again from its saved seed.
+			string name = options.GetWorldName();
+			folder = name == null ? null : "gamedata/savegames/" + name;
+			seed = options.NewOptions?.Seed ?? (folder == null ? null : WorldSave.LoadSeed(folder)) ?? name;
+			world = new Content(seed);
+			SaveWorld();
+			Log($"World '{name}', surface at y = {world.Surface}; parent process {parent}");
 
 			var listener = new TcpListener(IPAddress.Loopback, port);
 			listener.Start();
@@ -68,6 +75,7 @@ namespace ServerStandIn
 				if (result == TCPWrapper.ESocketReadResult.Disconnected)
 				{
 					Log("Connection closed");
+					SaveWorld();
 					return 0;
 				}
 				if (result == TCPWrapper.ESocketReadResult.Success)
@@ -77,6 +85,7 @@ namespace ServerStandIn
 					{
 						if (!Handle(reader, ref playing))
 						{
+							SaveWorld();
 							client.Close();
 							return 0;
 						}
@@ -139,6 +148,12 @@ namespace ServerStandIn
 				case ServerMessageType.Disconnect:
 					Log("Client disconnected");
 					return false;
+				case ServerMessageType.ItemManagement:
+					LogItemManagement(reader);
+					break;
+				case ServerMessageType.ColonyBlockEntitySettingRequest:
+					AnswerBlockEntitySetting(reader);
+					break;
 				default:
 					Log($"{type}: {reader.Length - 1} bytes");
 					break;
@@ -147,8 +162,8 @@ namespace ServerStandIn
 		}
 
 		/// <summary>
-		/// What the client reads before its file table completes: settings, terrain materials, item types, audio and
-		/// the (empty) file table. The materials come before the types: registering a type looks up its materials.
+		/// What the client reads before its file table completes: settings, terrain materials, item types, NPC types,
+		/// recipes, audio and the (empty) file table. The materials come before the types: registering a type looks up its materials.
 		/// </summary>
 		static void SendLoadingData()
 		{
@@ -157,6 +172,8 @@ namespace ServerStandIn
 				+ "\"FallDamageSafeSpeed\":15,\"FallDamageBaseDamage\":5,\"FallDamagePerUnit\":2}"));
 			Send(ClientMessageType.TerrainMaterials, Content.WriteTerrainMaterials);
 			SendCompressed(ClientMessageType.ItemTypes, Content.WriteItemTypes);
+			SendCompressed(ClientMessageType.NPCTypes, Content.WriteNPCTypes);
+			SendCompressed(ClientMessageType.Recipes, Content.WriteRecipes);
 			SendCompressed(ClientMessageType.AudioMapping, b => b.Write("{\"Entries\":{},\"AudioNameMapping\":{},\"AmbientEntries\":[]}"));
 			SendCompressed(ClientMessageType.FileTable, b => b.WriteVariable(0));
 			Log("Sent the loading data and the file table");
@@ -183,6 +200,71 @@ namespace ServerStandIn
 			Send(ClientMessageType.ColonyData, b => b.WriteVariable(0));
 			SendHeartbeat();
 			Log("Sent the player's position, inventory and colony");
+		}
+
+		/// <summary>
+		/// The world's save: its seed in world.sqlite3 in its folder (none for a launch without a world name).
+		/// </summary>
+		static void SaveWorld()
+		{
+			if (folder != null)
+			{
+				WorldSave.Save(folder, seed);
+				Log($"Saved the world in {folder}");
+			}
+		}
+
+		/// <summary>
+		/// An inventory or stockpile change the client made; the stand-in keeps no inventory, it logs the change.
+		/// </summary>
+		static void LogItemManagement(ByteReader reader)
+		{
+			uint recipe = reader.ReadVariableUInt();
+			int count = reader.ReadVariableInt(); // the source index, a craft count for MadeRecipe
+			for (int field = 0; field < 8; field++) // source item, goal index and item, action id, action item
+			{
+				reader.ReadVariableUInt();
+			}
+			Log($"ItemManagement {(ItemManagementAction.EAction)reader.ReadVariableInt()}: recipe {recipe}, source index {count}");
+		}
+
+		/// <summary>
+		/// Answers a request for a job's crafting settings with one settings group of the recipes' defaults and no tool;
+		/// other setting changes are logged.
+		/// </summary>
+		static void AnswerBlockEntitySetting(ByteReader reader)
+		{
+			var setting = (ClientBlockEntitySetting)reader.ReadU8();
+			Log($"ColonyBlockEntitySettingRequest {setting}");
+			if (setting != ClientBlockEntitySetting.RequestTypes)
+			{
+				return;
+			}
+			int group = reader.ReadVariableInt();
+			ushort npcType = reader.ReadVariableUShort();
+			byte job = reader.ReadU8();
+			Vector3Int position = job == 0 ? reader.ReadVector3Int() : default;
+			int area = job == 0 ? 0 : reader.ReadVariableInt();
+			Send(ClientMessageType.CraftingLimitGroupID, b =>
+			{
+				b.Write(true);
+				b.WriteVariable(1); // one group: no limits, no priorities set
+				b.WriteVariable(0);
+				b.WriteVariable(0);
+				b.WriteVariable(0); // its index
+				b.WriteVariable(group);
+				b.WriteVariable(npcType);
+				b.Write(job);
+				if (job == 0)
+				{
+					b.Write(position);
+				}
+				else
+				{
+					b.WriteVariable(area);
+				}
+				b.Write(false); // no tool
+			});
 		}
 
 		/// <summary>

@@ -71,5 +71,9 @@ namespace Shared.Networking
 		/// Health and maximum health, two floats.
 		/// </summary>
 		PlayerHealth = 47,
+		/// <summary>
+		/// The recipes and the lists they are crafted from, as one compressed block (Crafting.ReadRecipes).
+		/// </summary>
+		Recipes = 48,
 	}
 }

@@ -8,8 +8,8 @@ using UnityEngine.UI;
 namespace ColonySurvival.Client.UI.Ingame
 {
     /// <summary>
-    /// Recipe grid that reuses pooled slots. Researched recipes with requirements go to the active
-    /// list; those without requirements, and locked ones, go to the inactive list.
+    /// Recipe grid that reuses pooled slots. Researched recipes whose requirements the stockpile holds go
+    /// to the active list; the others, and locked ones, go to the inactive list.
     /// </summary>
     public class InventoryCraftingMenu : MonoBehaviour
     {
