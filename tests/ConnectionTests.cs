@@ -18,7 +18,7 @@ public class ConnectionTests
 	/// by the frame loop with the settings the game ships, and the main menu's
 	/// OnMainMenuLoaded, which allocates the world and chunk queues and releases an old connection.
 	/// </summary>
-	static void StartGameAtMainMenu()
+	internal static void StartGameAtMainMenu()
 	{
 		if (GameManager.Instance == null)
 		{
@@ -28,7 +28,7 @@ public class ConnectionTests
 		ModLoader.Callbacks.OnMainMenuLoaded.Invoke();
 	}
 
-	static bool FramesUntil(Func<bool> done, double seconds = 60)
+	internal static bool FramesUntil(Func<bool> done, double seconds = 60)
 	{
 		for (var clock = Stopwatch.StartNew(); !done(); EngineLoop.Frame())
 		{
@@ -40,7 +40,23 @@ public class ConnectionTests
 		return true;
 	}
 
-	static bool ServerLockFree()
+	/// <summary>
+	/// Waits for the FirstPerson scene and creates its sky, main camera and (with player) player body, which the
+	/// in-game code uses.
+	/// </summary>
+	internal static void EnterFirstPerson(bool player = true)
+	{
+		Assert.True(FramesUntil(() => GameSceneManager.IsFirstPersonSceneLoaded), $"stuck in {ConnectionScreenManager.connectionState}");
+		new GameObject("Sky").AddComponent<TOD_Sky>();
+		var camera = new GameObject("Main Camera", typeof(Camera));
+		camera.AddComponent<WaterCamera>().ResolveMaterial = new Material(Shader.Find("Water"));
+		if (player)
+		{
+			new GameObject("Player").AddComponent<PlayerBody>().CameraObject = camera.transform;
+		}
+	}
+
+	internal static bool ServerLockFree()
 	{
 		try
 		{
@@ -61,12 +77,7 @@ public class ConnectionTests
 		GameManager.QueuedHostOptions = new HostingSettingsData();
 		GameManager.StartNetworking(EConnectionType.Singleplayer);
 
-		Assert.True(FramesUntil(() => GameSceneManager.IsFirstPersonSceneLoaded), $"stuck in {ConnectionScreenManager.connectionState}");
-		// The FirstPerson scene's sky, main camera and player body, which the in-game code uses.
-		new GameObject("Sky").AddComponent<TOD_Sky>();
-		var camera = new GameObject("Main Camera", typeof(Camera));
-		camera.AddComponent<WaterCamera>().ResolveMaterial = new Material(Shader.Find("Water"));
-		new GameObject("Player").AddComponent<PlayerBody>().CameraObject = camera.transform;
+		EnterFirstPerson();
 		Vector3 position = ClientWrapper.ReceivedPosition.Value;
 		var below = new Welremex.Vector3Int((int)position.x, (int)position.y - 1, (int)position.z);
 		ushort type = 0;

@@ -1,0 +1,257 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using ColonySurvival.Client.UI.Ingame;
+using Scenes.ConnectionScreen;
+using Shared;
+using Shared.Networking;
+using Shared.Options;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Welremex;
+using Welremex.UI.Localization;
+using Xunit;
+using static ConnectionTests;
+
+/// <summary>
+/// What the server stand-in sends at loading and keeps of its world, through the in-game and main menu code that
+/// uses it.
+/// </summary>
+public class WorldContentTests
+{
+	[Fact]
+	public void RecipesAndNPCTypesFromTheServerFillTheCraftingMenusAndResearchUnlocksARecipe()
+	{
+		Play(new NewWorldOptions { WorldName = "crafting", Seed = "crafting" }, null, () =>
+		{
+			Assert.Equal(new[] { "grass", "stone", "stonefromgrass" }, Crafting.PlayerRecipes.Select(key => Crafting.All[key].Name));
+			// The player's colony, with 5 dirt and 2 grass in stock, and a research that unlocks recipe 3.
+			ushort dirt = ItemTypes.GetType("dirt").ItemIndex, grass = ItemTypes.GetType("grass").ItemIndex;
+			Receive(ClientMessageType.ScienceData, b =>
+			{
+				using ByteBuilder science = ByteBuilder.Get();
+				science.WriteVariable(1); // one researchable: key 1, no dependencies, no icon, no conditions
+				science.WriteVariable(1);
+				science.Write("science.stone");
+				science.Write(0f);
+				science.WriteVariable(0);
+				science.WriteVariable(0);
+				science.Write((byte)Client.EConditionMessageType.Done);
+				science.WriteVariable(1);
+				science.Write((byte)ScienceUnlockClient.EType.Recipe);
+				science.WriteVariable(3);
+				b.WriteCompressed(science);
+			});
+			void Group(ByteBuilder b, int completed)
+			{
+				b.WriteVariable(1); // colony 1
+				b.WriteVariable(1);
+				b.WriteVariable(100L); // points, cap
+				b.WriteVariable(1000L);
+				for (int i = 0; i < 6; i++)
+				{
+					b.WriteVariable(0);
+				}
+				b.WriteVariable(2);
+				b.WriteVariable(dirt);
+				b.WriteVariable(5);
+				b.WriteVariable(grass);
+				b.WriteVariable(2);
+				b.WriteVariable(2); // science mask: research 1 visible
+				b.Write(false);
+				b.Write(true);
+				b.WriteVariable(completed);
+				if (completed > 0)
+				{
+					b.WriteVariable(1);
+				}
+			}
+			Receive(ClientMessageType.ColonyData, b =>
+			{
+				b.WriteVariable(8); // everything: group 1, colony 1 (active)
+				b.WriteVariable(1);
+				b.WriteVariable(1);
+				Group(b, 0);
+				b.WriteVariable(1);
+				b.WriteVariable(1);
+				b.Write("Home");
+				b.WriteVariable(1);
+				b.Write(true);
+				b.WriteVariable(0L);
+				for (int i = 0; i < 3; i++) // beds, NPCs, unemployed
+				{
+					b.WriteVariable(0);
+				}
+				b.Write(0f);
+				b.Write(false);
+				b.WriteVariable(0);
+				b.WriteVariable(1);
+			});
+
+			// The crafting tab: grass is craftable, stone (8 dirt) greyed out, the locked recipe hidden.
+			GameManager.Instance.UIDefault ??= new Material(Shader.Find("UI/Default")); // the game's asset fields
+			GameManager.Instance.UIGrayScale ??= new Material(Shader.Find("UI/Default"));
+			var slot = new GameObject("Slot", typeof(RawImage), typeof(StockpileItem));
+			new GameObject("Amount", typeof(Text)).transform.SetParent(slot.transform);
+			var crafting = SceneObject<InventoryCraftingMenu>(("prototype", slot));
+			crafting.gameObject.SetActive(true);
+			crafting.SetActive(true);
+			StockpileItem[] Shown(string list) => ((RectTransform)typeof(InventoryCraftingMenu).GetField(list, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(crafting))
+				.GetComponentsInChildren<StockpileItem>();
+			string[] Names(string list) => Shown(list).Select(item => ((InventoryCraftingMenu.CraftingObject)item.Payload).GetRecipe().Name).ToArray();
+			Assert.Equal(new[] { "grass" }, Names("activeCraftParent"));
+			Assert.Equal(new[] { "stone" }, Names("inactiveCraftParent"));
+			Assert.False(InventoryStockpileMenu.OnClickCrafting(Crafting.All[new RecipeKey(2)], false, false));
+			Shown("activeCraftParent")[0].OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
+			Assert.Equal((grass, 1), (GameManager.WorldContext.InventoryDraggedItem.Type, GameManager.WorldContext.InventoryDraggedItem.Amount));
+			Assert.Equal(3, GameManager.WorldContext.GetActiveGroup().Stockpile.GetAmount(dirt));
+			GameManager.WorldContext.SetGrabbedItems(default);
+
+			// Completing the research unlocks recipe 3, which the 2 grass in stock make craftable.
+			Receive(ClientMessageType.ColonyData, b =>
+			{
+				b.WriteVariable(1);
+				b.WriteVariable(1);
+				Group(b, 1);
+			});
+			Assert.Contains(new RecipeKey(3), Crafting.Unlocked);
+			crafting.SetActive(true);
+			Assert.Equal(new[] { "grass", "stonefromgrass" }, Names("activeCraftParent"));
+
+			// The merchant buys stone for 10 points and sells dirt for 1.
+			var merchant = SceneObject<PopupMerchantUI>(("RecipeIconPrototype", SceneObject<PopupMerchantUIEntry>().gameObject), ("SelectedRecipeIcon", SceneObject<PopupMerchantUIEntry>()));
+			Assert.True(merchant.TrySetPopupState(true));
+			Assert.Equal("<color=#ffb400>10p</color>", Assert.Single(merchant.BuyContentParent.GetComponentsInChildren<PopupMerchantUIEntry>()).CostText.text);
+			Assert.Equal("<color=#ffb400>1p</color>", Assert.Single(merchant.SellContentParent.GetComponentsInChildren<PopupMerchantUIEntry>()).CostText.text);
+
+			// The crafting limits of the crafter's area: the server answers with its settings, the popup shows its recipe.
+			var limits = SceneObject<PopupCraftingLimit>(("ItemPrototype", SceneObject<PopupCraftingLimitItem>().gameObject),
+				("ToolsUISubMenu", SceneObject<PopupCraftingLimitToolsUI>()), ("HeaderText", SceneObject<LocalizedText>()));
+			PopupCraftingLimit.SetDesiredData(1, 1, 1);
+			Assert.True(limits.TrySetPopupState(true));
+			Assert.True(FramesUntil(() => limits.MenuMain.activeSelf, 10));
+			Assert.Equal("crafter.grass", Assert.Single(limits.ViewContentParent.GetComponentsInChildren<PopupCraftingLimitItem>()).Recipe.Name);
+			Assert.Equal("npcs.crafter", limits.HeaderText.KeyPhrase);
+			foreach (Component ui in new Component[] { crafting, merchant, limits })
+			{
+				UnityEngine.Object.DestroyImmediate(ui.gameObject);
+			}
+		});
+		Assert.Contains("ItemManagement MadeRecipe: recipe 1", File.ReadAllText(LastServerLog()));
+	}
+
+	[Fact]
+	public void TheServerSavesItsWorldWhichLoadsWithItsTerrainAndSortsByDate()
+	{
+		// The new-world menu writes the world's config before the server starts.
+		new WorldConfigFile().Serialize(null, "gamedata/savegames/reloaded", true);
+		float surface = 0;
+		Play(new NewWorldOptions { WorldName = "reloaded", Seed = "4242" }, null, () => surface = ClientWrapper.ReceivedPosition.Value.y);
+		Play(null, new LoadWorldOptions { WorldName = "reloaded" }, () => Assert.Equal(surface, ClientWrapper.ReceivedPosition.Value.y));
+		// A second world, saved a minute after the first.
+		File.SetLastWriteTime("gamedata/savegames/reloaded/world.sqlite3", DateTime.Now.AddMinutes(-1));
+		new WorldConfigFile().Serialize(null, "gamedata/savegames/later", true);
+		Play(new NewWorldOptions { WorldName = "later", Seed = "later" }, null, () => { });
+
+		// The load list, as the main menu holds it, lists the newest save first.
+		var row = SceneObject<LoadingMenuItem>();
+		new GameObject("Name", typeof(TextMeshProUGUI)).transform.SetParent(row.transform);
+		new GameObject("Date", typeof(TextMeshProUGUI)).transform.SetParent(row.transform);
+		var menu = SceneObject<LoadingMenu>(("ItemPrototype", row), ("MenuParent", SceneObject<SingleplayerMenu>()),
+			("WorldDetailsContentParent", new GameObject("Details", typeof(RectTransform), typeof(VerticalLayoutGroup)).transform));
+		var events = new GameObject("EventSystem", typeof(EventSystem));
+		try
+		{
+			// The list as opening it reloads it; the first row's details panel then needs the NetworkUI prefabs, not made yet.
+			typeof(LoadingMenu).GetMethod("ReloadList", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(menu, null);
+		}
+		catch (TargetInvocationException e) when (e.InnerException is NullReferenceException)
+		{
+		}
+		string[] rows = menu.ItemContainer.GetComponentsInChildren<LoadingMenuItem>(true).Select(item => item.Path).ToArray();
+		Assert.True(Array.IndexOf(rows, "gamedata/savegames/later") < Array.IndexOf(rows, "gamedata/savegames/reloaded"));
+		UnityEngine.Object.DestroyImmediate(menu.gameObject);
+		UnityEngine.Object.DestroyImmediate(events);
+	}
+
+	/// <summary>
+	/// Plays a world on the server stand-in from the main menu to the FirstPerson scene and back until the server exits.
+	/// </summary>
+	static void Play(NewWorldOptions newOptions, LoadWorldOptions loadOptions, Action inWorld)
+	{
+		StartGameAtMainMenu();
+		GameManager.QueuedNewOptions = newOptions;
+		GameManager.QueuedLoadOptions = loadOptions;
+		GameManager.QueuedHostOptions = new HostingSettingsData();
+		GameManager.StartNetworking(EConnectionType.Singleplayer);
+		EnterFirstPerson();
+		try
+		{
+			inWorld();
+		}
+		finally
+		{
+			// The water camera's lights buffer, which the lighting fills each frame it draws the player's light (it
+			// draws none yet: the start doesn't set the lighting's asset fields), else leaving the world fails.
+			Camera.main.GetComponent<WaterCamera>().GetLightsBuffer();
+			GameManager.QueueReloadToMainMenu();
+			Assert.True(FramesUntil(() => GameSceneManager.IsMainMenuLoaded));
+			StartGameAtMainMenu();
+			Assert.True(FramesUntil(ServerLockFree, 10), "the server did not exit");
+		}
+	}
+
+	static string LastServerLog() => new DirectoryInfo("gamedata/logs/server").GetFiles("*.txt").OrderBy(f => f.LastWriteTimeUtc).Last().FullName;
+
+	static void Receive(ClientMessageType type, Action<ByteBuilder> write)
+	{
+		using ByteBuilder b = ByteBuilder.Get();
+		b.Write(type);
+		write(b);
+		using ByteReader reader = ByteReader.Get(b.Array, 0, b.Length);
+		ClientWrapper.ProcessMessage(reader);
+	}
+
+	/// <summary>
+	/// A component on a new inactive object, as a scene holds it before Awake: the given inspector fields set, every
+	/// other unset field of an object or engine component type holding a new child object, arrays empty.
+	/// </summary>
+	static T SceneObject<T>(params (string name, object value)[] set) where T : Component
+	{
+		var go = new GameObject(typeof(T).Name);
+		go.SetActive(false);
+		T component = go.AddComponent<T>();
+		foreach (FieldInfo field in typeof(T).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
+		{
+			Type type = field.FieldType;
+			object value = set.FirstOrDefault(s => s.name == field.Name).value;
+			if (value != null)
+			{
+				Transform given = value is GameObject o ? o.transform : ((Component)value).transform;
+				if (given.parent == null)
+				{
+					given.SetParent(go.transform);
+				}
+			}
+			else if (field.GetValue(component) != null || !field.IsPublic && !field.IsDefined(typeof(SerializeField)))
+			{
+				continue;
+			}
+			else if (type.IsArray)
+			{
+				value = Array.CreateInstance(type.GetElementType(), 0);
+			}
+			else if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type) && !type.IsAbstract && type.Assembly != typeof(GameManager).Assembly)
+			{
+				var child = new GameObject(field.Name);
+				child.transform.SetParent(go.transform);
+				value = type == typeof(GameObject) ? child : child.AddComponent(type);
+			}
+			field.SetValue(component, value);
+		}
+		return component;
+	}
+}
