@@ -163,7 +163,8 @@ namespace ServerStandIn
 
 		/// <summary>
 		/// What the client reads before its file table completes: settings, terrain materials, item types, NPC types,
-		/// recipes, audio and the (empty) file table. The materials come before the types: registering a type looks up its materials.
+		/// recipes, audio and the (empty) file table. The materials come before the types: registering a type looks up
+		/// its materials.
 		/// </summary>
 		static void SendLoadingData()
 		{
@@ -242,7 +243,7 @@ namespace ServerStandIn
 			}
 			int group = reader.ReadVariableInt();
 			ushort npcType = reader.ReadVariableUShort();
-			byte job = reader.ReadU8();
+			byte job = reader.ReadU8(); // the job's position follows (0) or its area's index (1)
 			Vector3Int position = job == 0 ? reader.ReadVector3Int() : default;
 			int area = job == 0 ? 0 : reader.ReadVariableInt();
 			Send(ClientMessageType.CraftingLimitGroupID, b =>
