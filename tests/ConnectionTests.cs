@@ -56,7 +56,7 @@ public class ConnectionTests
 	/// OnMainMenuLoaded, which allocates the world and chunk queues, bakes the NPC mesh, reads the locale
 	/// and releases an old connection, logging no exception.
 	/// </summary>
-	static void StartGameAtMainMenu()
+	internal static void StartGameAtMainMenu()
 	{
 		if (GameManager.Instance == null)
 		{
@@ -68,7 +68,7 @@ public class ConnectionTests
 		AssertNoException();
 	}
 
-	static bool FramesUntil(Func<bool> done, double seconds = 60)
+	internal static bool FramesUntil(Func<bool> done, double seconds = 60)
 	{
 		for (var clock = Stopwatch.StartNew(); !done(); EngineLoop.Frame())
 		{
@@ -80,7 +80,7 @@ public class ConnectionTests
 		return true;
 	}
 
-	static bool ServerLockFree()
+	internal static bool ServerLockFree()
 	{
 		try
 		{
@@ -108,7 +108,7 @@ public class ConnectionTests
 	/// <summary>
 	/// Waits for the FirstPerson scene and creates its sky and main camera as the scene holds them.
 	/// </summary>
-	static GameObject EnterWorld()
+	internal static GameObject EnterWorld()
 	{
 		Assert.True(FramesUntil(() => GameSceneManager.IsFirstPersonSceneLoaded), $"stuck in {ConnectionScreenManager.connectionState}");
 		new GameObject("Sky", typeof(TOD_Sky)).AddComponent<Assets.Scripts.SkySettingsManager>();
@@ -121,7 +121,7 @@ public class ConnectionTests
 	/// The FirstPerson scene's player: the body with its collider and controller, and on it the main camera with the
 	/// mouse look, the controller that moves the body and the post-processing volume, fields set before Awake.
 	/// </summary>
-	static GameObject CreatePlayer(GameObject camera)
+	internal static GameObject CreatePlayer(GameObject camera)
 	{
 		var player = new GameObject("Player");
 		player.SetActive(false);
@@ -140,7 +140,7 @@ public class ConnectionTests
 	/// <summary>
 	/// Back to the main menu; nothing may log an exception or an error on the way, and the server exits.
 	/// </summary>
-	static void ReloadToMainMenuCleanly()
+	internal static void ReloadToMainMenuCleanly()
 	{
 		var logged = new List<string>();
 		UnityEngine.Application.LogCallback onLog = (text, stack, type) =>
@@ -398,7 +398,7 @@ public class ConnectionTests
 	/// deleting the selected one removes its folder and its row.
 	/// </summary>
 	[Fact]
-	public void LoadListShowsTheWorldsMadeInTheNewWorldPanelAndDeletesOne()
+	public void LoadListShowsTheWorldsMadeInTheNewWorldPanelByDateAndDeletesOne()
 	{
 		StartGameAtMainMenu();
 		string[] names = { "panelworld1", "panelworld2" };
@@ -413,10 +413,12 @@ public class ConnectionTests
 				EnterWorld();
 				ReloadToMainMenuCleanly();
 			}
+			// The first saved a minute before the second: the list shows the newest first.
+			File.SetLastWriteTime("gamedata/savegames/panelworld1/world.sqlite3", DateTime.Now.AddMinutes(-1));
 			LoadingMenu list = MainMenuScene().loadWorldMenu;
 			list.MenuParent.SetSubMenuIndex(1);
 			string[] Listed() => list.ItemContainer.GetComponentsInChildren<LoadingMenuItem>().Select(item => Path.GetFileName(item.Path)).ToArray();
-			Assert.Equal(names, Listed().Intersect(names).OrderBy(n => n));
+			Assert.Equal(names.Reverse(), Listed().Intersect(names));
 			string deleted = list.SelectedWorldPath;
 			list.DeleteWorld();
 			list.ConfirmDeleteWorld();
@@ -525,7 +527,7 @@ public class ConnectionTests
 
 	static void Set(object target, string field, object value) => target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
 
-	static void Process(Action<ByteBuilder> write)
+	internal static void Process(Action<ByteBuilder> write)
 	{
 		using ByteBuilder b = ByteBuilder.Get();
 		write(b);
