@@ -1,11 +1,11 @@
 namespace Welremex.Tools
 {
-    /// <summary>
-    /// The client's own tools in ToolJobs.AreaDescriptions.
-    /// </summary>
-    public enum EAreaType
-    {
-        NoArea,
-        ConstructionArea
-    }
+	/// <summary>
+	/// The client's own tools in ToolJobs.AreaDescriptions.
+	/// </summary>
+	public enum EAreaType
+	{
+		NoArea,
+		ConstructionArea
+	}
 }
