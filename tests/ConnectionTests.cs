@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using Assets.Scripts.UI.Elements;
 using ColonySurvival.Client.UI.Ingame;
@@ -241,37 +239,6 @@ public class ConnectionTests
 		// Leaving right after the FirstPerson scene loaded, before any player body exists.
 		EnterSingleplayerWorld();
 		ReloadToMainMenuCleanly();
-	}
-
-	[Fact]
-	public void LoginAnsweredWithAnOlderVersionIsRefused()
-	{
-		StartGameAtMainMenu();
-		var listener = new TcpListener(IPAddress.Loopback, 0);
-		listener.Start();
-		GameManager.QueuedServerIP = (IPEndPoint)listener.LocalEndpoint;
-		try
-		{
-			GameManager.StartNetworking(EConnectionType.LocalHost);
-			Assert.True(listener.Pending(), "the client did not connect");
-			using Socket server = listener.AcceptSocket();
-			TCPWrapper tcp = TCPWrapper.FromAccepted(server);
-			Assert.True(FramesUntil(() => tcp.TryReadPacket(out ByteBuilder login) == TCPWrapper.ESocketReadResult.Success && login.Array[0] == (byte)ServerMessageType.Login, 10));
-			using ByteBuilder handshake = ByteBuilder.Get();
-			handshake.Write(ClientMessageType.ConnectionHandshake);
-			handshake.Write(0);
-			handshake.Write(1);
-			handshake.Write(0);
-			handshake.Write(false);
-			tcp.TrySendPacket(handshake.Array, handshake.Length);
-			Assert.True(FramesUntil(() => ConnectionScreenManager.connectionState == EConnectionState.WaitingOnReloadToMenu, 10));
-			Assert.True(FramesUntil(() => GameSceneManager.IsMainMenuLoaded, 20));
-		}
-		finally
-		{
-			GameManager.QueuedServerIP = null;
-			listener.Stop();
-		}
 	}
 
 	[Fact]

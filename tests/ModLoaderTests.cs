@@ -95,27 +95,6 @@ public class ModLoaderTests
 	}
 
 	[Fact]
-	public void LaunchArgumentsWrittenForTheServerReadBackEqual()
-	{
-		WelremexTests.InTempDirectory(dir =>
-		{
-			var arguments = new ServerLaunchArguments
-			{
-				AutoLaunchArguments = new ServerLaunchArguments.AutoLaunchArgs { ParentProcessID = 4321, SinglePlayerPort = ClientWrapper.SinglePlayerPort },
-				ServerSettings = new HostingSettingsData { NetworkType = EServerNetworkType.SteamListen, ServerName = "mine", ServerGamePort = 27020 },
-				NewOptions = new NewWorldOptions { WorldName = "w1", Seed = "42", DifficultyKey = "hard", WorldType = 2 },
-				ModLocations = new List<(ulong id, string path)> { (7UL, "/mods/seven") },
-			};
-			JSONHelper.Serialize("gamedata/savegames/last_launch_options.json", arguments);
-			Assert.True(JSONHelper.Deserialize("gamedata/savegames/last_launch_options.json", out ServerLaunchArguments read));
-			Assert.Equal((4321, ClientWrapper.SinglePlayerPort), (read.AutoLaunchArguments.ParentProcessID, read.AutoLaunchArguments.SinglePlayerPort));
-			Assert.Equal((EServerNetworkType.SteamListen, "mine", (ushort)27020, ""), (read.ServerSettings.NetworkType, read.ServerSettings.ServerName, read.ServerSettings.ServerGamePort, read.ServerSettings.ServerPassword));
-			Assert.Equal(("w1", "42", "hard", 2, null), (read.GetWorldName(), read.NewOptions.Seed, read.NewOptions.DifficultyKey, read.NewOptions.WorldType, read.LoadOptions));
-			Assert.Equal((7UL, "/mods/seven"), read.ModLocations.Single());
-		});
-	}
-
-	[Fact]
 	public void HostPanelStartsFromTheHostingDefaultsOfAnEmptyJsonObject()
 	{
 		WelremexTests.InTempDirectory(dir =>

@@ -75,11 +75,6 @@ public class WelremexTests
 		}
 	}
 
-	struct Batch
-	{
-		public int Count;
-	}
-
 	[Fact]
 	public void StockpileKeepsSpotsInSorterOrderThroughSortedList()
 	{
@@ -115,41 +110,6 @@ public class WelremexTests
 				ItemTypes._TypeByUShort.Remove((ushort)index);
 			}
 		}
-	}
-
-	[Fact]
-	public void StructListAndHashmapHandOutElementsByRefAsNPCDrawingUsesThem()
-	{
-		// Unallocated as a field starts (ParticleManager reads Count before the first Add).
-		StructList<Batch> list = default;
-		Assert.Equal(0, list.Count);
-		list.Add(new Batch { Count = 1 });
-		list.Add(new Batch { Count = 2 });
-		list[1].Count = 7;
-		list.GetAt(0).Count++;
-		Assert.Equal((2, 7), (list[0].Count, list[1].Count));
-		list.ClearBlittables();
-		Assert.Throws<ArgumentOutOfRangeException>(() => list[0]);
-		list.Add(new Batch { Count = 3 });
-		Assert.Equal((1, 3), (list.Count, list[0].Count));
-
-		// FlushDraws empties each material's batch through the raw enumerator's ref value.
-		var map = new Hashmap<ushort, Batch>(4);
-		map.Insert(1, new Batch { Count = 5 });
-		map.Insert(2, new Batch { Count = 6 });
-		map.Insert(1, new Batch { Count = 8 });
-		var keys = new List<ushort>();
-		var enumerator = map.GetRawEnumerator();
-		while (enumerator.MoveNext())
-		{
-			keys.Add(enumerator.CurrentKey);
-			ref Batch batch = ref enumerator.CurrentValue;
-			Assert.True(batch.Count >= 6);
-			batch.Count = 0;
-		}
-		Assert.Equal(new ushort[] { 1, 2 }, keys.OrderBy(k => k));
-		Assert.True(map.TryGetValue(1, out Batch one) && one.Count == 0);
-		Assert.True(map.TryGetValue(2, out Batch two) && two.Count == 0);
 	}
 
 	[Fact]

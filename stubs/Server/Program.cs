@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using Newtonsoft.Json;
 using Shared;
@@ -64,7 +65,7 @@ namespace ServerStandIn
 			Socket socket = listener.AcceptSocket();
 			listener.Stop();
 			socket.NoDelay = true;
-			client = TCPWrapper.FromAccepted(socket);
+			client = FromAccepted(socket);
 			Log($"Client connected from {socket.RemoteEndPoint}");
 
 			double nextSecond = 0;
@@ -348,6 +349,16 @@ namespace ServerStandIn
 			}
 			Log($"Parent process {id} is gone");
 			return false;
+		}
+
+		/// <summary>
+		/// Wraps the connection the listener accepted in the client's own framing.
+		/// </summary>
+		static TCPWrapper FromAccepted(Socket accepted)
+		{
+			var tcp = new TCPWrapper();
+			typeof(TCPWrapper).GetField("socket", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(tcp, accepted);
+			return tcp;
 		}
 
 		static void Log(string text) => log.WriteLine($"[{DateTime.Now:HH:mm:ss}] {text}");
