@@ -190,28 +190,7 @@ public class ConnectionTests
 			Assert.True(FramesUntil(() => Vector3.Distance(player.transform.position, start) > 0.5f, 10), "the body did not move");
 			move.Raise(InputActionPhase.Canceled, Vector2.zero);
 
-			// An NPC type, then a stream placing one NPC of it, through the client's dispatch.
-			Process(types =>
-			{
-				types.Write(ClientMessageType.NPCTypes);
-				using ByteBuilder settings = ByteBuilder.Get();
-				// No albedo, normal or special texture, and no mesh of its own: the baked base NPC mesh.
-				for (int i = 0; i < 3; i++)
-				{
-					settings.WriteVariable(-1);
-				}
-				// One normal type, 1.
-				settings.Write(1);
-				settings.Write((ushort)1);
-				settings.Write("colonist");
-				settings.Write((byte)0);
-				settings.Write(1f);
-				settings.Write(new Color32(255, 0, 0, 255));
-				settings.Write(new Color32(0, 0, 255, 255));
-				settings.WriteVariable(-1);
-				settings.Write(0f);
-				types.WriteCompressed(settings);
-			});
+			// A stream placing one NPC of a type the server sent at loading, through the client's dispatch.
 			Process(stream =>
 			{
 				stream.Write(ClientMessageType.NPCStream);
