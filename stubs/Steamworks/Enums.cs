@@ -7,11 +7,9 @@ namespace Steamworks
 	{
 		k_EResultNone = 0,
 		k_EResultOK = 1,
-		k_EResultFail = 2,
 		k_EResultNoConnection = 3,
 		k_EResultInvalidParam = 8,
 		k_EResultInvalidState = 11,
-		k_EResultNotLoggedOn = 21,
 		k_EResultLimitExceeded = 25,
 		k_EResultIgnored = 41
 	}
@@ -21,7 +19,6 @@ namespace Steamworks
 	{
 		k_EItemStateNone = 0,
 		k_EItemStateSubscribed = 1,
-		k_EItemStateLegacyItem = 2,
 		k_EItemStateInstalled = 4,
 		k_EItemStateNeedsUpdate = 8,
 		k_EItemStateDownloading = 16,
@@ -73,30 +70,22 @@ namespace Steamworks
 
 	public enum EGamepadTextInputLineMode
 	{
-		k_EGamepadTextInputLineModeSingleLine,
-		k_EGamepadTextInputLineModeMultipleLines
+		k_EGamepadTextInputLineModeSingleLine
 	}
 
 	public enum EMatchMakingServerResponse
 	{
-		eServerResponded,
-		eServerFailedToRespond,
-		eNoServersListedOnMasterServer
+		eServerResponded
 	}
 
 	public enum EP2PSessionError
 	{
-		k_EP2PSessionErrorNone,
-		k_EP2PSessionErrorNoRightsToApp = 2,
-		k_EP2PSessionErrorTimeout = 4
+		k_EP2PSessionErrorNone
 	}
 
 	public enum ESteamNetworkingAvailability
 	{
-		k_ESteamNetworkingAvailability_CannotTry = -102,
-		k_ESteamNetworkingAvailability_Failed = -101,
-		k_ESteamNetworkingAvailability_Unknown = 0,
-		k_ESteamNetworkingAvailability_Current = 100
+		k_ESteamNetworkingAvailability_Unknown = 0
 	}
 
 	public enum ESteamNetworkingConnectionState
@@ -121,14 +110,6 @@ namespace Steamworks
 
 	public enum ESteamNetworkingSocketsDebugOutputType
 	{
-		k_ESteamNetworkingSocketsDebugOutputType_None,
-		k_ESteamNetworkingSocketsDebugOutputType_Bug,
-		k_ESteamNetworkingSocketsDebugOutputType_Error,
-		k_ESteamNetworkingSocketsDebugOutputType_Important,
-		k_ESteamNetworkingSocketsDebugOutputType_Warning,
-		k_ESteamNetworkingSocketsDebugOutputType_Msg,
-		k_ESteamNetworkingSocketsDebugOutputType_Verbose,
-		k_ESteamNetworkingSocketsDebugOutputType_Debug,
-		k_ESteamNetworkingSocketsDebugOutputType_Everything
+		k_ESteamNetworkingSocketsDebugOutputType_None
 	}
 }

@@ -7,15 +7,12 @@ namespace Steamworks
 	{
 		public static readonly CSteamID Nil = new CSteamID();
 		public ulong m_SteamID;
-		public CSteamID(ulong ulSteamID) => m_SteamID = ulSteamID;
 		/// <summary>The low 32 bits of the id.</summary>
 		public AccountID_t GetAccountID() => new AccountID_t((uint)(m_SteamID & 0xFFFFFFFFul));
 		public override string ToString() => m_SteamID.ToString();
 		public override bool Equals(object other) => other is CSteamID id && Equals(id);
 		public bool Equals(CSteamID other) => m_SteamID == other.m_SteamID;
 		public override int GetHashCode() => m_SteamID.GetHashCode();
-		public static bool operator ==(CSteamID x, CSteamID y) => x.m_SteamID == y.m_SteamID;
-		public static bool operator !=(CSteamID x, CSteamID y) => x.m_SteamID != y.m_SteamID;
 	}
 
 	public struct AccountID_t
@@ -27,7 +24,6 @@ namespace Steamworks
 
 	public struct AppId_t
 	{
-		public static readonly AppId_t Invalid = new AppId_t(0);
 		public uint m_AppId;
 		public AppId_t(uint value) => m_AppId = value;
 		public override string ToString() => m_AppId.ToString();
@@ -35,7 +31,6 @@ namespace Steamworks
 
 	public struct PublishedFileId_t
 	{
-		public static readonly PublishedFileId_t Invalid = new PublishedFileId_t(ulong.MaxValue);
 		public ulong m_PublishedFileId;
 		public PublishedFileId_t(ulong value) => m_PublishedFileId = value;
 		public override string ToString() => m_PublishedFileId.ToString();
@@ -115,7 +110,6 @@ namespace Steamworks
 	public struct SteamNetworkingMicroseconds
 	{
 		public long m_SteamNetworkingMicroseconds;
-		public SteamNetworkingMicroseconds(long value) => m_SteamNetworkingMicroseconds = value;
 		public override string ToString() => m_SteamNetworkingMicroseconds.ToString();
 	}
 

@@ -9,15 +9,7 @@ namespace Steamworks
 	public struct servernetadr_t
 	{
 		private ushort m_usConnectionPort;
-		private ushort m_usQueryPort;
 		private uint m_unIP;
-
-		public void Init(uint ip, ushort usQueryPort, ushort usConnectionPort)
-		{
-			m_unIP = ip;
-			m_usQueryPort = usQueryPort;
-			m_usConnectionPort = usConnectionPort;
-		}
 
 		/// <summary>The IPv4 address in host order.</summary>
 		public uint GetIP() => m_unIP;
@@ -38,9 +30,7 @@ namespace Steamworks
 		private string m_szGameTags = "";
 
 		public string GetServerName() => m_szServerName;
-		public void SetServerName(string name) => m_szServerName = name ?? "";
 		public string GetGameTags() => m_szGameTags;
-		public void SetGameTags(string tags) => m_szGameTags = tags ?? "";
 	}
 
 	public struct MatchMakingKeyValuePair_t
@@ -58,7 +48,6 @@ namespace Steamworks
 
 	public struct SteamNetConnectionRealTimeStatus_t
 	{
-		public ESteamNetworkingConnectionState m_eState;
 		public int m_nPing;
 		public float m_flConnectionQualityLocal;
 		public float m_flConnectionQualityRemote;
@@ -83,7 +72,6 @@ namespace Steamworks
 	{
 		public void* m_pData;
 		public int m_cbSize;
-		public HSteamNetConnection m_conn;
 	}
 
 	public struct SteamNetworkingMessage_t
