@@ -80,12 +80,6 @@ namespace UnityEngine.Rendering.PostProcessing
 			}
 			return null;
 		}
-
-		public bool TryGetSettings<T>(out T outSetting) where T : PostProcessEffectSettings
-		{
-			outSetting = GetSetting<T>();
-			return outSetting != null;
-		}
 	}
 
 	public sealed class PostProcessVolume : MonoBehaviour

@@ -12,10 +12,6 @@ namespace TMPro
 		[Serializable]
 		public class OptionData
 		{
-			public OptionData()
-			{
-			}
-
 			public OptionData(string text) => this.text = text;
 
 			public string text { get; set; }

@@ -9,8 +9,7 @@ namespace TMPro
 	public enum AtlasPopulationMode
 	{
 		Static,
-		Dynamic,
-		DynamicOS
+		Dynamic
 	}
 
 	public abstract class TMP_Asset : ScriptableObject

@@ -11,21 +11,13 @@ namespace TMPro
 		public enum ContentType
 		{
 			Standard,
-			Autocorrected,
-			IntegerNumber,
-			DecimalNumber,
 			Alphanumeric,
-			Name,
-			EmailAddress,
-			Password,
-			Pin,
-			Custom
+			Password
 		}
 
 		public enum LineType
 		{
 			SingleLine,
-			MultiLineSubmit,
 			MultiLineNewline
 		}
 

@@ -179,8 +179,7 @@ public class TOD_ReflectionParameters
 
 public enum TOD_ReflectionType
 {
-	None,
-	Cubemap
+	None
 }
 
 /// <summary>A colour ramp sampled at evenly spaced points from t = 0 to t = 1.</summary>

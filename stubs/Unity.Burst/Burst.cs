@@ -8,16 +8,12 @@ namespace Unity.Burst
     {
         Default,
         Performance,
-        Size,
-        FastCompilation,
-        Balanced,
     }
 
     public enum FloatMode
     {
         Default,
         Strict,
-        Deterministic,
         Fast,
     }
 

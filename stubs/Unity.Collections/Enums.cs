@@ -20,6 +20,5 @@ namespace Unity.Collections
     {
         Disabled = 1,
         Enabled = 2,
-        EnabledWithStackTrace = 3,
     }
 }

@@ -30,8 +30,6 @@ namespace Unity.Jobs
         /// <summary>The task behind this handle, or null when it has finished (or never existed).</summary>
         Task Task => id != 0 && running.TryGetValue(id, out var task) ? task : null;
 
-        public bool IsCompleted => Task?.IsCompleted ?? true;
-
         public void Complete() => Task?.Wait();
 
         public static void CompleteAll(NativeArray<JobHandle> jobs)

@@ -14,7 +14,6 @@ namespace Unity.Mathematics
 
         public static bool3 operator &(bool3 a, bool3 b) => new bool3(a.x & b.x, a.y & b.y, a.z & b.z);
         public static bool3 operator |(bool3 a, bool3 b) => new bool3(a.x | b.x, a.y | b.y, a.z | b.z);
-        public static bool3 operator !(bool3 a) => new bool3(!a.x, !a.y, !a.z);
 
         public override string ToString() => $"bool3({x}, {y}, {z})";
     }

@@ -29,7 +29,6 @@ namespace Unity.Mathematics
         {
         }
 
-        public float2 xy => new float2(x, y);
         public float2 xz => new float2(x, z);
 
         public float this[int index]
@@ -47,33 +46,22 @@ namespace Unity.Mathematics
             }
         }
 
-        public static implicit operator float3(float v) => new float3(v);
         public static implicit operator float3(int3 v) => new float3(v);
         public static implicit operator float3(Vector3 v) => new float3(v.x, v.y, v.z);
         public static implicit operator Vector3(float3 v) => new Vector3(v.x, v.y, v.z);
 
         public static float3 operator +(float3 a, float3 b) => new float3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static float3 operator +(float3 a, float b) => new float3(a.x + b, a.y + b, a.z + b);
-        public static float3 operator +(float a, float3 b) => b + a;
         public static float3 operator -(float3 a, float3 b) => new float3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static float3 operator -(float3 a, float b) => new float3(a.x - b, a.y - b, a.z - b);
-        public static float3 operator -(float a, float3 b) => new float3(a - b.x, a - b.y, a - b.z);
-        public static float3 operator -(float3 a) => new float3(-a.x, -a.y, -a.z);
         public static float3 operator *(float3 a, float3 b) => new float3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static float3 operator *(float3 a, float b) => new float3(a.x * b, a.y * b, a.z * b);
-        public static float3 operator *(float a, float3 b) => b * a;
-        public static float3 operator /(float3 a, float3 b) => new float3(a.x / b.x, a.y / b.y, a.z / b.z);
-        public static float3 operator /(float3 a, float b) => new float3(a.x / b, a.y / b, a.z / b);
         public static float3 operator /(float a, float3 b) => new float3(a / b.x, a / b.y, a / b.z);
 
         public static bool3 operator ==(float3 a, float3 b) => new bool3(a.x == b.x, a.y == b.y, a.z == b.z);
         public static bool3 operator !=(float3 a, float3 b) => new bool3(a.x != b.x, a.y != b.y, a.z != b.z);
-        public static bool3 operator <(float3 a, float3 b) => new bool3(a.x < b.x, a.y < b.y, a.z < b.z);
         public static bool3 operator <=(float3 a, float3 b) => new bool3(a.x <= b.x, a.y <= b.y, a.z <= b.z);
-        public static bool3 operator >(float3 a, float3 b) => new bool3(a.x > b.x, a.y > b.y, a.z > b.z);
         public static bool3 operator >=(float3 a, float3 b) => new bool3(a.x >= b.x, a.y >= b.y, a.z >= b.z);
-        public static bool3 operator <(float3 a, float b) => a < new float3(b);
-        public static bool3 operator >(float3 a, float b) => a > new float3(b);
         public static bool3 operator <=(float3 a, float b) => a <= new float3(b);
         public static bool3 operator >=(float3 a, float b) => a >= new float3(b);
 

@@ -44,34 +44,20 @@ namespace Unity.Mathematics
 
         public static implicit operator int3(int v) => new int3(v);
         public static explicit operator int3(float3 v) => new int3(v);
-        public static explicit operator int3(uint3 v) => new int3((int)v.x, (int)v.y, (int)v.z);
 
         public static int3 operator +(int3 a, int3 b) => new int3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static int3 operator +(int3 a, int b) => new int3(a.x + b, a.y + b, a.z + b);
-        public static int3 operator +(int a, int3 b) => b + a;
         public static int3 operator -(int3 a, int3 b) => new int3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static int3 operator -(int3 a, int b) => new int3(a.x - b, a.y - b, a.z - b);
-        public static int3 operator -(int a, int3 b) => new int3(a - b.x, a - b.y, a - b.z);
-        public static int3 operator -(int3 a) => new int3(-a.x, -a.y, -a.z);
-        public static int3 operator *(int3 a, int3 b) => new int3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static int3 operator *(int3 a, int b) => new int3(a.x * b, a.y * b, a.z * b);
-        public static int3 operator *(int a, int3 b) => b * a;
         public static int3 operator /(int3 a, int3 b) => new int3(a.x / b.x, a.y / b.y, a.z / b.z);
         public static int3 operator /(int3 a, int b) => new int3(a.x / b, a.y / b, a.z / b);
-        public static int3 operator %(int3 a, int3 b) => new int3(a.x % b.x, a.y % b.y, a.z % b.z);
-        public static int3 operator %(int3 a, int b) => new int3(a.x % b, a.y % b, a.z % b);
         public static int3 operator &(int3 a, int3 b) => new int3(a.x & b.x, a.y & b.y, a.z & b.z);
         public static int3 operator &(int3 a, int b) => new int3(a.x & b, a.y & b, a.z & b);
         public static int3 operator &(int a, int3 b) => b & a;
-        public static int3 operator |(int3 a, int3 b) => new int3(a.x | b.x, a.y | b.y, a.z | b.z);
-        public static int3 operator |(int3 a, int b) => new int3(a.x | b, a.y | b, a.z | b);
-        public static int3 operator ^(int3 a, int3 b) => new int3(a.x ^ b.x, a.y ^ b.y, a.z ^ b.z);
-        public static int3 operator ~(int3 a) => new int3(~a.x, ~a.y, ~a.z);
         /// <summary>Mixed with a float, the int3 widens to float3, as the game's code expects.</summary>
         public static float3 operator -(int3 a, float b) => (float3)a - b;
-        public static float3 operator *(int3 a, float b) => (float3)a * b;
         public static int3 operator >>(int3 a, int n) => new int3(a.x >> n, a.y >> n, a.z >> n);
-        public static int3 operator <<(int3 a, int n) => new int3(a.x << n, a.y << n, a.z << n);
 
         public static bool3 operator ==(int3 a, int3 b) => new bool3(a.x == b.x, a.y == b.y, a.z == b.z);
         public static bool3 operator !=(int3 a, int3 b) => new bool3(a.x != b.x, a.y != b.y, a.z != b.z);
@@ -133,7 +119,6 @@ namespace Unity.Mathematics
             this.z = z;
         }
 
-        public static explicit operator uint3(int3 v) => new uint3((uint)v.x, (uint)v.y, (uint)v.z);
 
         public static uint3 operator &(uint3 a, uint3 b) => new uint3(a.x & b.x, a.y & b.y, a.z & b.z);
         public static uint3 operator |(uint3 a, uint3 b) => new uint3(a.x | b.x, a.y | b.y, a.z | b.z);

@@ -8,8 +8,6 @@ namespace Unity.Mathematics
     public static class math
     {
         public static int3 int3(int x, int y, int z) => new int3(x, y, z);
-        public static int3 int3(int v) => new int3(v);
-        public static int3 int3(int3 v) => v;
         public static int3 int3(float3 v) => new int3(v);
         public static int4 int4(int3 xyz, int w) => new int4(xyz, w);
         public static uint3 uint3(uint x, uint y, uint z) => new uint3(x, y, z);
@@ -19,7 +17,6 @@ namespace Unity.Mathematics
         public static float3 float3(int3 v) => new float3(v);
 
         public static bool all(bool3 v) => v.x & v.y & v.z;
-        public static bool all(bool4 v) => v.x & v.y & v.z & v.w;
         public static bool any(bool3 v) => v.x | v.y | v.z;
         public static bool any(bool4 v) => v.x | v.y | v.z | v.w;
         public static int3 select(int3 falseValue, int3 trueValue, bool3 test)
@@ -27,7 +24,6 @@ namespace Unity.Mathematics
         public static uint3 select(uint3 falseValue, uint3 trueValue, bool3 test)
             => new uint3(test.x ? trueValue.x : falseValue.x, test.y ? trueValue.y : falseValue.y, test.z ? trueValue.z : falseValue.z);
 
-        public static int abs(int v) => Math.Abs(v);
         public static float abs(float v) => MathF.Abs(v);
         public static int3 abs(int3 v) => new int3(Math.Abs(v.x), Math.Abs(v.y), Math.Abs(v.z));
         public static float3 abs(float3 v) => new float3(MathF.Abs(v.x), MathF.Abs(v.y), MathF.Abs(v.z));

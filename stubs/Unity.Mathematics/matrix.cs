@@ -14,13 +14,7 @@ namespace Unity.Mathematics
             value = new float4(x, y, z, w);
         }
 
-        public quaternion(float4 value)
-        {
-            this.value = value;
-        }
-
         public static implicit operator quaternion(Quaternion q) => new quaternion(q.x, q.y, q.z, q.w);
-        public static implicit operator Quaternion(quaternion q) => new Quaternion(q.value.x, q.value.y, q.value.z, q.value.w);
     }
 
     public struct float4x4
@@ -48,6 +42,5 @@ namespace Unity.Mathematics
         }
 
         public static implicit operator Matrix4x4(float4x4 m) => new Matrix4x4(m.c0, m.c1, m.c2, m.c3);
-        public static implicit operator float4x4(Matrix4x4 m) => new float4x4(m.GetColumn(0), m.GetColumn(1), m.GetColumn(2), m.GetColumn(3));
     }
 }

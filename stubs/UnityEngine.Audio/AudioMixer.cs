@@ -12,8 +12,6 @@ namespace UnityEngine.Audio
             parameters[name] = value;
             return true;
         }
-
-        public bool GetFloat(string name, out float value) => parameters.TryGetValue(name, out value);
     }
 
     public class AudioMixerGroup : Object

@@ -6,8 +6,7 @@ namespace UnityEngine.EventSystems
 		Left,
 		Up,
 		Right,
-		Down,
-		None
+		Down
 	}
 
 	public abstract class AbstractEventData
@@ -15,8 +14,6 @@ namespace UnityEngine.EventSystems
 		protected bool m_Used;
 
 		public virtual bool used => m_Used;
-
-		public virtual void Reset() => m_Used = false;
 
 		public virtual void Use() => m_Used = true;
 	}
@@ -42,8 +39,7 @@ namespace UnityEngine.EventSystems
 		public enum InputButton
 		{
 			Left,
-			Right,
-			Middle
+			Right
 		}
 
 		public PointerEventData(EventSystem eventSystem) : base(eventSystem)
@@ -61,7 +57,6 @@ namespace UnityEngine.EventSystems
 		{
 		}
 
-		public Vector2 moveVector { get; set; }
 		public MoveDirection moveDir { get; set; }
 	}
 

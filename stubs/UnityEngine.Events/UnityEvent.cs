@@ -6,8 +6,6 @@ namespace UnityEngine.Events
 {
 	public delegate void UnityAction();
 	public delegate void UnityAction<T0>(T0 arg0);
-	public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-	public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
 
 	[Serializable]
 	public abstract class UnityEventBase
@@ -21,14 +19,12 @@ namespace UnityEngine.Events
 		protected Delegate[] Listeners => listeners.ToArray();
 
 		public void RemoveAllListeners() => listeners.Clear();
-		public int GetPersistentEventCount() => 0;
 	}
 
 	[Serializable]
 	public class UnityEvent : UnityEventBase
 	{
 		public void AddListener(UnityAction call) => Add(call);
-		public void RemoveListener(UnityAction call) => Remove(call);
 
 		public void Invoke()
 		{
@@ -50,36 +46,6 @@ namespace UnityEngine.Events
 			foreach (Delegate d in Listeners)
 			{
 				((UnityAction<T0>)d)(arg0);
-			}
-		}
-	}
-
-	[Serializable]
-	public class UnityEvent<T0, T1> : UnityEventBase
-	{
-		public void AddListener(UnityAction<T0, T1> call) => Add(call);
-		public void RemoveListener(UnityAction<T0, T1> call) => Remove(call);
-
-		public void Invoke(T0 arg0, T1 arg1)
-		{
-			foreach (Delegate d in Listeners)
-			{
-				((UnityAction<T0, T1>)d)(arg0, arg1);
-			}
-		}
-	}
-
-	[Serializable]
-	public class UnityEvent<T0, T1, T2> : UnityEventBase
-	{
-		public void AddListener(UnityAction<T0, T1, T2> call) => Add(call);
-		public void RemoveListener(UnityAction<T0, T1, T2> call) => Remove(call);
-
-		public void Invoke(T0 arg0, T1 arg1, T2 arg2)
-		{
-			foreach (Delegate d in Listeners)
-			{
-				((UnityAction<T0, T1, T2>)d)(arg0, arg1, arg2);
 			}
 		}
 	}

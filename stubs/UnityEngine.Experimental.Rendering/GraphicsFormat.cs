@@ -12,5 +12,5 @@ namespace UnityEngine.Experimental.Rendering
     }
 
     [Flags]
-    public enum FormatUsage { Sample = 0, Linear = 1, Sparse = 2, Render = 4, Blend = 8 }
+    public enum FormatUsage { Sample = 0, Blend = 8 }
 }

@@ -78,9 +78,6 @@ namespace UnityEngine.InputSystem
 			phase = InputActionPhase.Disabled;
 		}
 
-		/// <summary>The value last raised while the action is in progress, otherwise default.</summary>
-		public TValue ReadValue<TValue>() where TValue : struct => (phase == InputActionPhase.Started || phase == InputActionPhase.Performed) && value is TValue v ? v : default;
-
 		/// <summary>
 		/// Drives the action as a device would: sets phase and value, then calls the phase's
 		/// listeners; Canceled returns the action to Waiting. A null value for Started or Performed
@@ -127,7 +124,6 @@ namespace UnityEngine.InputSystem
 
 		public string name { get; }
 		public InputActionAsset asset { get; internal set; }
-		public IReadOnlyList<InputAction> actions => list;
 		public bool enabled => list.Exists(a => a.enabled);
 
 		/// <summary>By name, ignoring case.</summary>
@@ -148,9 +144,6 @@ namespace UnityEngine.InputSystem
 	public class InputActionAsset : ScriptableObject
 	{
 		internal readonly List<InputActionMap> maps = new List<InputActionMap>();
-
-		public IReadOnlyList<InputActionMap> actionMaps => maps;
-		public bool enabled => maps.Exists(m => m.enabled);
 
 		/// <summary>By name, ignoring case.</summary>
 		public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false)

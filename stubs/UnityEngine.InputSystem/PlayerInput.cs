@@ -19,17 +19,6 @@ namespace UnityEngine.InputSystem
 		public string currentControlScheme { get; private set; }
 
 		public event Action<PlayerInput> onControlsChanged;
-
-		/// <summary>Takes the scheme (no device is present to pair) and raises onControlsChanged when it changes.</summary>
-		public bool SwitchCurrentControlScheme(string controlSchemeName, params InputDevice[] devices)
-		{
-			if (currentControlScheme != controlSchemeName)
-			{
-				currentControlScheme = controlSchemeName;
-				onControlsChanged?.Invoke(this);
-			}
-			return true;
-		}
 	}
 }
 

@@ -10,9 +10,7 @@ namespace UnityEngine.Networking
 		{
 			InProgress,
 			Success,
-			ConnectionError,
-			ProtocolError,
-			DataProcessingError
+			ConnectionError
 		}
 
 		public const string kHttpVerbGET = "GET";
@@ -24,17 +22,11 @@ namespace UnityEngine.Networking
 			this.downloadHandler = downloadHandler;
 		}
 
-		public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, object uploadHandler) : this(new Uri(url), method, downloadHandler, uploadHandler)
-		{
-		}
-
 		public Uri uri { get; }
-		public string url => uri.OriginalString;
 		public string method { get; }
 		public DownloadHandler downloadHandler { get; }
 		public Result result { get; private set; }
 		public string error { get; private set; }
-		public bool isDone => result != Result.InProgress;
 		public long responseCode { get; private set; }
 
 		public UnityWebRequestAsyncOperation SendWebRequest()
@@ -91,8 +83,6 @@ namespace UnityEngine.Networking
 	public class DownloadHandler : IDisposable
 	{
 		public byte[] data { get; private set; }
-		public string text => data == null ? null : System.Text.Encoding.UTF8.GetString(data);
-		public bool isDone => data != null;
 		public string error { get; internal set; }
 
 		internal virtual void Receive(byte[] bytes, string name) => data = bytes;
@@ -105,10 +95,6 @@ namespace UnityEngine.Networking
 	public sealed class DownloadHandlerAudioClip : DownloadHandler
 	{
 		public DownloadHandlerAudioClip(Uri uri, AudioType audioType)
-		{
-		}
-
-		public DownloadHandlerAudioClip(string url, AudioType audioType)
 		{
 		}
 

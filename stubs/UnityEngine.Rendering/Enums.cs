@@ -3,11 +3,11 @@ using System;
 
 namespace UnityEngine.Rendering
 {
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum AmbientMode { Skybox = 0 }
 
     public enum BuiltinRenderTextureType { None = 0, CurrentActive = 1, CameraTarget = 2 }
 
-    public enum BuiltinShaderMode { Disabled = 0, UseBuiltin = 1, UseCustom = 2 }
+    public enum BuiltinShaderMode { Disabled = 0, UseBuiltin = 1 }
 
     public enum BuiltinShaderType { DeferredShading = 0, DeferredReflections = 1 }
 
@@ -30,9 +30,9 @@ namespace UnityEngine.Rendering
     }
 
     [Flags]
-    public enum RTClearFlags { None = 0, Color = 1, Depth = 2, Stencil = 4, All = 7 }
+    public enum RTClearFlags { None = 0, Color = 1 }
 
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
+    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2 }
 
     public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
 

@@ -16,11 +16,5 @@ namespace UnityEngine.Rendering
             lock (modes)
                 modes[type] = mode;
         }
-
-        public static BuiltinShaderMode GetShaderMode(BuiltinShaderType type)
-        {
-            lock (modes)
-                return modes.TryGetValue(type, out var mode) ? mode : BuiltinShaderMode.UseBuiltin;
-        }
     }
 }

@@ -14,8 +14,6 @@ namespace UnityEngine.Rendering
             set => c[rgb * 9 + coefficient] = value;
         }
 
-        public void Clear() => this = default;
-
         /// <summary>Adds light that is the same from every direction.</summary>
         public void AddAmbientLight(Color color)
         {

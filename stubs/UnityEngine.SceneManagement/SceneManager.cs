@@ -22,7 +22,6 @@ namespace UnityEngine.SceneManagement
 		SceneManager.Record R => SceneManager.Find(h);
 
 		internal int handle => h;
-		public string name => R?.name;
 		public int buildIndex => R?.buildIndex ?? -1;
 		public bool isLoaded => R?.loaded ?? false;
 
@@ -42,13 +41,12 @@ namespace UnityEngine.SceneManagement
 		internal sealed class Record
 		{
 			public int handle, buildIndex;
-			public string name;
 			public bool loaded;
 		}
 
 		internal const int DontDestroyHandle = -1;
-		static readonly List<Record> scenes = new List<Record> { new Record { handle = 1, buildIndex = 0, name = "Scene0", loaded = true } };
-		static readonly Record dontDestroy = new Record { handle = DontDestroyHandle, buildIndex = -1, name = "DontDestroyOnLoad", loaded = true };
+		static readonly List<Record> scenes = new List<Record> { new Record { handle = 1, buildIndex = 0, loaded = true } };
+		static readonly Record dontDestroy = new Record { handle = DontDestroyHandle, buildIndex = -1, loaded = true };
 		static int nextHandle = 2;
 
 		/// <summary>Handle of the scene that new root objects go into.</summary>
@@ -71,7 +69,6 @@ namespace UnityEngine.SceneManagement
 
 		public static Scene GetActiveScene() => new Scene(ActiveHandle);
 		public static Scene GetSceneByBuildIndex(int buildIndex) => new Scene(scenes.Find(s => s.buildIndex == buildIndex)?.handle ?? 0);
-		public static Scene GetSceneByName(string name) => new Scene(scenes.Find(s => s.name == name)?.handle ?? 0);
 
 		public static bool SetActiveScene(Scene scene)
 		{
@@ -89,12 +86,11 @@ namespace UnityEngine.SceneManagement
 			return true;
 		}
 
-		public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => Load(sceneBuildIndex, "Scene" + sceneBuildIndex, mode);
-		public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Load(-1, sceneName, mode);
+		public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => Load(sceneBuildIndex, mode);
 
-		static AsyncOperation Load(int buildIndex, string name, LoadSceneMode mode)
+		static AsyncOperation Load(int buildIndex, LoadSceneMode mode)
 		{
-			Record r = new Record { handle = nextHandle++, buildIndex = buildIndex, name = name };
+			Record r = new Record { handle = nextHandle++, buildIndex = buildIndex };
 			scenes.Add(r);
 			AsyncOperation op = new AsyncOperation();
 			op.onFinish = () =>
@@ -122,7 +118,6 @@ namespace UnityEngine.SceneManagement
 
 		public static AsyncOperation UnloadSceneAsync(Scene scene) => UnloadAsync(Find(scene.handle));
 		public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) => UnloadAsync(scenes.Find(s => s.buildIndex == sceneBuildIndex));
-		public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadAsync(scenes.Find(s => s.name == sceneName));
 
 		/// <summary>Null (as the engine answers) for a scene that is not loaded or is the last loaded one.</summary>
 		static AsyncOperation UnloadAsync(Record r)

@@ -10,10 +10,6 @@ namespace UnityEngine.UI
 		[Serializable]
 		public class OptionData
 		{
-			public OptionData()
-			{
-			}
-
 			public OptionData(string text) => this.text = text;
 
 			public string text { get; set; }

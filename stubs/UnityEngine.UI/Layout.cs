@@ -44,15 +44,12 @@ namespace UnityEngine.UI
 		public enum ScaleMode
 		{
 			ConstantPixelSize,
-			ScaleWithScreenSize,
-			ConstantPhysicalSize
+			ScaleWithScreenSize
 		}
 
 		public enum ScreenMatchMode
 		{
-			MatchWidthOrHeight,
-			Expand,
-			Shrink
+			MatchWidthOrHeight
 		}
 
 		public ScaleMode uiScaleMode { get; set; }
@@ -69,19 +66,8 @@ namespace UnityEngine
 		{
 		}
 
-		public RectOffset(int left, int right, int top, int bottom)
-		{
-			this.left = left;
-			this.right = right;
-			this.top = top;
-			this.bottom = bottom;
-		}
-
 		public int left { get; set; }
 		public int right { get; set; }
-		public int top { get; set; }
-		public int bottom { get; set; }
 		public int horizontal => left + right;
-		public int vertical => top + bottom;
 	}
 }
