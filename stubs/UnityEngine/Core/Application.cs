@@ -1,6 +1,5 @@
 // Stand-in for Unity's Application: fixed headless player values, log events and Quit for the frame loop.
 using System;
-using System.IO;
 
 namespace UnityEngine
 {
@@ -14,24 +13,11 @@ namespace UnityEngine
 
 		public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
 		public static bool isEditor => false;
-		public static bool isPlaying => true;
 		public static bool isFocused { get; internal set; } = true;
-		public static bool runInBackground { get; set; } = true;
-		public static int targetFrameRate { get; set; } = -1;
 		public static string unityVersion => "2022.3.0f1";
-		public static string version => "1.0";
-		public static string productName => "Game";
-		public static string companyName => "DefaultCompany";
-		public static string dataPath => Path.Combine(AppContext.BaseDirectory, "Data");
-		public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-		public static string persistentDataPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "unity3d", companyName, productName);
 
 		/// <summary>Ends the frame loop after this frame, once OnApplicationQuit has run.</summary>
 		public static void Quit() => EngineLoop.QuitRequested = true;
-
-		public static void OpenURL(string url)
-		{
-		}
 
 		internal static void RaiseQuitting() => quitting?.Invoke();
 
@@ -68,13 +54,6 @@ namespace UnityEngine
 	public enum HideFlags
 	{
 		None = 0,
-		HideInHierarchy = 1,
-		HideInInspector = 2,
-		DontSaveInEditor = 4,
-		NotEditable = 8,
-		DontSaveInBuild = 16,
-		DontUnloadUnusedAsset = 32,
-		DontSave = 52,
-		HideAndDontSave = 61
+		DontSave = 52
 	}
 }

@@ -27,10 +27,5 @@ namespace UnityEngine
 		{
 			m_Type0 = requiredComponent;
 		}
-
-		public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent)
-		{
-			m_Type1 = requiredComponent2;
-		}
 	}
 }

@@ -4,7 +4,6 @@ namespace UnityEngine
 	public enum RenderMode
 	{
 		ScreenSpaceOverlay,
-		ScreenSpaceCamera,
 		WorldSpace
 	}
 
@@ -13,17 +12,10 @@ namespace UnityEngine
 	public sealed class Canvas : Behaviour
 	{
 		public RenderMode renderMode { get; set; }
-		public float scaleFactor { get; set; } = 1f;
 	}
 
 	public sealed class CanvasRenderer : Component
 	{
-		Color color = Color.white;
-
 		public bool cull { get; set; }
-		public void SetColor(Color c) => color = c;
-		public Color GetColor() => color;
-		public void SetAlpha(float alpha) => color.a = alpha;
-		public float GetAlpha() => color.a;
 	}
 }

@@ -1,6 +1,4 @@
 // Stand-in for Unity's Component and Behaviour: a part of a GameObject, with the GetComponent family and enabled.
-using System;
-
 namespace UnityEngine
 {
 	public class Component : Object
@@ -24,7 +22,6 @@ namespace UnityEngine
 		}
 
 		public T GetComponent<T>() => gameObject.GetComponent<T>();
-		public Component GetComponent(Type type) => gameObject.GetComponent(type);
 		public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
 		public T[] GetComponents<T>() => gameObject.GetComponents<T>();
 		public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);

@@ -1,6 +1,5 @@
 // Stand-in for Unity's Debug: log lines go to stdout and to Application's log events, from any thread.
 using System;
-using System.Diagnostics;
 using System.Threading;
 
 namespace UnityEngine
@@ -15,35 +14,14 @@ namespace UnityEngine
 		internal static void MarkMainThread() => Interlocked.CompareExchange(ref mainThread, Environment.CurrentManagedThreadId, 0);
 
 		public static void Log(object message) => Write(LogType.Log, message);
-		public static void Log(object message, Object context) => Write(LogType.Log, message);
 		public static void LogWarning(object message) => Write(LogType.Warning, message);
-		public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
 		public static void LogError(object message) => Write(LogType.Error, message);
-		public static void LogError(object message, Object context) => Write(LogType.Error, message);
 		public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
-		public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
-		public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
 		public static void LogException(Exception exception) => LogException(exception, null);
 
 		public static void LogException(Exception exception, Object context)
 		{
 			Emit(LogType.Exception, $"{exception.GetType().Name}: {exception.Message}", exception.StackTrace ?? "");
-		}
-
-		public static void Assert(bool condition)
-		{
-			if (!condition)
-			{
-				Emit(LogType.Assert, "Assertion failed", new StackTrace(1, true).ToString());
-			}
-		}
-
-		public static void Assert(bool condition, object message)
-		{
-			if (!condition)
-			{
-				Emit(LogType.Assert, message?.ToString() ?? "Null", new StackTrace(1, true).ToString());
-			}
 		}
 
 		static void Write(LogType type, object message) => Emit(type, message?.ToString() ?? "Null", "");

@@ -11,8 +11,6 @@ namespace UnityEngine
 
 		public static int width => current.width;
 		public static int height => current.height;
-		public static float dpi => 96f;
-		public static Resolution currentResolution => current;
 		public static Resolution[] resolutions => new[] { new Resolution { width = 1920, height = 1080, refreshRateRatio = current.refreshRateRatio } };
 		public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
 
@@ -29,17 +27,13 @@ namespace UnityEngine
 		}
 
 		public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) => SetResolution(width, height, fullscreenMode, current.refreshRateRatio);
-		public static void SetResolution(int width, int height, bool fullscreen) => SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
 	}
 
 	public class Display
 	{
 		public static Display main { get; } = new Display();
-		public static Display[] displays { get; } = { main };
 		public int systemWidth => 1920;
 		public int systemHeight => 1080;
-		public int renderingWidth => Screen.width;
-		public int renderingHeight => Screen.height;
 	}
 
 	public struct Resolution
@@ -59,17 +53,12 @@ namespace UnityEngine
 
 	public enum FullScreenMode
 	{
-		ExclusiveFullScreen,
 		FullScreenWindow,
-		MaximizedWindow,
 		Windowed
 	}
 
 	public enum OperatingSystemFamily
 	{
-		Other,
-		MacOSX,
-		Windows,
 		Linux
 	}
 
@@ -109,8 +98,7 @@ namespace UnityEngine
 	public enum CursorLockMode
 	{
 		None,
-		Locked,
-		Confined
+		Locked
 	}
 
 	public static class Cursor

@@ -4,7 +4,6 @@ namespace UnityEngine
 	public class GUIStyleState
 	{
 		public Texture2D background { get; set; }
-		public Color textColor { get; set; }
 	}
 
 	public class GUIStyle

@@ -47,7 +47,6 @@ namespace UnityEngine
 		public int layer { get; set; }
 		public bool activeSelf => activeSelfFlag;
 		public bool activeInHierarchy => activeSelfFlag && !destroyed && !isAsset && (transformField.parent == null || transformField.parent.gameObject.activeInHierarchy);
-		public Scene scene => new Scene(transformField.root.gameObject.sceneHandle);
 
 		internal void SetTransform(Transform t)
 		{

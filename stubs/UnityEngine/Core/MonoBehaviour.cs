@@ -8,9 +8,5 @@ namespace UnityEngine
 		internal bool awoken, onEnableCalled, started;
 
 		public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
-
-		public void StopCoroutine(IEnumerator routine) => EngineLoop.StopCoroutines(this, routine);
-		public void StopCoroutine(Coroutine routine) => EngineLoop.StopCoroutines(this, routine);
-		public void StopAllCoroutines() => EngineLoop.StopCoroutines(this, null);
 	}
 }

@@ -33,8 +33,6 @@ namespace UnityEngine
 		internal virtual string GetName() => objectName;
 		internal virtual void SetName(string value) => objectName = value ?? "";
 
-		public int GetInstanceID() => instanceId;
-
 		public override string ToString() => $"{name} ({GetType().FullName})";
 		public override int GetHashCode() => instanceId;
 		public override bool Equals(object other) => other is Object o ? this == o : other == null && !Alive(this);
@@ -75,17 +73,6 @@ namespace UnityEngine
 			}
 		}
 
-		public static void DontDestroyOnLoad(Object target)
-		{
-			GameObject go = target as GameObject ?? (target as Component)?.gameObject;
-			if (go != null)
-			{
-				go.transform.root.gameObject.sceneHandle = SceneManagement.SceneManager.DontDestroyHandle;
-			}
-		}
-
-		public static Object Instantiate(Object original) => Copier.Instantiate(original, null, false, null);
-		public static Object Instantiate(Object original, Transform parent) => Copier.Instantiate(original, parent, false, null);
 		public static T Instantiate<T>(T original) where T : Object => (T)Copier.Instantiate(original, null, false, null);
 		public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Copier.Instantiate(original, parent, false, null);
 		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Copier.Instantiate(original, parent, false, (position, rotation));

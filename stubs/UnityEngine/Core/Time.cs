@@ -8,8 +8,8 @@ namespace UnityEngine
 	public static class Time
 	{
 		static readonly Stopwatch clock = Stopwatch.StartNew();
-		static double lastReal, fixedTimeD, timeD, unscaledTimeD;
-		static float dt, unscaledDt, smoothDt = 0.02f;
+		static double lastReal, fixedTimeD, timeD;
+		static float dt, unscaledDt;
 		static bool inFixed;
 
 		public static int frameCount { get; private set; }
@@ -18,12 +18,8 @@ namespace UnityEngine
 		public static double timeAsDouble => inFixed ? fixedTimeD : timeD;
 		public static float deltaTime => inFixed ? fixedDeltaTime : dt;
 		public static float unscaledDeltaTime => unscaledDt;
-		public static float unscaledTime => (float)unscaledTimeD;
-		public static float smoothDeltaTime => smoothDt;
-		public static float fixedTime => (float)fixedTimeD;
 		public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
 		public static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;
-		public static bool inFixedTimeStep => inFixed;
 		public static float fixedDeltaTime { get; set; } = 0.02f;
 		public static float maximumDeltaTime { get; set; } = 1f / 3f;
 		public static float timeScale { get; set; } = 1f;
@@ -34,10 +30,8 @@ namespace UnityEngine
 			unscaledDt = frameCount == 0 ? 0.02f : (float)(now - lastReal);
 			lastReal = now;
 			frameCount++;
-			unscaledTimeD += unscaledDt;
 			dt = Math.Min(unscaledDt, maximumDeltaTime) * timeScale;
 			timeD += dt;
-			smoothDt += (dt - smoothDt) * 0.2f;
 		}
 
 		/// <summary>True while a fixed step is due; Time then reads the fixed clock.</summary>
@@ -54,10 +48,10 @@ namespace UnityEngine
 
 		internal static void EndFixed() => inFixed = false;
 
-		/// <summary>Waits out the rest of the frame when a frame rate is asked for (targetFrameRate, else vSyncCount at 60 Hz).</summary>
+		/// <summary>Waits out the rest of the frame when a frame rate is asked for (vSyncCount at 60 Hz).</summary>
 		internal static void Pace()
 		{
-			int rate = Application.targetFrameRate > 0 ? Application.targetFrameRate : QualitySettings.vSyncCount > 0 ? 60 / QualitySettings.vSyncCount : 0;
+			int rate = QualitySettings.vSyncCount > 0 ? 60 / QualitySettings.vSyncCount : 0;
 			if (rate > 0)
 			{
 				double wait = lastReal + 1.0 / rate - clock.Elapsed.TotalSeconds;

@@ -49,59 +49,6 @@ namespace UnityEngine
 		}
 	}
 
-	public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-	{
-		double until = -1;
-
-		public WaitForSecondsRealtime(float time)
-		{
-			waitTime = time;
-		}
-
-		public float waitTime { get; set; }
-
-		public override bool keepWaiting
-		{
-			get
-			{
-				if (until < 0)
-				{
-					until = Time.realtimeSinceStartupAsDouble + waitTime;
-				}
-				if (Time.realtimeSinceStartupAsDouble < until)
-				{
-					return true;
-				}
-				until = -1;
-				return false;
-			}
-		}
-	}
-
-	public sealed class WaitUntil : CustomYieldInstruction
-	{
-		readonly Func<bool> predicate;
-
-		public WaitUntil(Func<bool> predicate)
-		{
-			this.predicate = predicate;
-		}
-
-		public override bool keepWaiting => !predicate();
-	}
-
-	public sealed class WaitWhile : CustomYieldInstruction
-	{
-		readonly Func<bool> predicate;
-
-		public WaitWhile(Func<bool> predicate)
-		{
-			this.predicate = predicate;
-		}
-
-		public override bool keepWaiting => predicate();
-	}
-
 	/// <summary>A background operation; the frame loop finishes it on a later frame.</summary>
 	public class AsyncOperation : YieldInstruction
 	{
