@@ -3,11 +3,11 @@ using System;
 
 namespace UnityEngine
 {
-    public enum AudioClipLoadType { DecompressOnLoad = 0, CompressedInMemory = 1, Streaming = 2 }
+    public enum AudioClipLoadType { DecompressOnLoad = 0, Streaming = 2 }
 
     public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
 
-    public enum AudioSourceCurveType { CustomRolloff = 0, SpatialBlend = 1, ReverbZoneMix = 2, Spread = 3 }
+    public enum AudioSourceCurveType { CustomRolloff = 0 }
 
     public enum AudioType { UNKNOWN = 0, OGGVORBIS = 14 }
 
@@ -97,9 +97,6 @@ namespace UnityEngine
         public AudioRolloffMode rolloffMode { get; set; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
 
-        /// <summary>True from Play until Stop or Pause, or until a non-looping clip has run out.</summary>
-        public bool isPlaying => playing && (loop || clip == null || pitch <= 0f || time + (Time.time - playStart) * pitch < clip.length);
-
         public void Play()
         {
             playing = true;
@@ -129,7 +126,5 @@ namespace UnityEngine
             if (type == AudioSourceCurveType.CustomRolloff)
                 rolloffCurve = curve;
         }
-
-        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => type == AudioSourceCurveType.CustomRolloff ? rolloffCurve : null;
     }
 }

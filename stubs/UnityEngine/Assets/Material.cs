@@ -34,15 +34,7 @@ namespace UnityEngine
                 globalKeywords.Remove(keyword);
         }
 
-        public static bool IsKeywordEnabled(string keyword)
-        {
-            lock (globalKeywords)
-                return globalKeywords.Contains(keyword);
-        }
-
         public static void SetGlobalFloat(string name, float value) => globalFloats[PropertyToID(name)] = value;
-
-        public static float GetGlobalFloat(string name) => globalFloats.TryGetValue(PropertyToID(name), out float v) ? v : 0f;
     }
 
     /// <summary>Property values by property id, shared by Material and MaterialPropertyBlock.</summary>
@@ -80,35 +72,21 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
         public bool enableInstancing { get; set; }
-        public string[] shaderKeywords => new List<string>(keywords).ToArray();
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
-
-        public bool HasProperty(string name) => sheet.values.ContainsKey(Shader.PropertyToID(name));
 
         public void SetFloat(string name, float value) => sheet.Set(Shader.PropertyToID(name), value);
-        public void SetFloat(int nameID, float value) => sheet.Set(nameID, value);
-        public void SetInt(string name, int value) => sheet.Set(Shader.PropertyToID(name), (float)value);
         public void SetColor(string name, Color value) => sheet.Set(Shader.PropertyToID(name), value);
-        public void SetColor(int nameID, Color value) => sheet.Set(nameID, value);
-        public void SetVector(string name, Vector4 value) => sheet.Set(Shader.PropertyToID(name), value);
         public void SetTexture(string name, Texture value) => sheet.Set(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => sheet.Set(nameID, value);
 
         public float GetFloat(string name) => sheet.Get<float>(Shader.PropertyToID(name));
-        public int GetInt(string name) => (int)GetFloat(name);
-        public Color GetColor(string name) => sheet.Get<Color>(Shader.PropertyToID(name));
-        public Vector4 GetVector(string name) => sheet.Get<Vector4>(Shader.PropertyToID(name));
-        public Texture GetTexture(string name) => sheet.Get<Texture>(Shader.PropertyToID(name));
     }
 
     public sealed class MaterialPropertyBlock
     {
         private readonly PropertySheet sheet = new PropertySheet();
-
-        public bool isEmpty => sheet.values.Count == 0;
 
         public void Clear() => sheet.values.Clear();
 
@@ -122,12 +100,5 @@ namespace UnityEngine
         public void SetFloatArray(int nameID, float[] values) => sheet.Set(nameID, (float[])values.Clone());
         public void SetVectorArray(string name, Vector4[] values) => sheet.Set(Shader.PropertyToID(name), (Vector4[])values.Clone());
         public void SetVectorArray(int nameID, Vector4[] values) => sheet.Set(nameID, (Vector4[])values.Clone());
-
-        public float GetFloat(int nameID) => sheet.Get<float>(nameID);
-        public Color GetColor(int nameID) => sheet.Get<Color>(nameID);
-        public Vector4 GetVector(int nameID) => sheet.Get<Vector4>(nameID);
-        public Texture GetTexture(int nameID) => sheet.Get<Texture>(nameID);
-        public float[] GetFloatArray(int nameID) => sheet.Get<float[]>(nameID);
-        public Vector4[] GetVectorArray(int nameID) => sheet.Get<Vector4[]>(nameID);
     }
 }

@@ -9,7 +9,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum MeshTopology { Triangles = 0 }
 
     public struct BoneWeight
     {
@@ -149,8 +149,6 @@ namespace UnityEngine
             };
             return classic || Array.Exists(layout, a => a.attribute == attr);
         }
-
-        public VertexAttributeDescriptor[] GetVertexAttributes() => (VertexAttributeDescriptor[])layout.Clone();
 
         public int[] GetIndices(int submesh)
         {
@@ -394,8 +392,6 @@ namespace UnityEngine
         public struct MeshData
         {
             internal MeshDataStore store;
-
-            public int vertexCount => store.vertexCount;
 
             public int subMeshCount
             {

@@ -8,7 +8,7 @@ namespace UnityEngine
 
     public enum LightShadowResolution { FromQualitySettings = -1, Low = 0, Medium = 1, High = 2, VeryHigh = 3 }
 
-    public enum MotionVectorGenerationMode { Camera = 0, Object = 1, ForceNoMotion = 2 }
+    public enum MotionVectorGenerationMode { Camera = 0, Object = 1 }
 
     public class Camera : Behaviour
     {
@@ -46,8 +46,6 @@ namespace UnityEngine
         public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer) => commandBuffers.Add((evt, buffer));
 
         public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) => commandBuffers.Remove((evt, buffer));
-
-        public CommandBuffer[] GetCommandBuffers(CameraEvent evt) => commandBuffers.FindAll(b => b.evt == evt).ConvertAll(b => b.buffer).ToArray();
     }
 
     public sealed class Light : Behaviour
@@ -59,10 +57,6 @@ namespace UnityEngine
         public float shadowBias { get; set; } = 0.05f;
 
         public void AddCommandBuffer(LightEvent evt, CommandBuffer buffer) => commandBuffers.Add((evt, buffer));
-
-        public void RemoveCommandBuffer(LightEvent evt, CommandBuffer buffer) => commandBuffers.Remove((evt, buffer));
-
-        public CommandBuffer[] GetCommandBuffers(LightEvent evt) => commandBuffers.FindAll(b => b.evt == evt).ConvertAll(b => b.buffer).ToArray();
     }
 
     public sealed class LightProbeProxyVolume : Behaviour
@@ -100,16 +94,8 @@ namespace UnityEngine
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
 
-        public int positionCount
-        {
-            get => points.Length;
-            set => System.Array.Resize(ref points, value);
-        }
-
-        /// <summary>Sets the first positionCount points from the array.</summary>
+        /// <summary>Sets the line's points from the start of the array.</summary>
         public void SetPositions(Vector3[] positions) => System.Array.Copy(positions, points, System.Math.Min(positions.Length, points.Length));
-
-        public Vector3 GetPosition(int index) => points[index];
     }
 
     public class TrailRenderer : Renderer

@@ -11,13 +11,13 @@ namespace UnityEngine
 
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
 
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
 
-    public enum AnisotropicFiltering { Disable = 0, Enable = 1, ForceEnable = 2 }
+    public enum AnisotropicFiltering { Disable = 0, Enable = 1 }
 
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, Default = 7, DefaultHDR = 9, RFloat = 14 }
 
-    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
+    public enum RenderTextureReadWrite { Default = 0, Linear = 1 }
 
     public class Texture : Object
     {
@@ -117,8 +117,6 @@ namespace UnityEngine
         internal static byte ToByte(float v) => (byte)MathF.Round(Math.Clamp(v, 0f, 1f) * 255f);
 
         internal static Color ToColor(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-
-        internal static Color32 ToColor32(Color c) => new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
 
         internal void WritePixels32(Color32[] colors, int slice, int mip)
         {
@@ -255,9 +253,6 @@ namespace UnityEngine
         {
             Allocate(width, height, depth, textureFormat, mipChain ? -1 : 1);
         }
-
-        public int depth => slices;
-        public TextureFormat format => texFormat;
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {

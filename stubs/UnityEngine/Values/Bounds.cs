@@ -69,8 +69,6 @@ namespace UnityEngine
 
         public Vector3 ClosestPoint(Vector3 point) => Vector3.Min(Vector3.Max(point, min), max);
 
-        public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
-
         /// <summary>Slab test; distance is from the ray origin to the entry point (negative when the origin is inside).</summary>
         public bool IntersectRay(Ray ray, out float distance)
         {

@@ -14,9 +14,6 @@ namespace UnityEngine
             this.u64_1 = u64_1;
         }
 
-        public static bool operator ==(Hash128 a, Hash128 b) => a.Equals(b);
-        public static bool operator !=(Hash128 a, Hash128 b) => !a.Equals(b);
-
         public bool Equals(Hash128 other) => u64_0 == other.u64_0 && u64_1 == other.u64_1;
         public override bool Equals(object obj) => obj is Hash128 h && Equals(h);
         public override int GetHashCode() => HashCode.Combine(u64_0, u64_1);

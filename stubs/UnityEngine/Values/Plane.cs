@@ -24,12 +24,6 @@ namespace UnityEngine
             set => m_Normal = value;
         }
 
-        public float distance
-        {
-            get => m_Distance;
-            set => m_Distance = value;
-        }
-
         /// <summary>Signed distance, positive on the side the normal points to.</summary>
         public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(m_Normal, point) + m_Distance;
     }

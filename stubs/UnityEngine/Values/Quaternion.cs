@@ -107,8 +107,6 @@ namespace UnityEngine
             return new Quaternion(c.x, c.y, c.z, 1f + d).normalized;
         }
 
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
-
         /// <summary>Rotation whose forward axis points along forward and whose up axis leans toward upwards.</summary>
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
         {

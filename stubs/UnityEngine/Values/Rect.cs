@@ -23,8 +23,6 @@ namespace UnityEngine
         {
         }
 
-        public static Rect zero => new Rect(0f, 0f, 0f, 0f);
-
         public Vector2 position
         {
             get => new Vector2(x, y);
@@ -85,12 +83,7 @@ namespace UnityEngine
         public bool Contains(Vector2 point)
             => point.x >= MathF.Min(xMin, xMax) && point.x < MathF.Max(xMin, xMax) && point.y >= MathF.Min(yMin, yMax) && point.y < MathF.Max(yMin, yMax);
 
-        public bool Contains(Vector3 point) => Contains((Vector2)point);
-
         public bool Overlaps(Rect other) => other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
-
-        public static bool operator ==(Rect a, Rect b) => a.Equals(b);
-        public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
 
         public bool Equals(Rect other) => x.Equals(other.x) && y.Equals(other.y) && width.Equals(other.width) && height.Equals(other.height);
         public override bool Equals(object obj) => obj is Rect r && Equals(r);

@@ -16,12 +16,8 @@ namespace UnityEngine
             this.z = z;
         }
 
-        public static Vector3Int zero => new Vector3Int(0, 0, 0);
-
         public static bool operator ==(Vector3Int a, Vector3Int b) => a.x == b.x && a.y == b.y && a.z == b.z;
         public static bool operator !=(Vector3Int a, Vector3Int b) => !(a == b);
-
-        public static implicit operator Vector3(Vector3Int v) => new Vector3(v.x, v.y, v.z);
 
         public bool Equals(Vector3Int other) => this == other;
         public override bool Equals(object obj) => obj is Vector3Int v && Equals(v);
