@@ -15,14 +15,6 @@ namespace Welremex.LZ4
             Log.Write("LZ4 initialised");
         }
 
-        /// <summary>
-        /// The largest encoded size of inputLength bytes.
-        /// </summary>
-        public static int MaximumOutputLength(int inputLength)
-        {
-            return K4os.Compression.LZ4.LZ4Codec.MaximumOutputSize(inputLength);
-        }
-
         public static int Encode(byte[] src, int srcOffset, int srcLength, byte[] dst, int dstOffset, int dstLength)
         {
             return K4os.Compression.LZ4.LZ4Codec.Encode(src, srcOffset, srcLength, dst, dstOffset, dstLength);
