@@ -7,7 +7,7 @@ namespace UnityEngine.Rendering
 
     public enum BuiltinRenderTextureType { None = 0, CurrentActive = 1, CameraTarget = 2 }
 
-    public enum BuiltinShaderMode { Disabled = 0, UseBuiltin = 1 }
+    public enum BuiltinShaderMode { Disabled = 0 }
 
     public enum BuiltinShaderType { DeferredShading = 0, DeferredReflections = 1 }
 

@@ -43,8 +43,6 @@ namespace UnityEngine
         internal readonly Dictionary<int, object> values = new Dictionary<int, object>();
 
         internal void Set(int id, object value) => values[id] = value;
-
-        internal T Get<T>(int id) => values.TryGetValue(id, out object v) && v is T t ? t : default;
     }
 
     public class Material : Object
@@ -80,8 +78,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => sheet.Set(Shader.PropertyToID(name), value);
         public void SetTexture(string name, Texture value) => sheet.Set(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => sheet.Set(nameID, value);
-
-        public float GetFloat(string name) => sheet.Get<float>(Shader.PropertyToID(name));
     }
 
     public sealed class MaterialPropertyBlock

@@ -25,8 +25,6 @@ namespace UnityEngine
 			current = new Resolution { width = width, height = height, refreshRateRatio = preferredRefreshRate };
 			fullScreenMode = fullscreenMode;
 		}
-
-		public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) => SetResolution(width, height, fullscreenMode, current.refreshRateRatio);
 	}
 
 	public class Display
