@@ -80,7 +80,9 @@ namespace Steamworks
 
 	public enum EP2PSessionError
 	{
-		k_EP2PSessionErrorNone
+		k_EP2PSessionErrorNone,
+		k_EP2PSessionErrorNoRightsToApp = 2,
+		k_EP2PSessionErrorTimeout = 4
 	}
 
 	public enum ESteamNetworkingAvailability

@@ -8,19 +8,35 @@ namespace TMPro
 	public enum HorizontalAlignmentOptions
 	{
 		Left = 1,
-		Right = 4
+		Center = 2,
+		Right = 4,
+		Justified = 8,
+		Flush = 16,
+		Geometry = 32
 	}
 
 	public enum VerticalAlignmentOptions
 	{
 		Top = 256,
 		Middle = 512,
+		Bottom = 1024,
+		Baseline = 2048,
+		Geometry = 4096,
 		Capline = 8192
 	}
 
 	/// <summary>A horizontal value ORed with a vertical one.</summary>
 	public enum TextAlignmentOptions
 	{
+		TopLeft = 257,
+		Top = 258,
+		TopRight = 260,
+		Left = 513,
+		Center = 514,
+		Right = 516,
+		BottomLeft = 1025,
+		Bottom = 1026,
+		BottomRight = 1028,
 		MidlineLeft = 4097
 	}
 

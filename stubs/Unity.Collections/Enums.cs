@@ -20,5 +20,6 @@ namespace Unity.Collections
     {
         Disabled = 1,
         Enabled = 2,
+        EnabledWithStackTrace = 3,
     }
 }
