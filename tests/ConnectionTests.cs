@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Assets.Scripts.UI.Elements;
+using ColonySurvival.Client.Scenes.MainMenu.Base;
 using ColonySurvival.Client.UI.Ingame;
 using ModLoader.Helpers;
 using NetworkUI;
@@ -415,7 +416,7 @@ public class ConnectionTests
 		var root = new GameObject("MainMenu");
 		root.SetActive(false);
 		root.AddComponent<EventSystem>();
-		var main = root.AddComponent<ColonySurvival.Client.Scenes.MainMenu.Base.ManagementObject>();
+		var main = root.AddComponent<ManagementObject>();
 		main.MainMenuButtons = Add<RectTransform>("Buttons", root).gameObject;
 		main.ContinueButton = Add<Button>("Continue", main.MainMenuButtons);
 		main.SteamOnlyButtons = new Button[0];
@@ -456,6 +457,8 @@ public class ConnectionTests
 		list.WorldDetailsContentParent = (RectTransform)Add<VerticalLayoutGroup>("Details", list.gameObject).transform;
 		root.SetActive(true);
 		EngineLoop.Frame();
+		// A first start opens the info page over the menu; its scene has loaded before the player can go on.
+		Assert.True(FramesUntil(() => ManagementObject.GetState() != SceneStateMainMenu.Info || GameSceneManager.IsMainMenuInfoLoaded));
 		menu.gameObject.SetActive(true);
 		return menu;
 	}
