@@ -366,12 +366,14 @@ public class ConnectionTests
 			list.MenuParent.SetSubMenuIndex(1);
 			string[] Listed() => list.ItemContainer.GetComponentsInChildren<LoadingMenuItem>().Select(item => Path.GetFileName(item.Path)).ToArray();
 			Assert.Equal(names.Reverse(), Listed().Intersect(names));
+			// The newest row picked, then deleted.
+			list.ItemContainer.GetComponentsInChildren<LoadingMenuItem>().First(item => item.Path.EndsWith(names[1])).OnSubmit(null);
 			string deleted = list.SelectedWorldPath;
 			list.DeleteWorld();
 			list.ConfirmDeleteWorld();
 			EngineLoop.Frame();
 			Assert.False(Directory.Exists(deleted));
-			Assert.Equal(names.Except(new[] { Path.GetFileName(deleted) }), Listed().Intersect(names));
+			Assert.Equal(names.Take(1), Listed().Intersect(names));
 			Object.DestroyImmediate(list.transform.root.gameObject);
 		}
 		finally
