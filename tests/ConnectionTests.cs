@@ -79,6 +79,11 @@ public class ConnectionTests
 		return true;
 	}
 
+	/// <summary>
+	/// The server stand-in's log of its latest run.
+	/// </summary>
+	internal static string LastServerLog() => new DirectoryInfo("gamedata/logs/server").GetFiles("*.txt").OrderBy(f => f.LastWriteTimeUtc).Last().FullName;
+
 	internal static bool ServerLockFree()
 	{
 		try
@@ -211,9 +216,9 @@ public class ConnectionTests
 			AssertNoException();
 
 			ReloadToMainMenuCleanly();
-			FileInfo serverLog = new DirectoryInfo("gamedata/logs/server").GetFiles("*.txt").OrderBy(f => f.LastWriteTimeUtc).Last();
-			Assert.Contains("PlayerUpdate", File.ReadAllText(serverLog.FullName));
-			Assert.Contains("Client disconnected", File.ReadAllText(serverLog.FullName));
+			string serverLog = File.ReadAllText(LastServerLog());
+			Assert.Contains("PlayerUpdate", serverLog);
+			Assert.Contains("Client disconnected", serverLog);
 		}
 
 		// Leaving right after the FirstPerson scene loaded, before any player body exists.
@@ -237,7 +242,7 @@ public class ConnectionTests
 		VoxelPhysics.RayHit aim = default;
 		Assert.True(FramesUntil(() => PlayerBody.TryRaycast(VoxelPhysics.RayCastType.BUILD_RAY, out aim) && aim.hitType == PlayerClickedData.EHitType.Block, 5));
 		var hit = aim.voxelHit.BlockHit;
-		string serverLog = new DirectoryInfo("gamedata/logs/server").GetFiles("*.txt").OrderBy(f => f.LastWriteTimeUtc).Last().FullName;
+		string serverLog = LastServerLog();
 		string ServerLog()
 		{
 			using var reader = new StreamReader(new FileStream(serverLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
@@ -335,7 +340,7 @@ public class ConnectionTests
 			Object.DestroyImmediate(popups.gameObject);
 		}
 		ReloadToMainMenuCleanly();
-		string serverLog = File.ReadAllText(new DirectoryInfo("gamedata/logs/server").GetFiles("*.txt").OrderBy(f => f.LastWriteTimeUtc).Last().FullName);
+		string serverLog = File.ReadAllText(LastServerLog());
 		Assert.Contains("ProjectileHit", serverLog);
 		Assert.Contains("NetworkPopupEvents", serverLog);
 	}

@@ -95,7 +95,7 @@ public class UiTests
 	[Fact]
 	public void LanguagePageCreditsAndChangelogShowTheShippedGamedata()
 	{
-		// The first scene's Locale, which the start does not create yet.
+		// The first scene's Locale, as the start creates it; this test runs without the start.
 		var locale = new GameObject("Locale").AddComponent<Locale>();
 		GameObject Page(string name)
 		{

@@ -171,8 +171,6 @@ public class WorldContentTests
 		}
 	}
 
-	static string LastServerLog() => new DirectoryInfo("gamedata/logs/server").GetFiles("*.txt").OrderBy(f => f.LastWriteTimeUtc).Last().FullName;
-
 	static void Receive(ClientMessageType type, Action<ByteBuilder> write) => Process(b =>
 	{
 		b.Write(type);
