@@ -188,13 +188,22 @@ public class ConnectionTests
 			Assert.False(ServerLockFree());
 			Assert.True(FramesUntil(() => WorldRenderer.RootChunkRendererObject != null && WorldRenderer.RootChunkRendererObject.GetComponentsInChildren<MeshFilter>().Any(f => f.sharedMesh != null && f.sharedMesh.vertexCount > 0)), "no chunk mesh");
 
-			// The Move action walks the body forward.
+			// The body settles on the grass at the spawn, the Move action walks it along the surface, and a jump lands back on it.
 			Assert.True(FramesUntil(() => PlayerBody.IsLoaded));
+			float grassTop = below.y + 0.5f;
+			float Feet() => PlayerBody.PositionReal.y - player.GetComponent<CapsuleCollider>().height / 2f;
+			Assert.True(FramesUntil(() => Mathf.Abs(Feet() - grassTop) < 0.1f, 10), $"the feet are at {Feet()}, the grass top at {grassTop}");
 			Vector3 start = player.transform.position;
 			InputAction move = InputBehaviour.Instance.Actions.Player.Get().FindAction("MoveKeyboard");
 			Assert.True(move.Raise(InputActionPhase.Performed, Vector2.up));
 			Assert.True(FramesUntil(() => Vector3.Distance(player.transform.position, start) > 0.5f, 10), "the body did not move");
 			move.Raise(InputActionPhase.Canceled, Vector2.zero);
+			Assert.True(Mathf.Abs(Feet() - grassTop) < 0.1f, $"walking, the feet went to {Feet()}");
+			InputAction jump = InputBehaviour.Instance.Actions.Player.Get().FindAction("Jump");
+			Assert.True(jump.Raise(InputActionPhase.Performed, 1f));
+			Assert.True(FramesUntil(() => Feet() > grassTop + 0.3f, 5), "the body did not jump");
+			jump.Raise(InputActionPhase.Canceled, 0f);
+			Assert.True(FramesUntil(() => Mathf.Abs(Feet() - grassTop) < 0.1f, 5), $"the body landed at {Feet()}");
 
 			// A stream placing one NPC of a type the server sent at loading, through the client's dispatch.
 			Process(stream =>

@@ -1,6 +1,7 @@
-// Stand-in for Unity's physics (Physics, colliders, Rigidbody): shapes and bodies keep their settings; each fixed step moves a non-kinematic body by its velocity and gravity, nothing collides and queries hit nothing.
+// Stand-in for Unity's physics (Physics, colliders, Rigidbody): shapes and bodies keep their settings; each fixed step moves a non-kinematic body by its velocity and gravity, nothing collides, and the capsule queries test the active box colliders on the mask's layers.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -22,10 +23,21 @@ namespace UnityEngine
 
     public static class Physics
     {
-        /// <summary>No colliders are simulated, so nothing is hit.</summary>
-        public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => 0;
+        /// <summary>The box colliders that the capsule (the segment from point1 to point2, widened by radius) touches when swept along direction up to maxDistance, written to results; returns their count.</summary>
+        public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            int count = 0;
+            foreach (BoxCollider box in BoxCollider.Touching(point1, point2 - point1, direction.normalized * maxDistance, radius, layerMask))
+            {
+                if (count == results.Length)
+                    break;
+                results[count++] = new RaycastHit { collider = box };
+            }
+            return count;
+        }
 
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask) => false;
+        /// <summary>Whether the capsule (the segment from start to end, widened by radius) overlaps a box collider on the mask's layers.</summary>
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask) => BoxCollider.Touching(start, end - start, Vector3.zero, radius, layerMask).Any();
 
         public static void SyncTransforms()
         {
@@ -51,11 +63,55 @@ namespace UnityEngine
 
     public class BoxCollider : Collider
     {
+        static readonly List<BoxCollider> boxes = new List<BoxCollider>();
+
+        public BoxCollider() => boxes.Add(this);
+
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
 
         internal override Vector3 LocalCenter => center;
         internal override Vector3 LocalSize => size;
+
+        /// <summary>The boxes on active objects of the mask's layers that lie closer than radius to a point origin + s * along + t * sweep, with s and t in [0, 1].</summary>
+        internal static IEnumerable<BoxCollider> Touching(Vector3 origin, Vector3 along, Vector3 sweep, float radius, int layerMask)
+        {
+            boxes.RemoveAll(b => b.destroyed);
+            var reach = new Bounds(origin, Vector3.zero);
+            reach.Encapsulate(origin + along);
+            reach.Encapsulate(origin + sweep);
+            reach.Encapsulate(origin + along + sweep);
+            reach.Expand(2f * radius);
+            foreach (BoxCollider box in boxes.ToArray())
+            {
+                if ((layerMask & (1 << box.gameObject.layer)) == 0 || !box.gameObject.activeInHierarchy)
+                    continue;
+                Bounds b = box.bounds;
+                float SqrDistance(float s, float t)
+                {
+                    Vector3 p = origin + s * along + t * sweep;
+                    return (b.ClosestPoint(p) - p).sqrMagnitude;
+                }
+                // The squared distance is convex in (s, t), so nested ternary searches find its least value.
+                if (reach.Intersects(b) && Least(s => sweep == Vector3.zero ? SqrDistance(s, 0f) : Least(t => SqrDistance(s, t))) < radius * radius)
+                    yield return box;
+            }
+        }
+
+        /// <summary>The least value over [0, 1] of a convex function.</summary>
+        static float Least(Func<float, float> f)
+        {
+            float lo = 0f, hi = 1f;
+            for (int i = 0; i < 40; i++)
+            {
+                float m1 = lo + (hi - lo) / 3f, m2 = hi - (hi - lo) / 3f;
+                if (f(m1) < f(m2))
+                    hi = m2;
+                else
+                    lo = m1;
+            }
+            return Math.Min(f(lo), f(hi));
+        }
     }
 
     public class CapsuleCollider : Collider
