@@ -178,6 +178,9 @@ public class ConnectionTests
 		// Twice in one process: the world with its chunks drawn, the body walked and an NPC placed, then back to the main menu.
 		for (int round = 0; round < 2; round++)
 		{
+			var errors = new List<string>();
+			Application.LogCallback onError = (text, stack, type) => { if (type == LogType.Error) errors.Add(text); };
+			Application.logMessageReceived += onError;
 			GameObject camera = EnterSingleplayerWorld();
 			GameObject player = CreatePlayer(camera);
 			Vector3 position = ClientWrapper.ReceivedPosition.Value;
@@ -214,6 +217,11 @@ public class ConnectionTests
 				EngineLoop.Frame();
 			}
 			AssertNoException();
+			// The water settings the server sent are on the water's material, and no error was logged.
+			Application.logMessageReceived -= onError;
+			Assert.Empty(errors);
+			Assert.Equal(new[] { new Color(0.9f, 0.9f, 1f, 1f), Color.white, new Color(0.3f, 0.5f, 0.8f, 1f), new Color(0.2f, 0.4f, 0.7f, 1f), new Color(0.5f, 0.5f, 0.5f, 1f), new Color(0.1f, 0.2f, 0.5f, 1f) },
+				new[] { "_Foam_Color", "_Ripple_Specular", "_Ripple_Color", "_Water_Color", "_Water_SpecColor", "_Deep_Water_Color" }.Select(camera.GetComponent<WaterCamera>().ResolveMaterial.GetColor));
 
 			ReloadToMainMenuCleanly();
 			string serverLog = File.ReadAllText(LastServerLog());

@@ -180,7 +180,11 @@ namespace ServerStandIn
 		{
 			SendCompressed(ClientMessageType.ServerSettings, b => b.Write("{\"BuildDistance\":10,\"Gravity\":9.81,\"JumpPower\":5,\"JumpCooldown\":0.3,\"MovePower\":5,"
 				+ "\"MovePowerCrouch\":2,\"MovePowerSprint\":8,\"FlySpeedBase\":10,\"FlySpeedBoost\":30,\"FlySpeedSlower\":3,\"FootStepCooldown\":0.4,"
-				+ "\"FallDamageSafeSpeed\":15,\"FallDamageBaseDamage\":5,\"FallDamagePerUnit\":2}"));
+				+ "\"FallDamageSafeSpeed\":15,\"FallDamageBaseDamage\":5,\"FallDamagePerUnit\":2,"
+				+ "\"Water\":{\"FoamAmount\":0.8,\"DeepWater\":6,\"FoamSpeed\":0.5,\"FoamScale\":7,\"FoamCutoff\":0.2,\"FoamColor\":[0.9,0.9,1,1],"
+				+ "\"RippleSpeed\":1,\"RippleScale\":7,\"RippleDissolve\":7,\"RippleSpecular\":[1,1,1,1],\"RippleColor\":[0.3,0.5,0.8,1],"
+				+ "\"WaterColor\":[0.2,0.4,0.7,1],\"WaterAlphaStart\":0.02,\"WaterSpecularColor\":[0.5,0.5,0.5,1],"
+				+ "\"WaterOneMinusReflectivity\":0.3,\"WaterSmoothness\":0.3,\"DeepWaterColor\":[0.1,0.2,0.5,1]}}"));
 			Send(ClientMessageType.TerrainMaterials, Content.WriteTerrainMaterials);
 			SendCompressed(ClientMessageType.ItemTypes, Content.WriteItemTypes);
 			SendCompressed(ClientMessageType.NPCTypes, Content.WriteNPCTypes);

@@ -76,6 +76,7 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) => sheet.Set(Shader.PropertyToID(name), value);
         public void SetColor(string name, Color value) => sheet.Set(Shader.PropertyToID(name), value);
+        public Color GetColor(string name) => sheet.values.TryGetValue(Shader.PropertyToID(name), out object value) ? (Color)value : default;
         public void SetTexture(string name, Texture value) => sheet.Set(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => sheet.Set(nameID, value);
     }
