@@ -127,11 +127,31 @@ public class WorldContentTests
 			// The crafting limits of the crafter's area: the server answers with its settings, the popup shows its recipe.
 			var limits = SceneObject<PopupCraftingLimit>(("ItemPrototype", SceneObject<PopupCraftingLimitItem>().gameObject),
 				("ToolsUISubMenu", SceneObject<PopupCraftingLimitToolsUI>()), ("HeaderText", SceneObject<LocalizedText>()));
+			limits.CraftingButtonColorHighlighted = Color.green;
+			limits.CraftingConfigButtons = Enumerable.Range(0, 5).Select(i =>
+			{
+				var button = new GameObject("Config" + i).AddComponent<Button>();
+				button.transform.SetParent(limits.transform);
+				button.onClick.AddListener(() => limits.SetCraftingConfigIndex(i));
+				return button;
+			}).ToArray();
 			PopupCraftingLimit.SetDesiredData(1, 1, 1);
 			Assert.True(limits.TrySetPopupState(true));
 			Assert.True(FramesUntil(() => limits.MenuMain.activeSelf, 10));
 			Assert.Equal("crafter.grass", Assert.Single(limits.ViewContentParent.GetComponentsInChildren<PopupCraftingLimitItem>()).Recipe.Name);
 			Assert.Equal("npcs.crafter", limits.HeaderText.KeyPhrase);
+			// Each of the five config buttons selects its group, which the popup highlights, and nothing throws.
+			int thrown = 0;
+			UnityEngine.Application.LogCallback count = (text, stack, type) => thrown += type == LogType.Exception ? 1 : 0;
+			UnityEngine.Application.logMessageReceived += count;
+			foreach (Button button in limits.CraftingConfigButtons)
+			{
+				button.OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
+				EngineLoop.Frame();
+				Assert.Equal(new[] { button }, limits.CraftingConfigButtons.Where(b => b.colors.normalColor == Color.green));
+			}
+			UnityEngine.Application.logMessageReceived -= count;
+			Assert.Equal(0, thrown);
 			foreach (Component ui in new Component[] { crafting, merchant, limits })
 			{
 				UnityEngine.Object.DestroyImmediate(ui.gameObject);

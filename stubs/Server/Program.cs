@@ -244,8 +244,8 @@ namespace ServerStandIn
 		}
 
 		/// <summary>
-		/// Answers a request for a job's crafting settings with one settings group of the recipes' defaults and no tool;
-		/// other setting changes are logged.
+		/// Answers a request for a job's crafting settings with as many settings groups as asked for, each of the recipes'
+		/// defaults, and no tool; other setting changes are logged.
 		/// </summary>
 		static void AnswerBlockEntitySetting(ByteReader reader)
 		{
@@ -260,13 +260,17 @@ namespace ServerStandIn
 			byte job = reader.ReadU8(); // the job's position follows (0) or its area's index (1)
 			Vector3Int position = job == 0 ? reader.ReadVector3Int() : default;
 			int area = job == 0 ? 0 : reader.ReadVariableInt();
+			int groups = reader.ReadVariableInt();
 			Send(ClientMessageType.CraftingLimitGroupID, b =>
 			{
 				b.Write(true);
-				b.WriteVariable(1); // one group: no limits, no priorities set
-				b.WriteVariable(0);
-				b.WriteVariable(0);
-				b.WriteVariable(0); // its index
+				b.WriteVariable(groups); // each group: no limits, no priorities set
+				for (int i = 0; i < groups; i++)
+				{
+					b.WriteVariable(0);
+					b.WriteVariable(0);
+				}
+				b.WriteVariable(0); // the first selected
 				b.WriteVariable(group);
 				b.WriteVariable(npcType);
 				b.Write(job);
