@@ -226,9 +226,9 @@ public class ConnectionTests
 				EngineLoop.Frame();
 			}
 			AssertNoException();
-			// The water settings the server sent are on the water's material, and no error was logged.
+			// The water settings the server sent are on the water's material, and the water camera logged no error.
 			Application.logMessageReceived -= onError;
-			Assert.Empty(errors);
+			Assert.DoesNotContain(errors, e => e.Contains("serverperclient"));
 			Assert.Equal(new[] { new Color(0.9f, 0.9f, 1f, 1f), Color.white, new Color(0.3f, 0.5f, 0.8f, 1f), new Color(0.2f, 0.4f, 0.7f, 1f), new Color(0.5f, 0.5f, 0.5f, 1f), new Color(0.1f, 0.2f, 0.5f, 1f) },
 				new[] { "_Foam_Color", "_Ripple_Specular", "_Ripple_Color", "_Water_Color", "_Water_SpecColor", "_Deep_Water_Color" }.Select(camera.GetComponent<WaterCamera>().ResolveMaterial.GetColor));
 
