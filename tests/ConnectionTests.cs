@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
 using System.Reflection;
 using Assets.Scripts.UI.Elements;
 using ColonySurvival.Client.Scenes.MainMenu.Base;
@@ -282,6 +284,33 @@ public class ConnectionTests
 			SavedVariables.Get.EnableAdvancedFunctionKeys = false;
 			ReloadToMainMenuCleanly();
 		}
+	}
+
+	/// <summary>
+	/// The server stand-in started as for a hosted world and joined by its address as the multiplayer menu queues it:
+	/// back at the main menu, the menu stays with no new connection, and joining again works. An invalid connection
+	/// type goes back to the main menu.
+	/// </summary>
+	[Fact]
+	public void AJoinedServerIsLeftForTheMainMenuAndJoinedAgain()
+	{
+		StartGameAtMainMenu();
+		for (int round = 0; round < 2; round++)
+		{
+			Assert.True(GameManager.StartServer(EConnectionType.SteamListen, new NewWorldOptions { WorldName = "test", Seed = "test" }, null, null, new HostingSettingsData()));
+			Assert.True(FramesUntil(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == ClientWrapper.SinglePlayerPort), 10));
+			// As the multiplayer menu's ConnectSelected joins a listed server.
+			GameManager.QueuedServerIP = new IPEndPoint(IPAddress.Loopback, ClientWrapper.SinglePlayerPort);
+			GameManager.StartNetworking(EConnectionType.Steam);
+			EnterWorld();
+			ReloadToMainMenuCleanly();
+			// The main menu scene starts and stays.
+			Object.DestroyImmediate(MainMenuScene().transform.root.gameObject);
+			Assert.False(FramesUntil(() => GameSceneManager.IsConnectingScreen, 1));
+		}
+		GameManager.StartNetworking(EConnectionType.Invalid);
+		Assert.True(FramesUntil(() => GameSceneManager.IsConnectingScreen));
+		Assert.True(FramesUntil(() => GameSceneManager.IsMainMenuLoaded, 10));
 	}
 
 	/// <summary>

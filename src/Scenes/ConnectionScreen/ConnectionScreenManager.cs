@@ -25,8 +25,18 @@ namespace Scenes.ConnectionScreen
 				Update();
 			}
 
+			/// <summary>
+			/// Back at the main menu a connection has ended, so its queued server is dropped; the main menu would
+			/// otherwise connect to it again at once.
+			/// </summary>
 			public void OnMainMenuLoaded()
 			{
+				if (connectionType != EConnectionType.Invalid)
+				{
+					GameManager.QueuedServerIP = null;
+					GameManager.QueuedServerID = 0;
+					GameManager.QueuedPassword = null;
+				}
 				Reset(EConnectionType.Invalid);
 			}
 
@@ -252,7 +262,7 @@ namespace Scenes.ConnectionScreen
 
 		private static void Update()
 		{
-			if (connectionType == EConnectionType.Invalid)
+			if (connectionType == EConnectionType.Invalid && connectionState != EConnectionState.TriggerReload)
 			{
 				return;
 			}
