@@ -71,6 +71,7 @@ public class NetworkBody {
     if (meshID.Value < 0) {
       this.isVertex = false;
       this.npcMesh = AnimationManager.GetMeshData(AnimationManager.BririvanID).StaticMesh;
+      meshID = AnimationManager.BririvanID;
     } else {
       this.isVertex = true;
       ref var meshdata = ref AnimationManager.GetMeshData(meshID);

@@ -314,9 +314,9 @@ public class ConnectionTests
 	}
 
 	/// <summary>
-	/// In the world through the server stand-in: a projectile fired at the ground a few metres below flies and hits it, an
-	/// indicator from the server shows, and a server menu holding every item kind opens in PopupServer, whose button the
-	/// server hears.
+	/// In the world through the server stand-in: a projectile fired at the ground a few metres below flies and hits it,
+	/// another player's body shows with its name tag, an indicator from the server shows, and a server menu holding every
+	/// item kind opens in PopupServer, whose button the server hears.
 	/// </summary>
 	[Fact]
 	public void ProjectilesIndicatorsAndServerMenusWorkInTheWorld()
@@ -329,6 +329,31 @@ public class ConnectionTests
 		Assert.True(FramesUntil(() => world.TryGetTypeAt(new Welremex.Vector3Int(start), out air) && air == 0 && world.TryGetTypeAt(ground, out grass) && grass != 0));
 		Projectile.New(new Projectile.WeaponData { WeaponItemType = ItemTypes.GetType(grass) }, FloatingOrigin.RealToFake(start), 10f * Vector3.down);
 		Assert.True(FramesUntil(() => Object.FindObjectOfType<Projectile>() == null, 5));
+
+		// Another player, of a type with no mesh of its own and named by the server: the first update makes the body, the
+		// next one names it.
+		Process(b =>
+		{
+			b.Write(ClientMessageType.NetworkBodyNames);
+			b.WriteVariable(3);
+			b.Write("other");
+		});
+		for (int i = 0; i < 2; i++)
+		{
+			Process(b =>
+			{
+				b.Write(ClientMessageType.NetworkBodyUpdate);
+				b.WriteVariable(3);
+				b.Write((ushort)1);
+				b.Write(start);
+				b.WriteVariable(0); b.WriteVariable(0); b.WriteVariable(0); // head angles
+				b.Write(false); // no vehicle
+				b.Write(false); // no light
+			});
+		}
+		EngineLoop.Frame();
+		AssertNoException();
+		Assert.Equal("other", NetworkBody.ActiveBodies.Single().Body.GetComponentInChildren<Text>().text);
 
 		int errors = 0;
 		Application.LogCallback count = (text, trace, type) => errors += type == LogType.Exception || type == LogType.Error ? 1 : 0;
