@@ -315,8 +315,8 @@ public class ConnectionTests
 
 	/// <summary>
 	/// In the world through the server stand-in: a projectile fired at the ground a few metres below flies and hits it,
-	/// another player's body shows with its name tag, an indicator from the server shows, and a server menu holding every
-	/// item kind opens in PopupServer, whose button the server hears.
+	/// another player's body shows with its name tag, an indicator from the server shows, a server area tool makes an area,
+	/// and a server menu holding every item kind opens in PopupServer, whose button the server hears.
 	/// </summary>
 	[Fact]
 	public void ProjectilesIndicatorsAndServerMenusWorkInTheWorld()
@@ -358,7 +358,7 @@ public class ConnectionTests
 		int errors = 0;
 		Application.LogCallback count = (text, trace, type) => errors += type == LogType.Exception || type == LogType.Error ? 1 : 0;
 		Application.logMessageReceived += count;
-		InGameMenu popups = InGameMenuScene(out RectTransform content);
+		InGameMenu popups = InGameMenuScene(out RectTransform content, out Text sizeText);
 		try
 		{
 			Process(b =>
@@ -371,6 +371,30 @@ public class ConnectionTests
 			});
 			NPCIndicator shown = Object.FindObjectOfType<NPCIndicator>();
 			Assert.Equal(FloatingOrigin.RealToFake(start), shown.transform.position);
+
+			// A server area tool, the session's first: two right-clicks make the box between them, which the server is asked for.
+			Process(b =>
+			{
+				b.Write(ClientMessageType.ServerTool);
+				b.WriteVariable((int)Welremex.Tools.ECommandToolServerType.MinMaxBlocks);
+				b.Write("tool");
+				b.Write("test.area");
+				b.WriteVariable(1); // 2D block counts
+				b.WriteVariable(100);
+				b.WriteVariable(1); // 3D block counts
+				b.WriteVariable(1000);
+				b.WriteVariable(1); // heights
+				b.WriteVariable(10);
+				b.Write(false); // not one area only
+				b.Write(""); // no NPC type
+			});
+			// The right button's handler, as the input calls it; the body steps three blocks between the clicks.
+			for (int x = 0; x <= 3; x += 3)
+			{
+				PlayerBody.SetPosition(ClientWrapper.ReceivedPosition.Value + new Vector3(x, 0f, 0f), null);
+				InputProcessor.OnSecondaryClick();
+			}
+			Assert.Contains("4 x 1 x 1", sizeText.text);
 
 			var menu = new NetworkMenu { Identifier = "test" };
 			menu.Items.AddRange(new IItem[] { new Label("label"), new NetworkUI.Items.Toggle("toggle", "toggle"), new EmptySpace(10),
@@ -397,6 +421,7 @@ public class ConnectionTests
 		string serverLog = File.ReadAllText(LastServerLog());
 		Assert.Contains("ProjectileHit", serverLog);
 		Assert.Contains("NetworkPopupEvents", serverLog);
+		Assert.Contains("AreaRequest", serverLog);
 	}
 
 	/// <summary>
@@ -445,18 +470,26 @@ public class ConnectionTests
 	}
 
 	/// <summary>
-	/// The FirstPerson scene's in-game menu, fields set before Awake: the hover, the inventory and the server popup with
-	/// its content list, the crosshair and the selection size overlay.
+	/// The FirstPerson scene's in-game menu, fields set before Awake: the hover, the inventory, its bar and the bar's
+	/// description, the server popup with its content list, the crosshair and the selection size overlay with its text.
 	/// </summary>
-	static InGameMenu InGameMenuScene(out RectTransform content)
+	static InGameMenu InGameMenuScene(out RectTransform content, out Text sizeText)
 	{
 		var root = new GameObject("InGameMenu");
 		root.SetActive(false);
 		var menu = root.AddComponent<InGameMenu>();
 		Add<InventoryHover>("Hover", root);
 		Add<InventoryMenu>("Inventory", root, false);
+		var bar = Add<InventoryBar>("InventoryBar", root, false);
+		Set(bar, "SelectionSpot", Add<RectTransform>("Selection", bar.gameObject).gameObject);
+		var description = Add<InventoryBarDescription>("Description", root, false);
+		Set(description, "descriptionText", Add<Text>("Text", description.gameObject));
+		Set(description, "descriptionImage", Add<Image>("Image", description.gameObject));
+		Set(menu, "inventoryBarDescription", description);
 		Set(menu, "crosshair", Add<RectTransform>("Crosshair", root).gameObject);
-		Set(menu, "sizeOverlay", Add<SelectionSizeOverlay>("Size", root, false));
+		var size = Add<SelectionSizeOverlay>("Size", root, false);
+		Set(size, "textField", sizeText = Add<Text>("Text", size.gameObject));
+		Set(menu, "sizeOverlay", size);
 		var popup = Add<PopupServer>("Server", root, false);
 		Set(popup, "SizeParent", popup.transform);
 		Set(popup, "HeaderText", Add<TextMeshProUGUI>("Header", popup.gameObject));

@@ -15,9 +15,9 @@ namespace Welremex.Tools
     [ModLoader.ModManager]
     public static class ToolJobs
     {
-        static Vector3Int selectionA;
+        static Vector3Int selectionA = Vector3Int.invalidPos;
         static ColonyID? selectionAColony;
-        static Vector3Int selectionB;
+        static Vector3Int selectionB = Vector3Int.invalidPos;
         static double lastClear;
         static Area selectionObject;
         static bool isValid;
