@@ -15,6 +15,8 @@ public class InGameTests
 	[Fact]
 	public void PopupsOpenOnTheLiveMenuAndCloseUnlessOneRefuses()
 	{
+		// The start, which loads the locale the popups' texts come from.
+		ConnectionTests.StartGameAtMainMenu();
 		// As the FirstPerson scene holds it: popups as children, loaded inactive, Awake after the fields are set.
 		var root = new GameObject("InGameMenu");
 		root.SetActive(false);
@@ -46,10 +48,11 @@ public class InGameTests
 			Assert.True(ManagementObject.ClosePopup(false));
 			Assert.False(removal.gameObject.activeSelf || ManagementObject.IsMenu);
 			Assert.True(crosshair.activeSelf && bar.gameObject.activeSelf);
-			// An area made without an NPC type shows its description and size, and no worker.
-			PopupAreaSelection.SetArea(new Area(0, new Welremex.BoundsInt(new Welremex.Vector3Int(0, 0, 0), new Welremex.Vector3Int(3, 0, 2)), EAreaMeshType.AutoSelect, EServerAreaType.Job, false, true, Color.green));
+			// A 5 x 5 area made without an NPC type shows its description and size, and no worker.
+			PopupAreaSelection.SetArea(new Area(0, new Welremex.BoundsInt(new Welremex.Vector3Int(0, 0, 0), new Welremex.Vector3Int(4, 0, 4)), EAreaMeshType.AutoSelect, EServerAreaType.Job, false, true, Color.green));
 			ManagementObject.ActivatePopup("AreaSelection");
 			Assert.Equal(2, areaPopup.TextField.text.Split('\n', System.StringSplitOptions.RemoveEmptyEntries).Length);
+			Assert.Contains("5 x 5", areaPopup.TextField.text);
 			Assert.True(ManagementObject.ClosePopup(false));
 			// The death popup refuses to close: the menu stays open.
 			ManagementObject.ActivatePopup("Death");

@@ -43,7 +43,8 @@ public class PopupAreaSelection : Popup
             StringBuilder stringBuilder = new();
             stringBuilder.AppendLine(Locale.GetTranslation("popup.areaselection.descriptionshort"));
 
-            Vector3Int size = activeArea.box.Size;
+            // The corners are inclusive, so each side is one block more than the box's Size.
+            Vector3Int size = activeArea.box.Size.Add(1, 1, 1);
             // Areas one block tall are shown as two dimensions, e.g. a 10 x 1 x 4 box reads "10 x
             // 4".
             if (size.y > 1)
