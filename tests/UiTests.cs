@@ -120,6 +120,9 @@ public class UiTests
 		var changelog = Changelog();
 		string Shown() => changelog.changelogText.text.Trim();
 		string index = File.ReadAllText("gamedata/changelogs/index.json");
+		var video = Page("Video").AddComponent<SettingsVideo>();
+		video.UIScale = new GameObject("UIScale").AddComponent<TMP_Dropdown>();
+		var refresh = new RefreshRate { numerator = 60, denominator = 1 };
 		try
 		{
 			// Another language was saved; the user picks en-US and applies it.
@@ -131,6 +134,11 @@ public class UiTests
 			language.InstanceApply();
 			Assert.Equal("en-US", SavedVariables.Reload().Localization);
 			Assert.Equal("Translated: 100%", language.coverageText.text);
+
+			// The video page on a screen large enough for every UI scale: each option reads as a percentage.
+			Screen.SetResolution(8192, 5760, FullScreenMode.Windowed, refresh);
+			video.SetActive(true);
+			Assert.Equal(UIScaling.RATIOS.Select(r => r + "%"), video.UIScale.options.Select(o => o.text));
 
 			creditsPage.SetActive(true);
 			Assert.NotNull(image.texture);
@@ -155,10 +163,11 @@ public class UiTests
 		}
 		finally
 		{
-			foreach (var c in new Component[] { locale, dropdown, language.coverageText, image, changelog })
+			foreach (var c in new Component[] { locale, dropdown, language.coverageText, image, changelog, video.UIScale, video })
 				Object.DestroyImmediate(c.gameObject);
 			Object.DestroyImmediate(languagePage);
 			Object.DestroyImmediate(creditsPage);
+			Screen.SetResolution(1920, 1080, FullScreenMode.Windowed, refresh);
 			File.WriteAllText("gamedata/changelogs/index.json", index);
 			File.Delete("gamedata/savegames/client.json");
 			SavedVariables.Reload();
