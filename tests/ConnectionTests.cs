@@ -275,9 +275,45 @@ public class ConnectionTests
 			// The server stand-in logs what it receives, and answers the change.
 			Assert.True(FramesUntil(() => ServerLog().Contains("BlockAction") && ServerLog().Contains("ChangeBlock") && !GameAction.HasActionQueued, 5));
 
-			// Stone in the selected slot (the server stand-in hands out an empty inventory).
 			ushort stone = ItemTypes.GetType("stone").ItemIndex;
-			Inventory.SetAt(0, stone, 5);
+			InGameMenu popups = InGameMenuScene(out _, out Text sizeText);
+			try
+			{
+				// A server area tool, the session's first: two right-clicks make the box between them, which the server is asked for.
+				Process(b =>
+				{
+					b.Write(ClientMessageType.ServerTool);
+					b.WriteVariable((int)Welremex.Tools.ECommandToolServerType.MinMaxBlocks);
+					b.Write("tool");
+					b.Write("test.area");
+					b.WriteVariable(1); // 2D block counts
+					b.WriteVariable(100);
+					b.WriteVariable(1); // 3D block counts
+					b.WriteVariable(1000);
+					b.WriteVariable(1); // heights
+					b.WriteVariable(10);
+					b.Write(false); // not one area only
+					b.Write(""); // no NPC type
+				});
+				// The right button's handler, as the input calls it; beside the broken block, the body steps three blocks
+				// sideways between the clicks.
+				for (int z = 2; z <= 5; z += 3)
+				{
+					PlayerBody.SetPosition(ClientWrapper.ReceivedPosition.Value + new Vector3(0f, 0f, z), null);
+					InputProcessor.OnSecondaryClick();
+				}
+				Assert.Contains("1 x 1 x 4", sizeText.text);
+				// Stone in the first slot, selected in the bar (the server stand-in hands out an empty inventory).
+				Inventory.SetAt(0, stone, 5);
+				Inventory.Select(0);
+			}
+			finally
+			{
+				Object.DestroyImmediate(popups.gameObject);
+			}
+			// The server hears of the area; the right button is up for a frame before the next click.
+			Assert.True(FramesUntil(() => ServerLog().Contains("AreaRequest"), 5));
+			EngineLoop.Frame();
 			Assert.True(PlayerBody.TryRaycast(VoxelPhysics.RayCastType.BUILD_RAY, out aim));
 			var build = aim.voxelHit.PositionBuild;
 			Action("FireSecondary").Raise(InputActionPhase.Performed);
@@ -332,8 +368,8 @@ public class ConnectionTests
 
 	/// <summary>
 	/// In the world through the server stand-in: a projectile fired at the ground a few metres below flies and hits it,
-	/// another player's body shows with its name tag, an indicator from the server shows, a server area tool makes an area,
-	/// and a server menu holding every item kind opens in PopupServer, whose button the server hears.
+	/// another player's body shows with its name tag, an indicator from the server shows, and a server menu holding every
+	/// item kind opens in PopupServer, whose button the server hears.
 	/// </summary>
 	[Fact]
 	public void ProjectilesIndicatorsAndServerMenusWorkInTheWorld()
@@ -375,7 +411,7 @@ public class ConnectionTests
 		int errors = 0;
 		Application.LogCallback count = (text, trace, type) => errors += type == LogType.Exception || type == LogType.Error ? 1 : 0;
 		Application.logMessageReceived += count;
-		InGameMenu popups = InGameMenuScene(out RectTransform content, out Text sizeText);
+		InGameMenu popups = InGameMenuScene(out RectTransform content, out _);
 		try
 		{
 			Process(b =>
@@ -388,30 +424,6 @@ public class ConnectionTests
 			});
 			NPCIndicator shown = Object.FindObjectOfType<NPCIndicator>();
 			Assert.Equal(FloatingOrigin.RealToFake(start), shown.transform.position);
-
-			// A server area tool, the session's first: two right-clicks make the box between them, which the server is asked for.
-			Process(b =>
-			{
-				b.Write(ClientMessageType.ServerTool);
-				b.WriteVariable((int)Welremex.Tools.ECommandToolServerType.MinMaxBlocks);
-				b.Write("tool");
-				b.Write("test.area");
-				b.WriteVariable(1); // 2D block counts
-				b.WriteVariable(100);
-				b.WriteVariable(1); // 3D block counts
-				b.WriteVariable(1000);
-				b.WriteVariable(1); // heights
-				b.WriteVariable(10);
-				b.Write(false); // not one area only
-				b.Write(""); // no NPC type
-			});
-			// The right button's handler, as the input calls it; the body steps three blocks between the clicks.
-			for (int x = 0; x <= 3; x += 3)
-			{
-				PlayerBody.SetPosition(ClientWrapper.ReceivedPosition.Value + new Vector3(x, 0f, 0f), null);
-				InputProcessor.OnSecondaryClick();
-			}
-			Assert.Contains("4 x 1 x 1", sizeText.text);
 
 			var menu = new NetworkMenu { Identifier = "test" };
 			menu.Items.AddRange(new IItem[] { new Label("label"), new NetworkUI.Items.Toggle("toggle", "toggle"), new EmptySpace(10),
@@ -438,7 +450,6 @@ public class ConnectionTests
 		string serverLog = File.ReadAllText(LastServerLog());
 		Assert.Contains("ProjectileHit", serverLog);
 		Assert.Contains("NetworkPopupEvents", serverLog);
-		Assert.Contains("AreaRequest", serverLog);
 	}
 
 	/// <summary>
