@@ -82,7 +82,7 @@ namespace UnityEngine
             reach.Encapsulate(origin + sweep);
             reach.Encapsulate(origin + along + sweep);
             reach.Expand(2f * radius);
-            foreach (BoxCollider box in boxes.ToArray())
+            foreach (BoxCollider box in boxes)
             {
                 if ((layerMask & (1 << box.gameObject.layer)) == 0 || !box.gameObject.activeInHierarchy)
                     continue;
