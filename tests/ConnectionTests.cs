@@ -340,27 +340,47 @@ public class ConnectionTests
 	}
 
 	/// <summary>
-	/// The server stand-in started as for a hosted world and joined by its address as the multiplayer menu queues it:
-	/// back at the main menu, the menu stays with no new connection, and joining again works. An invalid connection
-	/// type goes back to the main menu.
+	/// The server stand-in started as for a hosted world and joined by its address as the multiplayer menu queues it. In
+	/// the world, Steam asks to join another server, by rich presence and then by a server change: the main menu joins
+	/// it. Back at the main menu with nothing queued, the menu stays with no new connection. An invalid connection type
+	/// goes back to the main menu.
 	/// </summary>
 	[Fact]
 	public void AJoinedServerIsLeftForTheMainMenuAndJoinedAgain()
 	{
 		StartGameAtMainMenu();
-		for (int round = 0; round < 2; round++)
+		void StartHostedServer()
 		{
 			Assert.True(GameManager.StartServer(EConnectionType.SteamListen, new NewWorldOptions { WorldName = "test", Seed = "test" }, null, null, new HostingSettingsData()));
 			Assert.True(FramesUntil(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == ClientWrapper.SinglePlayerPort), 10));
-			// As the multiplayer menu's ConnectSelected joins a listed server.
-			GameManager.QueuedServerIP = new IPEndPoint(IPAddress.Loopback, ClientWrapper.SinglePlayerPort);
-			GameManager.StartNetworking(EConnectionType.Steam);
-			EnterWorld();
-			ReloadToMainMenuCleanly();
-			// The main menu scene starts and stays.
-			Object.DestroyImmediate(MainMenuScene().transform.root.gameObject);
-			Assert.False(FramesUntil(() => GameSceneManager.IsConnectingScreen, 1));
 		}
+		StartHostedServer();
+		// As the multiplayer menu's ConnectSelected joins a listed server.
+		GameManager.QueuedServerIP = new IPEndPoint(IPAddress.Loopback, ClientWrapper.SinglePlayerPort);
+		GameManager.StartNetworking(EConnectionType.Steam);
+		string port = ClientWrapper.SinglePlayerPort.ToString();
+		var requests = new (string handler, object request)[]
+		{
+			("OnGameRichPresenceJoinRequested", new Steamworks.GameRichPresenceJoinRequested_t { m_rgchConnect = "_ID_0_IP_127.0.0.1_P_" + port }),
+			("OnGameServerChangeRequested", new Steamworks.GameServerChangeRequested_t { m_rgchServer = "127.0.0.1:" + port }),
+		};
+		foreach (var (handler, request) in requests)
+		{
+			EnterWorld();
+			typeof(SteamManager).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new[] { request });
+			Assert.True(FramesUntil(() => GameSceneManager.IsMainMenuLoaded));
+			// The main menu's start-up releases the server left, which exits; the other server is the stand-in again, and
+			// the main menu scene joins it.
+			StartGameAtMainMenu();
+			Assert.True(FramesUntil(ServerLockFree, 10), "the server did not exit");
+			StartHostedServer();
+			Object.DestroyImmediate(MainMenuScene().transform.root.gameObject);
+		}
+		EnterWorld();
+		ReloadToMainMenuCleanly();
+		// The main menu scene starts and stays.
+		Object.DestroyImmediate(MainMenuScene().transform.root.gameObject);
+		Assert.False(FramesUntil(() => GameSceneManager.IsConnectingScreen, 1));
 		GameManager.StartNetworking(EConnectionType.Invalid);
 		Assert.True(FramesUntil(() => GameSceneManager.IsConnectingScreen));
 		Assert.True(FramesUntil(() => GameSceneManager.IsMainMenuLoaded, 10));

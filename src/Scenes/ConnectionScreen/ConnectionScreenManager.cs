@@ -26,15 +26,13 @@ namespace Scenes.ConnectionScreen
 			}
 
 			/// <summary>
-			/// Back at the main menu a connection has ended, so its queued server is dropped; the main menu would
-			/// otherwise connect to it again at once.
+			/// Back at the main menu a connection has ended, so its password is dropped; its server was taken when it
+			/// started, and a server queued since then is joined from here.
 			/// </summary>
 			public void OnMainMenuLoaded()
 			{
 				if (connectionType != EConnectionType.Invalid)
 				{
-					GameManager.QueuedServerIP = null;
-					GameManager.QueuedServerID = 0;
 					GameManager.QueuedPassword = null;
 				}
 				Reset(EConnectionType.Invalid);
@@ -94,7 +92,7 @@ namespace Scenes.ConnectionScreen
 
 		/// <summary>
 		/// Starts connecting. Singleplayer and SteamListen launch the local server and connect to it once it
-		/// listens; LocalHost and Steam connect to the queued address or Steam id.
+		/// listens; LocalHost and Steam take the queued address or Steam id, which is then no longer queued, and connect to it.
 		/// </summary>
 		public static void SetConnection(EConnectionType type)
 		{
@@ -126,6 +124,7 @@ namespace Scenes.ConnectionScreen
 				case EConnectionType.LocalHost:
 				{
 					IPEndPoint target = GameManager.QueuedServerIP ?? new IPEndPoint(IPAddress.Loopback, new Shared.Options.HostingSettingsData().ServerGamePort);
+					GameManager.QueuedServerIP = null;
 					ClientWrapper.Connect(new NetworkSteam(ToSteamAddress(target), null));
 					break;
 				}
@@ -133,6 +132,8 @@ namespace Scenes.ConnectionScreen
 				{
 					ulong? id = GameManager.QueuedServerID != 0 ? GameManager.QueuedServerID : (ulong?)null;
 					SteamNetworkingIPAddr? address = GameManager.QueuedServerIP != null ? ToSteamAddress(GameManager.QueuedServerIP) : (SteamNetworkingIPAddr?)null;
+					GameManager.QueuedServerIP = null;
+					GameManager.QueuedServerID = 0;
 					ClientWrapper.Connect(new NetworkSteam(address, id));
 					break;
 				}
