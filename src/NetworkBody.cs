@@ -279,7 +279,7 @@ public class NetworkBody {
 		null,
 		false);
 
-    if (secondsSinceUpdate > 5f) {
+    if (secondsSinceUpdate > 25f) {
       UnityEngine.Object.Destroy(this.usedBody);
       if (this.lightRegistered) {
 	GameManager.WorldContext.World.LightingManager.RemoveMovable(this.lightInstance);

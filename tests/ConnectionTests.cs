@@ -388,8 +388,9 @@ public class ConnectionTests
 
 	/// <summary>
 	/// In the world through the server stand-in: a projectile fired at the ground a few metres below flies and hits it,
-	/// another player's body shows with its name tag, an indicator from the server shows, and a server menu holding every
-	/// item kind opens in PopupServer, whose button the server hears.
+	/// other players' bodies show with name tags that turn to the camera and go five seconds after their last update, an
+	/// indicator from the server shows, and a server menu holding every item kind opens in PopupServer, whose button the
+	/// server hears.
 	/// </summary>
 	[Fact]
 	public void ProjectilesIndicatorsAndServerMenusWorkInTheWorld()
@@ -403,30 +404,44 @@ public class ConnectionTests
 		Projectile.New(new Projectile.WeaponData { WeaponItemType = ItemTypes.GetType(grass) }, FloatingOrigin.RealToFake(start), 10f * Vector3.down);
 		Assert.True(FramesUntil(() => Object.FindObjectOfType<Projectile>() == null, 5));
 
-		// Another player, of a type with no mesh of its own and named by the server: the first update makes the body, the
-		// next one names it.
+		// Two other players, of a type with no mesh of its own and named by the server: the first update makes each body,
+		// the next one names it, and its name tag turns to the camera.
 		Process(b =>
 		{
 			b.Write(ClientMessageType.NetworkBodyNames);
 			b.WriteVariable(3);
 			b.Write("other");
+			b.WriteVariable(4);
+			b.Write("another");
 		});
-		for (int i = 0; i < 2; i++)
+		for (int i = 0; i < 4; i++)
 		{
 			Process(b =>
 			{
 				b.Write(ClientMessageType.NetworkBodyUpdate);
-				b.WriteVariable(3);
+				b.WriteVariable(3 + i % 2);
 				b.Write((ushort)1);
-				b.Write(start);
+				b.Write(start + new Vector3(3f, 0f, 4f * (i % 2)));
 				b.WriteVariable(0); b.WriteVariable(0); b.WriteVariable(0); // head angles
 				b.Write(false); // no vehicle
 				b.Write(false); // no light
 			});
 		}
-		EngineLoop.Frame();
+		var silent = Stopwatch.StartNew();
+		for (int i = 0; i < 3; i++)
+		{
+			EngineLoop.Frame();
+		}
 		AssertNoException();
-		Assert.Equal("other", NetworkBody.ActiveBodies.Single().Body.GetComponentInChildren<Text>().text);
+		Assert.Equal(new[] { "other", "another" }, NetworkBody.ActiveBodies.Select(body => body.Body.GetComponentInChildren<Text>().text));
+		foreach (Transform tag in NetworkBody.ActiveBodies.Select(body => body.Body.GetComponentInChildren<NetworkBodyName>().transform))
+		{
+			// Its forward axis points away from the camera, so the text reads the right way round.
+			Assert.True(Vector3.Dot(tag.forward, (tag.position - PlayerBody.PositionFakeCamera).normalized) > 0.99f, $"{tag.forward} at {tag.position}");
+		}
+		// Bodies whose updates stop stay for five seconds.
+		Assert.True(FramesUntil(() => silent.Elapsed.TotalSeconds > 3));
+		Assert.Equal(2, NetworkBody.ActiveBodies.Count);
 
 		int errors = 0;
 		Application.LogCallback count = (text, trace, type) => errors += type == LogType.Exception || type == LogType.Error ? 1 : 0;
@@ -466,6 +481,8 @@ public class ConnectionTests
 			Application.logMessageReceived -= count;
 			Object.DestroyImmediate(popups.gameObject);
 		}
+		Assert.True(FramesUntil(() => silent.Elapsed.TotalSeconds > 6));
+		Assert.Empty(NetworkBody.ActiveBodies);
 		ReloadToMainMenuCleanly();
 		string serverLog = File.ReadAllText(LastServerLog());
 		Assert.Contains("ProjectileHit", serverLog);

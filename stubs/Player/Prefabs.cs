@@ -29,7 +29,7 @@ public static class Prefabs
 		rects.ViewportRect = scroll.viewport = (RectTransform)Create("Viewport", table).transform;
 		rects.ContentRect = scroll.content = (RectTransform)Create("Content", rects.ViewportRect.gameObject).transform;
 		Add(table);
-		Add(Create("NetworkBodyNamePrefab", null, typeof(Text)));
+		Add(Create("NetworkBodyNamePrefab", null, typeof(Text), typeof(NetworkBodyName)));
 
 		GameObject indicator = new GameObject("NPCIndicator");
 		indicator.SetActive(false);
