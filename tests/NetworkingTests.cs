@@ -191,13 +191,15 @@ public class NetworkingTests
 		{
 			NetworkSettings = new GameManager.ClientSettingsData.NetworkSettingsData { AllowDirectConnectionLocal = true }
 		};
-		GameManager.QueuedServerIP = (IPEndPoint)listener.LocalEndpoint;
 		try
 		{
 			VersionTracker.Version own = VersionTrackerClient.CurrentVersion;
 			foreach (int minor in new[] { own[1], own[1] - 1 })
 			{
+				// Each connection takes the queued address.
+				GameManager.QueuedServerIP = (IPEndPoint)listener.LocalEndpoint;
 				ConnectionScreenManager.SetConnection(EConnectionType.LocalHost);
+				Assert.Null(GameManager.QueuedServerIP);
 				var steam = Assert.IsType<NetworkSteam>(ClientWrapper.Network);
 				Assert.Equal(NetworkSteam.ConnectionState.Authorizing, steam.GameServerConnection);
 				using Socket server = listener.AcceptSocket();
@@ -245,6 +247,7 @@ public class NetworkingTests
 				Assert.Equal(8, leave.ReadU8());
 			}
 			// A local address whose direct connection fails is not tried again as an online one.
+			GameManager.QueuedServerIP = (IPEndPoint)listener.LocalEndpoint;
 			listener.Stop();
 			GameManager.Instance.ClientSettings.NetworkSettings.AllowDirectConnectionOnline = true;
 			ConnectionScreenManager.SetConnection(EConnectionType.LocalHost);
