@@ -134,6 +134,10 @@ public class ConnectionTests
 		var body = player.AddComponent<PlayerBody>();
 		body.CharController = player.AddComponent<OpenCharacterController>();
 		body.CharCollider = player.AddComponent<CapsuleCollider>();
+		// Shaped as PlayerBody's own box: 0.5 wide, from 1.7 below the transform to 0.1 above it.
+		body.CharCollider.height = 1.8f;
+		body.CharCollider.radius = 0.25f;
+		body.CharCollider.center = new Vector3(0f, -0.8f, 0f);
 		camera.transform.SetParent(player.transform, false);
 		camera.AddComponent<SmoothMouseLook>();
 		camera.AddComponent<PostProcessVolume>().profile.AddSettings<DepthOfField>();
@@ -193,22 +197,40 @@ public class ConnectionTests
 			Assert.False(ServerLockFree());
 			Assert.True(FramesUntil(() => WorldRenderer.RootChunkRendererObject != null && WorldRenderer.RootChunkRendererObject.GetComponentsInChildren<MeshFilter>().Any(f => f.sharedMesh != null && f.sharedMesh.vertexCount > 0)), "no chunk mesh");
 
-			// The body settles on the grass at the spawn, the Move action walks it along the surface, and a jump lands back on it.
+			// The body settles on the grass at the spawn and stands there, within a skin of it and grounded on every frame;
+			// a jump pressed for one frame lifts it each time, and it lands back on the grass.
 			Assert.True(FramesUntil(() => PlayerBody.IsLoaded));
 			float grassTop = below.y + 0.5f;
-			float Feet() => PlayerBody.PositionReal.y - player.GetComponent<CapsuleCollider>().height / 2f;
-			Assert.True(FramesUntil(() => Mathf.Abs(Feet() - grassTop) < 0.1f, 10), $"the feet are at {Feet()}, the grass top at {grassTop}");
+			float Feet() => PlayerBody.PositionReal.y - 1.7f;
+			var controller = player.GetComponent<OpenCharacterController>();
+			InputAction jump = InputBehaviour.Instance.Actions.Player.Get().FindAction("Jump");
+			for (int jumps = 0; jumps < 2; jumps++)
+			{
+				Assert.True(FramesUntil(() => Mathf.Abs(Feet() - grassTop) < controller.skinWidth, 5), $"the feet are at {Feet()}, the grass top at {grassTop}");
+				for (int i = 0; i < 20; i++)
+				{
+					EngineLoop.Frame();
+					Assert.True(controller.isGrounded, $"standing, not grounded on frame {i}");
+				}
+				Assert.True(jump.Raise(InputActionPhase.Performed, 1f));
+				EngineLoop.Frame();
+				jump.Raise(InputActionPhase.Canceled, 0f);
+				Assert.True(FramesUntil(() => Feet() > grassTop + 0.3f, 5), $"jump {jumps} did not lift the body");
+			}
+			// Back at the spawn, facing along z, a held move walks along the surface at once, up to a stone placed ahead
+			// as the game places one.
+			PlayerBody.SetPosition(ClientWrapper.ReceivedPosition.Value, Vector3.zero);
 			Vector3 start = player.transform.position;
 			InputAction move = InputBehaviour.Instance.Actions.Player.Get().FindAction("MoveKeyboard");
 			Assert.True(move.Raise(InputActionPhase.Performed, Vector2.up));
-			Assert.True(FramesUntil(() => Vector3.Distance(player.transform.position, start) > 0.5f, 10), "the body did not move");
-			move.Raise(InputActionPhase.Canceled, Vector2.zero);
+			Assert.True(FramesUntil(() => Vector3.Distance(player.transform.position, start) > 0.5f, 2), "the body did not move");
 			Assert.True(Mathf.Abs(Feet() - grassTop) < 0.1f, $"walking, the feet went to {Feet()}");
-			InputAction jump = InputBehaviour.Instance.Actions.Player.Get().FindAction("Jump");
-			Assert.True(jump.Raise(InputActionPhase.Performed, 1f));
-			Assert.True(FramesUntil(() => Feet() > grassTop + 0.3f, 5), "the body did not jump");
-			jump.Raise(InputActionPhase.Canceled, 0f);
-			Assert.True(FramesUntil(() => Mathf.Abs(Feet() - grassTop) < 0.1f, 5), $"the body landed at {Feet()}");
+			int wall = Mathf.RoundToInt(PlayerBody.PositionReal.z) + 2;
+			GameManager.WorldContext.World.SetTypeAt(new Welremex.Vector3Int(below.x, below.y + 1, wall), ItemTypes.GetType("stone").ItemIndex);
+			var walking = Stopwatch.StartNew();
+			FramesUntil(() => walking.Elapsed.TotalSeconds > 1);
+			move.Raise(InputActionPhase.Canceled, Vector2.zero);
+			Assert.InRange(PlayerBody.PositionReal.z, wall - 0.9f, wall - 0.75f);
 
 			// A stream placing one NPC of a type the server sent at loading, through the client's dispatch.
 			Process(stream =>

@@ -4,7 +4,8 @@ namespace ModLoader.Helpers
 {
 	/// <summary>
 	/// Moves the body's capsule axis by axis, stopping an axis where the capsule would overlap a voxel collider,
-	/// and keeps whether the last downward move was blocked (grounded).
+	/// and keeps whether it stands on something (grounded): its last downward move was blocked, or a move with no
+	/// upward part left it within a skin above a collider.
 	/// </summary>
 	public class OpenCharacterController : MonoBehaviour
 	{
@@ -36,10 +37,11 @@ namespace ModLoader.Helpers
 			{
 				flags |= motion.y < 0f ? CollisionFlags.Below : CollisionFlags.Above;
 			}
-			isGrounded = (flags & CollisionFlags.Below) != 0;
 			TryStep(ref position, new Vector3(motion.x, 0f, 0f));
 			TryStep(ref position, new Vector3(0f, 0f, motion.z));
 			transform.position = position;
+			// After a move with no upward part, a collider within one skin below the capsule is ground as well.
+			isGrounded = (flags & CollisionFlags.Below) != 0 || motion.y <= 0f && Blocked(position + skinWidth * 0.5f * Vector3.down, Reach);
 			return flags;
 		}
 
@@ -66,7 +68,8 @@ namespace ModLoader.Helpers
 				return true;
 			}
 			Vector3 target = position + step;
-			if (Blocked(target))
+			// A capsule already within its skin of a collider, as at a spawn point, may still move where it comes no closer.
+			if (Blocked(target, Reach) && Blocked(target, Clearance(position)))
 			{
 				return false;
 			}
@@ -74,7 +77,38 @@ namespace ModLoader.Helpers
 			return true;
 		}
 
-		bool Blocked(Vector3 position)
+		/// <summary>
+		/// The radius kept clear: the capsule's own, widened by half the skin.
+		/// </summary>
+		float Reach => GetComponent<CapsuleCollider>() is CapsuleCollider capsule ? capsule.radius + skinWidth * 0.5f : 0f;
+
+		/// <summary>
+		/// The widest radius, up to Reach, at which the capsule at position overlaps nothing, rounded down to a 4096th of
+		/// Reach; steps that keep it can come closer by less than that in all.
+		/// </summary>
+		float Clearance(Vector3 position)
+		{
+			float clear = 0f, overlapping = Reach;
+			if (!Blocked(position, overlapping))
+			{
+				return overlapping;
+			}
+			for (int i = 0; i < 12; i++)
+			{
+				float middle = (overlapping + clear) * 0.5f;
+				if (Blocked(position, middle))
+				{
+					overlapping = middle;
+				}
+				else
+				{
+					clear = middle;
+				}
+			}
+			return clear;
+		}
+
+		bool Blocked(Vector3 position, float radius)
 		{
 			var capsule = GetComponent<CapsuleCollider>();
 			if (capsule == null)
@@ -82,9 +116,8 @@ namespace ModLoader.Helpers
 				return false;
 			}
 			Vector3 center = position + capsule.center;
-			float radius = capsule.radius;
-			Vector3 halfAxis = Vector3.up * Mathf.Max(0f, capsule.height * 0.5f - radius);
-			return Physics.CheckCapsule(center + halfAxis, center - halfAxis, radius + skinWidth * 0.5f, collisionLayerMask);
+			Vector3 halfAxis = Vector3.up * Mathf.Max(0f, capsule.height * 0.5f - capsule.radius);
+			return Physics.CheckCapsule(center + halfAxis, center - halfAxis, radius, collisionLayerMask);
 		}
 	}
 }
