@@ -218,7 +218,7 @@ public class ConnectionTests
 				Assert.True(FramesUntil(() => Feet() > grassTop + 0.3f, 5), $"jump {jumps} did not lift the body");
 			}
 			// Back at the spawn, facing along z, a held move walks along the surface at once, up to a stone placed ahead
-			// as the game places one.
+			// as the game places one: on the main thread, within a frame, where the world may be written.
 			PlayerBody.SetPosition(ClientWrapper.ReceivedPosition.Value, Vector3.zero);
 			Vector3 start = player.transform.position;
 			InputAction move = InputBehaviour.Instance.Actions.Player.Get().FindAction("MoveKeyboard");
@@ -226,7 +226,7 @@ public class ConnectionTests
 			Assert.True(FramesUntil(() => Vector3.Distance(player.transform.position, start) > 0.5f, 2), "the body did not move");
 			Assert.True(Mathf.Abs(Feet() - grassTop) < 0.1f, $"walking, the feet went to {Feet()}");
 			int wall = Mathf.RoundToInt(PlayerBody.PositionReal.z) + 2;
-			GameManager.WorldContext.World.SetTypeAt(new Welremex.Vector3Int(below.x, below.y + 1, wall), ItemTypes.GetType("stone").ItemIndex);
+			ThreadManager.InvokeOnMainThread(() => GameManager.WorldContext.World.SetTypeAt(new Welremex.Vector3Int(below.x, below.y + 1, wall), ItemTypes.GetType("stone").ItemIndex));
 			var walking = Stopwatch.StartNew();
 			FramesUntil(() => walking.Elapsed.TotalSeconds > 1);
 			move.Raise(InputActionPhase.Canceled, Vector2.zero);
