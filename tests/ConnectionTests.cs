@@ -25,6 +25,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.Rendering.PostProcessing;
 using UnityEngine.UI;
 using Welremex;
+using Welremex.UI.DevMenu;
 using Welremex.UI.Localization;
 using Xunit;
 using Application = UnityEngine.Application;
@@ -125,7 +126,8 @@ public class ConnectionTests
 
 	/// <summary>
 	/// The FirstPerson scene's player: the body with its collider and controller, and on it the main camera with the
-	/// mouse look, the controller that moves the body and the post-processing volume, fields set before Awake.
+	/// mouse look, the Cinemachine brain and camera (off), the controller that moves the body and the post-processing
+	/// layer and volume with its effects, fields set before Awake.
 	/// </summary>
 	internal static GameObject CreatePlayer(GameObject camera)
 	{
@@ -140,7 +142,14 @@ public class ConnectionTests
 		body.CharCollider.center = new Vector3(0f, -0.8f, 0f);
 		camera.transform.SetParent(player.transform, false);
 		camera.AddComponent<SmoothMouseLook>();
-		camera.AddComponent<PostProcessVolume>().profile.AddSettings<DepthOfField>();
+		camera.AddComponent<Cinemachine.CinemachineBrain>().enabled = false;
+		camera.AddComponent<Cinemachine.CinemachineVirtualCamera>().enabled = false;
+		camera.AddComponent<PostProcessLayer>();
+		PostProcessProfile effects = camera.AddComponent<PostProcessVolume>().profile;
+		effects.AddSettings<AmbientOcclusion>();
+		effects.AddSettings<AutoExposure>();
+		effects.AddSettings<Bloom>();
+		effects.AddSettings<DepthOfField>();
 		typeof(PlayerController).GetField("body", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(camera.AddComponent<PlayerController>(), body);
 		body.CameraObject = camera.transform;
 		player.SetActive(true);
@@ -512,6 +521,117 @@ public class ConnectionTests
 	}
 
 	/// <summary>
+	/// In the world, the dev menu opened as its key opens it, its controls clicked and dragged as the mouse gives them: the
+	/// height map keyword goes off and on, the item types, the callbacks and the heap are written to debug/, the ambient
+	/// override's slider sets what the lighting uses, and the aim point is tracked by the Cinemachine camera and let go.
+	/// </summary>
+	[Fact]
+	public void DevMenuControlsSwitchKeywordsWriteDumpsOverrideLightAndTrackTheAim()
+	{
+		GameObject camera = EnterSingleplayerWorld();
+		CreatePlayer(camera);
+		// Looking down ahead, at the ground.
+		camera.transform.localRotation = Quaternion.Euler(30f, 90f, 0f);
+		var brain = camera.GetComponent<Cinemachine.CinemachineBrain>();
+		InGameMenu popups = InGameMenuScene(out _, out _);
+		void Click(string text)
+		{
+			GUI.Click(text);
+			EngineLoop.Frame();
+		}
+		try
+		{
+			Assert.True(FramesUntil(() => PlayerBody.IsLoaded));
+			ColonySurvival.Client.Scenes.Ingame.FirstPerson.ManagementObject.ToggleDevMenu();
+			Click("Heightmapping");
+			Assert.False(Shader.IsKeywordEnabled("PIP_HEIGHTMAP"));
+			Click("Heightmapping");
+			Assert.True(Shader.IsKeywordEnabled("PIP_HEIGHTMAP"));
+
+			if (Directory.Exists("debug"))
+			{
+				Directory.Delete("debug", true);
+			}
+			Click("Dump Types to debug/types.json");
+			Click("Create callbacks doc");
+			Click("Dump memory to file");
+			Assert.Contains("\"stone\"", File.ReadAllText("debug/types_client.json"));
+			Assert.Contains("OnMainMenuLoaded", File.ReadAllText("debug/callbacks.txt"));
+			Assert.Single(Directory.GetFiles("debug", "heapdump_*.txt"));
+
+			// With the override on, its slider is the menu's first.
+			Click("Override ambient");
+			GUI.Drag(0, 0.3f);
+			EngineLoop.Frame();
+			Assert.Equal((0.3f, 0.3f), (ShaderFeatures.OverrideSunVisibility, ShaderFeatures.OverrideSkyVisibility));
+			Assert.True(FramesUntil(() => GameManager.WorldContext.World.LightingManager.RunningLightVisibilities == (0.3f, 0.3f), 2));
+			Click("Override ambient");
+
+			Click("Cam-track aim pos");
+			Transform aim = ShaderFeatures.CinemachineTracker.FixedTrack;
+			Assert.True(brain.enabled && aim != null);
+			Click("Stop cinemachine tracking");
+			Assert.False(brain.enabled);
+			Assert.True(aim == null);
+			AssertNoException();
+		}
+		finally
+		{
+			Object.DestroyImmediate(popups.gameObject);
+		}
+		ReloadToMainMenuCleanly();
+	}
+
+	/// <summary>
+	/// In the world, the stats overlay steps through its graphs, global and network panels and turns itself off after the
+	/// last; the notifications list draws the active group's notifications.
+	/// </summary>
+	[Fact]
+	public void StatsOverlayCyclesItsPanelsAndNotificationsShowInTheWorld()
+	{
+		CreatePlayer(EnterSingleplayerWorld());
+		Assert.True(FramesUntil(() => PlayerBody.IsLoaded));
+		var overlay = GameManager.Instance.GetComponent<MelroRia.DebugManager>();
+		for (int panel = 1; panel <= 4; panel++)
+		{
+			MelroRia.DebugManager.Toggle();
+			EngineLoop.Frame();
+			EngineLoop.Frame();
+			Assert.Equal(panel < 4, overlay.enabled);
+		}
+
+		// Group 5 with its main colony 7, then two notifications of the group.
+		foreach (Action<ByteBuilder> data in new Action<ByteBuilder>[]
+		{
+			b => { b.WriteVariable(1); b.WriteVariable(5); b.WriteVariable(1); b.WriteVariable(7); b.WriteVariable(0L); b.WriteVariable(0L); for (int i = 0; i < 9; i++) b.WriteVariable(0); },
+			b => { b.WriteVariable(7); b.WriteVariable(7); b.Write("Home"); b.WriteVariable(5); b.Write(true); b.WriteVariable(0L); for (int i = 0; i < 3; i++) b.WriteVariable(0); b.Write(0f); b.Write(false); b.WriteVariable(0); },
+		})
+		{
+			Process(b => { b.Write(ClientMessageType.ColonyData); data(b); });
+		}
+		Process(b =>
+		{
+			b.Write(ClientMessageType.FullNotification);
+			b.WriteVariable(5);
+			b.WriteVariable(2);
+			for (int id = 1; id <= 2; id++)
+			{
+				b.WriteVariable(id);
+				b.Write("notification " + id);
+				b.Write(0f);
+			}
+		});
+		Assert.Equal(2, GameManager.WorldContext.GetActiveGroup().Notifications.Notifications.Count);
+		new GameObject("Notifications", typeof(RectTransform)).AddComponent<InventoryNotifications>();
+		for (int i = 0; i < 3; i++)
+		{
+			EngineLoop.Frame();
+		}
+		AssertNoException();
+		ReloadToMainMenuCleanly();
+	}
+
+	/// <summary>
 	/// Two worlds made through the main menu's new-world panel, each played and left; the load list then shows both, and
 	/// deleting the selected one removes its folder and its row.
 	/// </summary>
@@ -557,14 +677,15 @@ public class ConnectionTests
 	}
 
 	/// <summary>
-	/// The FirstPerson scene's in-game menu, fields set before Awake: the hover, the inventory, its bar and the bar's
-	/// description, the server popup with its content list, the crosshair and the selection size overlay with its text.
+	/// The FirstPerson scene's in-game menu, fields set before Awake: the dev menu, off, the hover, the inventory, its bar and the bar's
+	/// description, the server popup with its content list, the crosshair, the destruction progress, the quick start guide with its one page and the selection size overlay with its text.
 	/// </summary>
 	static InGameMenu InGameMenuScene(out RectTransform content, out Text sizeText)
 	{
 		var root = new GameObject("InGameMenu");
 		root.SetActive(false);
 		var menu = root.AddComponent<InGameMenu>();
+		root.AddComponent<ShaderFeatures>().enabled = false;
 		Add<InventoryHover>("Hover", root);
 		Add<InventoryMenu>("Inventory", root, false);
 		var bar = Add<InventoryBar>("InventoryBar", root, false);
@@ -574,6 +695,14 @@ public class ConnectionTests
 		Set(description, "descriptionImage", Add<Image>("Image", description.gameObject));
 		Set(menu, "inventoryBarDescription", description);
 		Set(menu, "crosshair", Add<RectTransform>("Crosshair", root).gameObject);
+		Set(menu, "destructionProgress", Add<Slider>("Destruction", root, false));
+		var quickStart = Add<PopupQuickStart>("QuickStart", root, false);
+		Add<UnityEngine.UI.Toggle>("DoNotShow", quickStart.gameObject);
+		foreach (string field in new[] { "lastPage", "previousButton", "nextButton" })
+		{
+			Set(quickStart, field, Add<RectTransform>(field, quickStart.gameObject).gameObject);
+		}
+		Set(quickStart, "pages", new List<GameObject> { Add<RectTransform>("Page", quickStart.gameObject).gameObject });
 		var size = Add<SelectionSizeOverlay>("Size", root, false);
 		Set(size, "textField", sizeText = Add<Text>("Text", size.gameObject));
 		Set(menu, "sizeOverlay", size);

@@ -1,11 +1,11 @@
-// Stand-in for Unity's Profiler: records nothing; the memory figures come from the .NET runtime.
+// Stand-in for Unity's Profiler, as in a development player: it can be switched on, but records nothing; the memory figures come from the .NET runtime.
 using System;
 
 namespace UnityEngine.Profiling
 {
 	public static class Profiler
 	{
-		public static bool supported => false;
+		public static bool supported => true;
 		public static bool enabled { get; set; }
 		public static bool enableBinaryLog { get; set; }
 		public static string logFile { get; set; } = "";

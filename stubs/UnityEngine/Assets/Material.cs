@@ -34,6 +34,12 @@ namespace UnityEngine
                 globalKeywords.Remove(keyword);
         }
 
+        public static bool IsKeywordEnabled(string keyword)
+        {
+            lock (globalKeywords)
+                return globalKeywords.Contains(keyword);
+        }
+
         public static void SetGlobalFloat(string name, float value) => globalFloats[PropertyToID(name)] = value;
     }
 

@@ -13,7 +13,7 @@ namespace UnityEngine
 		{
 			const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 			readonly Type type;
-			public MethodInfo Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnDisable, OnDestroy, OnApplicationQuit, OnApplicationFocus;
+			public MethodInfo Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnGUI, OnDisable, OnDestroy, OnApplicationQuit, OnApplicationFocus;
 
 			public MessageSet(Type type)
 			{
@@ -24,6 +24,7 @@ namespace UnityEngine
 				FixedUpdate = Find("FixedUpdate");
 				Update = Find("Update");
 				LateUpdate = Find("LateUpdate");
+				OnGUI = Find("OnGUI");
 				OnDisable = Find("OnDisable");
 				OnDestroy = Find("OnDestroy");
 				OnApplicationQuit = Find("OnApplicationQuit");
@@ -71,7 +72,7 @@ namespace UnityEngine
 			return 0;
 		}
 
-		/// <summary>One frame: finished async operations, Start, FixedUpdate and the physics step, Update, coroutines, LateUpdate, end of frame, Destroy.</summary>
+		/// <summary>One frame: finished async operations, Start, FixedUpdate and the physics step, Update, coroutines, LateUpdate, OnGUI, end of frame, Destroy.</summary>
 		public static void Frame()
 		{
 			if (quitDone)
@@ -103,6 +104,9 @@ namespace UnityEngine
 			Phase(m => m.Update);
 			Resume(0);
 			Phase(m => m.LateUpdate);
+			GUI.BeginPass();
+			Phase(m => m.OnGUI);
+			GUI.EndPass();
 			Resume(1);
 			foreach ((Object obj, double time) d in destroyQueue.ToArray())
 			{

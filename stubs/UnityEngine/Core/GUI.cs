@@ -1,4 +1,6 @@
-// Stand-in for Unity's immediate-mode GUI: draws nothing; controls return their input unchanged and buttons are never pressed.
+// Stand-in for Unity's immediate-mode GUI: draws nothing; a mouse click or drag given by GUI.Click or GUI.Drag is taken by the next OnGUI pass's controls, else controls return their input unchanged.
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
 	public class GUIStyleState
@@ -30,6 +32,40 @@ namespace UnityEngine
 	{
 		public static Color color { get; set; } = Color.white;
 		public static GUISkin skin { get; } = new GUISkin();
+
+		static readonly List<string> clicks = new List<string>(), passClicks = new List<string>();
+		static readonly Dictionary<int, float> drags = new Dictionary<int, float>(), passDrags = new Dictionary<int, float>();
+		static int passSliders;
+
+		/// <summary>A mouse click on the control that shows this text, in the next OnGUI pass: a Button is pressed, a Toggle flips.</summary>
+		public static void Click(string text) => clicks.Add(text);
+
+		/// <summary>A mouse drag of a HorizontalSlider in the next OnGUI pass, named by its place among that pass's sliders (0 the first), to this value.</summary>
+		public static void Drag(int slider, float value) => drags[slider] = value;
+
+		/// <summary>Before the frame's OnGUI messages: the clicks and drags given since the last pass are this pass's.</summary>
+		internal static void BeginPass()
+		{
+			passClicks.AddRange(clicks);
+			clicks.Clear();
+			foreach (KeyValuePair<int, float> drag in drags)
+			{
+				passDrags[drag.Key] = drag.Value;
+			}
+			drags.Clear();
+			passSliders = 0;
+		}
+
+		/// <summary>After the frame's OnGUI messages: what no control took is dropped.</summary>
+		internal static void EndPass()
+		{
+			passClicks.Clear();
+			passDrags.Clear();
+		}
+
+		internal static bool Clicked(string text) => passClicks.Remove(text);
+
+		internal static float Slide(float value) => passDrags.Remove(passSliders++, out float dragged) ? dragged : value;
 	}
 
 	public static class GUILayout
@@ -78,8 +114,8 @@ namespace UnityEngine
 		{
 		}
 
-		public static bool Button(string text, params GUILayoutOption[] options) => false;
-		public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
-		public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
+		public static bool Button(string text, params GUILayoutOption[] options) => GUI.Clicked(text);
+		public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.Clicked(text) != value;
+		public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => GUI.Slide(value);
 	}
 }
