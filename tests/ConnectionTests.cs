@@ -584,12 +584,24 @@ public class ConnectionTests
 
 	/// <summary>
 	/// In the world, the stats overlay steps through its graphs, global and network panels and turns itself off after the
-	/// last; the notifications list draws the active group's notifications.
+	/// last; the notifications list draws the active group's notifications; the address friends join by carries the port
+	/// the server listens on.
 	/// </summary>
 	[Fact]
 	public void StatsOverlayCyclesItsPanelsAndNotificationsShowInTheWorld()
 	{
-		CreatePlayer(EnterSingleplayerWorld());
+		var logged = new ConcurrentQueue<string>();
+		Application.LogCallback onLog = (text, stack, type) => logged.Enqueue(text);
+		Application.logMessageReceived += onLog;
+		try
+		{
+			CreatePlayer(EnterSingleplayerWorld());
+		}
+		finally
+		{
+			Application.logMessageReceived -= onLog;
+		}
+		Assert.Contains(logged, text => text.Contains("richpresence") && text.EndsWith("_P_" + ClientWrapper.SinglePlayerPort));
 		Assert.True(FramesUntil(() => PlayerBody.IsLoaded));
 		var overlay = GameManager.Instance.GetComponent<MelroRia.DebugManager>();
 		for (int panel = 1; panel <= 4; panel++)

@@ -25,6 +25,7 @@ namespace ServerStandIn
 		static TCPWrapper client;
 		static Content world;
 		static string folder, seed;
+		static int port;
 		static readonly Stopwatch clock = Stopwatch.StartNew();
 
 		public static int Main(string[] args)
@@ -42,7 +43,8 @@ namespace ServerStandIn
 			Directory.CreateDirectory("gamedata/savegames");
 			using FileStream serverLock = File.Open("gamedata/savegames/serverLock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
 			var options = JsonConvert.DeserializeObject<ServerLaunchArguments>(File.ReadAllText(args[at + 1]));
-			int port = options.AutoLaunchArguments.SinglePlayerPort, parent = options.AutoLaunchArguments.ParentProcessID;
+			port = options.AutoLaunchArguments.SinglePlayerPort;
+			int parent = options.AutoLaunchArguments.ParentProcessID;
 			// A new world saves its seed; a loaded one is made again from its saved seed.
 			string name = options.GetWorldName();
 			folder = name == null ? null : "gamedata/savegames/" + name;
@@ -134,7 +136,7 @@ namespace ServerStandIn
 					{
 						b.Write(0UL);
 						b.Write(0x7F000001u);
-						b.Write((ushort)0);
+						b.Write((ushort)port);
 					});
 					SendLoadingData();
 					break;
