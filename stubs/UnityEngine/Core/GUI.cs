@@ -33,8 +33,8 @@ namespace UnityEngine
 		public static Color color { get; set; } = Color.white;
 		public static GUISkin skin { get; } = new GUISkin();
 
-		static readonly List<string> clicks = new List<string>(), passClicks = new List<string>();
-		static readonly Dictionary<int, float> drags = new Dictionary<int, float>(), passDrags = new Dictionary<int, float>();
+		static readonly List<string> clicks = new List<string>();
+		static readonly Dictionary<int, float> drags = new Dictionary<int, float>();
 		static int passSliders;
 
 		/// <summary>A mouse click on the control that shows this text, in the next OnGUI pass: a Button is pressed, a Toggle flips.</summary>
@@ -43,29 +43,19 @@ namespace UnityEngine
 		/// <summary>A mouse drag of a HorizontalSlider in the next OnGUI pass, named by its place among that pass's sliders (0 the first), to this value.</summary>
 		public static void Drag(int slider, float value) => drags[slider] = value;
 
-		/// <summary>Before the frame's OnGUI messages: the clicks and drags given since the last pass are this pass's.</summary>
-		internal static void BeginPass()
-		{
-			passClicks.AddRange(clicks);
-			clicks.Clear();
-			foreach (KeyValuePair<int, float> drag in drags)
-			{
-				passDrags[drag.Key] = drag.Value;
-			}
-			drags.Clear();
-			passSliders = 0;
-		}
+		/// <summary>Before the frame's OnGUI messages: the pass's sliders are counted from the first.</summary>
+		internal static void BeginPass() => passSliders = 0;
 
-		/// <summary>After the frame's OnGUI messages: what no control took is dropped.</summary>
+		/// <summary>After the frame's OnGUI messages: the clicks and drags that no control took are dropped.</summary>
 		internal static void EndPass()
 		{
-			passClicks.Clear();
-			passDrags.Clear();
+			clicks.Clear();
+			drags.Clear();
 		}
 
-		internal static bool Clicked(string text) => passClicks.Remove(text);
+		internal static bool Clicked(string text) => clicks.Remove(text);
 
-		internal static float Slide(float value) => passDrags.Remove(passSliders++, out float dragged) ? dragged : value;
+		internal static float Slide(float value) => drags.Remove(passSliders++, out float dragged) ? dragged : value;
 	}
 
 	public static class GUILayout
