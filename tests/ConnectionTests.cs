@@ -113,14 +113,29 @@ public class ConnectionTests
 	}
 
 	/// <summary>
-	/// Waits for the FirstPerson scene and creates its sky and main camera as the scene holds them.
+	/// Waits for the FirstPerson scene; its sky and main camera are created as it loads, as the scene holds them.
 	/// </summary>
 	internal static GameObject EnterWorld()
 	{
-		Assert.True(FramesUntil(() => GameSceneManager.IsFirstPersonSceneLoaded), $"stuck in {ConnectionScreenManager.connectionState}");
-		new GameObject("Sky", typeof(TOD_Sky)).AddComponent<Assets.Scripts.SkySettingsManager>();
-		var camera = new GameObject("Main Camera", typeof(Camera));
-		camera.AddComponent<WaterCamera>().ResolveMaterial = new Material(Shader.Find("Water"));
+		GameObject camera = null;
+		Action<UnityEngine.SceneManagement.Scene, UnityEngine.SceneManagement.LoadSceneMode> onLoaded = (scene, mode) =>
+		{
+			if (scene.buildIndex == (int)GameSceneManager.EScene.FirstPerson)
+			{
+				new GameObject("Sky", typeof(TOD_Sky)).AddComponent<Assets.Scripts.SkySettingsManager>();
+				camera = new GameObject("Main Camera", typeof(Camera));
+				camera.AddComponent<WaterCamera>().ResolveMaterial = new Material(Shader.Find("Water"));
+			}
+		};
+		UnityEngine.SceneManagement.SceneManager.sceneLoaded += onLoaded;
+		try
+		{
+			Assert.True(FramesUntil(() => GameSceneManager.IsFirstPersonSceneLoaded), $"stuck in {ConnectionScreenManager.connectionState}");
+		}
+		finally
+		{
+			UnityEngine.SceneManagement.SceneManager.sceneLoaded -= onLoaded;
+		}
 		return camera;
 	}
 
