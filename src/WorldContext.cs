@@ -200,6 +200,8 @@ public struct WorldContext
                 }
                 break;
         }
+        FirstPersonData.UpdateMainData(ActiveColony);
+        FirstPersonData.RefreshAmmoCount();
     }
 
     public ColonyGroup GetColony(ColonyGroupID colonyGroupID)

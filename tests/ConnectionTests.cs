@@ -47,7 +47,7 @@ public class ConnectionTests
 		};
 	}
 
-	static void AssertNoException()
+	internal static void AssertNoException()
 	{
 		Assert.True(exceptions.IsEmpty, string.Join("\n", exceptions));
 	}
@@ -103,7 +103,7 @@ public class ConnectionTests
 	/// <summary>
 	/// Singleplayer from the main menu to the FirstPerson scene, with the scene's sky and main camera as it holds them.
 	/// </summary>
-	static GameObject EnterSingleplayerWorld()
+	internal static GameObject EnterSingleplayerWorld()
 	{
 		StartGameAtMainMenu();
 		GameManager.QueuedNewOptions = new NewWorldOptions { WorldName = "test", Seed = "test" };
@@ -628,14 +628,7 @@ public class ConnectionTests
 		}
 
 		// Group 5 with its main colony 7, then two notifications of the group.
-		foreach (Action<ByteBuilder> data in new Action<ByteBuilder>[]
-		{
-			b => { b.WriteVariable(1); b.WriteVariable(5); b.WriteVariable(1); b.WriteVariable(7); b.WriteVariable(0L); b.WriteVariable(0L); for (int i = 0; i < 9; i++) b.WriteVariable(0); },
-			b => { b.WriteVariable(7); b.WriteVariable(7); b.Write("Home"); b.WriteVariable(5); b.Write(true); b.WriteVariable(0L); for (int i = 0; i < 3; i++) b.WriteVariable(0); b.Write(0f); b.Write(false); b.WriteVariable(0); },
-		})
-		{
-			Process(b => { b.Write(ClientMessageType.ColonyData); data(b); });
-		}
+		ReceiveHomeColony();
 		Process(b =>
 		{
 			b.Write(ClientMessageType.FullNotification);
@@ -803,7 +796,7 @@ public class ConnectionTests
 	/// <summary>
 	/// A UI object under parent, with one component.
 	/// </summary>
-	static T Add<T>(string name, GameObject parent, bool active = true) where T : Component
+	internal static T Add<T>(string name, GameObject parent, bool active = true) where T : Component
 	{
 		var go = new GameObject(name, typeof(RectTransform));
 		go.transform.SetParent(parent.transform, false);
@@ -812,6 +805,15 @@ public class ConnectionTests
 	}
 
 	static void Set(object target, string field, object value) => target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
+
+	/// <summary>
+	/// Colony group 5, for 20 colonists, with its main colony 7, "Home", of 4 beds and 9 colonists, through the client's dispatch.
+	/// </summary>
+	internal static void ReceiveHomeColony()
+	{
+		Process(b => { b.Write(ClientMessageType.ColonyData); b.WriteVariable(1); b.WriteVariable(5); b.WriteVariable(1); b.WriteVariable(7); b.WriteVariable(0L); b.WriteVariable(0L); foreach (int value in new[] { 0, 0, 20, 0, 0, 0, 0, 0, 0 }) b.WriteVariable(value); });
+		Process(b => { b.Write(ClientMessageType.ColonyData); b.WriteVariable(7); b.WriteVariable(7); b.Write("Home"); b.WriteVariable(5); b.Write(true); b.WriteVariable(0L); foreach (int value in new[] { 4, 9, 0 }) b.WriteVariable(value); b.Write(0f); b.Write(false); b.WriteVariable(0); });
+	}
 
 	internal static void Process(Action<ByteBuilder> write)
 	{
