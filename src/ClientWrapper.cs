@@ -211,6 +211,9 @@ public static class ClientWrapper
             case ClientMessageType.Inventory:
                 Inventory.LoadFromBytes(reader);
                 break;
+            case ClientMessageType.BlockChange:
+                GameAction.ChangeBlockFromServer(GameManager.WorldContext.World, reader.ReadVariableVector3Int(), reader.ReadVariableUShort());
+                break;
             case ClientMessageType.MakeBlockResult:
                 GameAction.OnMakeBlockResult(reader);
                 break;

@@ -59,4 +59,38 @@ public class WorldMessageTests
 		}
 		ReloadToMainMenuCleanly();
 	}
+
+	/// <summary>
+	/// A block the server changed in a loaded chunk is set in the world and its chunk is drawn again; one in a chunk not
+	/// loaded changes nothing.
+	/// </summary>
+	[Fact]
+	public void ABlockTheServerChangesIsSetAndDrawnWhereItsChunkIsLoaded()
+	{
+		CreatePlayer(EnterSingleplayerWorld());
+		World world = GameManager.WorldContext.World;
+		Vector3 spawn = ClientWrapper.ReceivedPosition.Value;
+		var hole = new Welremex.Vector3Int((int)spawn.x + 2, (int)spawn.y - 1, (int)spawn.z);
+		ushort type = 0;
+		Assert.True(FramesUntil(() => world.TryGetTypeAt(hole, out type) && type != 0), "no chunk beside the player");
+		// The renderer of the 32-block meshing chunk that holds it, once that chunk is drawn.
+		Vector3 at = FloatingOrigin.RealToFake(new Welremex.Vector3Int(hole.x & -32, hole.y & -32, hole.z & -32)).Vector;
+		Mesh Drawn() => WorldRenderer.RootChunkRendererObject?.GetComponentsInChildren<MeshFilter>().FirstOrDefault(f => f.gameObject.activeInHierarchy && f.transform.position == at)?.sharedMesh;
+		Assert.True(FramesUntil(() => Drawn() != null), "the chunk was not drawn");
+		Mesh before = Drawn();
+		void Change(Welremex.Vector3Int position, ushort to) => Process(b =>
+		{
+			b.Write(ClientMessageType.BlockChange);
+			b.WriteVariable(position);
+			b.WriteVariable(to);
+		});
+		Change(hole, 0);
+		Assert.True(world.TryGetTypeAt(hole, out type) && type == 0);
+		Assert.True(FramesUntil(() => Drawn() != null && !ReferenceEquals(Drawn(), before), 5), "the chunk was not drawn again");
+		var far = new Welremex.Vector3Int(hole.x + 100000, hole.y, hole.z);
+		Change(far, ItemTypes.GetType("stone").ItemIndex);
+		Assert.False(world.TryGetTypeAt(far, out _));
+		AssertNoException();
+		ReloadToMainMenuCleanly();
+	}
 }

@@ -75,5 +75,9 @@ namespace Shared.Networking
 		/// The recipes and the lists they are crafted from, as one compressed block (Crafting.ReadRecipes).
 		/// </summary>
 		Recipes = 48,
+		/// <summary>
+		/// One block the server changed: its position (variable Vector3Int), then its new type (variable ushort).
+		/// </summary>
+		BlockChange = 49,
 	}
 }
