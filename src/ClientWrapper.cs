@@ -278,6 +278,9 @@ public static class ClientWrapper
             case ClientMessageType.NetworkMenu:
                 ReceiveNetworkMenu(reader.ReadString(), reader);
                 break;
+            case ClientMessageType.CloseNetworkMenu:
+                PopupServer.CloseNetworkMenu();
+                break;
             case ClientMessageType.TooltipAugment:
                 InventoryHover.SetServerAugmented(reader.ReadString(), reader);
                 break;

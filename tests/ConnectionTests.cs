@@ -700,7 +700,7 @@ public class ConnectionTests
 	/// The FirstPerson scene's in-game menu, fields set before Awake: the dev menu, off, the hover, the inventory, its bar and the bar's
 	/// description, the server popup with its content list, the crosshair, the destruction progress, the quick start guide with its one page and the selection size overlay with its text.
 	/// </summary>
-	static InGameMenu InGameMenuScene(out RectTransform content, out Text sizeText)
+	internal static InGameMenu InGameMenuScene(out RectTransform content, out Text sizeText)
 	{
 		var root = new GameObject("InGameMenu");
 		root.SetActive(false);

@@ -93,4 +93,40 @@ public class WorldMessageTests
 		AssertNoException();
 		ReloadToMainMenuCleanly();
 	}
+
+	/// <summary>
+	/// The server's close message closes its open popup, and leaves another popup open when its own is closed.
+	/// </summary>
+	[Fact]
+	public void TheServerClosesItsOwnPopupAndNoOther()
+	{
+		CreatePlayer(EnterSingleplayerWorld());
+		InGameMenu popups = InGameMenuScene(out _, out _);
+		void Close() => Process(b => b.Write(ClientMessageType.CloseNetworkMenu));
+		try
+		{
+			// The quick start guide opens with the menu and is closed.
+			EngineLoop.Frame();
+			Assert.True(ManagementObject.ClosePopup(false));
+			var menu = new NetworkMenu { Identifier = "test" };
+			menu.Items.Add(new Label("label"));
+			Process(b =>
+			{
+				b.Write(ClientMessageType.NetworkMenu);
+				menu.Serialize(b);
+			});
+			EngineLoop.Frame();
+			Assert.True(popups.IsActivePopup("Server"));
+			Close();
+			Assert.False(popups.IsActivePopup("Server") || ManagementObject.IsMenu);
+			ManagementObject.ActivatePopup("QuickStart");
+			Close();
+			Assert.True(popups.IsActivePopup("QuickStart"));
+		}
+		finally
+		{
+			Object.DestroyImmediate(popups.gameObject);
+		}
+		ReloadToMainMenuCleanly();
+	}
 }

@@ -79,5 +79,9 @@ namespace Shared.Networking
 		/// One block the server changed: its position (variable Vector3Int), then its new type (variable ushort).
 		/// </summary>
 		BlockChange = 49,
+		/// <summary>
+		/// Closes the server's open popup; no payload.
+		/// </summary>
+		CloseNetworkMenu = 50,
 	}
 }

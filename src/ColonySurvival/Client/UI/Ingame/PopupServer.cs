@@ -124,7 +124,7 @@ namespace ColonySurvival.Client.UI.Ingame
 
     public static void CloseNetworkMenu()
     {
-      if (!((UnityEngine.Object) PopupServer.Instance != (UnityEngine.Object) null) || !PopupServer.Instance.enabled)
+      if (!((UnityEngine.Object) PopupServer.Instance != (UnityEngine.Object) null) || !PopupServer.Instance.isActiveAndEnabled)
         return;
       ManagementObject.ClosePopup(true);
     }
