@@ -5,6 +5,7 @@ using ColonySurvival.Client.UI.Ingame;
 using ModLoaderInterfaces;
 using NetworkUI;
 using Scenes.ConnectionScreen;
+using Shared;
 using Shared.Networking;
 using Welremex;
 
@@ -210,6 +211,10 @@ public static class ClientWrapper
             }
             case ClientMessageType.Inventory:
                 Inventory.LoadFromBytes(reader);
+                ItemManagementAction.ActionQueue.ReplayActions();
+                break;
+            case ClientMessageType.ItemManagementAcknowledged:
+                ItemManagementAction.ActionQueue.AcknowledgedAction(reader.ReadVariableUInt());
                 break;
             case ClientMessageType.BlockChange:
                 GameAction.ChangeBlockFromServer(GameManager.WorldContext.World, reader.ReadVariableVector3Int(), reader.ReadVariableUShort());

@@ -129,4 +129,39 @@ public class WorldMessageTests
 		}
 		ReloadToMainMenuCleanly();
 	}
+
+	/// <summary>
+	/// A stack moved in the inventory, as its clicks move it, is replayed over an inventory the server sent before it had
+	/// the move; the server stand-in acknowledges each move, and an acknowledged move is not replayed.
+	/// </summary>
+	[Fact]
+	public void ItemMovesAreReplayedOverTheServersInventoryUntilAcknowledged()
+	{
+		CreatePlayer(EnterSingleplayerWorld());
+		ushort stone = ItemTypes.GetType("stone").ItemIndex;
+		// Five stone in the first slot; the other seven slots and the dragged item are empty.
+		void ReceiveInventory() => Process(b =>
+		{
+			b.Write(ClientMessageType.Inventory);
+			b.WriteVariable(stone);
+			b.WriteVariable(5u);
+			for (int i = 0; i < 8; i++)
+			{
+				b.WriteVariable(0);
+				b.WriteVariable(0);
+			}
+		});
+		var queue = (Welremex.Collections.SortedList<uint, ItemManagementAction.ActionQueue.RedoAction>)typeof(ItemManagementAction.ActionQueue).GetField("RedoActionQueue", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+		ReceiveInventory();
+		// Picked up from the first slot and put down in the fourth.
+		Assert.True(InventoryStockpileMenu.OnClickInventory(0, true, false, false));
+		Assert.True(InventoryStockpileMenu.OnClickInventory(3, true, false, false));
+		ReceiveInventory();
+		Assert.Equal((0, 5), (Inventory.GetAt(0).Amount, Inventory.GetAt(3).Amount));
+		Assert.True(FramesUntil(() => queue.Count == 0, 5), "the moves were not acknowledged");
+		ReceiveInventory();
+		Assert.Equal((5, 0), (Inventory.GetAt(0).Amount, Inventory.GetAt(3).Amount));
+		AssertNoException();
+		ReloadToMainMenuCleanly();
+	}
 }

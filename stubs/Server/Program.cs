@@ -161,7 +161,7 @@ namespace ServerStandIn
 					Log("Client disconnected");
 					return false;
 				case ServerMessageType.ItemManagement:
-					LogItemManagement(reader);
+					AcknowledgeItemManagement(reader);
 					break;
 				case ServerMessageType.ColonyBlockEntitySettingRequest:
 					AnswerBlockEntitySetting(reader);
@@ -232,17 +232,22 @@ namespace ServerStandIn
 		}
 
 		/// <summary>
-		/// An inventory or stockpile change the client made; the stand-in keeps no inventory, it logs the change.
+		/// An inventory or stockpile change the client made; the stand-in keeps no inventory, it logs the change and
+		/// acknowledges its action id.
 		/// </summary>
-		static void LogItemManagement(ByteReader reader)
+		static void AcknowledgeItemManagement(ByteReader reader)
 		{
 			uint recipe = reader.ReadVariableUInt();
 			int count = reader.ReadVariableInt(); // the source index, a craft count for MadeRecipe
-			for (int field = 0; field < 8; field++) // source item, goal index and item, action id, action item
+			for (int field = 0; field < 5; field++) // source item, goal index and item
 			{
 				reader.ReadVariableUInt();
 			}
-			Log($"ItemManagement {(ItemManagementAction.EAction)reader.ReadVariableInt()}: recipe {recipe}, source index {count}");
+			uint action = reader.ReadVariableUInt();
+			reader.ReadVariableUInt(); // the action item
+			reader.ReadVariableUInt();
+			Log($"ItemManagement {(ItemManagementAction.EAction)reader.ReadVariableInt()}: recipe {recipe}, source index {count}, action {action}");
+			Send(ClientMessageType.ItemManagementAcknowledged, b => b.WriteVariable(action));
 		}
 
 		/// <summary>

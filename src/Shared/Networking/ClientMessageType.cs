@@ -83,5 +83,9 @@ namespace Shared.Networking
 		/// Closes the server's open popup; no payload.
 		/// </summary>
 		CloseNetworkMenu = 50,
+		/// <summary>
+		/// The server applied an ItemManagement action: its action id (variable uint).
+		/// </summary>
+		ItemManagementAcknowledged = 51,
 	}
 }
