@@ -307,12 +307,6 @@ public class ConnectionTests
 		VoxelPhysics.RayHit aim = default;
 		Assert.True(FramesUntil(() => PlayerBody.TryRaycast(VoxelPhysics.RayCastType.BUILD_RAY, out aim) && aim.hitType == PlayerClickedData.EHitType.Block, 5));
 		var hit = aim.voxelHit.BlockHit;
-		string serverLog = LastServerLog();
-		string ServerLog()
-		{
-			using var reader = new StreamReader(new FileStream(serverLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-			return reader.ReadToEnd();
-		}
 		try
 		{
 			Action("FirePrimary").Raise(InputActionPhase.Performed);
@@ -813,6 +807,15 @@ public class ConnectionTests
 	{
 		Process(b => { b.Write(ClientMessageType.ColonyData); b.WriteVariable(1); b.WriteVariable(5); b.WriteVariable(1); b.WriteVariable(7); b.WriteVariable(0L); b.WriteVariable(0L); foreach (int value in new[] { 0, 0, 20, 0, 0, 0, 0, 0, 0 }) b.WriteVariable(value); });
 		Process(b => { b.Write(ClientMessageType.ColonyData); b.WriteVariable(7); b.WriteVariable(7); b.Write("Home"); b.WriteVariable(5); b.Write(true); b.WriteVariable(0L); foreach (int value in new[] { 4, 9, 0 }) b.WriteVariable(value); b.Write(0f); b.Write(false); b.WriteVariable(0); });
+	}
+
+	/// <summary>
+	/// The server stand-in's log so far, read while it writes.
+	/// </summary>
+	internal static string ServerLog()
+	{
+		using var reader = new StreamReader(new FileStream(LastServerLog(), FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+		return reader.ReadToEnd();
 	}
 
 	internal static void Process(Action<ByteBuilder> write)

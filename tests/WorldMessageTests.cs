@@ -164,4 +164,51 @@ public class WorldMessageTests
 		AssertNoException();
 		ReloadToMainMenuCleanly();
 	}
+
+	/// <summary>
+	/// A walk on the grass, then a fall from rest whose last falling frame ends within the controller's skin above the
+	/// grass, faster than the safe speed: the server hears of one fall damage.
+	/// </summary>
+	[Fact]
+	public void AFallEndingWithinTheSkinAboveTheGroundLandsOnce()
+	{
+		GameObject player = CreatePlayer(EnterSingleplayerWorld());
+		var controller = player.GetComponent<OpenCharacterController>();
+		Assert.True(FramesUntil(() => PlayerBody.IsLoaded && controller.isGrounded), "the body did not stand");
+		InputAction move = InputBehaviour.Instance.Actions.Player.Get().FindAction("MoveKeyboard");
+		Assert.True(move.Raise(InputActionPhase.Performed, Vector2.up));
+		var walking = System.Diagnostics.Stopwatch.StartNew();
+		FramesUntil(() => walking.Elapsed.TotalSeconds > 0.5);
+		move.Raise(InputActionPhase.Canceled, Vector2.zero);
+		Assert.True(FramesUntil(() => controller.isGrounded, 5));
+
+		// Frames more than 0.2 s apart, the longest step the body takes, and more than the 250 ms between two damages.
+		void SlowFrame()
+		{
+			Thread.Sleep(300);
+			EngineLoop.Frame();
+		}
+		// From rest, falling frames until faster than the safe speed; the feet start that far, and 0.06 more, above
+		// the grass. The first frame, still grounded, does not fall.
+		var settings = ServerProvidedSettings.Instance;
+		float speed = 0f, drop = 0.06f;
+		int frames = 1;
+		for (; speed < settings.FallDamageSafeSpeed; frames++)
+		{
+			speed += settings.Gravity * 0.2f;
+			drop += speed * 0.2f;
+		}
+		Vector3 spawn = ClientWrapper.ReceivedPosition.Value;
+		float grassTop = (int)spawn.y - 0.5f;
+		// The received position is raised by 1.23; the feet are 1.7 below the body.
+		PlayerBody.SetPosition(new Vector3(spawn.x, grassTop + drop + 1.7f - 1.23f, spawn.z), null);
+		for (int i = 0; i < frames + 3; i++)
+		{
+			SlowFrame();
+		}
+		Assert.True(controller.isGrounded);
+		Assert.True(FramesUntil(() => ServerLog().Contains("PlayerTakeDamage"), 5), "no fall damage");
+		Assert.Single(Regex.Matches(ServerLog(), "PlayerTakeDamage"));
+		ReloadToMainMenuCleanly();
+	}
 }

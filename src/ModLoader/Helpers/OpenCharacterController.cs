@@ -5,7 +5,7 @@ namespace ModLoader.Helpers
 	/// <summary>
 	/// Moves the body's capsule axis by axis, stopping an axis where the capsule would overlap a voxel collider,
 	/// and keeps whether it stands on something (grounded): its last downward move was blocked, or a move with no
-	/// upward part left it within a skin above a collider.
+	/// upward part left it within a skin above a collider. A downward move that ends grounded reports Below.
 	/// </summary>
 	public class OpenCharacterController : MonoBehaviour
 	{
@@ -42,6 +42,10 @@ namespace ModLoader.Helpers
 			transform.position = position;
 			// After a move with no upward part, a collider within one skin below the capsule is ground as well.
 			isGrounded = (flags & CollisionFlags.Below) != 0 || motion.y <= 0f && Blocked(position + skinWidth * 0.5f * Vector3.down, Reach);
+			if (isGrounded && motion.y < 0f)
+			{
+				flags |= CollisionFlags.Below;
+			}
 			return flags;
 		}
 
