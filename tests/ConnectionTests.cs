@@ -212,6 +212,8 @@ public class ConnectionTests
 			Application.LogCallback onError = (text, stack, type) => { if (type == LogType.Error) errors.Add(text); };
 			Application.logMessageReceived += onError;
 			GameObject camera = EnterSingleplayerWorld();
+			// A world enables the Steam stats that the main menu disables.
+			Assert.False(GameManager.WorldContext.AreAchievementsDisabled);
 			GameObject player = CreatePlayer(camera);
 			Vector3 position = ClientWrapper.ReceivedPosition.Value;
 			var below = new Welremex.Vector3Int((int)position.x, (int)position.y - 1, (int)position.z);
@@ -281,6 +283,7 @@ public class ConnectionTests
 				new[] { "_Foam_Color", "_Ripple_Specular", "_Ripple_Color", "_Water_Color", "_Water_SpecColor", "_Deep_Water_Color" }.Select(camera.GetComponent<WaterCamera>().ResolveMaterial.GetColor));
 
 			ReloadToMainMenuCleanly();
+			Assert.True(GameManager.WorldContext.AreAchievementsDisabled);
 			string serverLog = File.ReadAllText(LastServerLog());
 			Assert.Contains("PlayerUpdate", serverLog);
 			Assert.Contains("Client disconnected", serverLog);

@@ -350,6 +350,7 @@ namespace Scenes.ConnectionScreen
 		private static void OnFirstPersonLoaded()
 		{
 			connectionState = EConnectionState.Done;
+			GameManager.WorldContext.AreAchievementsDisabled = false;
 			if (PlayerBody.Exists && ClientWrapper.ReceivedPosition.HasValue)
 			{
 				PlayerBody.SetPosition(ClientWrapper.ReceivedPosition.Value, ClientWrapper.ReceivedRotation);
