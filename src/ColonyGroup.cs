@@ -129,8 +129,9 @@ public class ColonyGroup
 		ScienceData.Completed = completed;
 		ScienceData.DataVersion++;
 		Crafting.UnlockResearched(this);
-		// The crafting grid shows what the stockpile and the research allow.
+		// The crafting grid and the crafting limits show what the stockpile and the research allow.
 		InventoryCraftingMenu.SetDirty();
+		PopupCraftingLimit.SetDirty();
 	}
 
 	/// <summary>

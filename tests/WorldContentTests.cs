@@ -39,9 +39,11 @@ public class WorldContentTests
 				science.WriteVariable(0);
 				science.WriteVariable(0);
 				science.Write((byte)Client.EConditionMessageType.Done);
-				science.WriteVariable(1);
+				science.WriteVariable(2);
 				science.Write((byte)ScienceUnlockClient.EType.Recipe);
 				science.WriteVariable(3);
+				science.Write((byte)ScienceUnlockClient.EType.Recipe);
+				science.WriteVariable(7);
 				b.WriteCompressed(science);
 			});
 			void Group(ByteBuilder b, int completed)
@@ -107,24 +109,8 @@ public class WorldContentTests
 			Assert.Equal(3, GameManager.WorldContext.GetActiveGroup().Stockpile.GetAmount(dirt));
 			GameManager.WorldContext.SetGrabbedItems(default);
 
-			// Completing the research unlocks recipe 3, which the 2 grass in stock make craftable.
-			Receive(ClientMessageType.ColonyData, b =>
-			{
-				b.WriteVariable(1);
-				b.WriteVariable(1);
-				Group(b, 1);
-			});
-			Assert.Contains(new RecipeKey(3), Crafting.Unlocked);
-			crafting.SetActive(true);
-			Assert.Equal(new[] { "grass", "stonefromgrass" }, Names("activeCraftParent"));
-
-			// The merchant buys stone for 10 points and sells dirt for 1.
-			var merchant = SceneObject<PopupMerchantUI>(("RecipeIconPrototype", SceneObject<PopupMerchantUIEntry>().gameObject), ("SelectedRecipeIcon", SceneObject<PopupMerchantUIEntry>()));
-			Assert.True(merchant.TrySetPopupState(true));
-			Assert.Equal("<color=#ffb400>10p</color>", Assert.Single(merchant.BuyContentParent.GetComponentsInChildren<PopupMerchantUIEntry>()).CostText.text);
-			Assert.Equal("<color=#ffb400>1p</color>", Assert.Single(merchant.SellContentParent.GetComponentsInChildren<PopupMerchantUIEntry>()).CostText.text);
-
-			// The crafting limits of the crafter's area: the server answers with its settings, the popup shows its recipe.
+			// The crafting limits of the crafter's area: the server answers with its settings, the popup shows its recipe, not
+			// the locked one.
 			var limits = SceneObject<PopupCraftingLimit>(("ItemPrototype", SceneObject<PopupCraftingLimitItem>().gameObject),
 				("ToolsUISubMenu", SceneObject<PopupCraftingLimitToolsUI>()), ("HeaderText", SceneObject<LocalizedText>()));
 			limits.CraftingButtonColorHighlighted = Color.green;
@@ -138,8 +124,29 @@ public class WorldContentTests
 			PopupCraftingLimit.SetDesiredData(1, 1, 1);
 			Assert.True(limits.TrySetPopupState(true));
 			Assert.True(FramesUntil(() => limits.MenuMain.activeSelf, 10));
-			Assert.Equal("crafter.grass", Assert.Single(limits.ViewContentParent.GetComponentsInChildren<PopupCraftingLimitItem>()).Recipe.Name);
+			string[] Limited() => limits.ViewContentParent.GetComponentsInChildren<PopupCraftingLimitItem>().Select(item => item.Recipe.Name).ToArray();
+			Assert.Equal(new[] { "crafter.grass" }, Limited());
 			Assert.Equal("npcs.crafter", limits.HeaderText.KeyPhrase);
+
+			// Completing the research unlocks recipe 3, which the 2 grass in stock make craftable, and the crafter's recipe 7.
+			Receive(ClientMessageType.ColonyData, b =>
+			{
+				b.WriteVariable(1);
+				b.WriteVariable(1);
+				Group(b, 1);
+			});
+			Assert.Contains(new RecipeKey(3), Crafting.Unlocked);
+			crafting.SetActive(true);
+			Assert.Equal(new[] { "grass", "stonefromgrass" }, Names("activeCraftParent"));
+			Assert.True(FramesUntil(() => Limited().Length == 2, 5), "the crafting limits still hide the unlocked recipe");
+			Assert.Equal(new[] { "crafter.grass", "crafter.stone" }, Limited());
+
+			// The merchant buys stone for 10 points and sells dirt for 1.
+			var merchant = SceneObject<PopupMerchantUI>(("RecipeIconPrototype", SceneObject<PopupMerchantUIEntry>().gameObject), ("SelectedRecipeIcon", SceneObject<PopupMerchantUIEntry>()));
+			Assert.True(merchant.TrySetPopupState(true));
+			Assert.Equal("<color=#ffb400>10p</color>", Assert.Single(merchant.BuyContentParent.GetComponentsInChildren<PopupMerchantUIEntry>()).CostText.text);
+			Assert.Equal("<color=#ffb400>1p</color>", Assert.Single(merchant.SellContentParent.GetComponentsInChildren<PopupMerchantUIEntry>()).CostText.text);
+
 			// Each of the five config buttons selects its group, which the popup highlights, and nothing throws.
 			int thrown = 0;
 			UnityEngine.Application.LogCallback count = (text, stack, type) => thrown += type == LogType.Exception ? 1 : 0;

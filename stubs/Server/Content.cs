@@ -123,7 +123,7 @@ namespace ServerStandIn
 
 		/// <summary>
 		/// The Recipes message body, as Crafting.ReadRecipes reads it: player recipes 1-3 (3 behind a research),
-		/// merchant recipes 4 (buy) and 5 (sell), and the crafter's recipe 6.
+		/// merchant recipes 4 (buy) and 5 (sell), and the crafter's recipes 6 and 7 (behind a research).
 		/// </summary>
 		public static void WriteRecipes(ByteBuilder b)
 		{
@@ -135,6 +135,7 @@ namespace ServerStandIn
 				("buystone", BuiltinBlocks.Indices.points, 10, Stone, 0),
 				("selldirt", Dirt, 5, BuiltinBlocks.Indices.points, 0),
 				("crafter.grass", Dirt, 1, Grass, 0),
+				("crafter.stone", Grass, 2, Stone, 1),
 			};
 			b.WriteVariable(recipes.Length);
 			for (int i = 0; i < recipes.Length; i++)
@@ -163,7 +164,7 @@ namespace ServerStandIn
 			Keys(4, 5);
 			b.WriteVariable(1);
 			b.WriteVariable(Crafter);
-			Keys(6);
+			Keys(6, 7);
 		}
 
 		/// <summary>
