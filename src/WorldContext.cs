@@ -200,11 +200,6 @@ public struct WorldContext
                 }
                 break;
         }
-        // Moves the server has not confirmed yet are put back over a stockpile it sent.
-        if (changeID == 1 || changeID == 8)
-        {
-            Shared.ItemManagementAction.ActionQueue.ReplayActions();
-        }
         FirstPersonData.UpdateMainData(ActiveColony);
         FirstPersonData.RefreshAmmoCount();
     }

@@ -804,11 +804,18 @@ public class ConnectionTests
 	static void Set(object target, string field, object value) => target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
 
 	/// <summary>
-	/// Colony group 5, for 20 colonists, with its main colony 7, "Home", of 4 beds and 9 colonists, through the client's dispatch.
+	/// Colony group 5, for 20 colonists, with the given stockpile and its main colony 7, "Home", of 4 beds and 9 colonists,
+	/// through the client's dispatch.
 	/// </summary>
-	internal static void ReceiveHomeColony()
+	internal static void ReceiveHomeColony(params (ushort type, uint amount)[] stockpile)
 	{
-		Process(b => { b.Write(ClientMessageType.ColonyData); b.WriteVariable(1); b.WriteVariable(5); b.WriteVariable(1); b.WriteVariable(7); b.WriteVariable(0L); b.WriteVariable(0L); foreach (int value in new[] { 0, 0, 20, 0, 0, 0, 0, 0, 0 }) b.WriteVariable(value); });
+		Process(b =>
+		{
+			b.Write(ClientMessageType.ColonyData); b.WriteVariable(1); b.WriteVariable(5); b.WriteVariable(1); b.WriteVariable(7); b.WriteVariable(0L); b.WriteVariable(0L);
+			foreach (int value in new[] { 0, 0, 20, 0, 0, 0, stockpile.Length }) b.WriteVariable(value);
+			foreach ((ushort type, uint amount) in stockpile) { b.WriteVariable(type); b.WriteVariable(amount); }
+			b.WriteVariable(0); b.WriteVariable(0);
+		});
 		Process(b => { b.Write(ClientMessageType.ColonyData); b.WriteVariable(7); b.WriteVariable(7); b.Write("Home"); b.WriteVariable(5); b.Write(true); b.WriteVariable(0L); foreach (int value in new[] { 4, 9, 0 }) b.WriteVariable(value); b.Write(0f); b.Write(false); b.WriteVariable(0); });
 	}
 

@@ -132,7 +132,8 @@ public class WorldMessageTests
 
 	/// <summary>
 	/// A stack moved in the inventory, as its clicks move it, is replayed over an inventory the server sent before it had
-	/// the move; the server stand-in acknowledges each move, and an acknowledged move is not replayed.
+	/// the move; the server stand-in acknowledges each move, and an acknowledged move is not replayed. A stockpile the
+	/// server sent leaves the moves alone.
 	/// </summary>
 	[Fact]
 	public void ItemMovesAreReplayedOverTheServersInventoryUntilAcknowledged()
@@ -161,6 +162,15 @@ public class WorldMessageTests
 		Assert.True(FramesUntil(() => queue.Count == 0, 5), "the moves were not acknowledged");
 		ReceiveInventory();
 		Assert.Equal((5, 0), (Inventory.GetAt(0).Amount, Inventory.GetAt(3).Amount));
+
+		// Half of 200 dirt taken from the stockpile into the hand, then the stockpile the server sent before it had the
+		// move: the hand keeps what the click took.
+		ushort dirt = ItemTypes.GetType("dirt").ItemIndex;
+		ReceiveHomeColony((dirt, 200));
+		Assert.True(InventoryStockpileMenu.OnClickStockpile(dirt, 200, false, false, false));
+		InventoryItem held = GameManager.WorldContext.InventoryDraggedItem;
+		ReceiveHomeColony((dirt, 200));
+		Assert.Equal((dirt, held.Amount), (GameManager.WorldContext.InventoryDraggedItem.Type, GameManager.WorldContext.InventoryDraggedItem.Amount));
 		AssertNoException();
 		ReloadToMainMenuCleanly();
 	}
