@@ -192,12 +192,6 @@ public class WorldMessageTests
 		move.Raise(InputActionPhase.Canceled, Vector2.zero);
 		Assert.True(FramesUntil(() => controller.isGrounded, 5));
 
-		// Frames more than 0.2 s apart, the longest step the body takes, and more than the 250 ms between two damages.
-		void SlowFrame()
-		{
-			Thread.Sleep(300);
-			EngineLoop.Frame();
-		}
 		// From rest, falling frames until faster than the safe speed; the feet start that far, and 0.06 more, above
 		// the grass. The first frame, still grounded, does not fall.
 		var settings = ServerProvidedSettings.Instance;
@@ -212,13 +206,48 @@ public class WorldMessageTests
 		float grassTop = (int)spawn.y - 0.5f;
 		// The received position is raised by 1.23; the feet are 1.7 below the body.
 		PlayerBody.SetPosition(new Vector3(spawn.x, grassTop + drop + 1.7f - 1.23f, spawn.z), null);
+		// Frames more than 0.2 s apart, the longest step the body takes, and more than the 250 ms between two damages.
 		for (int i = 0; i < frames + 3; i++)
 		{
-			SlowFrame();
+			SlowFrame(300);
 		}
 		Assert.True(controller.isGrounded);
 		Assert.True(FramesUntil(() => ServerLog().Contains("PlayerTakeDamage"), 5), "no fall damage");
 		Assert.Single(Regex.Matches(ServerLog(), "PlayerTakeDamage"));
 		ReloadToMainMenuCleanly();
+	}
+
+	/// <summary>
+	/// A body at rest 3 m above the grass, with frames 250 ms apart, so that each step is the body's longest, 0.2 s:
+	/// once it lands, its feet stay within the controller's skin above the grass and it stays grounded.
+	/// </summary>
+	[Fact]
+	public void AFallingBodyComesToRestWithinTheSkinAboveTheGround()
+	{
+		GameObject player = CreatePlayer(EnterSingleplayerWorld());
+		var controller = player.GetComponent<OpenCharacterController>();
+		Assert.True(FramesUntil(() => PlayerBody.IsLoaded && controller.isGrounded), "the body did not stand");
+		Vector3 spawn = ClientWrapper.ReceivedPosition.Value;
+		float grassTop = (int)spawn.y - 0.5f;
+		float Feet() => PlayerBody.PositionReal.y - 1.7f;
+		// The received position is raised by 1.23; the feet are 1.7 below the body.
+		PlayerBody.SetPosition(new Vector3(spawn.x, grassTop + 3f + 1.7f - 1.23f, spawn.z), null);
+		for (int i = 0; i < 10 && Feet() > grassTop + controller.skinWidth; i++)
+		{
+			SlowFrame(250);
+		}
+		for (int i = 0; i < 10; i++)
+		{
+			Assert.InRange(Feet(), grassTop, grassTop + controller.skinWidth);
+			SlowFrame(250);
+			Assert.True(controller.isGrounded, $"landed, not grounded on frame {i}");
+		}
+		ReloadToMainMenuCleanly();
+	}
+
+	static void SlowFrame(int milliseconds)
+	{
+		Thread.Sleep(milliseconds);
+		EngineLoop.Frame();
 	}
 }

@@ -3,9 +3,9 @@ using UnityEngine;
 namespace ModLoader.Helpers
 {
 	/// <summary>
-	/// Moves the body's capsule axis by axis, stopping an axis where the capsule would overlap a voxel collider,
-	/// and keeps whether it stands on something (grounded): its last downward move was blocked, or a move with no
-	/// upward part left it within a skin above a collider. A downward move that ends grounded reports Below.
+	/// Moves the body's capsule axis by axis, stopping an axis just short of where the capsule would overlap a voxel
+	/// collider, and keeps whether it stands on something (grounded): its last downward move was blocked, or a move with
+	/// no upward part left it within a skin above a collider. A downward move that ends grounded reports Below.
 	/// </summary>
 	public class OpenCharacterController : MonoBehaviour
 	{
@@ -26,7 +26,7 @@ namespace ModLoader.Helpers
 		}
 
 		/// <summary>
-		/// Moves the transform by motion, vertical part first; a blocked part is dropped.
+		/// Moves the transform by motion, vertical part first; a blocked part goes as far as it stays clear.
 		/// </summary>
 		public CollisionFlags Move(Vector3 motion)
 		{
@@ -50,7 +50,7 @@ namespace ModLoader.Helpers
 		}
 
 		/// <summary>
-		/// Advances position by moveVector unless the capsule would overlap there; a made move leaves moveVector
+		/// Advances position by moveVector, or as far as the capsule stays clear; a whole move leaves moveVector
 		/// zero. The capsule neither slides nor sticks to the ground here, whatever the two flags say.
 		/// </summary>
 		public void MoveMajorStep(ref Vector3 moveVector, bool slideWhenMovingDown, bool tryToStickToGround, ref Vector3 position)
@@ -73,8 +73,24 @@ namespace ModLoader.Helpers
 			}
 			Vector3 target = position + step;
 			// A capsule already within its skin of a collider, as at a spawn point, may still move where it comes no closer.
-			if (Blocked(target, Reach) && Blocked(target, Clearance(position)))
+			float clearance;
+			if (Blocked(target, Reach) && Blocked(target, clearance = Clearance(position)))
 			{
+				// A blocked step goes as far as it stays clear, to a 4096th of the step, found by halving as Clearance does.
+				float clear = 0f, blocked = 1f;
+				for (int i = 0; i < 12; i++)
+				{
+					float middle = (clear + blocked) * 0.5f;
+					if (Blocked(position + middle * step, clearance))
+					{
+						blocked = middle;
+					}
+					else
+					{
+						clear = middle;
+					}
+				}
+				position += clear * step;
 				return false;
 			}
 			position = target;
