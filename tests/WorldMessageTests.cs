@@ -78,12 +78,17 @@ public class WorldMessageTests
 		Mesh Drawn() => WorldRenderer.RootChunkRendererObject?.GetComponentsInChildren<MeshFilter>().FirstOrDefault(f => f.gameObject.activeInHierarchy && f.transform.position == at)?.sharedMesh;
 		Assert.True(FramesUntil(() => Drawn() != null), "the chunk was not drawn");
 		Mesh before = Drawn();
-		void Change(Welremex.Vector3Int position, ushort to) => Process(b =>
+		// Handed in on the main thread within a frame, as the client receives it, where the world may be written.
+		void Change(Welremex.Vector3Int position, ushort to)
 		{
-			b.Write(ClientMessageType.BlockChange);
-			b.WriteVariable(position);
-			b.WriteVariable(to);
-		});
+			ThreadManager.InvokeOnMainThread(() => Process(b =>
+			{
+				b.Write(ClientMessageType.BlockChange);
+				b.WriteVariable(position);
+				b.WriteVariable(to);
+			}));
+			EngineLoop.Frame();
+		}
 		Change(hole, 0);
 		Assert.True(world.TryGetTypeAt(hole, out type) && type == 0);
 		Assert.True(FramesUntil(() => Drawn() != null && !ReferenceEquals(Drawn(), before), 5), "the chunk was not drawn again");
