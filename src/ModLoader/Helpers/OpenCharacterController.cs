@@ -1,3 +1,4 @@
+using System;
 using UnityEngine;
 
 namespace ModLoader.Helpers
@@ -71,26 +72,13 @@ namespace ModLoader.Helpers
 			{
 				return true;
 			}
-			Vector3 target = position + step;
+			Vector3 target = position + step, start = position;
 			// A capsule already within its skin of a collider, as at a spawn point, may still move where it comes no closer.
 			float clearance;
 			if (Blocked(target, Reach) && Blocked(target, clearance = Clearance(position)))
 			{
-				// A blocked step goes as far as it stays clear, to a 4096th of the step, found by halving as Clearance does.
-				float clear = 0f, blocked = 1f;
-				for (int i = 0; i < 12; i++)
-				{
-					float middle = (clear + blocked) * 0.5f;
-					if (Blocked(position + middle * step, clearance))
-					{
-						blocked = middle;
-					}
-					else
-					{
-						clear = middle;
-					}
-				}
-				position += clear * step;
+				// A blocked step goes as far as it stays clear, to a 4096th of the step.
+				position += LargestClear(1f, part => Blocked(start + part * step, clearance)) * step;
 				return false;
 			}
 			position = target;
@@ -108,17 +96,23 @@ namespace ModLoader.Helpers
 		/// </summary>
 		float Clearance(Vector3 position)
 		{
-			float clear = 0f, overlapping = Reach;
-			if (!Blocked(position, overlapping))
-			{
-				return overlapping;
-			}
+			float reach = Reach;
+			return Blocked(position, reach) ? LargestClear(reach, radius => Blocked(position, radius)) : reach;
+		}
+
+		/// <summary>
+		/// The largest value from 0 up to most at which overlaps is false, where it is true at most, rounded down to a
+		/// 4096th of most: found by halving.
+		/// </summary>
+		static float LargestClear(float most, Func<float, bool> overlaps)
+		{
+			float clear = 0f;
 			for (int i = 0; i < 12; i++)
 			{
-				float middle = (overlapping + clear) * 0.5f;
-				if (Blocked(position, middle))
+				float middle = (most + clear) * 0.5f;
+				if (overlaps(middle))
 				{
-					overlapping = middle;
+					most = middle;
 				}
 				else
 				{
