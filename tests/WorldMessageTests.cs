@@ -187,9 +187,7 @@ public class WorldMessageTests
 	[Fact]
 	public void AFallEndingWithinTheSkinAboveTheGroundLandsOnce()
 	{
-		GameObject player = CreatePlayer(EnterSingleplayerWorld());
-		var controller = player.GetComponent<OpenCharacterController>();
-		Assert.True(FramesUntil(() => PlayerBody.IsLoaded && controller.isGrounded), "the body did not stand");
+		OpenCharacterController controller = StandingBody();
 		InputAction move = InputBehaviour.Instance.Actions.Player.Get().FindAction("MoveKeyboard");
 		Assert.True(move.Raise(InputActionPhase.Performed, Vector2.up));
 		var walking = System.Diagnostics.Stopwatch.StartNew();
@@ -207,10 +205,7 @@ public class WorldMessageTests
 			speed += settings.Gravity * 0.2f;
 			drop += speed * 0.2f;
 		}
-		Vector3 spawn = ClientWrapper.ReceivedPosition.Value;
-		float grassTop = (int)spawn.y - 0.5f;
-		// The received position is raised by 1.23; the feet are 1.7 below the body.
-		PlayerBody.SetPosition(new Vector3(spawn.x, grassTop + drop + 1.7f - 1.23f, spawn.z), null);
+		SetFeetAboveTheGrass(drop);
 		// Frames more than 0.2 s apart, the longest step the body takes, and more than the 250 ms between two damages.
 		for (int i = 0; i < frames + 3; i++)
 		{
@@ -229,14 +224,9 @@ public class WorldMessageTests
 	[Fact]
 	public void AFallingBodyComesToRestWithinTheSkinAboveTheGround()
 	{
-		GameObject player = CreatePlayer(EnterSingleplayerWorld());
-		var controller = player.GetComponent<OpenCharacterController>();
-		Assert.True(FramesUntil(() => PlayerBody.IsLoaded && controller.isGrounded), "the body did not stand");
-		Vector3 spawn = ClientWrapper.ReceivedPosition.Value;
-		float grassTop = (int)spawn.y - 0.5f;
+		OpenCharacterController controller = StandingBody();
+		float grassTop = SetFeetAboveTheGrass(3f);
 		float Feet() => PlayerBody.PositionReal.y - 1.7f;
-		// The received position is raised by 1.23; the feet are 1.7 below the body.
-		PlayerBody.SetPosition(new Vector3(spawn.x, grassTop + 3f + 1.7f - 1.23f, spawn.z), null);
 		for (int i = 0; i < 10 && Feet() > grassTop + controller.skinWidth; i++)
 		{
 			SlowFrame(250);
@@ -248,6 +238,28 @@ public class WorldMessageTests
 			Assert.True(controller.isGrounded, $"landed, not grounded on frame {i}");
 		}
 		ReloadToMainMenuCleanly();
+	}
+
+	/// <summary>
+	/// The FirstPerson scene's player in a singleplayer world, once its body stands.
+	/// </summary>
+	static OpenCharacterController StandingBody()
+	{
+		var controller = CreatePlayer(EnterSingleplayerWorld()).GetComponent<OpenCharacterController>();
+		Assert.True(FramesUntil(() => PlayerBody.IsLoaded && controller.isGrounded), "the body did not stand");
+		return controller;
+	}
+
+	/// <summary>
+	/// Sets the body at rest above the spawn, its feet height above the grass top, which it returns.
+	/// </summary>
+	static float SetFeetAboveTheGrass(float height)
+	{
+		Vector3 spawn = ClientWrapper.ReceivedPosition.Value;
+		float grassTop = (int)spawn.y - 0.5f;
+		// The received position is raised by 1.23; the feet are 1.7 below the body.
+		PlayerBody.SetPosition(new Vector3(spawn.x, grassTop + height + 1.7f - 1.23f, spawn.z), null);
+		return grassTop;
 	}
 
 	static void SlowFrame(int milliseconds)
