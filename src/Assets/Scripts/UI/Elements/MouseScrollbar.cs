@@ -19,7 +19,7 @@ using TMPro;
         {
             // Seeded from the current interactable flag so the first frame only writes when the
             // control mode differs.
-            if (!lastState.HasValue) { lastState = GetComponent<Scrollbar>().IsInteractable(); }
+            if (!lastState.HasValue) { lastState = GetComponent<Scrollbar>().interactable; }
 
             var mkb = InputBehaviour.Control == InputBehaviour.EActiveControl.KeyboardMouse;
 
