@@ -77,6 +77,8 @@ namespace UnityEngine
             set { xMax = value.x; yMax = value.y; }
         }
 
+        public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
+
         public void Set(float x, float y, float width, float height) => this = new Rect(x, y, width, height);
 
         /// <summary>True when the point lies inside (max edges excluded); works for negative sizes too.</summary>

@@ -34,12 +34,13 @@ namespace Assets.Scripts.UI
             var sel = current.GetComponent<Selectable>();
             if (sel == null) { return; }
 
-            var vpRect = GetRect(scroll.viewport);
+            var vpScale = scroll.viewport.lossyScale.y;
+            var vpRect = Unscale(GetRect(scroll.viewport), vpScale);
             // Keep-clear band at each edge: a quarter of the viewport, at least 20. A 400-high
             // viewport gives 100; a 60-high one gives 20.
             var Margin = Mathf.Max(20, 0.25f*vpRect.height);
             // Selection rect expressed relative to the viewport's corner.
-            var selRect = Sub(GetRect(sel.GetComponent<RectTransform>()), vpRect);
+            var selRect = Sub(Unscale(GetRect(sel.GetComponent<RectTransform>()), vpScale), vpRect);
 
             // Positive when the item's far y edge plus margin passes the viewport height; the
             // extra 20 below overshoots slightly.
@@ -73,15 +74,17 @@ namespace Assets.Scripts.UI
         }
 
         /// <summary>
-        /// Rect with its corner moved to world space; size stays local, so this holds only while
-        /// the chain is unscaled.
+        /// Rect with its corners moved to world space, so its size is in world units too.
         /// </summary>
         static Rect GetRect(RectTransform tf)
         {
             var rect = tf.rect;
-            rect.position = tf.TransformPoint(rect.position);
-            return rect;
+            Vector2 min = tf.TransformPoint(rect.min);
+            Vector2 max = tf.TransformPoint(rect.max);
+            return Rect.MinMaxRect(Mathf.Min(min.x, max.x), Mathf.Min(min.y, max.y), Mathf.Max(min.x, max.x), Mathf.Max(min.y, max.y));
         }
+
+        static Rect Unscale(Rect r, float s) => new Rect(r.position / s, r.size / s);
 
         static Rect Sub(Rect a, Rect b) => new Rect(a.position - b.position, a.size);
     }
