@@ -59,6 +59,7 @@ public struct Chunk : IDisposable {
         OnClean();
 
         _rleChunk.Clear();
+        _uniformChunk = -1;
         ChunkPosition = newPosition;
         this.ChunkType = ChunkType.RequestedData;
         // Only chunks at y >= 0 are requested from the server.
