@@ -71,7 +71,7 @@ namespace Client.Rendering
 						{
 							Position           = banner.Position,
 							SafeRadius         = safeRadius.Value,
-							PlayerDistanceSqrd = (banner.Position.Vector - playerPos).sqrMagnitude,
+							PlayerDistanceSqrd = (FloatingOrigin.RealToFake(banner.Position).Vector - playerPos).sqrMagnitude,
 							IsActive           = isActive
 						}
 					);
