@@ -168,9 +168,10 @@ namespace Client.UI.Science
 				}
 			}
 
-			// Runs after every data change so the detail panel shows the new state; it is reached
-			// with null if every researchable is hidden.
-			this.SetClickedInstance(this.selectedResearchBehaviour.UsedResearchable);
+			// Runs after every data change so the detail panel shows the new state; it is skipped
+			// if every researchable is hidden.
+			if (this.selectedResearchBehaviour.UsedResearchable != null)
+				this.SetClickedInstance(this.selectedResearchBehaviour.UsedResearchable);
 		}
 
 		private void OnDestroy()
