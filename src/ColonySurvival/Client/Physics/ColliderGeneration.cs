@@ -384,19 +384,30 @@ namespace ColonySurvival.Client.Physics
         var realPos = FloatingOrigin.RealToFake(position);
         UnityEngine.Vector3 fakePos = realPos.Vector;
 
+        int used = 0;
         if (type.CollidersAnyPhysics)
         {
           // Multi-collider types get one box per collider, offset from the block position. Boxes
-          // at higher indices left over from an earlier type stay active.
+          // at higher indices left over from an earlier type are deactivated below.
           for (int i = 0; i < type.Colliders.Count; i++)
           {
             var bounds = type.Colliders[i].Box;
             SetBox(i, new Bounds(bounds.Center + fakePos, bounds.Size));
           }
+          used = type.Colliders.Count;
         }
         else if (type.IsSolid)
         {
           SetBox(0, new Bounds(fakePos, Vector3.one));
+          used = 1;
+        }
+
+        for (int i = used; i < gameObjects.Count; i++)
+        {
+          if (gameObjects[i] != null)
+          {
+            gameObjects[i].SetActive(false);
+          }
         }
 
         lastUpdate = currentUpdate;
