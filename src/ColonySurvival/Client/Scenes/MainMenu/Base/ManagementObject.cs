@@ -321,11 +321,10 @@ namespace ColonySurvival.Client.Scenes.MainMenu.Base
 					break;
 				default:
 					Log.WriteError("Can't load sub menu that isn't a sub menu: {0}", newState);
-					break;
+					return;
 			}
 
-			// Sets the state unconditionally, even for an invalid newState or before a scene load
-			// callback fires.
+			// Scene-backed sub-menus are set here too, before their scene load callback fires.
 			currentState = newState;
 		}
 
