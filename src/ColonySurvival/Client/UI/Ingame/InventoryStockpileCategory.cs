@@ -134,17 +134,18 @@ namespace ColonySurvival.Client.UI.Ingame
             {
                 ushort otherItemOnList = Items[i].GetItemType();
                 int result = Stockpile.SpotSorter(itemType.ItemIndex, otherItemOnList);
+                int siblingIndex = Items[i].transform.GetSiblingIndex();
 
                 if(result < 0 )
                 {
-                    maximumInsertionPosition = System.Math.Min(maximumInsertionPosition, i);
+                    maximumInsertionPosition = System.Math.Min(maximumInsertionPosition, siblingIndex);
                 }else if(result == 0)
                 {
-                    maximumInsertionPosition = i;
+                    maximumInsertionPosition = siblingIndex;
                 }
                 else
                 {
-                    maximumInsertionPosition = System.Math.Max(maximumInsertionPosition, i);
+                    maximumInsertionPosition = System.Math.Max(maximumInsertionPosition, siblingIndex);
                 }
             }
 
