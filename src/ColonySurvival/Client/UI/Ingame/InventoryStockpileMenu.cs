@@ -420,7 +420,7 @@ namespace ColonySurvival.Client.UI.Ingame
                 var tileType = entry.GetItemType();
                 // Tiles that fail the filter are hidden rather than destroyed. A change in
                 // visibility marks the parent category and triggers a layout rebuild.
-                var pass = SatisfiesFilter(tileType, entry.GetAmount());
+                var pass = SatisfiesFilter(tileType, stockpile.GetAmount(tileType));
                 if (pass != entry.gameObject.activeSelf)
                 {
                     rebuild = true;
