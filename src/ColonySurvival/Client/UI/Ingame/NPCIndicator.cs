@@ -57,7 +57,7 @@ namespace ColonySurvival.Client.UI.Ingame {
                         continue;
                     }
 
-                    if (!element.isActiveIndicator)
+                    if (!element.isActiveIndicator || element.indicatorNPC.id != 0)
                     {
                         continue;
                     }
