@@ -140,6 +140,11 @@ public class WorldContentTests
 			Assert.Equal(new[] { "grass", "stonefromgrass" }, Names("activeCraftParent"));
 			Assert.True(FramesUntil(() => Limited().Length == 2, 5), "the crafting limits still hide the unlocked recipe");
 			Assert.Equal(new[] { "crafter.grass", "crafter.stone" }, Limited());
+			// Opened again with the reply still stored, the popup shows it at once.
+			limits.TrySetPopupState(false);
+			limits.TrySetPopupState(true);
+			EngineLoop.Frame();
+			Assert.True(limits.MenuMain.activeSelf, "the reopened popup still waits for a reply");
 
 			// The merchant buys stone for 10 points and sells dirt for 1.
 			var merchant = SceneObject<PopupMerchantUI>(("RecipeIconPrototype", SceneObject<PopupMerchantUIEntry>().gameObject), ("SelectedRecipeIcon", SceneObject<PopupMerchantUIEntry>()));

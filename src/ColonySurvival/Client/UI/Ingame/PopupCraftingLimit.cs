@@ -391,7 +391,7 @@ namespace ColonySurvival.Client.UI.Ingame
         private void SetItemsFromCrafting()
         {
             ResultExistingSettingRequest responseData = RequestResults.Value;
-            RecipeSettingsGroup selectedLimitGroup = responseData.CraftingConfigs[responseData.CraftingConfigIndex];
+            RecipeSettingsGroup selectedLimitGroup = responseData.CraftingConfigs != null ? responseData.CraftingConfigs[responseData.CraftingConfigIndex] : default;
 
             // A null set means this NPC type has no limited recipes, and every item is then hidden
             // below.
@@ -531,12 +531,12 @@ namespace ColonySurvival.Client.UI.Ingame
             // If state == true set scroll of scrollbar to 1, then disable and put everything into the inactive stack
             if (!this.gameObject.activeSelf)
             {
-                // Opening clears the old list and runs Update once before activating, so the first
-                // visible frame already reflects any reply present.
+                // Opening clears the old list and runs Update once right after activating, so the
+                // first visible frame already reflects any reply present.
                 ShouldUpdateUI = true;
                 this.DisableAll();
-                Update();
                 this.gameObject.SetActive(state);
+                Update();
             }
             else
             {
