@@ -238,8 +238,8 @@ namespace ColonySurvival.Client.UI.Ingame
                 // Sales are limited by remaining capacity rounded up, so the last sale may
                 // overflow the cap: 90 free at 25 each allows 4.
                 int val2 = (int)(num / pointCost + ((num % pointCost == 0L) ? 0 : 1));
-                // Also limited by how many of the sold item the stockpile holds.
-                int num2 = colonyGroup.Stockpile.GetAmount(SelectedRecipe.Requirements[0].Type);
+                // Also limited by how many whole sales of the sold item the stockpile holds.
+                int num2 = colonyGroup.Stockpile.GetAmount(SelectedRecipe.Requirements[0].Type) / SelectedRecipe.Requirements[0].Amount;
                 return Mathf.Min(val2, num2);
             }
 
