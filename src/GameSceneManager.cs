@@ -184,8 +184,16 @@ public static class GameSceneManager
 		}
 		UnloadScenesHelper(before);
 		// These are set after the unloads start because the completed callbacks only run on a
-		// later frame. If nothing in before is loaded, no unload fires and after is never loaded.
+		// later frame. If nothing in before is loaded, no unload fires, so after is loaded here.
 		OnSwapCompleteAction = onComplete;
+		if (Array.TrueForAll(ActiveOperations, op => op == null))
+		{
+			for (int i = 0; i < after.Length; i++)
+			{
+				TryLoadSceneHelper(after[i], null, exclusiveLoad: false);
+			}
+			return true;
+		}
 		OnUnloadScenesToClear = after;
 		return true;
 	}

@@ -59,6 +59,13 @@ public class SceneTests
 			for (int i = 0; i < 3; i++) EngineLoop.Frame();
 		}
 		Assert.Equal(1, SceneManager.sceneCount);
+		// With nothing of before loaded, no unload fires: after loads at once, and later swaps are still taken.
+		Assert.True(SwapScenes(SCENES_TO_CLEAR_TO_CONNECTING, new[] { EScene.TempObjects }));
+		EngineLoop.Frame();
+		Assert.True(IsLoaded(EScene.TempObjects));
+		Assert.True(SwapScenes(SCENES_TO_CLEAR_TO_CONNECTING, new EScene[0]));
+		EngineLoop.Frame();
+		Assert.Equal(1, SceneManager.sceneCount);
 	}
 
 	[Fact]
