@@ -24,7 +24,7 @@ public class HostingSettingsBehaviour : MonoBehaviour
 
         // A null settings object, null world map or null name makes this false, so defaults are
         // used.
-        if (SavedVariables.Get.SavedHostingSettings?.Worlds?.ContainsKey(worldName) == true)
+        if (worldName != null && SavedVariables.Get.SavedHostingSettings?.Worlds?.ContainsKey(worldName) == true)
         {
             SettingsHost = SavedVariables.Get.SavedHostingSettings.Worlds[worldName];
         }

@@ -105,6 +105,8 @@ public class ModLoaderTests
 			{
 				var host = go.AddComponent<HostingSettingsBehaviour>();
 				(host.serverName, host.serverPort, host.serverPassword) = (go.AddComponent<PipInputField>(), go.AddComponent<PipInputField>(), go.AddComponent<PipInputField>());
+				// Another world's saved settings don't stand in the way of the defaults.
+				SavedVariables.Get.SavedHostingSettings = new SavedVariables.SavedHostingCollection { Worlds = new() { ["other"] = new HostingSettingsData() } };
 				host.Reload();
 				Assert.Equal(("27016", (ushort)27016, "", EServerNetworkType.SteamListen), (host.serverPort.text, host.SettingsHost.ServerGamePort, host.SettingsHost.ServerPassword, host.SettingsHost.NetworkType));
 				Assert.StartsWith("Co-op ", host.serverName.text);
