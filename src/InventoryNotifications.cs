@@ -14,8 +14,9 @@ public class InventoryNotifications : MonoBehaviour
         // is active.
         var rt = GetComponent<RectTransform>();
         var rect = rt.rect;
-        rect.min = rt.TransformPoint(rect.min);
-        rect.max = rt.TransformPoint(rect.max);
+        Vector2 min = rt.TransformPoint(rect.min);
+        Vector2 max = rt.TransformPoint(rect.max);
+        rect = Rect.MinMaxRect(min.x, Screen.height - max.y, max.x, Screen.height - min.y);
         GUILayout.BeginArea(rect, GUI.skin.box);
         GUILayout.BeginVertical();
         scrollPos = GUILayout.BeginScrollView(scrollPos);
