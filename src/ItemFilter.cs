@@ -146,6 +146,11 @@ public class ItemFilter
                 }
             }
 
+            if (!IsAscii(filter))
+            {
+                filter = StripMarks(filter);
+            }
+
             // Matching is case-insensitive ordinal substring search.
             if (test.Contains(filter, StringComparison.OrdinalIgnoreCase))
             {
@@ -153,6 +158,19 @@ public class ItemFilter
             }
 
             return false;
+        }
+
+        private static string StripMarks(string str)
+        {
+            StringBuilder builder = new StringBuilder();
+            foreach (char charater in str.Normalize(NormalizationForm.FormD))
+            {
+                if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(charater) != System.Globalization.UnicodeCategory.NonSpacingMark)
+                {
+                    builder.Append(charater);
+                }
+            }
+            return builder.ToString().Normalize(NormalizationForm.FormC);
         }
 
         public static bool MatchesNameOrCategory(List<string>? categories, string? filter, string typeNameRaw, string? typeNameLocalized)
@@ -363,9 +381,9 @@ public class ItemFilter
             }
         }
 
-        // An unclosed quote still returns Okay; the length is one less than the remaining text.
-        wordLength = filter.Length - 1 - start;
-        return EParseResult.Okay;
+        // An unclosed quote is reported; the length covers the remaining text.
+        wordLength = filter.Length - start;
+        return EParseResult.EscapedWordNotClosed;
     }
 
     static EParseResult TryParseWord(string filter, int start, out int wordLength)

@@ -367,6 +367,9 @@ public class ConnectionTests
 			var search = new ItemFilter();
 			ItemFilter.TryParse("gras", search);
 			Assert.True(search.PassesFilter(ItemTypes.GetType("grass"), 1));
+			// A quote left open at the end is reported, and the words before it still filter.
+			Assert.Equal(ItemFilter.EParseResult.EscapedWordNotClosed, ItemFilter.TryParse("gras \"", search).result);
+			Assert.True(search.PassesFilter(ItemTypes.GetType("grass"), 1));
 
 			// The console cycles closed, client log, server log: the server's new log file was picked up.
 			SavedVariables.Get.EnableAdvancedFunctionKeys = true;
