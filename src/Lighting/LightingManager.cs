@@ -737,13 +737,18 @@ namespace Lighting
                 lightMaterialFar = GameManager.Instance.LightMaterialFar;
                 waterLightMaterialFar = GameManager.Instance.WaterLightMaterialFar;
 
-                // The static close-pass arrays and textures are created once, the first time any
-                // RenderingManager is built. They are sized with closepass_max as it was at that
-                // time.
+                // The static close-pass arrays and textures are created the first time any
+                // RenderingManager is built, and rebuilt when closepass_max has changed since. They
+                // are sized with closepass_max as it was at that time.
                 LightList.closepass_max = SavedVariables.Get.TorchClosePassOptimizationCount;
 
-                if (LightList.closepass_textures == null)
+                if (LightList.closepass_textures == null || LightList.closepass_matrices.Length != LightList.closepass_max)
                 {
+                    if (LightList.closepass_textures != null)
+                    {
+                        UnityEngine.Object.Destroy(LightList.closepass_textures);
+                        UnityEngine.Object.Destroy(LightList.water_closepass_textures);
+                    }
                     LightList.farpass_propblock = new MaterialPropertyBlock();
                     LightList.farpass_matrices = new Matrix4x4[PER_LIST_MAX];
                     LightList.farpass_pipLightColors = new Vector4[PER_LIST_MAX];
