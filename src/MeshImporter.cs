@@ -48,8 +48,9 @@ public static class MeshImporter
                     // 9. The first is the colour to match and the second is its replacement.
                     Welremex.Math.TryParseColor(parts.Substring(0, 7), out Color32 col0);
                     Welremex.Math.TryParseColor(parts.Substring(9, 7), out Color32 col1);
-                    // The replacement is converted to linear space to match the PLY vertex
+                    // Both colours are converted to linear space to match the PLY vertex
                     // colours, which are linearised as they are read.
+                    col0 = col0.Linear();
                     col1 = ((Color)col1).linear;
                     return (col0, col1);
                 }).ToArray();
