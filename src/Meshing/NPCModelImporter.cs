@@ -192,6 +192,7 @@ namespace Meshing
                     }
                 }
 
+                written_vertex_count = startedAt + sourceMesh.vertexCount;
                 GameObject.Destroy(sourcefilter);
             }
 
@@ -324,7 +325,7 @@ namespace Meshing
 
                 public GameObject Instantiate(GLTFJson gLTFJson, Mesh[] meshes, Transform parent)
                 {
-                    var thisgo = new GameObject(name); if (parent != null) thisgo.transform.SetParent(parent, true);
+                    var thisgo = new GameObject(name); if (parent != null) thisgo.transform.SetParent(parent, false);
                     if (translation != null) thisgo.transform.localPosition = new Vector3(-translation[0], -translation[2], translation[1]);
                     if (scale != null) thisgo.transform.localScale = new Vector3(scale[0], scale[1], scale[2]);
                     if (rotation != null) thisgo.transform.localRotation = new Quaternion(rotation[0], -rotation[1], -rotation[2], rotation[3]);
@@ -438,7 +439,14 @@ namespace Meshing
                         else
                             texcoords = new UnsafeNativeArray<float2, UnsafeTempAllocator>();
                         UnsafeNativeArray<GLTFAccessor.byte4, UnsafeTempAllocator> joints;
-                        if ((usedAttributes & EAttributes.Joints) != 0 && attributes.JOINTS_0 >= 0)
+                        UnsafeNativeArray<ushort, UnsafeDummyAllocator> joints16 = default;
+                        if ((usedAttributes & EAttributes.Joints) != 0 && attributes.JOINTS_0 >= 0 && json.accessors[attributes.JOINTS_0].componentType == 5123 && json.accessors[attributes.JOINTS_0].type == "VEC4")
+                        {
+                            var jointsAccessor = json.accessors[attributes.JOINTS_0];
+                            joints16 = json.bufferviews[jointsAccessor.bufferView].ReadAs<ushort>(jointsAccessor.count * 4, buffer);
+                            joints = new UnsafeNativeArray<GLTFAccessor.byte4, UnsafeTempAllocator>();
+                        }
+                        else if ((usedAttributes & EAttributes.Joints) != 0 && attributes.JOINTS_0 >= 0)
                             joints = json.accessors[attributes.JOINTS_0].GetUV<GLTFAccessor.byte4>(json, buffer);
                         else
                             joints = new UnsafeNativeArray<GLTFAccessor.byte4, UnsafeTempAllocator>();
@@ -461,7 +469,22 @@ namespace Meshing
                             result.triangles.Add(used_verts++);
                             if (colors.IsAllocated) result.colors.Add(colors[origIdx]);
                             if (texcoords.IsAllocated) result.uv.Add(texcoords[origIdx]);
-                            if (joints.IsAllocated && weights.IsAllocated)
+                            if (joints16.Length > 0 && weights.IsAllocated)
+                            {
+                                float4 wts16 = weights[origIdx];
+                                result.boneWeights.Add(new BoneWeight()
+                                {
+                                    boneIndex0 = joints16.GetRef(origIdx * 4),
+                                    boneIndex1 = joints16.GetRef(origIdx * 4 + 1),
+                                    boneIndex2 = joints16.GetRef(origIdx * 4 + 2),
+                                    boneIndex3 = joints16.GetRef(origIdx * 4 + 3),
+                                    weight0 = wts16.x,
+                                    weight1 = wts16.y,
+                                    weight2 = wts16.z,
+                                    weight3 = wts16.w
+                                });
+                            }
+                            else if (joints.IsAllocated && weights.IsAllocated)
                             {
                                 GLTFAccessor.byte4 select = joints[origIdx]; float4 wts = weights[origIdx];
                                 result.boneWeights.Add(new BoneWeight()
@@ -527,6 +550,7 @@ namespace Meshing
                         case 5124:
                         default:
                             var data_u16 = json.bufferviews[bufferView].ReadAs<ushort>(count, buffer);
+                            if (data_u16.Length != count) return default;
                             var ret = new UnsafeNativeArray<ushort, UnsafeTempAllocator>(count, Unity.Collections.NativeArrayOptions.UninitializedMemory);
                             for (int i = 0; i < ret.Length; i += 3)
                             {
@@ -557,6 +581,7 @@ namespace Meshing
                         case 5126: //Mesh positions are usually 32 bit float
                         default:
                             var data_f32 = json.bufferviews[bufferView].ReadAs<float3>(count, buffer);
+                            if (data_f32.Length != count) return default;
                             var ret = new UnsafeNativeArray<float3, UnsafeTempAllocator>(count, Unity.Collections.NativeArrayOptions.UninitializedMemory);
                             for (int i = 0; i < ret.Length; i++)
                             {
@@ -586,6 +611,7 @@ namespace Meshing
                         case 5126:
                         default:
                             var data_f32 = json.bufferviews[bufferView].ReadAs<float4x4>(count, buffer);
+                            if (data_f32.Length != count) return default;
                             var ret = new UnsafeNativeArray<float4x4, UnsafeTempAllocator>(count, Unity.Collections.NativeArrayOptions.UninitializedMemory);
                             for (int i = 0; i < ret.Length; i++)
                             {
@@ -632,6 +658,7 @@ namespace Meshing
                     }
 
                     var over = json.bufferviews[bufferView].ReadAs<T>(count, buffer);
+                    if (over.Length != count) return default;
 
                     var ret = new UnsafeNativeArray<T, UnsafeTempAllocator>(count, Unity.Collections.NativeArrayOptions.UninitializedMemory);
                     for (int i = 0; i < ret.Length; i++)
@@ -656,6 +683,7 @@ namespace Meshing
                     if (type == "VEC4" && componentType == 5123)
                     {
                         var over = json.bufferviews[bufferView].ReadAs<ushort4>(count, buffer);
+                        if (over.Length != count) return default;
                         var ret = new UnsafeNativeArray<Color32, UnsafeTempAllocator>(count, Unity.Collections.NativeArrayOptions.UninitializedMemory);
                         for (int i = 0; i < ret.Length; i++)
                         {
@@ -673,6 +701,7 @@ namespace Meshing
                     else if (type == "VEC4" && componentType == 5126)
                     {
                         var over = json.bufferviews[bufferView].ReadAs<float4>(count, buffer);
+                        if (over.Length != count) return default;
                         var ret = new UnsafeNativeArray<Color32, UnsafeTempAllocator>(count, Unity.Collections.NativeArrayOptions.UninitializedMemory);
                         for (int i = 0; i < ret.Length; i++)
                         {
@@ -690,6 +719,7 @@ namespace Meshing
                     else if (type == "VEC3" && componentType == 5126)
                     {
                         var over = json.bufferviews[bufferView].ReadAs<float3>(count, buffer);
+                        if (over.Length != count) return default;
                         var ret = new UnsafeNativeArray<Color32, UnsafeTempAllocator>(count, Unity.Collections.NativeArrayOptions.UninitializedMemory);
                         for (int i = 0; i < ret.Length; i++)
                         {
