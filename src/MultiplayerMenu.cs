@@ -964,7 +964,7 @@ public class MultiplayerMenu : MonoBehaviour
 
 	/// <summary>
 	/// Adds a new row or merges into an existing one, keeping ActiveShown and ActiveHidden in step
-	/// with each row's active state. The filter uses the incoming item, not the merged one.
+	/// with each row's active state. The filter uses the merged item, not the incoming one.
 	/// </summary>
 	private void ReceivedItem(GameServerItem item)
 	{
@@ -987,7 +987,7 @@ public class MultiplayerMenu : MonoBehaviour
 			existed = true;
 			value.AddData(item);
 		}
-		bool flag = PassesFilter(item);
+		bool flag = PassesFilter(value.ServerItem);
 		value.gameObject.SetActive(flag);
 		if (existed)
 		{
