@@ -282,6 +282,7 @@ namespace NPC {
                         continue;
                     } else {
                         entry.OnRemove();
+                        continue;
                     }
                 }
                 entry.OnUpdate(show,rotRaw);
