@@ -271,7 +271,7 @@ public class NetworkSteam : INetwork
                     {
                         pAddress.SetIPv4(BitConverter.ToUInt32(array), 0);
                     }
-                    else if (array.Length == 8)
+                    else if (array.Length == 16)
                     {
                         pAddress.SetIPv6(array, 0);
                     }
