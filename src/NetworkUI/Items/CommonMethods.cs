@@ -30,7 +30,7 @@ namespace NetworkUI.Items
 
             RectTransform container = new GameObject(name, typeof(RectTransform))
                 .GetComponent<RectTransform>();
-            container.SetParent(parent);
+            container.SetParent(parent, false);
             SetInsetAndSize(container, insetLeft, insetTop, width, height);
             return container;
         }
