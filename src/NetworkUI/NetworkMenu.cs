@@ -174,7 +174,9 @@ namespace NetworkUI
                             menu.LocalStorage = JSONHelper.DeserializeToToken(reader) as JObject;
                             break;
                         default:
-                            menu.Items.Add(DeserializeItem(blockType, reader));
+                            IItem item = DeserializeItem(blockType, reader);
+                            if (item != null)
+                                menu.Items.Add(item);
                             break;
                     }
                 }
@@ -257,7 +259,7 @@ namespace NetworkUI
                     }
                 default:
                     Log.WriteWarning("Unexpected ENetworkBlockType: {0}", blockType);
-                    // Unknown block types give null, which Deserialize still adds to Items.
+                    // Unknown block types give null, which Deserialize leaves out of Items.
                     return null;
             }
         }
