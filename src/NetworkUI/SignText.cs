@@ -71,7 +71,7 @@ namespace NetworkUI
 			{
 				foreach (var sign in Signs.Values)
 				{
-					sign.TextObject.transform.Translate(-shift.Vector);
+					sign.TextObject.transform.parent.position -= shift.Vector;
 				}
 			}
 		}
@@ -152,7 +152,7 @@ namespace NetworkUI
 			// nothing.
 			if (Signs.Remove(position, out var sign))
 			{
-				UnityEngine.Object.Destroy(sign.TextObject.gameObject);
+				UnityEngine.Object.Destroy(sign.TextObject.transform.parent.gameObject);
 			}
 		}
 
