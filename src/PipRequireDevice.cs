@@ -15,11 +15,11 @@ public class PipRequireDevice : MonoBehaviour
     public void Update()
     {
         var control = InputBehaviour.Control;
-        if (control == lastType) return;
+        if (didSetup && control == lastType) return;
         bool prevEnabled = lastType == ControlType;
         bool enabled = control == ControlType;
         lastType = control;
-        // The first change always applies, so children start in the right state whatever they were
+        // The first call always applies, so children start in the right state whatever they were
         // set to in the scene.
         if (didSetup && prevEnabled == enabled) return;
         didSetup = true;
