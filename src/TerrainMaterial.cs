@@ -260,7 +260,7 @@ public static class TerrainMaterial
             {
                 size *= 2;
             }
-            textureArray = new Texture2DArray(size, size, textures.Count, TextureFormat.ARGB32, mipMaps, linear);
+            textureArray = new Texture2DArray(size, size, Mathf.Max(1, textures.Count), TextureFormat.ARGB32, mipMaps, linear);
             textureArray.name = string.Format("Array of {0} textures", textures.Count);
             textureArray.anisoLevel = 16;
             
