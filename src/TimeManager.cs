@@ -54,6 +54,7 @@ public struct TimeManager {
 		TOD_Sky instance = TOD_Sky.Instance;
 		if (instance == null) {
 			ShouldUpdateSettings = true;
+			HasNewShadowResolution = true;
 			NewShadowResolution = shadowRes;
 			return;
 		}
@@ -64,6 +65,7 @@ public struct TimeManager {
 		TOD_Sky instance = TOD_Sky.Instance;
 		if (instance == null) {
 			ShouldUpdateSettings = true;
+			HasNewShadowsState = true;
 			NewShadowsState = state;
 			return;
 		}
@@ -74,6 +76,7 @@ public struct TimeManager {
 		TOD_Sky instance = TOD_Sky.Instance;
 		if (instance == null) {
 			ShouldUpdateSettings = true;
+			HasNewShadowBias = true;
 			NewShadowBias = bias;
 			return;
 		}
@@ -112,9 +115,10 @@ public struct TimeManager {
 	public void Update() {
 		TOD_Sky tod_Sky;
 		if (ShouldUpdateSettings && TryGetInstance(out tod_Sky)) {
-			tod_Sky.Components.LightSource.shadowResolution = NewShadowResolution;
-			tod_Sky.Components.LightSource.shadows = NewShadowsState;
-			tod_Sky.Components.LightSource.shadowBias = NewShadowBias;
+			if (HasNewShadowResolution) tod_Sky.Components.LightSource.shadowResolution = NewShadowResolution;
+			if (HasNewShadowsState) tod_Sky.Components.LightSource.shadows = NewShadowsState;
+			if (HasNewShadowBias) tod_Sky.Components.LightSource.shadowBias = NewShadowBias;
+			HasNewShadowResolution = HasNewShadowsState = HasNewShadowBias = false;
 			ShouldUpdateSettings = false;
 		}
 		if (TimeSinceUpdate != null && TimeSinceUpdate.IsRunning) {
@@ -164,7 +168,7 @@ public struct TimeManager {
 		}
 
 		public static GameTimeSpan FromRealTicks(long ticks) {
-			return new GameTimeSpan(new TimeSpan(ticks / (long)((int)TimeManager.GameTimeScale)));
+			return new GameTimeSpan(new TimeSpan(ticks * (long)((int)TimeManager.GameTimeScale)));
 		}
 
 		public static GameTimeSpan FromGameSeconds(long seconds) {
@@ -176,7 +180,7 @@ public struct TimeManager {
 		}
 
 		public static GameTimeSpan FromRealHours(double hours) {
-			return new GameTimeSpan(TimeSpan.FromHours(hours / (double)((int)TimeManager.GameTimeScale)));
+			return new GameTimeSpan(TimeSpan.FromHours(hours * (double)((int)TimeManager.GameTimeScale)));
 		}
 
 		public static GameTimeSpan FromGameDays(double days) {
@@ -188,11 +192,11 @@ public struct TimeManager {
 		}
 
 		public static GameTimeSpan FromRealTimeSpan(TimeSpan timeSpan) {
-			return new GameTimeSpan(TimeSpan.FromTicks(timeSpan.Ticks / ((long)TimeManager.GameTimeScale)));
+			return new GameTimeSpan(TimeSpan.FromTicks(timeSpan.Ticks * ((long)TimeManager.GameTimeScale)));
 		}
 
 		public TimeSpan GetRealTimeSpan() {
-			return TimeSpan.FromTicks(this.Value.Ticks * (long)((int)TimeManager.GameTimeScale));
+			return TimeSpan.FromTicks(this.Value.Ticks / (long)((int)TimeManager.GameTimeScale));
 		}
 
 		public string ColonyDate() {
@@ -210,4 +214,7 @@ public struct TimeManager {
 	private static LightShadowResolution NewShadowResolution;
 	private static LightShadows NewShadowsState;
 	private static float NewShadowBias;
+	private static bool HasNewShadowResolution;
+	private static bool HasNewShadowsState;
+	private static bool HasNewShadowBias;
 }
