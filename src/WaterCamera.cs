@@ -88,29 +88,31 @@ public class WaterCamera : MonoBehaviour
         }
 
         // Water settings are pushed only when the server settings version changes. ResolveMaterial
-        // is changed in place, so the two copies made in Start do not receive these values.
+        // and the two copies made in Start all receive these values.
         if (ServerProvidedSettings.Instance.VERSION != settingsVersion)
         {
             var settings = ServerProvidedSettings.Instance;
             settingsVersion = settings.VERSION;
-            var mat = ResolveMaterial;
-            mat.SetFloat("_Foam_Amount", settings.Water.FoamAmount);
-            mat.SetFloat("_Deep_Water", settings.Water.DeepWater);
-            mat.SetFloat("_Foam_Speed", settings.Water.FoamSpeed);
-            mat.SetFloat("_Foam_Scale", settings.Water.FoamScale);
-            mat.SetFloat("_Foam_Cutoff", settings.Water.FoamCutoff);
-            mat.SetColor("_Foam_Color", GetColor(settings.Water.FoamColor));
-            mat.SetFloat("_Ripple_Speed", settings.Water.RippleSpeed);
-            mat.SetFloat("_Ripple_Scale", settings.Water.RippleScale);
-            mat.SetFloat("_Ripple_Dissolve", settings.Water.RippleDissolve);
-            mat.SetColor("_Ripple_Specular", GetColor(settings.Water.RippleSpecular));
-            mat.SetColor("_Ripple_Color", GetColor(settings.Water.RippleColor));
-            mat.SetColor("_Water_Color", GetColor(settings.Water.WaterColor));
-            mat.SetFloat("_Water_Alpha_Start", settings.Water.WaterAlphaStart);
-            mat.SetColor("_Water_SpecColor", GetColor(settings.Water.WaterSpecularColor));
-            mat.SetFloat("_WaterOneMinusReflectivity", settings.Water.WaterOneMinusReflectivity);
-            mat.SetFloat("_WaterSmoothness", settings.Water.WaterSmoothness);
-            mat.SetColor("_Deep_Water_Color", GetColor(settings.Water.DeepWaterColor));
+            foreach (var mat in new[] { ResolveMaterial, UsedMaterialAboveWater, UsedMaterialUnderWater })
+            {
+                mat.SetFloat("_Foam_Amount", settings.Water.FoamAmount);
+                mat.SetFloat("_Deep_Water", settings.Water.DeepWater);
+                mat.SetFloat("_Foam_Speed", settings.Water.FoamSpeed);
+                mat.SetFloat("_Foam_Scale", settings.Water.FoamScale);
+                mat.SetFloat("_Foam_Cutoff", settings.Water.FoamCutoff);
+                mat.SetColor("_Foam_Color", GetColor(settings.Water.FoamColor));
+                mat.SetFloat("_Ripple_Speed", settings.Water.RippleSpeed);
+                mat.SetFloat("_Ripple_Scale", settings.Water.RippleScale);
+                mat.SetFloat("_Ripple_Dissolve", settings.Water.RippleDissolve);
+                mat.SetColor("_Ripple_Specular", GetColor(settings.Water.RippleSpecular));
+                mat.SetColor("_Ripple_Color", GetColor(settings.Water.RippleColor));
+                mat.SetColor("_Water_Color", GetColor(settings.Water.WaterColor));
+                mat.SetFloat("_Water_Alpha_Start", settings.Water.WaterAlphaStart);
+                mat.SetColor("_Water_SpecColor", GetColor(settings.Water.WaterSpecularColor));
+                mat.SetFloat("_WaterOneMinusReflectivity", settings.Water.WaterOneMinusReflectivity);
+                mat.SetFloat("_WaterSmoothness", settings.Water.WaterSmoothness);
+                mat.SetColor("_Deep_Water_Color", GetColor(settings.Water.DeepWaterColor));
+            }
         }
 
         bool underwater = false;
