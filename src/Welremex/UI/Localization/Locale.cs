@@ -181,6 +181,7 @@ namespace Welremex.UI.Localization
                 if (Instance.locale == "en-US")
                 {
                     LoadAdditionalLocale(langServer);
+                    LoadAdditionalLocale(langMod);
                     LoadAdditionalLocale(locDefault.Result);
                 }
                 else
