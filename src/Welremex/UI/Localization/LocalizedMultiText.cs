@@ -180,11 +180,21 @@ namespace Welremex.UI.Localization
             int count = 0;
             for (int i = 0; i < Fonts.Count; i++)
             {
-                // Every OS font that has the character gets it added, not only the first.
                 if (Fonts[i].TryAddCharacters(charText, out _))
                 {
+                    if (font.fallbackFontAssetTable == null)
+                    {
+                        font.fallbackFontAssetTable = new List<TMP_FontAsset>();
+                    }
+
+                    if (!font.fallbackFontAssetTable.Contains(Fonts[i]))
+                    {
+                        font.fallbackFontAssetTable.Add(Fonts[i]);
+                    }
+
                     Log.WriteWarning($"Missing char [{c}] from font {font.name}; found in {Fonts[i].name}");
                     count++;
+                    break;
                 }
             }
 
