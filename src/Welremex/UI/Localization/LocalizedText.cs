@@ -188,7 +188,16 @@ namespace Welremex.UI.Localization
                 if (Fonts[i].TryAddCharacters(charText, out _))
                 {
                     Log.WriteWarning($"Missing char [{c}] from font {font.name}; found in {Fonts[i].name}");
+                    if (font.fallbackFontAssetTable == null)
+                    {
+                        font.fallbackFontAssetTable = new List<TMP_FontAsset>();
+                    }
+                    if (!font.fallbackFontAssetTable.Contains(Fonts[i]))
+                    {
+                        font.fallbackFontAssetTable.Add(Fonts[i]);
+                    }
                     count++;
+                    break;
                 }
             }
 
