@@ -80,12 +80,16 @@ namespace Welremex.UI
 
         public void SetCapacity(int capacity)
         {
+            if (capacity <= 0)
+                capacity = int.MaxValue;
+
             if (_capacity == capacity)
                 return;
 
             // Entries beyond a smaller capacity are dropped from the front, so the newest entries
             // are the ones kept.
-            _items.EnsureCapacity(capacity);
+            if (capacity != int.MaxValue)
+                _items.EnsureCapacity(capacity);
             if (capacity < _capacity)
             {
                 while (_items.Count > capacity)
@@ -253,19 +257,24 @@ namespace Welremex.UI
             if (this.SpawnedEntriesCount > 0) // only handle "reflowing" the GOs if we have some GO's spawned
             {
                 // Removing an entry above the view shrinks the content. The position is rescaled
-                // so the visible rows stay in place. For example, position 0.5 with total 200 and
-                // a removed height of 40 gives 0.625.
+                // so the visible rows stay in place. For example, position 0.5 with a hidden length
+                // of 200 that shrinks by 40 gives 0.625.
                 if (idx < _minSpawnedEntry)
-                    moveAfterRemove = _scrollRect.verticalNormalizedPosition * _totalHeight / (_totalHeight - originalHeight);
+                {
+                    float hiddenBefore = _totalHeight - _scrollRect.viewport.rect.height;
+                    float hiddenAfter = hiddenBefore - originalHeight - marginBetweenItems;
+                    if (hiddenAfter > 0)
+                        moveAfterRemove = _scrollRect.verticalNormalizedPosition * hiddenBefore / hiddenAfter;
+                }
 
                 for (int e = _minSpawnedEntry; e <= _maxSpawnedEntry; e++)
                 {
-                    // Rows below the removed one shift up by its height only; the margin between
-                    // items is not subtracted here.
+                    // Rows below the removed one shift up by its height plus the margin between
+                    // items.
                     if (e > idx)
                     {
                         var entryToBeMoved = _items[e];
-                        entryToBeMoved.GameObject.GetComponent<RectTransform>().SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, entryToBeMoved.GameObjectOffset - originalHeight, entryToBeMoved.ItemHeight);
+                        entryToBeMoved.GameObject.GetComponent<RectTransform>().SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, entryToBeMoved.GameObjectOffset - originalHeight - marginBetweenItems, entryToBeMoved.ItemHeight);
                     }
                 }
 
