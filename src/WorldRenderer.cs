@@ -916,7 +916,7 @@ public static class WorldRenderer
 
         public bool ShouldTryRender(long ticksNow, ushort selectedType, bool overridesSelectedTypeShowing)
         {
-            if (chunks.Count == 0)
+            if (chunks.Count == 0 || Mesh == null)
             {
                 return false;
             }
