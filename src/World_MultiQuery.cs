@@ -44,6 +44,12 @@ public partial class World
 		{
 			if (ChunkQueries.Count > 0)
 			{
+				var enumerator = ChunkQueries.GetEnumeratorRaw();
+				while (enumerator.MoveNext())
+				{
+					MultiQueryChunk<TAlloc> chunk = enumerator.GetCurrentValue();
+					chunk.Dispose();
+				}
 				ChunkQueries.Clear();
 			}
 		}
