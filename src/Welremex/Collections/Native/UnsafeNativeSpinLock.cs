@@ -29,7 +29,7 @@ namespace Welremex.Collections.Native
         public void Exit()
         {
             // No owner check: any thread clears it, even without Enter.
-            state = 0;
+            Volatile.Write(ref state, 0);
         }
     }
 }
