@@ -146,7 +146,7 @@ namespace NetworkUI.Items
 			RectTransform rectTransform = itemIconObject.GetComponent<RectTransform>();
 			// The object is built free-standing and only then parented, unlike the prefab-based
 			// elements that are instantiated under the parent directly.
-			rectTransform.SetParent(parent);
+			rectTransform.SetParent(parent, false);
 			CommonMethods.SetInsetAndSize(rectTransform, insetLeft, insetTop, maxWidth, maxWidth);
 
 			// The reported height equals the width, matching the square icon.

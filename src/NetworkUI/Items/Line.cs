@@ -116,7 +116,7 @@ namespace NetworkUI.Items
 			Image lineImage = line.GetComponent<Image>();
 			lineImage.color = Color;
 			RectTransform rectTransform = line.GetComponent<RectTransform>();
-			rectTransform.SetParent(parent);
+			rectTransform.SetParent(parent, false);
 			CommonMethods.SetInsetAndSize(rectTransform, insetLeft, insetTop,
 				maxWidth - insetLeft, Height);
 			// The space taken is the line plus both margins, so a 4 high line with top inset 2 and
