@@ -68,7 +68,8 @@ namespace NetworkUI.Items
             {
                 int width = reader.ReadVariableInt();
                 IItem item = NetworkMenu.DeserializeItem((ENetworkBlockType)reader.ReadU8(), reader);
-                Items.Add((item, width));
+                if (item != null)
+                    Items.Add((item, width));
             }
 
             return this;
