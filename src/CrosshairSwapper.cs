@@ -119,10 +119,10 @@ public class CrosshairSwapper : MonoBehaviour
     {
         if (ReticleBanner != null)
         {
-            float w = GetComponentInParent<UIScaling>().GetScaleFactor();
+            float scaleFactor = GetComponentInParent<UIScaling>().GetScaleFactor();
             // Point filtering stays crisp at whole scales; e.g. 1.5 is 0.5 off an integer and gets
             // bilinear, 2.005 stays point.
-            var nonIntScaled = Mathf.Abs(w - Mathf.RoundToInt(w)) > 0.01f ? FilterMode.Bilinear : FilterMode.Point;
+            var nonIntScaled = Mathf.Abs(scaleFactor - Mathf.RoundToInt(scaleFactor)) > 0.01f ? FilterMode.Bilinear : FilterMode.Point;
             ReticleBanner.filterMode = nonIntScaled;
             ReticleDefault.filterMode = nonIntScaled;
             ReticleJob.filterMode = nonIntScaled;

@@ -26,7 +26,7 @@ public static class CursorWrapper
 			if (desiredState != CursorLockMode.None)
 			{
 				// Mouse look waits two frames after the lock is applied again in CheckState.
-				return Time.frameCount - frameStartLock >= 2;
+				return Time.frameCount - frameStartLock >= FRAME_DELAY_TO_INPUT;
 			}
 			return false;
 		}
@@ -53,10 +53,10 @@ public static class CursorWrapper
 	public static void CheckState()
 	{
 		// The pointer shows only while unlocked and the active control is not a gamepad.
-		bool flag = desiredState == CursorLockMode.None && InputBehaviour.Control != InputBehaviour.EActiveControl.Gamepad;
-		if (Cursor.visible != flag)
+		bool showCursor = desiredState == CursorLockMode.None && InputBehaviour.Control != InputBehaviour.EActiveControl.Gamepad;
+		if (Cursor.visible != showCursor)
 		{
-			Cursor.visible = flag;
+			Cursor.visible = showCursor;
 		}
 		// Runs every update, so a lock state changed elsewhere is restored here, and a restored
 		// lock restarts the mouse-look delay.

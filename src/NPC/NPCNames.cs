@@ -69,14 +69,14 @@ namespace NPC {
                 if(ParentObject == null) {
                     ParentObject = new GameObject("NameTextParent");
                 }
-                var obj = UnityEngine.Object.Instantiate(GameManager.Instance.PrefabNameText, ParentObject.transform);
-                var sign = obj.GetComponent<Transform>();
+                var nameTextObject = UnityEngine.Object.Instantiate(GameManager.Instance.PrefabNameText, ParentObject.transform);
+                var sign = nameTextObject.GetComponent<Transform>();
                 Vector3 offset = GetOffset();
                 // The initial rotation faces along the offset. Later updates use the player's
                 // forward direction instead.
                 Quaternion rot = Quaternion.LookRotation(offset, Vector3.up);
                 sign.SetPositionAndRotation(NPCPositionFake + offset, rot);
-                TextMeshProUGUI tmpro = obj.GetComponentInChildren<TextMeshProUGUI>();
+                TextMeshProUGUI tmpro = nameTextObject.GetComponentInChildren<TextMeshProUGUI>();
                 RectTransform rectTransform = tmpro.GetComponent<RectTransform>();
                 rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, NameSizeHorizontal);
                 rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, NameSizeVertical);
@@ -223,15 +223,15 @@ namespace NPC {
             if (show) {
                 // Steps of 16 walk chunk coordinates across the activation box, so the box is
                 // covered chunk by chunk.
-                for (int x = corner1Chunk.x; x <= corner2Chunk.x; x += 16) {
-                    for (int y = corner1Chunk.y; y <= corner2Chunk.y; y += 16) {
-                        for (int z = corner1Chunk.z; z <= corner2Chunk.z; z += 16) {
-                            if (NPCManagerInternal.TryGetByChunk(new Vector3Int(x, y, z), out Welremex.Collections.SortedList<NPCID, NPCBase> list)) {
-                                for (int i = 0; i < list.Count; i++) {
+                for (int x = corner1Chunk.x; x <= corner2Chunk.x; x += Welremex.JSON.Constants.width) {
+                    for (int y = corner1Chunk.y; y <= corner2Chunk.y; y += Welremex.JSON.Constants.width) {
+                        for (int z = corner1Chunk.z; z <= corner2Chunk.z; z += Welremex.JSON.Constants.width) {
+                            if (NPCManagerInternal.TryGetByChunk(new Vector3Int(x, y, z), out Welremex.Collections.SortedList<NPCID, NPCBase> chunkNPCs)) {
+                                for (int i = 0; i < chunkNPCs.Count; i++) {
                                     // HashSet.Add returns false for an ID already tracked, so an
                                     // NPC is added to the nearby list once and monsters never.
-                                    if (NPCType.NPCIsMonster[list.GetValueAtIndex(i).Type.Type] == false && KnownNPCs.Add(list.GetKeyAtIndex(i))) {
-                                        NearbyNPCs.Add(new NPCEntry(list.GetKeyAtIndex(i), list.GetValueAtIndex(i)));
+                                    if (NPCType.NPCIsMonster[chunkNPCs.GetValueAtIndex(i).Type.Type] == false && KnownNPCs.Add(chunkNPCs.GetKeyAtIndex(i))) {
+                                        NearbyNPCs.Add(new NPCEntry(chunkNPCs.GetKeyAtIndex(i), chunkNPCs.GetValueAtIndex(i)));
                                     }
                                 }
                             }

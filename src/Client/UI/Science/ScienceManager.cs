@@ -197,14 +197,14 @@ namespace Client.UI.Science
 
 			if (researchable.RecipeUnlocks != null && researchable.RecipeUnlocks.Any(unlock => unlock.UnlockType == Shared.ScienceUnlockClient.EType.ThreatIncrease))
 			{
-				var arr       = researchable.RecipeUnlocks;
+				var recipeUnlocks = researchable.RecipeUnlocks;
 				float percent = 0f;
-				for (int j = 0; j < arr.Length; j++)
-					if (arr[j].UnlockType == Shared.ScienceUnlockClient.EType.ThreatIncrease)
+				for (int j = 0; j < recipeUnlocks.Length; j++)
+					if (recipeUnlocks[j].UnlockType == Shared.ScienceUnlockClient.EType.ThreatIncrease)
 					{
 						// Payload is a whole percent, so a payload of 25 gives 0.25 for the format
 						// string.
-						percent = (float)arr[j].Payload * 0.01f;
+						percent = recipeUnlocks[j].Payload * 0.01f;
 						break;
 					}
 
@@ -221,10 +221,10 @@ namespace Client.UI.Science
 			// the panel.
 			ResearchableConditionHover NewSlider()
 			{
-				var obj = UnityEngine.Object.Instantiate(this.conditionExample.gameObject, this.dependencyGrid.transform.parent);
-				obj.transform.SetSiblingIndex(1);
-				deletesOnRefresh.Add(obj);
-				return obj.GetComponent<ResearchableConditionHover>();
+				var sliderObject = UnityEngine.Object.Instantiate(this.conditionExample.gameObject, this.dependencyGrid.transform.parent);
+				sliderObject.transform.SetSiblingIndex(1);
+				deletesOnRefresh.Add(sliderObject);
+				return sliderObject.GetComponent<ResearchableConditionHover>();
 			}
 
 			var conditions = researchable.Conditions;
@@ -258,10 +258,10 @@ namespace Client.UI.Science
 				this.dependencyExample.gameObject.SetActive(true);
 				for (int i = 0; i < dependencies.Length; i++)
 				{
-					var obj = UnityEngine.Object.Instantiate(this.dependencyExample.gameObject, this.dependencyGrid.transform);
-					var behaviour = obj.GetComponent<ResearchableBehaviour>();
+					var dependencyObject = UnityEngine.Object.Instantiate(this.dependencyExample.gameObject, this.dependencyGrid.transform);
+					var behaviour = dependencyObject.GetComponent<ResearchableBehaviour>();
 					behaviour.Set(dependencies[i].Researchable);
-					deletesOnRefresh.Add(obj);
+					deletesOnRefresh.Add(dependencyObject);
 				}
 				this.dependencyExample.gameObject.SetActive(false);
 			}
@@ -280,10 +280,10 @@ namespace Client.UI.Science
 					Researchable followupResearchable = followups[i].Researchable;
 					if (ClientWrapper.Network is NetworkSteam == false && followupResearchable.Name == "welremex.trader")
 						continue;
-					var obj = UnityEngine.Object.Instantiate(this.dependencyExample.gameObject, this.followupGrid.transform);
-					var behaviour = obj.GetComponent<ResearchableBehaviour>();
+					var followupObject = UnityEngine.Object.Instantiate(this.dependencyExample.gameObject, this.followupGrid.transform);
+					var behaviour = followupObject.GetComponent<ResearchableBehaviour>();
 					behaviour.Set(followupResearchable);
-					deletesOnRefresh.Add(obj);
+					deletesOnRefresh.Add(followupObject);
 				}
 
 				this.dependencyExample.gameObject.SetActive(false);
@@ -304,9 +304,9 @@ namespace Client.UI.Science
 					{
 						case Shared.ScienceUnlockClient.EType.NPCType:
 						case Shared.ScienceUnlockClient.EType.Recipe:
-							var obj = UnityEngine.Object.Instantiate(this.unlockExample.gameObject, this.unlockGrid.transform);
-							deletesOnRefresh.Add(obj);
-							obj.GetComponent<ResearchableUnlockHover>().SetUnlock(unlocks[i]);
+							var unlockObject = UnityEngine.Object.Instantiate(this.unlockExample.gameObject, this.unlockGrid.transform);
+							deletesOnRefresh.Add(unlockObject);
+							unlockObject.GetComponent<ResearchableUnlockHover>().SetUnlock(unlocks[i]);
 							break;
 						default:
 							break;

@@ -20,7 +20,7 @@ namespace ColonySurvival.Client.UI.Ingame
     private float tooltipHeight = 270f;
     private float tooltipWidth = 270f;
     private const double DELAY_TILL_SEND_DEFAULT = 0.4;
-    private double delayTillSend = 0.4;
+    private double delayTillSend = DELAY_TILL_SEND_DEFAULT;
     private const float MOUSE_OFFSET_X = 10f;
     private const float MOUSE_OFFSET_Y = 10f;
     private const float MARGIN_X = 20f;
@@ -38,7 +38,7 @@ namespace ColonySurvival.Client.UI.Ingame
       // Version goes up on every new tooltip, so replies and hover handles that belong to an older
       // tooltip no longer match and are ignored.
       ++Version;
-      if (!(bool) (UnityEngine.Object) InventoryHover.Instance)
+      if (!(bool) InventoryHover.Instance)
         return;
       // This marks the tooltip as already sent, so SendHover cannot send the menu left over from
       // the previous tooltip. ApplyMenu clears the flag again only when the new tooltip asks to be
@@ -59,7 +59,7 @@ namespace ColonySurvival.Client.UI.Ingame
         throw new NotSupportedException("Cyces condition expected the dedicated method");
       if (condition is global::Client.Science.Researchable.ColonistCountCondition)
       {
-        menu.Items.Add((IItem) new NetworkUI.Items.Label("popup.inventory.science.conditioncolonistcountdescription"));
+        menu.Items.Add(new NetworkUI.Items.Label("popup.inventory.science.conditioncolonistcountdescription"));
       }
       else
       {
@@ -69,12 +69,12 @@ namespace ColonySurvival.Client.UI.Ingame
           string translation1 = Locale.GetTranslation("popup.inventory.science.conditionpointreqdescription1");
           string translation2 = Locale.GetTranslation("popup.inventory.science.conditionpointreqdescription2");
           string translation3 = Locale.GetTranslation("popup.inventory.science.conditionpointreqdescription3");
-          menu.Items.Add((IItem) new NetworkUI.Items.Label(translation1));
-          menu.Items.Add((IItem) new NetworkUI.Items.Label(string.Format(translation2, (object) colonyPointRequirement.Points)));
-          menu.Items.Add((IItem) new NetworkUI.Items.Label(string.Format(translation3, (object) colonyPointRequirement.Current)));
+          menu.Items.Add(new NetworkUI.Items.Label(translation1));
+          menu.Items.Add(new NetworkUI.Items.Label(string.Format(translation2, colonyPointRequirement.Points)));
+          menu.Items.Add(new NetworkUI.Items.Label(string.Format(translation3, colonyPointRequirement.Current)));
         }
       }
-      menu.Items.Add((IItem) new EmptySpace(5));
+      menu.Items.Add(new EmptySpace(5));
       InventoryHover.activeHoverType = ETooltipHoverType.ScienceCondition;
       InventoryHover.activeHoverString = researchable.Name;
       // activeHoverItem carries the index of the condition in the list. IndexOf gives -1 when the
@@ -97,22 +97,22 @@ namespace ColonySurvival.Client.UI.Ingame
       NetworkUI.NetworkMenu menu = InventoryHover.GetMenu();
       // If no requirement matches requirementType, index stays 0 and the menu shows no item row.
       int index = 0;
-      for (int index1 = 0; index1 < cycles.Requirements.Count; ++index1)
+      for (int i = 0; i < cycles.Requirements.Count; ++i)
       {
-        if ((int) cycles.Requirements[index1].Type == (int) requirementType)
+        if (cycles.Requirements[i].Type == requirementType)
         {
-          index = index1;
-          InventoryItem requirement = cycles.Requirements[index1];
+          index = i;
+          InventoryItem requirement = cycles.Requirements[i];
           ItemTypes.ItemType type = ItemTypes.GetType(requirement.Type);
           menu.Items.Add(InventoryHover.GetLabelItem($"{Locale.GetTypeTranslation(type)} ({requirement.Amount})", 18, LabelData.ELocalizationType.None));
           string text;
           if (Locale.TryGetTypeUse(type, out text))
             menu.Items.Add(InventoryHover.GetLabelItem(text, 15));
-          menu.Items.Add((IItem) new HorizontalRow(new List<(IItem, int)>()
+          menu.Items.Add(new HorizontalRow(new List<(IItem, int)>()
           {
-            ((IItem) new ItemIcon(requirement.Type, 40), 48),
-            ((IItem) new NetworkUI.Items.Label(new LabelData("popup.inventory.availableamount2", ELabelAlignment.Default, 15, LabelData.ELocalizationType.Sentence), 44), 142),
-            ((IItem) new NetworkUI.Items.Label(new LabelData((stockpile?.GetAmount(requirement.Type) ?? 0).ToString(), ELabelAlignment.Default, 15, LabelData.ELocalizationType.None), 44), 46)
+            (new ItemIcon(requirement.Type, 40), 48),
+            (new NetworkUI.Items.Label(new LabelData("popup.inventory.availableamount2", ELabelAlignment.Default, 15, LabelData.ELocalizationType.Sentence), 44), 142),
+            (new NetworkUI.Items.Label(new LabelData((stockpile?.GetAmount(requirement.Type) ?? 0).ToString(), ELabelAlignment.Default, 15, LabelData.ELocalizationType.None), 44), 46)
           }, -1, 0f, 0f, 4f));
           break;
         }
@@ -120,7 +120,7 @@ namespace ColonySurvival.Client.UI.Ingame
       InventoryHover.activeHoverType = ETooltipHoverType.ScienceConditionItem;
       InventoryHover.activeHoverString = researchable.Name;
       InventoryHover.activeHoverItem = (ushort) index;
-      menu.Items.Add((IItem) new EmptySpace(5));
+      menu.Items.Add(new EmptySpace(5));
       InventoryHover.ApplyMenu(menu, true);
       InventoryHover.Instance.Update();
       return InventoryHover.Version;
@@ -129,7 +129,7 @@ namespace ColonySurvival.Client.UI.Ingame
     public static int? SetRecipeGroupNPCName(string npcName)
     {
       // NPC group names are shown locally and never requested from the server.
-      return InventoryHover.WillShow() ? new int?(InventoryHover.Set_Internal(string.Format(Locale.GetTranslation("popup.inventory.science.recipeunlocknpcgroup"), (object) npcName), sendToServer: false)) : new int?();
+      return InventoryHover.WillShow() ? new int?(InventoryHover.Set_Internal(string.Format(Locale.GetTranslation("popup.inventory.science.recipeunlocknpcgroup"), npcName), sendToServer: false)) : new int?();
     }
 
     public static int? SetResearchable(global::Client.Science.Researchable researchable)
@@ -148,7 +148,7 @@ namespace ColonySurvival.Client.UI.Ingame
       InventoryHover.activeHoverType = hoverType;
       InventoryHover.activeHoverString = id;
       // This tooltip is sent at once and stays hidden until the server supplies its content.
-      return new int?(InventoryHover.Set_Internal((string) null, delayTillSend: 0.0, showBeforeServerResponse: false));
+      return new int?(InventoryHover.Set_Internal(null, delayTillSend: 0.0, showBeforeServerResponse: false));
     }
 
     private static NetworkUI.NetworkMenu SetRecipeShared(
@@ -158,79 +158,79 @@ namespace ColonySurvival.Client.UI.Ingame
       InventoryHover.ToolData? tool)
     {
       if (!InventoryHover.WillShow())
-        return (NetworkUI.NetworkMenu) null;
+        return null;
       Colony activeColony = GameManager.WorldContext.ActiveColony;
       InventoryHover.Instance.gameObject.SetActive(true);
       NetworkUI.NetworkMenu menu = InventoryHover.GetMenu();
-      string str1;
+      string resultsText;
       if (recipe.Results.Count == 1)
       {
-        str1 = InventoryHover.GetResultsText(recipe.Results[0]);
+        resultsText = InventoryHover.GetResultsText(recipe.Results[0]);
       }
       else
       {
-        string str2;
+        string joinedResults;
         // Any count other than 1 or 2 lists exactly the first three results. A count of 0 or 2
         // would index out of range here, and a count above 3 drops the extra results.
         if (recipe.Results.Count != 2)
-          str2 = InventoryHover.GetResultsText(recipe.Results[0]) + ", " + InventoryHover.GetResultsText(recipe.Results[1]) + ", " + InventoryHover.GetResultsText(recipe.Results[2]);
+          joinedResults = InventoryHover.GetResultsText(recipe.Results[0]) + ", " + InventoryHover.GetResultsText(recipe.Results[1]) + ", " + InventoryHover.GetResultsText(recipe.Results[2]);
         else
-          str2 = InventoryHover.GetResultsText(recipe.Results[0]) + ", " + InventoryHover.GetResultsText(recipe.Results[1]);
-        str1 = str2;
+          joinedResults = InventoryHover.GetResultsText(recipe.Results[0]) + ", " + InventoryHover.GetResultsText(recipe.Results[1]);
+        resultsText = joinedResults;
       }
-      menu.Items.Add(InventoryHover.GetLabelItem(str1, 18));
-      if (showCraftingTime && (double) recipe.Cooldown > 0.0)
+      menu.Items.Add(InventoryHover.GetLabelItem(resultsText, 18));
+      if (showCraftingTime && recipe.Cooldown > 0.0)
       {
         if (tool.HasValue)
         {
           InventoryHover.ToolData toolData = tool.Value;
           // Crafting time is divided by the tool speed. For example, a cooldown of 10 with speed 2
           // shows "5". A speed of 0 gives Infinity.
-          float num = recipe.Cooldown / toolData.CraftingSpeed;
-          string str2 = num.ToString("0.#");
+          float craftingTime = recipe.Cooldown / toolData.CraftingSpeed;
+          string craftingTimeText = craftingTime.ToString("0.#");
           if (toolData.Item != null)
           {
             string typeTranslation = Locale.GetTypeTranslation(toolData.Item);
-            menu.Items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("popup.inventory.tooltip.craftingtimetooled", typeTranslation, str2)));
+            menu.Items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("popup.inventory.tooltip.craftingtimetooled", typeTranslation, craftingTimeText)));
           }
           else
-            menu.Items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("popup.inventory.tooltip.craftingtime", str2)));
+            menu.Items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("popup.inventory.tooltip.craftingtime", craftingTimeText)));
         }
         else
           menu.Items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("popup.inventory.tooltip.craftingtime", recipe.Cooldown)));
       }
-      string str3 = Crafting.GetRequirementsString(recipe.Requirements, hasItem);
-      menu.Items.Add(InventoryHover.GetLabelItem(str3));
+      string requirementsText = Crafting.GetRequirementsString(recipe.Requirements, hasItem);
+      menu.Items.Add(InventoryHover.GetLabelItem(requirementsText));
       for (int index = 0; index < recipe.Results.Count; ++index)
       {
-        menu.Items.Add((IItem) new EmptySpace(5));
+        menu.Items.Add(new EmptySpace(5));
         if (index > 0)
-          menu.Items.Add((IItem) new Line(Color.white, 2, -1, 0f, 4f, 4f));
+          menu.Items.Add(new Line(Color.white, 2, -1, 0f, 4f, 4f));
         InventoryHover.AddItemTypeMenu(ItemTypes.GetType(recipe.Results[index].item.Type), menu.Items);
         if (activeColony != null)
           InventoryHover.AddAmountText(recipe.Results[index].item.Type, menu.Items, activeColony, false);
       }
-      menu.Items.Add((IItem) new EmptySpace(5));
+      menu.Items.Add(new EmptySpace(5));
       return menu;
     }
 
     private static void AddCraftingLocation(NetworkUI.NetworkMenu menu, ItemTypes.ItemType type)
     {
-      menu.Items.Add((IItem) new Line(Color.white, 2, -1, 0f, 4f, 4f));
+      menu.Items.Add(new Line(Color.white, 2, -1, 0f, 4f, 4f));
       for (int index = 0; index < Crafting.PlayerRecipes.Count; ++index)
       {
-        int num;
-        if (Crafting.All[Crafting.PlayerRecipes[index]].HasResult(type.ItemIndex, out num))
+        int resultAmount;
+        if (Crafting.All[Crafting.PlayerRecipes[index]].HasResult(type.ItemIndex, out resultAmount))
         {
           menu.Items.Add(InventoryHover.GetLabelItem("popup.inventory.science.recipeunlockoriginplayer"));
-          menu.Items.Add((IItem) new EmptySpace(5));
+          menu.Items.Add(new EmptySpace(5));
           break;
         }
       }
       for (int index = 0; index < Crafting.PointRecipes.Count; ++index)
       {
-        int num;
-        if (Crafting.All[Crafting.PointRecipes[index]].HasResult(type.ItemIndex, out num))
+        int resultAmount;
+        if (Crafting.All[Crafting.PointRecipes[index]].HasResult(type.ItemIndex, out resultAmount))
         {
           InventoryHover.AddMadeBy(menu, BlockTypes.BuiltinBlocks.Types.merchanthub);
           break;
@@ -238,25 +238,25 @@ namespace ColonySurvival.Client.UI.Ingame
       }
       foreach (KeyValuePair<ushort, Welremex.Collections.SortedSet<RecipeKey>> npcLimitRecipe in Crafting.NPCLimitRecipes)
       {
-        Welremex.Collections.SortedSet<RecipeKey> sortedSet = npcLimitRecipe.Value;
-        for (int index = 0; index < sortedSet.Count; ++index)
+        Welremex.Collections.SortedSet<RecipeKey> npcRecipeKeys = npcLimitRecipe.Value;
+        for (int index = 0; index < npcRecipeKeys.Count; ++index)
         {
-          int num;
-          if (Crafting.All[sortedSet[index]].HasResult(type.ItemIndex, out num))
+          int resultAmount;
+          if (Crafting.All[npcRecipeKeys[index]].HasResult(type.ItemIndex, out resultAmount))
           {
             ushort npcid = npcLimitRecipe.Key;
             foreach (KeyValuePair<ushort, ushort> keyValuePair in ToolActionManager.BlockIDToNPCIDLimitsMapping)
             {
-              if ((int) keyValuePair.Value == (int) npcid)
+              if (keyValuePair.Value == npcid)
               {
-                ItemTypes.ItemType type1 = ItemTypes.GetType(keyValuePair.Key);
-                if (type1.Icon.value == 0)
+                ItemTypes.ItemType npcBlockType = ItemTypes.GetType(keyValuePair.Key);
+                if (npcBlockType.Icon.value == 0)
                 {
                   // When the block has no icon, the search stops for this NPC and moves on to the
                   // next NPC entry. Compare the other overload, which stops entirely.
                   break;
                 }
-                InventoryHover.AddMadeBy(menu, type1);
+                InventoryHover.AddMadeBy(menu, npcBlockType);
                 // The first NPC block that has an icon ends the search, so at most one "made by"
                 // row is added from NPC recipes.
                 return;
@@ -271,13 +271,13 @@ namespace ColonySurvival.Client.UI.Ingame
 
     private static void AddCraftingLocation(NetworkUI.NetworkMenu menu, Crafting.Recipe recipe)
     {
-      menu.Items.Add((IItem) new Line(Color.white, 2, -1, 0f, 4f, 4f));
+      menu.Items.Add(new Line(Color.white, 2, -1, 0f, 4f, 4f));
       // Player, point and NPC origins are exclusive here, checked in that order. The overload that
       // takes an item type can add several origins.
       if (Crafting.PlayerRecipes.Contains(recipe.Key))
       {
         menu.Items.Add(InventoryHover.GetLabelItem("popup.inventory.science.recipeunlockoriginplayer"));
-        menu.Items.Add((IItem) new EmptySpace(5));
+        menu.Items.Add(new EmptySpace(5));
       }
       else if (Crafting.PointRecipes.Contains(recipe.Key))
       {
@@ -292,7 +292,7 @@ namespace ColonySurvival.Client.UI.Ingame
             ushort npcid = npcLimitRecipe.Key;
             foreach (KeyValuePair<ushort, ushort> keyValuePair in ToolActionManager.BlockIDToNPCIDLimitsMapping)
             {
-              if ((int) keyValuePair.Value == (int) npcid)
+              if (keyValuePair.Value == npcid)
               {
                 ItemTypes.ItemType type = ItemTypes.GetType(keyValuePair.Key);
                 if (type.Icon.value == 0)
@@ -312,14 +312,14 @@ namespace ColonySurvival.Client.UI.Ingame
     private static void AddMadeBy(NetworkUI.NetworkMenu menu, ItemTypes.ItemType type)
     {
       string key = "popup.inventory.science.recipeunlockoriginjob";
-      string str = Locale.GetTranslation(key);
-      string translationFormat = string.Format(str, (object) Locale.GetTypeTranslation(type));
-      menu.Items.Add((IItem) new HorizontalRow(new List<(IItem, int)>()
+      string translation = Locale.GetTranslation(key);
+      string translationFormat = string.Format(translation, Locale.GetTypeTranslation(type));
+      menu.Items.Add(new HorizontalRow(new List<(IItem, int)>()
       {
-        ((IItem) new ItemIcon(type.ItemIndex, 40), 48),
-        ((IItem) new NetworkUI.Items.Label(new LabelData(translationFormat, ELabelAlignment.Default, 15, LabelData.ELocalizationType.Sentence), 44), 188)
+        (new ItemIcon(type.ItemIndex, 40), 48),
+        (new NetworkUI.Items.Label(new LabelData(translationFormat, ELabelAlignment.Default, 15, LabelData.ELocalizationType.Sentence), 44), 188)
       }, -1, 0f, 0f, 4f));
-      menu.Items.Add((IItem) new EmptySpace(5));
+      menu.Items.Add(new EmptySpace(5));
     }
 
     public static int? SetScienceUnlockRecipe(Crafting.Recipe recipe)
@@ -329,7 +329,7 @@ namespace ColonySurvival.Client.UI.Ingame
       Stockpile pile = group?.Stockpile;
       // Recipes that are not player recipes check the stockpile only and show crafting time.
       // Player recipes also count the personal inventory and hide crafting time.
-      NetworkUI.NetworkMenu menu = !Crafting.PlayerRecipes.Contains(recipe.Key) ? InventoryHover.SetRecipeShared(recipe, (Func<InventoryItem, bool>) (item => (pile?.GetAmount(item.Type) ?? 0) >= item.Amount), true, new InventoryHover.ToolData?()) : InventoryHover.SetRecipeShared(recipe, (Func<InventoryItem, bool>) (item => Inventory.Contains(item.Type) + (pile?.GetAmount(item.Type) ?? 0) >= item.Amount), false, new InventoryHover.ToolData?());
+      NetworkUI.NetworkMenu menu = !Crafting.PlayerRecipes.Contains(recipe.Key) ? InventoryHover.SetRecipeShared(recipe, item => (pile?.GetAmount(item.Type) ?? 0) >= item.Amount, true, new InventoryHover.ToolData?()) : InventoryHover.SetRecipeShared(recipe, item => Inventory.Contains(item.Type) + (pile?.GetAmount(item.Type) ?? 0) >= item.Amount, false, new InventoryHover.ToolData?());
       if (menu == null)
         return new int?();
       InventoryHover.AddCraftingLocation(menu, recipe);
@@ -345,7 +345,7 @@ namespace ColonySurvival.Client.UI.Ingame
       InventoryHover.OnNewTooltip();
       var group = GameManager.WorldContext.GetActiveGroup();
       Stockpile pile = group?.Stockpile;
-      NetworkUI.NetworkMenu menu = InventoryHover.SetRecipeShared(recipe, (Func<InventoryItem, bool>) (item => Inventory.Contains(item.Type) + (pile?.GetAmount(item.Type) ?? 0) >= item.Amount), false, new InventoryHover.ToolData?());
+      NetworkUI.NetworkMenu menu = InventoryHover.SetRecipeShared(recipe, item => Inventory.Contains(item.Type) + (pile?.GetAmount(item.Type) ?? 0) >= item.Amount, false, new InventoryHover.ToolData?());
       if (menu == null)
         return new int?();
       InventoryHover.activeHoverType = ETooltipHoverType.PlayerRecipe;
@@ -360,7 +360,7 @@ namespace ColonySurvival.Client.UI.Ingame
       InventoryHover.OnNewTooltip();
       var group = GameManager.WorldContext.GetActiveGroup();
       Stockpile pile = group?.Stockpile;
-      NetworkUI.NetworkMenu menu = InventoryHover.SetRecipeShared(recipe, (Func<InventoryItem, bool>) (item => (pile?.GetAmount(item.Type) ?? 0) >= item.Amount), true, tool);
+      NetworkUI.NetworkMenu menu = InventoryHover.SetRecipeShared(recipe, item => (pile?.GetAmount(item.Type) ?? 0) >= item.Amount, true, tool);
       if (menu == null)
         return new int?();
       InventoryHover.activeHoverType = ETooltipHoverType.NPCRecipe;
@@ -376,16 +376,16 @@ namespace ColonySurvival.Client.UI.Ingame
       // A chance of exactly 1 shows no percentage. For example, an amount of 3 at chance 0.25
       // gives "Name (3) (25%)".
       if (item.Amount <= 1)
-        return (double) item.chance != 1.0 ? $"{typeTranslation} ({Mathf.RoundToInt(100f * item.chance)}%)" : typeTranslation;
-      return (double) item.chance != 1.0 ? $"{typeTranslation} ({item.Amount}) ({Mathf.RoundToInt(100f * item.chance)}%)" : $"{typeTranslation} ({item.Amount})";
+        return item.chance != 1.0 ? $"{typeTranslation} ({Mathf.RoundToInt(100f * item.chance)}%)" : typeTranslation;
+      return item.chance != 1.0 ? $"{typeTranslation} ({item.Amount}) ({Mathf.RoundToInt(100f * item.chance)}%)" : $"{typeTranslation} ({item.Amount})";
     }
 
     private static void AddItemTypeMenu(ItemTypes.ItemType itemType, List<IItem> items)
     {
-      bool TryAddThreatStatue(ItemTypes.ItemType p)
+      bool TryAddThreatStatue(ItemTypes.ItemType type)
       {
         JObject json;
-        if (p.HasBehaviour("threatstatue", out json))
+        if (type.HasBehaviour("threatstatue", out json))
         {
           items.Add(InventoryHover.GetLabelItem("tooltip.threatstatue-general"));
           items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.threatstatue-threatweight", json.GetAsOrDefault("threatweight", 0)), localizationType: LabelData.ELocalizationType.None));
@@ -402,29 +402,29 @@ namespace ColonySurvival.Client.UI.Ingame
         // back to the RotatedXPlus type below.
         if (type.HasBehaviour("trap", out json) && json.GetAsOrDefault("trapPart", "") == "empty")
         {
-          InventoryHover.TrapToolTipFormat objectInfo = JSONHelper.ToObject<InventoryHover.TrapToolTipFormat>(json["trapConfig"]);
+          InventoryHover.TrapToolTipFormat trapConfig = JSONHelper.ToObject<InventoryHover.TrapToolTipFormat>(json["trapConfig"]);
           items.Add(InventoryHover.GetLabelItem("tooltip.trap-general"));
-          if ((double) objectInfo.damage > 0.0)
-            items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.trap-damage", (object) objectInfo.damage), localizationType: LabelData.ELocalizationType.None));
-          if (objectInfo.hitSpeedMultiplier.HasValue)
-            items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.trap-slows", (object) objectInfo.hitSpeedMultiplier), localizationType: LabelData.ELocalizationType.None));
-          if (objectInfo.freezeTime.HasValue)
-            items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.trap-freezes", (object) objectInfo.freezeTime), localizationType: LabelData.ELocalizationType.None));
-          if ((double) objectInfo.rangeExplosive > 0.0)
-            items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.trap-explosive-range", (object) objectInfo.rangeExplosive), localizationType: LabelData.ELocalizationType.None));
-          if (objectInfo.explosiveFriendlyFire)
+          if (trapConfig.damage > 0.0)
+            items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.trap-damage", trapConfig.damage), localizationType: LabelData.ELocalizationType.None));
+          if (trapConfig.hitSpeedMultiplier.HasValue)
+            items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.trap-slows", trapConfig.hitSpeedMultiplier), localizationType: LabelData.ELocalizationType.None));
+          if (trapConfig.freezeTime.HasValue)
+            items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.trap-freezes", trapConfig.freezeTime), localizationType: LabelData.ELocalizationType.None));
+          if (trapConfig.rangeExplosive > 0.0)
+            items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.trap-explosive-range", trapConfig.rangeExplosive), localizationType: LabelData.ELocalizationType.None));
+          if (trapConfig.explosiveFriendlyFire)
             items.Add(InventoryHover.GetLabelItem("tooltip.trap-friendly-fire"));
           // A reload time is only shown for traps that hold more than one shot.
-          if (objectInfo.ammoMax > 1)
-            items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.trap-cooldown", (object) objectInfo.reload), localizationType: LabelData.ELocalizationType.None));
-          if ((double) objectInfo.range > 0.0)
-            items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.trap-range", (object) objectInfo.range), localizationType: LabelData.ELocalizationType.None));
-          items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.trap-ammo", (object) objectInfo.ammoMax, (object) Locale.GetTypeTranslation(ItemTypes.GetType(objectInfo.ammoType))), localizationType: LabelData.ELocalizationType.None));
-          if (objectInfo.filter != InventoryHover.ETrapFilter.Any)
-            items.Add(InventoryHover.GetLabelItem(objectInfo.filter == InventoryHover.ETrapFilter.Unslowed ? "tooltip.trap-filter-unslowed" : (objectInfo.filter == InventoryHover.ETrapFilter.Atleast1000hp ? "tooltip.trap-filter-1000hp" : "")));
+          if (trapConfig.ammoMax > 1)
+            items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.trap-cooldown", trapConfig.reload), localizationType: LabelData.ELocalizationType.None));
+          if (trapConfig.range > 0.0)
+            items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.trap-range", trapConfig.range), localizationType: LabelData.ELocalizationType.None));
+          items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.trap-ammo", trapConfig.ammoMax, Locale.GetTypeTranslation(ItemTypes.GetType(trapConfig.ammoType))), localizationType: LabelData.ELocalizationType.None));
+          if (trapConfig.filter != InventoryHover.ETrapFilter.Any)
+            items.Add(InventoryHover.GetLabelItem(trapConfig.filter == InventoryHover.ETrapFilter.Unslowed ? "tooltip.trap-filter-unslowed" : (trapConfig.filter == InventoryHover.ETrapFilter.Atleast1000hp ? "tooltip.trap-filter-1000hp" : "")));
           // Styles from SidewaysXP through SidewaysZN all share the "front" text, which depends on
           // the declared order of ETrapStyle.
-          items.Add(InventoryHover.GetLabelItem(objectInfo.style == InventoryHover.ETrapStyle.Up ? "tooltip.trap-style-up" : (objectInfo.style == InventoryHover.ETrapStyle.Down ? "tooltip.trap-style-down" : (objectInfo.style >= InventoryHover.ETrapStyle.SidewaysXP && objectInfo.style <= InventoryHover.ETrapStyle.SidewaysZN ? "tooltip.trap-style-front" : ""))));
+          items.Add(InventoryHover.GetLabelItem(trapConfig.style == InventoryHover.ETrapStyle.Up ? "tooltip.trap-style-up" : (trapConfig.style == InventoryHover.ETrapStyle.Down ? "tooltip.trap-style-down" : (trapConfig.style >= InventoryHover.ETrapStyle.SidewaysXP && trapConfig.style <= InventoryHover.ETrapStyle.SidewaysZN ? "tooltip.trap-style-front" : ""))));
           return true;
         }
         return false;
@@ -434,10 +434,10 @@ namespace ColonySurvival.Client.UI.Ingame
       string text;
       if (Locale.TryGetTypeUse(itemType, out text))
         items.Add(InventoryHover.GetLabelItem(text, localizationType: LabelData.ELocalizationType.None));
-      if ((int) itemType.ColonyPointsMeal > 0)
+      if (itemType.ColonyPointsMeal > 0)
         items.Add(InventoryHover.GetLabelItem("tooltip.is-edible"));
-      if ((int) itemType.SanctifiedPointsMeal > 0)
-        items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.is-sanctified", (object) itemType.SanctifiedPointsMeal), localizationType: LabelData.ELocalizationType.None));
+      if (itemType.SanctifiedPointsMeal > 0)
+        items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.is-sanctified", itemType.SanctifiedPointsMeal), localizationType: LabelData.ELocalizationType.None));
       if (itemType.RequiredFertilityBelow != ItemTypes.EFertileState.None)
       {
         // Only the first matching fertility flag is shown, in the order Normal, Fen, Heath. The
@@ -458,53 +458,53 @@ namespace ColonySurvival.Client.UI.Ingame
         else if ((itemType.BlockFertility & ItemTypes.EFertileState.Normal) != ItemTypes.EFertileState.None)
           items.Add(InventoryHover.GetLabelItem("tooltip.provides-fertile"));
       }
-      JObject json1;
-      if (itemType.HasBehaviour("pointstorage", out json1))
+      JObject pointStorageJson;
+      if (itemType.HasBehaviour("pointstorage", out pointStorageJson))
       {
-        items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.lockbox-points", json1.GetAsOrDefault("points", 0)), localizationType: LabelData.ELocalizationType.None));
-        items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.lockbox-threat", json1.GetAsOrDefault("threat", 0)), localizationType: LabelData.ELocalizationType.None));
+        items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.lockbox-points", pointStorageJson.GetAsOrDefault("points", 0)), localizationType: LabelData.ELocalizationType.None));
+        items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.lockbox-threat", pointStorageJson.GetAsOrDefault("threat", 0)), localizationType: LabelData.ELocalizationType.None));
       }
-      JObject json2;
-      if (itemType.HasBehaviour("sanctifiedpointstorage", out json2))
+      JObject sanctifiedStorageJson;
+      if (itemType.HasBehaviour("sanctifiedpointstorage", out sanctifiedStorageJson))
       {
-        items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.sanctifiedlockbox-points", json2.GetAsOrDefault("points", 0)), localizationType: LabelData.ELocalizationType.None));
-        int asOrDefault = json2.GetAsOrDefault("threat", 0);
-        if (asOrDefault != 0)
-          items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.sanctifiedlockbox-threat", asOrDefault), localizationType: LabelData.ELocalizationType.None));
+        items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.sanctifiedlockbox-points", sanctifiedStorageJson.GetAsOrDefault("points", 0)), localizationType: LabelData.ELocalizationType.None));
+        int threat = sanctifiedStorageJson.GetAsOrDefault("threat", 0);
+        if (threat != 0)
+          items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.sanctifiedlockbox-threat", threat), localizationType: LabelData.ELocalizationType.None));
       }
-      JObject json3;
-      if (itemType.HasBehaviour("failsafe", out json3))
+      JObject failsafeJson;
+      if (itemType.HasBehaviour("failsafe", out failsafeJson))
       {
-        items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.failsafe-points", json3.GetAsOrDefault("points", 0)), localizationType: LabelData.ELocalizationType.None));
-        int asOrDefault = json3.GetAsOrDefault("threat", 0);
-        if (asOrDefault != 0)
-          items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.failsafe-threat", asOrDefault), localizationType: LabelData.ELocalizationType.None));
+        items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.failsafe-points", failsafeJson.GetAsOrDefault("points", 0)), localizationType: LabelData.ELocalizationType.None));
+        int threat = failsafeJson.GetAsOrDefault("threat", 0);
+        if (threat != 0)
+          items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.failsafe-threat", threat), localizationType: LabelData.ELocalizationType.None));
       }
       // Rotated variants may not carry the behaviour themselves, so the RotatedXPlus type is tried
       // as well.
       if (!TryAddThreatStatue(itemType) && itemType.RotatedXPlus != null)
         TryAddThreatStatue(ItemTypes.GetType(itemType.RotatedXPlus));
-      JObject json4;
-      if (itemType.HasBehaviour("tool", out json4))
+      JObject toolJson;
+      if (itemType.HasBehaviour("tool", out toolJson))
       {
         items.Add(InventoryHover.GetLabelItem("tooltip.tool-general"));
-        items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.tool-multiplier", json4.GetAsOrDefault("craftingspeed", 1f)), localizationType: LabelData.ELocalizationType.None));
-        items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.tool-durability", json4.GetAsOrDefault("durability", 0.0f)), localizationType: LabelData.ELocalizationType.None));
-        if (!json4.GetAsOrDefault("requiresItem", true))
+        items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.tool-multiplier", toolJson.GetAsOrDefault("craftingspeed", 1f)), localizationType: LabelData.ELocalizationType.None));
+        items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.tool-durability", toolJson.GetAsOrDefault("durability", 0.0f)), localizationType: LabelData.ELocalizationType.None));
+        if (!toolJson.GetAsOrDefault("requiresItem", true))
           items.Add(InventoryHover.GetLabelItem("tooltip.tool-always-usable"));
       }
       if (itemType.HasBehaviour("crate"))
         items.Add(InventoryHover.GetLabelItem("tooltip.crate"));
-      JObject json5;
-      if (itemType.HasBehaviour("craftingblock", out json5))
-        items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.craftingblock", Locale.GetTranslation("npcs." + json5.Value<string>("npcType"))), localizationType: LabelData.ELocalizationType.None));
+      JObject craftingBlockJson;
+      if (itemType.HasBehaviour("craftingblock", out craftingBlockJson))
+        items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.craftingblock", Locale.GetTranslation("npcs." + craftingBlockJson.Value<string>("npcType"))), localizationType: LabelData.ELocalizationType.None));
       if (itemType.HasBehaviour("pointtrader"))
         items.Add(InventoryHover.GetLabelItem("tooltip.pointtrader"));
       if (itemType.HasBehaviour("npcshop"))
         items.Add(InventoryHover.GetLabelItem("tooltip.npcshop"));
-      JObject json6;
-      if (itemType.HasBehaviour("hint_paintable", out json6))
-        InventoryHover.GetPaintableData(items, json6);
+      JObject paintableJson;
+      if (itemType.HasBehaviour("hint_paintable", out paintableJson))
+        InventoryHover.GetPaintableData(items, paintableJson);
       if (itemType.HasBehaviour("toolshop"))
         items.Add(InventoryHover.GetLabelItem("tooltip.toolshop"));
       if (itemType.HasBehaviour("minerjob"))
@@ -515,17 +515,17 @@ namespace ColonySurvival.Client.UI.Ingame
         items.Add(InventoryHover.GetLabelItem("tooltip.statisticsboard"));
       if (itemType.HasBehaviour("client_requirenearwater"))
         items.Add(InventoryHover.GetLabelItem("tooltip.requires-water"));
-      JObject json7;
-      if (itemType.HasBehaviour("guard", out json7))
+      JObject guardJson;
+      if (itemType.HasBehaviour("guard", out guardJson))
       {
         items.Add(InventoryHover.GetLabelItem("tooltip.guard-general"));
-        InventoryHover.GuardToolTipFormat objectInfo = JSONHelper.ToObject<InventoryHover.GuardToolTipFormat>(json7);
+        InventoryHover.GuardToolTipFormat guardConfig = JSONHelper.ToObject<InventoryHover.GuardToolTipFormat>(guardJson);
         // Only the first shoot requirement is named as ammo.
-        if ((objectInfo.shootRequirements?.Length ?? 0) > 0)
-          items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.guard-ammo", Locale.GetTypeTranslation(objectInfo.shootRequirements[0].Resolve().Type)), localizationType: LabelData.ELocalizationType.None));
-        if ((double) objectInfo.damage > 0.0)
-          items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.guard-damage", (object) objectInfo.damage), localizationType: LabelData.ELocalizationType.None));
-        InventoryHover.GuardToolTipFormat.DamageTick? damageTicks = objectInfo.damageTicks;
+        if ((guardConfig.shootRequirements?.Length ?? 0) > 0)
+          items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.guard-ammo", Locale.GetTypeTranslation(guardConfig.shootRequirements[0].Resolve().Type)), localizationType: LabelData.ELocalizationType.None));
+        if (guardConfig.damage > 0.0)
+          items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.guard-damage", guardConfig.damage), localizationType: LabelData.ELocalizationType.None));
+        InventoryHover.GuardToolTipFormat.DamageTick? damageTicks = guardConfig.damageTicks;
         if (damageTicks.HasValue)
         {
           InventoryHover.GuardToolTipFormat.DamageTick damageTick = damageTicks.Value;
@@ -533,11 +533,11 @@ namespace ColonySurvival.Client.UI.Ingame
           // over 5 ticks at 0.5 shows 10 and 2.5.
           items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.guard-damage-ticks", damageTick.damage * damageTick.ticks, damageTick.tickDelay * damageTick.ticks), localizationType: LabelData.ELocalizationType.None));
         }
-        if (objectInfo.damageRadius.HasValue)
-          items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.guard-aoe", objectInfo.damageRadius), localizationType: LabelData.ELocalizationType.None));
-        items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.guard-cooldown", (object) objectInfo.cooldownShot), localizationType: LabelData.ELocalizationType.None));
-        items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.guard-range", (object) objectInfo.range), localizationType: LabelData.ELocalizationType.None));
-        items.Add(InventoryHover.GetLabelItem(objectInfo.sleepType == InventoryHover.GuardToolTipFormat.ESleepType.Day ? "tooltip.guard-sleeptype-day" : "tooltip.guard-sleeptype-night"));
+        if (guardConfig.damageRadius.HasValue)
+          items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.guard-aoe", guardConfig.damageRadius), localizationType: LabelData.ELocalizationType.None));
+        items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.guard-cooldown", guardConfig.cooldownShot), localizationType: LabelData.ELocalizationType.None));
+        items.Add(InventoryHover.GetLabelItem(Locale.GetTranslationFormat("tooltip.guard-range", guardConfig.range), localizationType: LabelData.ELocalizationType.None));
+        items.Add(InventoryHover.GetLabelItem(guardConfig.sleepType == InventoryHover.GuardToolTipFormat.ESleepType.Day ? "tooltip.guard-sleeptype-day" : "tooltip.guard-sleeptype-night"));
       }
       if (TryAddTrapTooltip(itemType) || itemType.RotatedXPlus == null)
         return;
@@ -548,9 +548,9 @@ namespace ColonySurvival.Client.UI.Ingame
     {
       // A missing "types" key throws here. Ids that do not resolve are skipped, and the list adds
       // nothing if none of them resolve.
-      string[] objs = paintableData["types"].ToObject<string[]>();
+      string[] typeIds = paintableData["types"].ToObject<string[]>();
       StringBuilder stringBuilder = new StringBuilder();
-      foreach (string id in objs)
+      foreach (string id in typeIds)
       {
         ItemTypes.ItemType type;
         if (ItemTypes.TryGetType(id, out type))
@@ -576,13 +576,13 @@ namespace ColonySurvival.Client.UI.Ingame
       Stockpile stockpile = colony.ColonyGroup?.Stockpile;
       if (stockpile == null)
         return;
-      int num = stockpile.GetAmount(index);
+      int amount = stockpile.GetAmount(index);
       string text;
       // A zero amount is shown in red only when redIfMissing is set.
-      if (num == 0 & redIfMissing)
-        text = $"<color=#ff2323>{num}</color>";
+      if (amount == 0 & redIfMissing)
+        text = $"<color=#ff2323>{amount}</color>";
       else
-        text = num.ToString();
+        text = amount.ToString();
       InventoryHover.AddTableEntry(items, "popup.inventory.availableamount2", text);
     }
 
@@ -593,10 +593,10 @@ namespace ColonySurvival.Client.UI.Ingame
 
     private static void AddTableEntry(List<IItem> items, string textLocaleKey, string val)
     {
-      items.Add((IItem) new HorizontalRow(new List<(IItem, int)>()
+      items.Add(new HorizontalRow(new List<(IItem, int)>()
       {
-        ((IItem) new NetworkUI.Items.Label(new LabelData(Locale.GetTranslation(textLocaleKey), ELabelAlignment.Default, 15, LabelData.ELocalizationType.None), -1, 0f, 0f), 180),
-        ((IItem) new NetworkUI.Items.Label(new LabelData("<b>" + val + "</b>", ELabelAlignment.Default, 15, LabelData.ELocalizationType.None), -1, 0f, 0f), 46)
+        (new NetworkUI.Items.Label(new LabelData(Locale.GetTranslation(textLocaleKey), ELabelAlignment.Default, 15, LabelData.ELocalizationType.None), -1, 0f, 0f), 180),
+        (new NetworkUI.Items.Label(new LabelData("<b>" + val + "</b>", ELabelAlignment.Default, 15, LabelData.ELocalizationType.None), -1, 0f, 0f), 46)
       }, -1, 0f, 0f, 4f));
     }
 
@@ -621,16 +621,16 @@ namespace ColonySurvival.Client.UI.Ingame
         {
           // Durability in the JSON is in seconds, and it defaults to 100. For example, 50000 ms
           // left of 100 s shows 50% and 50.
-          float num1 = json.GetAsOrDefault("durability", 100f) * 1000f;
-          float num2 = (float) durabilityMS.Value / num1;
-          InventoryHover.AddTableEntry(menu.Items, Locale.GetTranslation("tooltip.tool-percentage-left"), string.Format("{0:P0}", (object) num2));
-          InventoryHover.AddTableEntry(menu.Items, Locale.GetTranslation("tooltip.tool-seconds-left"), string.Format("{0}", (object) Mathf.RoundToInt((float) durabilityMS.Value / 1000f)));
+          float durabilityTotalMS = json.GetAsOrDefault("durability", 100f) * 1000f;
+          float fractionLeft = durabilityMS.Value / durabilityTotalMS;
+          InventoryHover.AddTableEntry(menu.Items, Locale.GetTranslation("tooltip.tool-percentage-left"), string.Format("{0:P0}", fractionLeft));
+          InventoryHover.AddTableEntry(menu.Items, Locale.GetTranslation("tooltip.tool-seconds-left"), string.Format("{0}", Mathf.RoundToInt(durabilityMS.Value / 1000f)));
         }
       }
-      menu.Items.Add((IItem) new EmptySpace(5));
+      menu.Items.Add(new EmptySpace(5));
       InventoryHover.activeHoverType = ETooltipHoverType.Item;
       InventoryHover.activeHoverItem = itemType.ItemIndex;
-      InventoryHover.activeHoverString = (string) null;
+      InventoryHover.activeHoverString = null;
       InventoryHover.ApplyMenu(menu, true);
       InventoryHover.Instance.Update();
       return new int?(InventoryHover.Version);
@@ -651,10 +651,10 @@ namespace ColonySurvival.Client.UI.Ingame
       // on the declared order of EItemHoverOriginType.
       if (activeColony != null && origin >= InventoryHover.EItemHoverOriginType.ResearchRequirement && origin <= InventoryHover.EItemHoverOriginType.MerchantUI)
         InventoryHover.AddAmountText(itemType.ItemIndex, menu.Items, activeColony, true);
-      menu.Items.Add((IItem) new EmptySpace(5));
+      menu.Items.Add(new EmptySpace(5));
       InventoryHover.activeHoverType = ETooltipHoverType.Item;
       InventoryHover.activeHoverItem = itemType.ItemIndex;
-      InventoryHover.activeHoverString = (string) null;
+      InventoryHover.activeHoverString = null;
       InventoryHover.ApplyMenu(menu, true);
       InventoryHover.Instance.Update();
       return new int?(InventoryHover.Version);
@@ -676,11 +676,11 @@ namespace ColonySurvival.Client.UI.Ingame
     public static void ApplyMenu(
       NetworkUI.NetworkMenu menu,
       bool sendToServer,
-      double delayTillSend = 0.4,
+      double delayTillSend = DELAY_TILL_SEND_DEFAULT,
       bool showBeforeServerResponse = true)
     {
-      RectTransform component = InventoryHover.Instance.GetComponent<RectTransform>();
-      if ((UnityEngine.Object) InventoryHover.Instance.ParentCanvas == (UnityEngine.Object) null)
+      RectTransform rectTransform = InventoryHover.Instance.GetComponent<RectTransform>();
+      if (InventoryHover.Instance.ParentCanvas == null)
         InventoryHover.Instance.ParentCanvas = InventoryHover.Instance.GetComponentInParent<Canvas>();
       // When this is false, the whole parent canvas stays disabled until the server reply arrives
       // through SetServerAugmented.
@@ -688,7 +688,7 @@ namespace ColonySurvival.Client.UI.Ingame
       InventoryHover.Instance.ClearChildren();
       InventoryHover.Instance.activeMenu = menu;
       float height;
-      menu.Spawn(component, out height);
+      menu.Spawn(rectTransform, out height);
       // 6 and 20 are added to the spawned content height to give the height that Update uses for
       // clamping. For example, content 100 high gives 126.
       InventoryHover.Instance.tooltipHeight = height + 6f + 20f;
@@ -706,7 +706,7 @@ namespace ColonySurvival.Client.UI.Ingame
       InventoryHover.OnNewTooltip();
       InventoryHover.Instance.gameObject.SetActive(true);
       NetworkUI.NetworkMenu menu = InventoryHover.GetMenu();
-      menu.Items.AddRange((IEnumerable<IItem>) items);
+      menu.Items.AddRange(items);
       InventoryHover.ApplyMenu(menu, false);
       InventoryHover.Instance.Update();
       return new int?(InventoryHover.Version);
@@ -722,7 +722,7 @@ namespace ColonySurvival.Client.UI.Ingame
       string b = null,
       string c = null,
       bool sendToServer = true,
-      double delayTillSend = 0.4,
+      double delayTillSend = DELAY_TILL_SEND_DEFAULT,
       bool showBeforeServerResponse = true)
     {
       InventoryHover.OnNewTooltip();
@@ -736,7 +736,7 @@ namespace ColonySurvival.Client.UI.Ingame
         menu.Items.Add(InventoryHover.GetLabelItem(c));
       // The trailing space is added only when at least one label was added.
       if (menu.Items.Count > 0)
-        menu.Items.Add((IItem) new EmptySpace(5));
+        menu.Items.Add(new EmptySpace(5));
       InventoryHover.ApplyMenu(menu, sendToServer, delayTillSend, showBeforeServerResponse);
       InventoryHover.Instance.Update();
       return InventoryHover.Version;
@@ -749,7 +749,7 @@ namespace ColonySurvival.Client.UI.Ingame
     {
       // Larger headline fonts get 3 px of vertical padding.
       float padY = fontSize > 15 ? 3f : 0.0f;
-      return (IItem) new NetworkUI.Items.Label(new LabelData(text, ELabelAlignment.Default, fontSize, localizationType), -1, padY, 0f);
+      return new NetworkUI.Items.Label(new LabelData(text, ELabelAlignment.Default, fontSize, localizationType), -1, padY, 0f);
     }
 
     private static NetworkUI.NetworkMenu GetMenu()
@@ -774,7 +774,7 @@ namespace ColonySurvival.Client.UI.Ingame
       if (GameManager.WorldContext.InventoryDraggedItem.Amount > 0)
       {
         InventoryMenu popup = InGameMenu.Instance.GetPopup<InventoryMenu>();
-        if ((UnityEngine.Object) popup != (UnityEngine.Object) null && popup.ActiveTabIndex == 0)
+        if (popup != null && popup.ActiveTabIndex == 0)
           return false;
       }
       return true;
@@ -786,7 +786,7 @@ namespace ColonySurvival.Client.UI.Ingame
       // has replaced it. With null, the tooltip is always hidden.
       if (versionHovered.HasValue && versionHovered.Value != InventoryHover.Version)
         return;
-      if ((UnityEngine.Object) InventoryHover.Instance == (UnityEngine.Object) null)
+      if (InventoryHover.Instance == null)
       {
         Log.WriteWarning("InventoryHover.Instance not set.");
       }
@@ -805,14 +805,14 @@ namespace ColonySurvival.Client.UI.Ingame
 
     private void ClearChildren()
     {
-      RectTransform component = InventoryHover.Instance.GetComponent<RectTransform>();
+      RectTransform rectTransform = InventoryHover.Instance.GetComponent<RectTransform>();
       // This counts down from the last child so that DestroyImmediate does not shift the indices
       // still to visit. The child named "Background" is always kept.
-      for (int childCount = component.transform.childCount; childCount > 0; --childCount)
+      for (int childCount = rectTransform.transform.childCount; childCount > 0; --childCount)
       {
-        GameObject gameObject = component.GetChild(childCount - 1).gameObject;
-        if (gameObject.name != "Background")
-          UnityEngine.Object.DestroyImmediate((UnityEngine.Object) gameObject);
+        GameObject child = rectTransform.GetChild(childCount - 1).gameObject;
+        if (child.name != "Background")
+          UnityEngine.Object.DestroyImmediate(child);
       }
     }
 
@@ -831,46 +831,46 @@ namespace ColonySurvival.Client.UI.Ingame
           return;
         }
         this.SendHover();
-        float num1;
-        float num2;
+        float targetX;
+        float targetY;
         if (InputBehaviour.Control == InputBehaviour.EActiveControl.KeyboardMouse)
         {
           Vector2 mousePosition = InputBehaviour.GetMousePosition();
           // The tooltip sits 10 px to the right of the cursor and 10 px below it.
-          num1 = mousePosition.x + 10f;
-          num2 = mousePosition.y - 10f;
+          targetX = mousePosition.x + MOUSE_OFFSET_X;
+          targetY = mousePosition.y - MOUSE_OFFSET_Y;
         }
         else
         {
           GameObject currentSelectedGameObject = EventSystem.current.currentSelectedGameObject;
           // If there is no selected control with a RectTransform, the tooltip keeps its last
           // position.
-          if ((UnityEngine.Object) currentSelectedGameObject == (UnityEngine.Object) null)
+          if (currentSelectedGameObject == null)
             return;
-          RectTransform component = currentSelectedGameObject.GetComponent<RectTransform>();
-          if ((UnityEngine.Object) component == (UnityEngine.Object) null)
+          RectTransform selectedRect = currentSelectedGameObject.GetComponent<RectTransform>();
+          if (selectedRect == null)
             return;
-          Rect rect = component.rect;
-          Vector2 vector2_1 = component.TransformPoint((Vector3) rect.min);
-          Vector2 vector2_2 = component.TransformPoint((Vector3) rect.max);
+          Rect rect = selectedRect.rect;
+          Vector2 worldMin = selectedRect.TransformPoint((Vector3) rect.min);
+          Vector2 worldMax = selectedRect.TransformPoint((Vector3) rect.max);
           // With a gamepad, the tooltip is anchored near the bottom right corner of the selected
           // control, 5 px inside that corner.
-          num1 = vector2_2.x - 5f;
-          num2 = vector2_1.y + 5f;
+          targetX = worldMax.x - 5f;
+          targetY = worldMin.y + 5f;
         }
-        float num3 = (float) Screen.width;
-        float num4 = (float) Screen.height;
+        float screenWidth = Screen.width;
+        float screenHeight = Screen.height;
         // The lower bound on y is the scaled tooltip height plus a 20 margin. For example, height
         // 126 at UIScalingResolved 100 gives 146, so a tooltip hanging down from y never goes past
         // the bottom edge.
-        float num5 = this.tooltipHeight * ((float) SavedVariables.Get.UIScalingResolved * 0.01f) + 20f;
-        float num6 = num4 - 20f;
+        float minY = this.tooltipHeight * (SavedVariables.Get.UIScalingResolved * 0.01f) + MARGIN_Y;
+        float maxY = screenHeight - MARGIN_Y;
         // y is kept between that bottom bound and 20 below the top of the screen. If the screen is
         // too short for both, Mathf.Clamp returns the upper bound.
-        float y = Mathf.Clamp(num2, num5, num6);
+        float y = Mathf.Clamp(targetY, minY, maxY);
         // Only the right edge is limited here. tooltipWidth stays fixed at 270 and is not scaled,
         // so the left edge is never clamped.
-        float x = Mathf.Min(num3 - this.tooltipWidth - 20f, num1);
+        float x = Mathf.Min(screenWidth - this.tooltipWidth - MARGIN_X, targetX);
         this.transform.position = new Vector3(x, y);
       }
     }

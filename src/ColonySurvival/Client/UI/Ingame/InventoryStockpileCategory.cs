@@ -164,30 +164,30 @@ namespace ColonySurvival.Client.UI.Ingame
                 return;
             }
             this.isDirtied = false;
-            int num = 0;
+            int visibleCount = 0;
             // Only items whose own object is active count toward the row, so hidden items do not
             // shift the padding.
             for (int i = 0; i < this.Items.Count; i++)
             {
                 if (this.Items[i].gameObject.activeSelf)
                 {
-                    num++;
+                    visibleCount++;
                 }
             }
-            int num2 = num / COLUMN_COUNT * COLUMN_COUNT + COLUMN_COUNT - num;
-            if (num2 == COLUMN_COUNT)
+            int spareCount = visibleCount / COLUMN_COUNT * COLUMN_COUNT + COLUMN_COUNT - visibleCount;
+            if (spareCount == COLUMN_COUNT)
             {
-                num2 = 0;
+                spareCount = 0;
             }
             // Surplus spares are deactivated and pooled rather than destroyed, so later growth
             // reuses them before instantiating new tiles.
-            while (this.ActiveSpares.Count > num2)
+            while (this.ActiveSpares.Count > spareCount)
             {
                 StockpileItem stockpileItem = this.ActiveSpares.Dequeue();
                 stockpileItem.gameObject.SetActive(false);
                 this.InActiveSpares.Enqueue(stockpileItem);
             }
-            while (this.ActiveSpares.Count < num2)
+            while (this.ActiveSpares.Count < spareCount)
             {
                 StockpileItem item;
                 if (this.InActiveSpares.Count > 0)
@@ -199,23 +199,23 @@ namespace ColonySurvival.Client.UI.Ingame
                     // New spares are appended as the last siblings so they stay after every real
                     // item in the layout; they hold item type 0 and index -1 and are drawn at 30%
                     // alpha so they read as blank.
-                    GameObject gameObject = UnityEngine.Object.Instantiate(this.menuParent.prototypeItem, this.ItemsContentParent);
-                    item = gameObject.GetComponent<StockpileItem>();
-                    gameObject.transform.localScale = UnityEngine.Vector3.one;
-                    gameObject.transform.SetAsLastSibling();
+                    GameObject spareObject = UnityEngine.Object.Instantiate(this.menuParent.prototypeItem, this.ItemsContentParent);
+                    item = spareObject.GetComponent<StockpileItem>();
+                    spareObject.transform.localScale = UnityEngine.Vector3.one;
+                    spareObject.transform.SetAsLastSibling();
                     item.SetType(0, StockpileItem.StockPileItemType.Stockpile);
                     item.SetIndex(-1);
-                    gameObject.GetComponent<RawImage>().color = new Color(1f, 1f, 1f, 0.3f);
+                    spareObject.GetComponent<RawImage>().color = new Color(1f, 1f, 1f, 0.3f);
                 }
                 item.gameObject.SetActive(true);
                 this.ActiveSpares.Enqueue(item);
             }
             // A category with no visible items hides itself; OnChangedChildItem re-shows it so
             // this pass can run again.
-            bool flag = num > 0;
-            if (flag != this.gameObject.activeSelf)
+            bool hasVisibleItems = visibleCount > 0;
+            if (hasVisibleItems != this.gameObject.activeSelf)
             {
-                this.gameObject.SetActive(flag);
+                this.gameObject.SetActive(hasVisibleItems);
             }
         }
 

@@ -53,14 +53,14 @@ namespace ColonySurvival.Client.UI.Ingame
             InventoryHover.ResetHover();
             AssignedCurrentPoints = null;
             SelectedRecipe = null;
-            for (int num = BuyContentParent.childCount - 1; num >= 0; num--)
+            for (int i = BuyContentParent.childCount - 1; i >= 0; i--)
             {
-                Destroy(BuyContentParent.GetChild(num).gameObject);
+                Destroy(BuyContentParent.GetChild(i).gameObject);
             }
 
-            for (int num2 = SellContentParent.childCount - 1; num2 >= 0; num2--)
+            for (int i = SellContentParent.childCount - 1; i >= 0; i--)
             {
-                Destroy(SellContentParent.GetChild(num2).gameObject);
+                Destroy(SellContentParent.GetChild(i).gameObject);
             }
         }
 
@@ -118,7 +118,7 @@ namespace ColonySurvival.Client.UI.Ingame
                     || AssignedCurrentPoints.Value.currentPointsCapacity != colonyPointsCap)
             {
                 AssignedCurrentPoints = (currentPoints: colonyPoints, currentPointsCapacity: colonyPointsCap);
-                CurrentPointsText.SetText(Locale.GetTranslationFormat("popup.merchantui.currentpoints", (object)colonyPoints, (object)colonyPointsCap));
+                CurrentPointsText.SetText(Locale.GetTranslationFormat("popup.merchantui.currentpoints", colonyPoints, colonyPointsCap));
             }
         }
 
@@ -141,10 +141,10 @@ namespace ColonySurvival.Client.UI.Ingame
             if (SelectedRecipe != null)
             {
                 int pointCost;
-                int num = GetCraftingCount(SelectedRecipe, out pointCost);
+                int craftingCount = GetCraftingCount(SelectedRecipe, out pointCost);
                 // Each button asks for at most its own count, capped by what can currently be
                 // afforded or sold, so it may send 0.
-                SendDo(SelectedRecipe, Mathf.Min(num, 1));
+                SendDo(SelectedRecipe, Mathf.Min(craftingCount, 1));
             }
         }
 
@@ -153,8 +153,8 @@ namespace ColonySurvival.Client.UI.Ingame
             if (SelectedRecipe != null)
             {
                 int pointCost;
-                int num = GetCraftingCount(SelectedRecipe, out pointCost);
-                SendDo(SelectedRecipe, Mathf.Min(num, 5));
+                int craftingCount = GetCraftingCount(SelectedRecipe, out pointCost);
+                SendDo(SelectedRecipe, Mathf.Min(craftingCount, 5));
             }
         }
 
@@ -163,8 +163,8 @@ namespace ColonySurvival.Client.UI.Ingame
             if (SelectedRecipe != null)
             {
                 int pointCost;
-                int num = GetCraftingCount(SelectedRecipe, out pointCost);
-                SendDo(SelectedRecipe, Mathf.Min(num, 25));
+                int craftingCount = GetCraftingCount(SelectedRecipe, out pointCost);
+                SendDo(SelectedRecipe, Mathf.Min(craftingCount, 25));
             }
         }
 
@@ -190,13 +190,13 @@ namespace ColonySurvival.Client.UI.Ingame
                     stringBuilder.Clear();
                     if (SelectedRecipe.HasRequirement(BlockTypes.BuiltinBlocks.Indices.points, out var _))
                     {
-                        stringBuilder.AppendLine(Locale.GetTranslationFormat("popup.merchantui.buytext", (object)GetTypeString(SelectedRecipe.Results[0]), (object)pointCost));
-                        stringBuilder.AppendLine(Locale.GetTranslationFormat("popup.merchantui.buytext2", (object)recipeCraftings));
+                        stringBuilder.AppendLine(Locale.GetTranslationFormat("popup.merchantui.buytext", GetTypeString(SelectedRecipe.Results[0]), pointCost));
+                        stringBuilder.AppendLine(Locale.GetTranslationFormat("popup.merchantui.buytext2", recipeCraftings));
                     }
                     else if (SelectedRecipe.HasResult(BlockTypes.BuiltinBlocks.Indices.points, out var _))
                     {
-                        stringBuilder.AppendLine(Locale.GetTranslationFormat("popup.merchantui.selltext", (object)GetTypeString(SelectedRecipe.Requirements[0]), (object)pointCost));
-                        stringBuilder.AppendLine(Locale.GetTranslationFormat("popup.merchantui.selltext2", (object)recipeCraftings));
+                        stringBuilder.AppendLine(Locale.GetTranslationFormat("popup.merchantui.selltext", GetTypeString(SelectedRecipe.Requirements[0]), pointCost));
+                        stringBuilder.AppendLine(Locale.GetTranslationFormat("popup.merchantui.selltext2", recipeCraftings));
                     }
 
                     SelectedRecipeText.SetText(stringBuilder);
@@ -234,13 +234,13 @@ namespace ColonySurvival.Client.UI.Ingame
             if (SelectedRecipe.HasResult(BlockTypes.BuiltinBlocks.Indices.points, out pointCost))
             {
                 long colonyPoints = colonyGroup.ColonyPoints;
-                long num = colonyGroup.ColonyPointsCap - colonyPoints;
+                long capacityLeft = colonyGroup.ColonyPointsCap - colonyPoints;
                 // Sales are limited by remaining capacity rounded up, so the last sale may
                 // overflow the cap: 90 free at 25 each allows 4.
-                int val2 = (int)(num / pointCost + ((num % pointCost == 0L) ? 0 : 1));
+                int salesByCapacity = (int)(capacityLeft / pointCost + ((capacityLeft % pointCost == 0L) ? 0 : 1));
                 // Also limited by how many whole sales of the sold item the stockpile holds.
-                int num2 = colonyGroup.Stockpile.GetAmount(SelectedRecipe.Requirements[0].Type) / SelectedRecipe.Requirements[0].Amount;
-                return Mathf.Min(val2, num2);
+                int salesByStock = colonyGroup.Stockpile.GetAmount(SelectedRecipe.Requirements[0].Type) / SelectedRecipe.Requirements[0].Amount;
+                return Mathf.Min(salesByCapacity, salesByStock);
             }
 
             return 0;
@@ -316,36 +316,36 @@ namespace ColonySurvival.Client.UI.Ingame
             Crafting.Recipe recipe = null;
             // Buy recipes are listed first, ordered by SortWeight, so the first visible buy
             // becomes the default selection.
-            foreach (Crafting.Recipe item in Crafting.PointRecipes.Select((RecipeKey key) => Crafting.All[key])
+            foreach (Crafting.Recipe buyRecipe in Crafting.PointRecipes.Select((RecipeKey key) => Crafting.All[key])
                                               .Where((Crafting.Recipe candidate) => candidate.HasRequirement(BlockTypes.BuiltinBlocks.Indices.points, out _))
                                               .OrderBy((Crafting.Recipe candidate) => candidate.SortWeight))
             {
                 // Recipes needing research appear only once unlocked; recipes with no results or
                 // no requirements are skipped since entries index element 0.
-                if (item.RequiredResearchCount <= 0 || Crafting.Unlocked.Contains(item.Key))
+                if (buyRecipe.RequiredResearchCount <= 0 || Crafting.Unlocked.Contains(buyRecipe.Key))
                 {
-                    if (item.Results.Count <= 0 || item.Requirements.Count <= 0)
+                    if (buyRecipe.Results.Count <= 0 || buyRecipe.Requirements.Count <= 0)
                     {
                         continue;
                     }
 
                     if (recipe == null)
                     {
-                        recipe = item;
+                        recipe = buyRecipe;
                     }
 
-                    GameObject obj = Instantiate(RecipeIconPrototype, BuyContentParent);
-                    obj.GetComponent<PopupMerchantUIEntry>().Set(colonyGroup, item);
+                    GameObject buyEntry = Instantiate(RecipeIconPrototype, BuyContentParent);
+                    buyEntry.GetComponent<PopupMerchantUIEntry>().Set(colonyGroup, buyRecipe);
                 }
             }
 
-            foreach (Crafting.Recipe item2 in Crafting.PointRecipes.Select((RecipeKey key) => Crafting.All[key])
+            foreach (Crafting.Recipe sellRecipe in Crafting.PointRecipes.Select((RecipeKey key) => Crafting.All[key])
                                                .Where((Crafting.Recipe candidate) => candidate.HasResult(BlockTypes.BuiltinBlocks.Indices.points, out _))
                                                .OrderBy((Crafting.Recipe candidate) => candidate.SortWeight))
             {
-                if (item2.RequiredResearchCount <= 0 || Crafting.Unlocked.Contains(item2.Key))
+                if (sellRecipe.RequiredResearchCount <= 0 || Crafting.Unlocked.Contains(sellRecipe.Key))
                 {
-                    if (item2.Results.Count <= 0 || item2.Requirements.Count <= 0)
+                    if (sellRecipe.Results.Count <= 0 || sellRecipe.Requirements.Count <= 0)
                     {
                         continue;
                     }
@@ -353,11 +353,11 @@ namespace ColonySurvival.Client.UI.Ingame
                     // The first sell recipe is the default only when no buy recipe was shown.
                     if (recipe == null)
                     {
-                        recipe = item2;
+                        recipe = sellRecipe;
                     }
 
-                    GameObject obj2 = Instantiate(RecipeIconPrototype, SellContentParent);
-                    obj2.GetComponent<PopupMerchantUIEntry>().Set(colonyGroup, item2);
+                    GameObject sellEntry = Instantiate(RecipeIconPrototype, SellContentParent);
+                    sellEntry.GetComponent<PopupMerchantUIEntry>().Set(colonyGroup, sellRecipe);
                 }
             }
             RecipeIconPrototype.SetActive(false);

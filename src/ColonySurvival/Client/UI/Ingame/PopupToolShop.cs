@@ -79,17 +79,17 @@ namespace ColonySurvival.Client.UI.Ingame
       PopupToolShop.ReceivedDataProcessed = true;
       PopupToolShop.Packet packet = PopupToolShop.ReceivedData.Value;
       NetworkUI.NetworkMenu networkMenu = new NetworkUI.NetworkMenu();
-      networkMenu.Items.Add((IItem) new EmptySpace(12));
+      networkMenu.Items.Add(new EmptySpace(12));
       int index;
       // Types is null when the packet listed no types; this loop then throws.
       for (index = 0; index < packet.Types.Count; ++index)
       {
         ushort type = packet.Types[index];
-        ushort num;
+        ushort minimum;
         // Types without an explicit minimum use the packet's default.
-        if (packet.Minimums == null || !packet.Minimums.TryGetValue(type, out num))
-          num = (ushort) packet.DefaultMinimum;
-        JObject jobject = new JObject()
+        if (packet.Minimums == null || !packet.Minimums.TryGetValue(type, out minimum))
+          minimum = (ushort) packet.DefaultMinimum;
+        JObject payload = new JObject()
         {
           {
             "type",
@@ -100,23 +100,23 @@ namespace ColonySurvival.Client.UI.Ingame
             (JToken) activeColony.ColonyID.Value
           }
         };
-        networkMenu.Items.Add((IItem) new HorizontalRow(new List<(IItem, int)>(3)
+        networkMenu.Items.Add(new HorizontalRow(new List<(IItem, int)>(3)
         {
-          ((IItem) new ItemIcon(type, 45, 0.0f, -10f)
+          (new ItemIcon(type, 45, 0.0f, -10f)
           {
             ShowTooltip = true
           }, 45),
-          ((IItem) new Label(new LabelData(Locale.GetTypeTranslation(type)), -1, 3f, 0.0f), 150),
-          ((IItem) new SliderInt("toolshop.edit", (int) num, 0, 100, 390, 30)
+          (new Label(new LabelData(Locale.GetTypeTranslation(type)), -1, 3f, 0.0f), 150),
+          (new SliderInt("toolshop.edit", minimum, 0, 100, 390, 30)
           {
             NumberSide = SliderInt.ENumberSide.Right,
             NumberWidth = 35,
-            SliderPayload = jobject
+            SliderPayload = payload
           }, 400),
-          ((IItem) new ButtonCallback("toolshop.reset", new LabelData(Locale.GetTranslation("general.reset")), -1, 30, ButtonCallback.EOnClickActions.SendBackSlider, (JToken) jobject), 100)
+          (new ButtonCallback("toolshop.reset", new LabelData(Locale.GetTranslation("general.reset")), -1, 30, ButtonCallback.EOnClickActions.SendBackSlider, (JToken) payload), 100)
         }, -1, 0.0f, 0.0f, 4f));
       }
-      networkMenu.Spawn((RectTransform) this.OnGUIBounds, out float _);
+      networkMenu.Spawn(this.OnGUIBounds, out float _);
     }
 
     private void OnDeactivated()
@@ -130,8 +130,8 @@ namespace ColonySurvival.Client.UI.Ingame
     private void ClearChildren()
     {
       // Children are destroyed from last to first.
-      for (int childCount = ((Transform) this.OnGUIBounds).childCount - 1; childCount >= 0; --childCount)
-        UnityEngine.Object.Destroy((UnityEngine.Object) ((Component) ((Transform) this.OnGUIBounds).GetChild(childCount)).gameObject);
+      for (int childCount = this.OnGUIBounds.childCount - 1; childCount >= 0; --childCount)
+        UnityEngine.Object.Destroy(this.OnGUIBounds.GetChild(childCount).gameObject);
     }
 
     public void ClosePopup() => ManagementObject.ClosePopup(true);
@@ -146,28 +146,28 @@ namespace ColonySurvival.Client.UI.Ingame
         return;
       // Read order must match the server: group ID, default minimum, minimum count and pairs, type
       // count and types.
-      int num1 = (int) data.ReadVariableInt();
-      int valueOrDefault = PopupToolShop.RequestedColonyGroupID.GetValueOrDefault();
-      if (num1 != valueOrDefault)
+      int groupID = data.ReadVariableInt();
+      int requestedGroupID = PopupToolShop.RequestedColonyGroupID.GetValueOrDefault();
+      if (groupID != requestedGroupID)
         return;
       PopupToolShop.Packet packet = new PopupToolShop.Packet()
       {
-        ColonyGroupID = num1,
-        DefaultMinimum = (int) data.ReadVariableInt()
+        ColonyGroupID = groupID,
+        DefaultMinimum = data.ReadVariableInt()
       };
-      int num2 = (int) data.ReadVariableInt();
+      int minimumCount = data.ReadVariableInt();
       // A count of zero leaves Minimums null.
-      if (num2 > 0)
+      if (minimumCount > 0)
       {
-        packet.Minimums = new Dictionary<ushort, ushort>(num2);
-        for (int index = 0; index < num2; ++index)
+        packet.Minimums = new Dictionary<ushort, ushort>(minimumCount);
+        for (int index = 0; index < minimumCount; ++index)
           packet.Minimums[data.ReadVariableUShort()] = data.ReadVariableUShort();
       }
-      int num3 = (int) data.ReadVariableInt();
-      if (num3 > 0)
+      int typeCount = data.ReadVariableInt();
+      if (typeCount > 0)
       {
-        packet.Types = new StructList<ushort>(num3);
-        for (int index = 0; index < num3; ++index)
+        packet.Types = new StructList<ushort>(typeCount);
+        for (int index = 0; index < typeCount; ++index)
           packet.Types.AddNoResize(data.ReadVariableUShort());
       }
       PopupToolShop.ReceivedData = new PopupToolShop.Packet?(packet);
