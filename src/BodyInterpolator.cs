@@ -57,11 +57,11 @@ public struct BodyInterpolator {
     /// packet does not make it snap.
     /// </summary>
     public void AddUpdate(Vector3 position, Quaternion rotation, Quaternion headRotation) {
-        float num = (float)(Welremex.Time.SecondsSinceStartDoubleThisFrame - this.lastUpdate) / this.updateTime;
-        num = Mathf.Clamp01(num);
-        this.positionLast = Vector3.Lerp(this.positionLast, this.positionGoal, num);
-        this.rotationLast = Quaternion.Lerp(this.rotationLast, this.rotationGoal, num);
-        this.rotationHeadLast = Quaternion.Lerp(this.rotationHeadLast, this.rotationHeadGoal, num);
+        float fraction = (float)(Welremex.Time.SecondsSinceStartDoubleThisFrame - this.lastUpdate) / this.updateTime;
+        fraction = Mathf.Clamp01(fraction);
+        this.positionLast = Vector3.Lerp(this.positionLast, this.positionGoal, fraction);
+        this.rotationLast = Quaternion.Lerp(this.rotationLast, this.rotationGoal, fraction);
+        this.rotationHeadLast = Quaternion.Lerp(this.rotationHeadLast, this.rotationHeadGoal, fraction);
         this.positionGoal = position;
         this.rotationGoal = rotation;
         this.rotationHeadGoal = headRotation;
@@ -73,10 +73,10 @@ public struct BodyInterpolator {
     /// passed since the last update.
     /// </summary>
     public float GetVehicleLerp(double timeNow, out Quaternion rotation) {
-        float num = (float)(timeNow - this.lastUpdate) / this.updateTime;
-        float time = Mathf.Clamp01(num);
+        float fraction = (float)(timeNow - this.lastUpdate) / this.updateTime;
+        float time = Mathf.Clamp01(fraction);
         rotation = Quaternion.Lerp(this.rotationLast, this.rotationGoal, time);
-        return num;
+        return fraction;
     }
 
     /// <summary>
@@ -84,12 +84,12 @@ public struct BodyInterpolator {
     /// coordinates.
     /// </summary>
     public float ApplyInterpolation(double timeNow, Transform transform) {
-        float num = (float)(timeNow - this.lastUpdate) / this.updateTime;
-        float t = Mathf.Clamp01(num);
+        float fraction = (float)(timeNow - this.lastUpdate) / this.updateTime;
+        float t = Mathf.Clamp01(fraction);
         Vector3 position = Welremex.Math.Lerp(this.positionLast, this.positionGoal, t);
         Quaternion rotation = Quaternion.Lerp(this.rotationLast, this.rotationGoal, t);
         transform.SetLocalPositionAndRotation(FloatingOrigin.RealToFake(position), rotation);
-        return num;
+        return fraction;
     }
 
     public Quaternion GetHeadRotation(double timeNow) {

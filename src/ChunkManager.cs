@@ -240,15 +240,15 @@ public static partial class ChunkManager
 			byteReaderNative.ReadClientMessageType();
 			byteReaderNative.ReadChunkPosition();
 			this.Decoded.RLE = new UnsafeNativeList<Chunk.RLEEntry, UnsafePersistentAllocator>(this.Decoded.RLE.Count);
-			int num = 0;
+			int blockTotal = 0;
 			do
 			{
 				ref Chunk.RLEEntry reference = ref this.Decoded.RLE.PrepareAddNoResize();
 				reference.Amount = byteReaderNative.ReadVariableUShort();
 				reference.Type = byteReaderNative.ReadVariableUShort();
-				num += (int)reference.Amount;
+				blockTotal += reference.Amount;
 			}
-			while (num < 4096);
+			while (blockTotal < 4096);
 		}
 
 		public void DecodeSimple(ref UnsafeNativeArray<byte, UnsafePersistentAllocator> requiresSpecialLoadLUT)
@@ -268,20 +268,20 @@ public static partial class ChunkManager
 				break;
 			case Shared.Networking.ClientMessageType.ReceiveChunkCompressed:
 			{
-				int num = 0;
-				byte b = 0;
-				int num2 = 0;
+				int entryCount = 0;
+				byte requiresSpecialLoad = 0;
+				int blockTotal = 0;
 				do
 				{
 					ushort amount = byteReaderNative.ReadVariableUShort();
 					ushort type = byteReaderNative.ReadVariableUShort();
-					b |= LookupRequiresSpecialLoad(ref requiresSpecialLoadLUT, type);
-					num2 += (int)amount;
-					num++;
+					requiresSpecialLoad |= LookupRequiresSpecialLoad(ref requiresSpecialLoadLUT, type);
+					blockTotal += amount;
+					entryCount++;
 				}
-				while (num2 < 4096);
-				this.Decoded.RequiresSpecialLoad = b;
-				this.Decoded.RLE.SetCountUnsafe(num);
+				while (blockTotal < 4096);
+				this.Decoded.RequiresSpecialLoad = requiresSpecialLoad;
+				this.Decoded.RLE.SetCountUnsafe(entryCount);
 				break;
 			}
 			}
@@ -289,7 +289,7 @@ public static partial class ChunkManager
 
 		private static byte LookupRequiresSpecialLoad(ref UnsafeNativeArray<byte, UnsafePersistentAllocator> requiresSpecialLoadLUT, ushort type)
 		{
-			return (int)type < requiresSpecialLoadLUT.Length ? requiresSpecialLoadLUT[(int)type] : (byte)0;
+			return type < requiresSpecialLoadLUT.Length ? requiresSpecialLoadLUT[type] : (byte)0;
 		}
 
 		public void Dispose()
@@ -326,18 +326,18 @@ public static partial class ChunkManager
 			ByteReaderNative byteReaderNative = ByteReaderNative.New<UnsafeTempJobAllocator>(inPacketBytes);
 			while (true)
 			{
-				uint num = byteReaderNative.ReadVariableUInt();
-				uint num2 = num;
+				uint packetLength = byteReaderNative.ReadVariableUInt();
+				uint num2 = packetLength;
 				if (num2 == 0u)
 				{
 					break;
 				}
-				if ((long)num > (long)inPacketBytes.Length - (long)byteReaderNative.Position)
+				if (packetLength > (long)inPacketBytes.Length - (long)byteReaderNative.Position)
 				{
 					break;
 				}
-				outPackets.Add(new ChunkManager.QueuedPacket(inPacketBytes, byteReaderNative.Position, (int)num));
-				byteReaderNative.Skip((int)num);
+				outPackets.Add(new ChunkManager.QueuedPacket(inPacketBytes, byteReaderNative.Position, (int)packetLength));
+				byteReaderNative.Skip((int)packetLength);
 			}
 		}
 
@@ -348,8 +348,8 @@ public static partial class ChunkManager
 			while (true)
 			{
 				int3 position;
-				bool flag = enumeratorRaw.MoveNext(out position);
-				if (!flag)
+				bool hasNext = enumeratorRaw.MoveNext(out position);
+				if (!hasNext)
 				{
 					break;
 				}
@@ -401,13 +401,13 @@ public static partial class ChunkManager
 
 			while (true)
 			{
-				int num = System.Threading.Interlocked.Increment(ref this.AtomicCounter.GetRef());
+				int meshIndex = System.Threading.Interlocked.Increment(ref this.AtomicCounter.GetRef());
 
-				if (num >= this.meshArrayNative.Length)
+				if (meshIndex >= this.meshArrayNative.Length)
 				{
 					break;
 				}
-				this.meshArrayNative.GetRef(num).SetTo(this.MeshArray[num], profilerMarker);
+				this.meshArrayNative.GetRef(meshIndex).SetTo(this.MeshArray[meshIndex], profilerMarker);
 			}
 		}
 	}
@@ -431,8 +431,8 @@ public static partial class ChunkManager
 		}
 		ChunkManager.makeChunks.Clear();
 		ChunkManager.makeBufferData.Clear();
-		int num = Unity.Jobs.LowLevel.Unsafe.JobsUtility.JobWorkerCount + 1;
-		while (ChunkManager.makeBufferData.Count < num)
+		int bufferDataCount = Unity.Jobs.LowLevel.Unsafe.JobsUtility.JobWorkerCount + 1;
+		while (ChunkManager.makeBufferData.Count < bufferDataCount)
 		{
 			ChunkManager.makeBufferData.Add(new Meshing.BufferDataCollection(ChunkManager.nativeData.GetRef().AtomicCounter));
 		}
@@ -440,30 +440,30 @@ public static partial class ChunkManager
 
 	public static void AddNetworkChunkMeta(ByteReader data)
 	{
-		UnsafeNativeArray<byte, UnsafeTempJobAllocator> unsafeNativeArray;
-		using (ByteBuilder @get = ByteBuilder.Get())
+		UnsafeNativeArray<byte, UnsafeTempJobAllocator> packetBytes;
+		using (ByteBuilder decompressedBytes = ByteBuilder.Get())
 		{
 			using (ByteReader byteReader = data.ReadCompressed())
 			{
-				byteReader.ReadRemainingBytesTo(@get);
+				byteReader.ReadRemainingBytesTo(decompressedBytes);
 			}
-			unsafeNativeArray = new UnsafeNativeArray<byte, UnsafeTempJobAllocator>(@get.Length, NativeArrayOptions.UninitializedMemory);
-			UnsafeNativeArrayUtility.Copy<byte, UnsafeTempJobAllocator>(@get.Array, 0, unsafeNativeArray, 0, @get.Length);
+			packetBytes = new UnsafeNativeArray<byte, UnsafeTempJobAllocator>(decompressedBytes.Length, NativeArrayOptions.UninitializedMemory);
+			UnsafeNativeArrayUtility.Copy<byte, UnsafeTempJobAllocator>(decompressedBytes.Array, 0, packetBytes, 0, decompressedBytes.Length);
 		}
-		Bursted.DecodeMetaPacket(in unsafeNativeArray, ref ChunkManager.chunksToFill);
-		ChunkManager.AddChunksToFillArray(unsafeNativeArray);
+		Bursted.DecodeMetaPacket(in packetBytes, ref ChunkManager.chunksToFill);
+		ChunkManager.AddChunksToFillArray(packetBytes);
 	}
 
-	private static unsafe void AddChunksToFillArray(UnsafeNativeArray<byte, UnsafeTempJobAllocator> array)
+	private static unsafe void AddChunksToFillArray(UnsafeNativeArray<byte, UnsafeTempJobAllocator> packetBytes)
 	{
 		for (int i = 0; i < ChunkManager.chunksToFillArrays.Count; i++)
 		{
-			if ((IntPtr) ChunkManager.chunksToFillArrays.GetRef(i).GetPointer() == (IntPtr) array.GetPointer())
+			if ((IntPtr) ChunkManager.chunksToFillArrays.GetRef(i).GetPointer() == (IntPtr) packetBytes.GetPointer())
 			{
 				return;
 			}
 		}
-		ChunkManager.chunksToFillArrays.Add(array);
+		ChunkManager.chunksToFillArrays.Add(packetBytes);
 	}
 
 	public static void QueueMeshBlockEdited(Welremex.Vector3Int blockPosition)
@@ -572,7 +572,7 @@ public static partial class ChunkManager
 	{
 		Meshing.MeshTrackerSimple meshTracker = GameManager.WorldContext.World?.MeshTracker;
 		UnsafeNativeList<int3, UnsafeTempJobAllocator> removeMeshLocations = default(UnsafeNativeList<int3, UnsafeTempJobAllocator>);
-		UnsafeNativeList<Meshing.BufferDataCollection.MeshResult, UnsafeTempJobAllocator> b = default(UnsafeNativeList<Meshing.BufferDataCollection.MeshResult, UnsafeTempJobAllocator>);
+		UnsafeNativeList<Meshing.BufferDataCollection.MeshResult, UnsafeTempJobAllocator> meshResults = default(UnsafeNativeList<Meshing.BufferDataCollection.MeshResult, UnsafeTempJobAllocator>);
 		if (meshTracker == null)
 		{
 			for (int j = 0; j < ChunkManager.makeBufferData.Count; j++)
@@ -583,90 +583,90 @@ public static partial class ChunkManager
 		}
 		for (int i = 0; i < ChunkManager.makeBufferData.Count; i++)
 		{
-			ChunkManager.makeBufferData[i].GatherResults(ref removeMeshLocations, ref b);
+			ChunkManager.makeBufferData[i].GatherResults(ref removeMeshLocations, ref meshResults);
 		}
-		if (b.Count > 0)
+		if (meshResults.Count > 0)
 		{
-			int num = 0;
-			for (int k = 0; k < b.Count; k++)
+			int meshCount = 0;
+			for (int k = 0; k < meshResults.Count; k++)
 			{
-				ref Meshing.BufferDataCollection.MeshResult result = ref b.GetRef(k);
+				ref Meshing.BufferDataCollection.MeshResult result = ref meshResults.GetRef(k);
 				if (result.MeshTerrain != null)
 				{
-					num++;
+					meshCount++;
 				}
 				if (result.MeshWater != null)
 				{
-					num++;
+					meshCount++;
 				}
 			}
-			Mesh.MeshDataArray array = Mesh.AllocateWritableMeshData(num);
-			UnsafeNativeArray<Meshing.MeshBuffersNativeStruct<UnsafeTempJobAllocator>, UnsafeTempJobAllocator> a = new UnsafeNativeArray<Meshing.MeshBuffersNativeStruct<UnsafeTempJobAllocator>, UnsafeTempJobAllocator>(num, NativeArrayOptions.UninitializedMemory);
-			num = 0;
-			for (int l = 0; l < b.Count; l++)
+			Mesh.MeshDataArray meshDataArray = Mesh.AllocateWritableMeshData(meshCount);
+			UnsafeNativeArray<Meshing.MeshBuffersNativeStruct<UnsafeTempJobAllocator>, UnsafeTempJobAllocator> meshBuffers = new UnsafeNativeArray<Meshing.MeshBuffersNativeStruct<UnsafeTempJobAllocator>, UnsafeTempJobAllocator>(meshCount, NativeArrayOptions.UninitializedMemory);
+			meshCount = 0;
+			for (int l = 0; l < meshResults.Count; l++)
 			{
-				ref Meshing.BufferDataCollection.MeshResult result2 = ref b.GetRef(l);
-				if (result2.MeshTerrain != null)
+				ref Meshing.BufferDataCollection.MeshResult meshResult = ref meshResults.GetRef(l);
+				if (meshResult.MeshTerrain != null)
 				{
-					a[num++] = result2.MeshTerrain.Value;
+					meshBuffers[meshCount++] = meshResult.MeshTerrain.Value;
 				}
-				if (result2.MeshWater != null)
+				if (meshResult.MeshWater != null)
 				{
-					a[num++] = result2.MeshWater.Value;
+					meshBuffers[meshCount++] = meshResult.MeshWater.Value;
 				}
 			}
-			UnsafeReference<int, UnsafeTempJobAllocator> unsafeReference = new UnsafeReference<int, UnsafeTempJobAllocator>(-1);
-			CopyToMeshJob dy = new ChunkManager.CopyToMeshJob
+			UnsafeReference<int, UnsafeTempJobAllocator> atomicCounter = new UnsafeReference<int, UnsafeTempJobAllocator>(-1);
+			CopyToMeshJob copyJobA = new ChunkManager.CopyToMeshJob
 			{
-				meshArrayNative = a,
-				MeshArray = array,
-				AtomicCounter = unsafeReference
+				meshArrayNative = meshBuffers,
+				MeshArray = meshDataArray,
+				AtomicCounter = atomicCounter
 			};
 
-			CopyToMeshJob dyCopy = new ChunkManager.CopyToMeshJob
+			CopyToMeshJob copyJobB = new ChunkManager.CopyToMeshJob
 			{
-				meshArrayNative = a,
-				MeshArray = array,
-				AtomicCounter = unsafeReference
+				meshArrayNative = meshBuffers,
+				MeshArray = meshDataArray,
+				AtomicCounter = atomicCounter
 			};
-			JobHandle job = IJobExtensions.Schedule<CopyToMeshJob>(dy, default(JobHandle));
+			JobHandle handleA = IJobExtensions.Schedule<CopyToMeshJob>(copyJobA, default(JobHandle));
 
-			JobHandle job2 = IJobExtensions.Schedule<CopyToMeshJob>(dyCopy, default(JobHandle));
+			JobHandle handleB = IJobExtensions.Schedule<CopyToMeshJob>(copyJobB, default(JobHandle));
 
 			JobHandle.ScheduleBatchedJobs();
-			Mesh[] array2 = new Mesh[array.Length];
-			for (int i = 0; i < array2.Length; i++)
+			Mesh[] meshes = new Mesh[meshDataArray.Length];
+			for (int i = 0; i < meshes.Length; i++)
 			{
-				array2[i] = new Mesh();
+				meshes[i] = new Mesh();
 			}
-			for (int m = 0; m < a.Length; m++)
+			for (int m = 0; m < meshBuffers.Length; m++)
 			{
-				a.GetRef(m).SetBoundsTo(array2[m]);
+				meshBuffers.GetRef(m).SetBoundsTo(meshes[m]);
 			}
 			RemoveMeshes();
-			WorldRenderer.PrepareSpareRendererCount(num);
-			JobHandle.CombineDependencies(job, job2).Complete();
-			unsafeReference.Dispose();
-			Mesh.ApplyAndDisposeWritableMeshData(array, array2, UnityEngine.Rendering.MeshUpdateFlags.DontValidateIndices | UnityEngine.Rendering.MeshUpdateFlags.DontResetBoneBounds | UnityEngine.Rendering.MeshUpdateFlags.DontNotifyMeshUsers | UnityEngine.Rendering.MeshUpdateFlags.DontRecalculateBounds);
-			num = 0;
-			for (int n = 0; n < b.Count; n++)
+			WorldRenderer.PrepareSpareRendererCount(meshCount);
+			JobHandle.CombineDependencies(handleA, handleB).Complete();
+			atomicCounter.Dispose();
+			Mesh.ApplyAndDisposeWritableMeshData(meshDataArray, meshes, UnityEngine.Rendering.MeshUpdateFlags.DontValidateIndices | UnityEngine.Rendering.MeshUpdateFlags.DontResetBoneBounds | UnityEngine.Rendering.MeshUpdateFlags.DontNotifyMeshUsers | UnityEngine.Rendering.MeshUpdateFlags.DontRecalculateBounds);
+			meshCount = 0;
+			for (int n = 0; n < meshResults.Count; n++)
 			{
-				ref Meshing.BufferDataCollection.MeshResult ptr = ref b.GetRef(n);
+				ref Meshing.BufferDataCollection.MeshResult meshResult = ref meshResults.GetRef(n);
 				Mesh renderMesh = null;
 				Mesh waterMesh = null;
-				if (ptr.MeshTerrain != null)
+				if (meshResult.MeshTerrain != null)
 				{
-					ptr.MeshTerrain.Value.Dispose();
-					renderMesh = array2[num++];
+					meshResult.MeshTerrain.Value.Dispose();
+					renderMesh = meshes[meshCount++];
 				}
-				if (ptr.MeshWater != null)
+				if (meshResult.MeshWater != null)
 				{
-					ptr.MeshWater.Value.Dispose();
-					waterMesh = array2[num++];
+					meshResult.MeshWater.Value.Dispose();
+					waterMesh = meshes[meshCount++];
 				}
-				meshTracker.WriteMesh((Welremex.Vector3Int)ptr.Position, renderMesh, waterMesh);
+				meshTracker.WriteMesh((Welremex.Vector3Int)meshResult.Position, renderMesh, waterMesh);
 			}
-			a.Dispose();
+			meshBuffers.Dispose();
 		}
 		else
 		{
@@ -676,18 +676,18 @@ public static partial class ChunkManager
 		{
 			removeMeshLocations.Dispose();
 		}
-		if (b.IsAllocated)
+		if (meshResults.IsAllocated)
 		{
-			b.Dispose();
+			meshResults.Dispose();
 		}
 
 		void RemoveMeshes()
 		{
 			if (removeMeshLocations.Count > 0)
 			{
-				for (int num = 0; num < removeMeshLocations.Count; num++)
+				for (int i = 0; i < removeMeshLocations.Count; i++)
 				{
-					meshTracker.RemoveMeshFromMesher(removeMeshLocations[num]);
+					meshTracker.RemoveMeshFromMesher(removeMeshLocations[i]);
 				}
 			}
 		}

@@ -242,17 +242,17 @@ public class FileTable : IDisposable
             CheckResult(raw.sqlite3_reset(commit_transaction));
         }
 
-        static void CheckResult(int val)
+        static void CheckResult(int resultCode)
         {
-            if (val == raw.SQLITE_OK || val == raw.SQLITE_ROW || val == raw.SQLITE_DONE)
+            if (resultCode == raw.SQLITE_OK || resultCode == raw.SQLITE_ROW || resultCode == raw.SQLITE_DONE)
                 return;
-            Log.WriteError(string.Format("SQLiteChunksDB unexpected result type: {0}", val));
+            Log.WriteError(string.Format("SQLiteChunksDB unexpected result type: {0}", resultCode));
         }
 
         public void Dispose()
         {
-            foreach (var field in GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(field => field.FieldType == typeof(sqlite3_stmt)).Select(field => field.GetValue(this) as sqlite3_stmt))
-                field.Dispose();
+            foreach (var statement in GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(field => field.FieldType == typeof(sqlite3_stmt)).Select(field => field.GetValue(this) as sqlite3_stmt))
+                statement.Dispose();
             DataBase.Dispose();
         }
 
@@ -368,16 +368,16 @@ public class FileTable : IDisposable
                 obj = default;
                 return false;
             }
-            private T GetAsT<T>(ECachedFileType type, object obj)
+            private T GetAsT<T>(ECachedFileType type, object fileObject)
             {
                 switch (type)
                 {
                     case ECachedFileType.OggRaw:
                     case ECachedFileType.OggStreamed:
                     case ECachedFileType.OggCompressed:
-                        return (T)(object)((AudioClip[])obj)[0];
+                        return (T)(object)((AudioClip[])fileObject)[0];
                     default:
-                        return (T)obj;
+                        return (T)fileObject;
                 }
             }
             public bool IsType(ECachedFileType type)

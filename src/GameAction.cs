@@ -11,7 +11,7 @@ public static class GameAction {
     }
     public static bool MakeBlock(Shared.PlayerClickedData data, bool isRemove) {
         Shared.PlayerClickedData.VoxelHit voxelHit = data.GetVoxelHit();
-        Vector3Int vector3Int = isRemove ? voxelHit.BlockHit : voxelHit.PositionBuild;
+        Vector3Int position = isRemove ? voxelHit.BlockHit : voxelHit.PositionBuild;
         ushort type = isRemove ? (ushort)0 : data.TypeToBuild;
         // This check comes before any sound, special load or request, so a rejected click has no
         // side effects.
@@ -21,23 +21,23 @@ public static class GameAction {
         }
         ushort oldType;
         // An unloaded position fails here, so no request is sent and no action is queued.
-        if (!GameManager.WorldContext.World.TryGetTypeAt(vector3Int, out oldType)) {
-            Log.WriteError("Failed to change block at {0}, not loaded", vector3Int);
+        if (!GameManager.WorldContext.World.TryGetTypeAt(position, out oldType)) {
+            Log.WriteError("Failed to change block at {0}, not loaded", position);
             return false;
         }
         EStatType statType;
         // Type 0 means removal; special handling for the old block runs before the world is
         // overwritten.
         if(type == 0) {
-            ItemTypesClient.SpecialRemove(vector3Int, oldType);
+            ItemTypesClient.SpecialRemove(position, oldType);
         } else {
-            ItemTypesClient.SpecialLoad(vector3Int, type);
+            ItemTypesClient.SpecialLoad(position, type);
             string onPlaceAudio = ItemTypes.GetType(type).OnPlaceAudio;
             if (onPlaceAudio != null) {
-                AudioManager.Play(vector3Int.Vector, onPlaceAudio, 1f);
+                AudioManager.Play(position.Vector, onPlaceAudio, 1f);
             }
         }
-        RequestBlockChange(vector3Int, oldType, type, data, true);
+        RequestBlockChange(position, oldType, type, data, true);
         // Only one request may be pending; OnMakeBlockResult clears this flag when the server
         // replies, and Reset clears it otherwise.
         hasActionQueued = true;
@@ -47,7 +47,7 @@ public static class GameAction {
         selectedType = data.TypeSelected;
         // The world is changed locally before the server confirms, so the block appears at once; a
         // later server change arrives through ChangeBlockFromServer.
-        GameManager.WorldContext.World.SetTypeAt(vector3Int, type);
+        GameManager.WorldContext.World.SetTypeAt(position, type);
         // Only placements count toward stats, and AchievementTypes is filled only after item types
         // are defined.
         if (!isRemove && AchievementTypes.TryGetValue(type, out statType)) {
@@ -76,8 +76,8 @@ public static class GameAction {
     public static void OnMakeBlockResult(ByteReader reader) {
         hasActionQueued = false;
         bool success = reader.ReadBool();
-        int num = reader.ReadS32();
-        for (int i = 0; i < num; i++) {
+        int itemCount = reader.ReadS32();
+        for (int i = 0; i < itemCount; i++) {
             InventoryItem newInventoryItem;
             // Items that do not fit into the inventory go to the stockpile instead of being
             // dropped.
@@ -105,23 +105,23 @@ public static class GameAction {
         }
         Vector3Int position = pos.ToChunk();
         Vector3Byte local = pos.ToChunkLocal();
-        bool flag;
-        // When the chunk is not present, flag is false and the change is ignored.
-        ref Chunk chunk = ref world.GetChunk(position, out flag);
-        if (!flag) {
+        bool chunkExists;
+        // When the chunk is not present, chunkExists is false and the change is ignored.
+        ref Chunk chunk = ref world.GetChunk(position, out chunkExists);
+        if (!chunkExists) {
             return;
         }
         // Chunks below Data are skipped.
         if (chunk.ChunkType >= ChunkType.Data) {
-            ushort num;
-            // num receives the previous type, which decides the mesh update and which special is
+            ushort oldType;
+            // oldType receives the previous type, which decides the mesh update and which special is
             // removed.
-            chunk.SetTypeAtSilently(local, type, out num);
-            if (Chunk.ShouldUpdateMesh(num, type)) {
+            chunk.SetTypeAtSilently(local, type, out oldType);
+            if (Chunk.ShouldUpdateMesh(oldType, type)) {
                 ChunkManager.QueueMeshBlockEdited(pos);
             }
             // The old special is removed before the new one loads, in the same order as MakeBlock.
-            ItemTypesClient.SpecialRemove(pos, num);
+            ItemTypesClient.SpecialRemove(pos, oldType);
             ItemTypesClient.SpecialLoad(pos, type);
         }
     }

@@ -37,17 +37,17 @@ public static class Inventory {
       // connected.
       if (Inventory.storage == null || !ClientWrapper.IsAlive || GameManager.WorldContext.World == null)
         return;
-      ItemTypes.ItemType type1 = ItemTypes.GetType(Inventory.LastSelectedType);
-      ItemTypes.ItemType type2 = ItemTypes.GetType(Inventory.GetSelectedType());
+      ItemTypes.ItemType previousType = ItemTypes.GetType(Inventory.LastSelectedType);
+      ItemTypes.ItemType selectedType = ItemTypes.GetType(Inventory.GetSelectedType());
       // Stored before comparing so a change is handled and sent only once.
-      Inventory.LastSelectedType = type2.ItemIndex;
-      if (type1 != type2) {
-        Inventory.SelectedItemChange(type1, type2);
+      Inventory.LastSelectedType = selectedType.ItemIndex;
+      if (previousType != selectedType) {
+        Inventory.SelectedItemChange(previousType, selectedType);
         using (ByteBuilder builder = ByteBuilder.Get()) {
           builder.Write(Shared.Networking.ServerMessageType.SelectedItemChange);
           builder.WriteVariable(Inventory.idxSelected);
-          builder.WriteVariable(type1.ItemIndex);
-          builder.WriteVariable(type2.ItemIndex);
+          builder.WriteVariable(previousType.ItemIndex);
+          builder.WriteVariable(selectedType.ItemIndex);
           ClientWrapper.Send(builder);
         }
       }
@@ -85,14 +85,14 @@ public static class Inventory {
   /// </summary>
   private static void ConsumeKnownToExist(ushort type, int amountStart, bool reportServer = true) {
     Inventory.SetDirty();
-    int num3 = amountStart;
+    int amountLeft = amountStart;
     // With 5 wanted, slot 0 holding 3 and slot 2 holding 4, slot 0 becomes empty and slot 2 keeps
     // 2.
-    for (int index = 0; index < Inventory.SIZE && num3 > 0; ++index) {
+    for (int index = 0; index < Inventory.SIZE && amountLeft > 0; ++index) {
       InventoryItem storage = Inventory.storage[index];
       if (storage.Type == type) {
         int i;
-        int toTake = Welremex.Math.Min(num3, storage.Amount);
+        int toTake = Welremex.Math.Min(amountLeft, storage.Amount);
         if (reportServer) {
           i = index;
           ItemManagementAction management = ItemManagementAction.CreateInventoryConsumed(index, storage, new InventoryItem(type, toTake));
@@ -101,7 +101,7 @@ public static class Inventory {
           management.ActionID = ItemManagementAction.ActionQueue.RegisterAction(() => Inventory.RedoRemoveAt(i, type, toTake));
           management.Send();
         }
-        num3 -= toTake;
+        amountLeft -= toTake;
         storage -= toTake;
         // A slot that drops to zero or below is replaced by an empty item, so no slot keeps a type
         // with no amount.
@@ -137,16 +137,16 @@ public static class Inventory {
   /// per empty slot. With max 10, a stack of 7 and two empty slots, this gives 23.
   /// </summary>
   public static int CanAdd(ushort type) {
-    int num = 0;
+    int room = 0;
     int maxStackSize = ItemTypes.GetType(type).MaxStackSize;
     for (int index = 0; index < Inventory.SIZE; ++index) {
       InventoryItem storage = Inventory.storage[index];
       if (storage.Type == type)
-        num += maxStackSize - storage.Amount;
+        room += maxStackSize - storage.Amount;
       else if (storage.Type == (ushort) 0)
-        num += maxStackSize;
+        room += maxStackSize;
     }
-    return num;
+    return room;
   }
 
   /// <summary>
@@ -284,12 +284,12 @@ public static class Inventory {
 
   //items
   public static int Contains(ushort type) {
-    int num = 0;
+    int total = 0;
     for (int index = 0; index < Inventory.storage.Length; ++index) {
       if (Inventory.storage[index].Type == type)
-        num += Inventory.storage[index].Amount;
+        total += Inventory.storage[index].Amount;
     }
-    return num;
+    return total;
   }
 
   /// <summary>
@@ -335,8 +335,8 @@ public static class Inventory {
   public static bool ContainsOrStockpile(List<InventoryItem> spots) {
     Stockpile stockpile = GameManager.WorldContext.GetActiveGroup()?.Stockpile;
     for (int index = 0; index < spots.Count; ++index) {
-      int num = Inventory.Contains(spots[index].Type);
-      int amount = spots[index].Amount - num;
+      int amountInBar = Inventory.Contains(spots[index].Type);
+      int amount = spots[index].Amount - amountInBar;
       if (amount > 0) {
         if (stockpile == null)
           return false;
@@ -384,7 +384,7 @@ public static class Inventory {
   /// </summary>
   public static void Select(int i) {
     if (i < -2 || i >= Inventory.SIZE)
-      throw new IndexOutOfRangeException(string.Format("ínventory index out of range; {0}", (object) i));
+      throw new IndexOutOfRangeException(string.Format("ínventory index out of range; {0}", i));
     Inventory.idxSelected = i;
     ushort selectedType = Inventory.GetSelectedType();
     InventoryBar inventoryBar = ColonySurvival.Client.Scenes.Ingame.FirstPerson.ManagementObject.GetInventoryBar();
@@ -412,15 +412,15 @@ public static class Inventory {
     // Leaving the command tool drops any job selection made with it.
     if (newType != BlockTypes.BuiltinBlocks.Types.commandtool)
       ToolJobs.ClearSelection();
-    float? fov1 = new float?();
+    float? fov = new float?();
     if (oldType.HasBehaviour("client_fieldofview_selected"))
-      fov1 = new float?((float) SavedVariables.Get.FieldOfView);
+      fov = new float?(SavedVariables.Get.FieldOfView);
     if (newType.HasBehaviour("client_fieldofview_selected", out Newtonsoft.Json.Linq.JObject behaviour))
-      fov1 = new float?(behaviour.Value<float>((object) "value"));
-    if (!fov1.HasValue)
+      fov = new float?(behaviour.Value<float>("value"));
+    if (!fov.HasValue)
       return;
-    UnityEngine.Camera.main.fieldOfView = fov1.Value;
-    UnityEngine.Camera.main.GetComponent<Cinemachine.CinemachineVirtualCamera>().m_Lens = new Cinemachine.LensSettings(fov1.Value, 1f, 0.1f, 1800f, 0.0f);
+    UnityEngine.Camera.main.fieldOfView = fov.Value;
+    UnityEngine.Camera.main.GetComponent<Cinemachine.CinemachineVirtualCamera>().m_Lens = new Cinemachine.LensSettings(fov.Value, 1f, 0.1f, 1800f, 0.0f);
   }
 
   /// <summary>

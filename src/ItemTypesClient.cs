@@ -82,26 +82,26 @@ public static class ItemTypesClient
 			if (rawType.IsRotatable)
 			{
 				Rotatable[rawType.ItemIndex] = true;
-				RotatableSubTypes value = default(RotatableSubTypes);
+				RotatableSubTypes subTypes = default(RotatableSubTypes);
 				if (rawType.RotatedXPlus != null)
 				{
-					value.typeXPlus = ItemTypes.IndexLookup.GetIndex(rawType.RotatedXPlus);
+					subTypes.typeXPlus = ItemTypes.IndexLookup.GetIndex(rawType.RotatedXPlus);
 				}
 				if (rawType.RotatedXMinus != null)
 				{
-					value.typeXMinus = ItemTypes.IndexLookup.GetIndex(rawType.RotatedXMinus);
+					subTypes.typeXMinus = ItemTypes.IndexLookup.GetIndex(rawType.RotatedXMinus);
 				}
 				if (rawType.RotatedZPlus != null)
 				{
-					value.typeZPlus = ItemTypes.IndexLookup.GetIndex(rawType.RotatedZPlus);
+					subTypes.typeZPlus = ItemTypes.IndexLookup.GetIndex(rawType.RotatedZPlus);
 				}
 				if (rawType.RotatedZMinus != null)
 				{
-					value.typeZMinus = ItemTypes.IndexLookup.GetIndex(rawType.RotatedZMinus);
+					subTypes.typeZMinus = ItemTypes.IndexLookup.GetIndex(rawType.RotatedZMinus);
 				}
-				if (value.typeXPlus != 0 || value.typeXMinus != 0 || value.typeZPlus != 0 || value.typeZMinus != 0)
+				if (subTypes.typeXPlus != 0 || subTypes.typeXMinus != 0 || subTypes.typeZPlus != 0 || subTypes.typeZMinus != 0)
 				{
-					RotatableData.Add(rawType.ItemIndex, value);
+					RotatableData.Add(rawType.ItemIndex, subTypes);
 				}
 			}
 			if (rawType.Mesh != null)
@@ -577,19 +577,19 @@ public static class ItemTypesClient
 		{
 			if (GameManager.WorldContext.ActiveColony == null)
 			{
-				bool flag = true;
+				bool canAddAll = true;
 				if (onRemoveItems != null)
 				{
 					for (int i = 0; i < onRemoveItems.Count; i++)
 					{
 						if (!Inventory.CanAdd(onRemoveItems[i].item))
 						{
-							flag = false;
+							canAddAll = false;
 							break;
 						}
 					}
 				}
-				if (flag)
+				if (canAddAll)
 				{
 					GameManager.WorldContext.WarnedItemLossBarFull = false;
 				}
@@ -606,9 +606,9 @@ public static class ItemTypesClient
 		{
 			for (int j = 0; j < onRemoveItems.Count; j++)
 			{
-				if (Welremex.Random.NextDouble() <= onRemoveItems[j].chance && !Inventory.AddPossible(onRemoveItems[j].item, out var bar, true))
+				if (Welremex.Random.NextDouble() <= onRemoveItems[j].chance && !Inventory.AddPossible(onRemoveItems[j].item, out var leftover, true))
 				{
-					ItemManagementAction.CreateStockpileProducedHack(bar);
+					ItemManagementAction.CreateStockpileProducedHack(leftover);
 				}
 			}
 		}

@@ -114,7 +114,7 @@ public static class MeshImporter
             hash = hash * 13 + UV2.y.GetHashCode();
             hash = hash * 13 + FlipX.GetHashCode();
 
-            var hash2 = 27;
+            var colorHash = 27;
             if (ColorReplacements != null)
             {
                 for (int i = 0; i < ColorReplacements.Length; i++)
@@ -122,12 +122,12 @@ public static class MeshImporter
                     var (c0, c1) = ColorReplacements[i];
                     // Packs the four channels into one int. Shifting b by 24 can set the sign bit,
                     // which is harmless inside a hash.
-                    hash2 = 13 * hash2 + (c0.a | (c0.r << 8) | (c0.g << 16) | (c0.b << 24));
-                    hash2 = 13 * hash2 + (c1.a | (c1.r << 8) | (c1.g << 16) | (c1.b << 24));
+                    colorHash = 13 * colorHash + (c0.a | (c0.r << 8) | (c0.g << 16) | (c0.b << 24));
+                    colorHash = 13 * colorHash + (c1.a | (c1.r << 8) | (c1.g << 16) | (c1.b << 24));
                 }
             }
 
-            hash = hash * 13 + hash2;
+            hash = hash * 13 + colorHash;
             return hash;
         }
     }
@@ -392,10 +392,10 @@ public static class MeshImporter
         }
         for (int i = 0; i < triangles.Count; i += 3)
         {
-            var t = triangles[i];
-            var t2 = triangles[i + 2];
-            triangles[i] = t2;
-            triangles[i + 2] = t;
+            var firstCorner = triangles[i];
+            var thirdCorner = triangles[i + 2];
+            triangles[i] = thirdCorner;
+            triangles[i + 2] = firstCorner;
         }
     }
 
@@ -582,37 +582,37 @@ public static class MeshImporter
                     var numPolys = ParseInt(parts[0]);
                     // Missing columns default to vertex 0. They are read only for the polygon size
                     // that needs them.
-                    var arg0 = ((parts.Length > 1) ? ParseInt(parts[1]) : 0);
-                    var arg1 = ((parts.Length > 2) ? ParseInt(parts[2]) : 0);
-                    var arg2 = ((parts.Length > 3) ? ParseInt(parts[3]) : 0);
-                    var arg3 = ((parts.Length > 4) ? ParseInt(parts[4]) : 0);
+                    var vertex0 = ((parts.Length > 1) ? ParseInt(parts[1]) : 0);
+                    var vertex1 = ((parts.Length > 2) ? ParseInt(parts[2]) : 0);
+                    var vertex2 = ((parts.Length > 3) ? ParseInt(parts[3]) : 0);
+                    var vertex3 = ((parts.Length > 4) ? ParseInt(parts[4]) : 0);
 
                     switch (numPolys)
                     {
                         // Triangle
                         case 3:
-                            Index(arg0);
-                            Index(arg1);
-                            Index(arg2);
+                            Index(vertex0);
+                            Index(vertex1);
+                            Index(vertex2);
                             break;
                         // Quadilateral
                         case 4:
-                            Index(arg0);
-                            Index(arg1);
-                            float distanceAcross2 = Vector3.SqrMagnitude(result.verts[arg0] - result.verts[arg2]);
-                            float distanceAcross3 = Vector3.SqrMagnitude(result.verts[arg1] - result.verts[arg3]);
+                            Index(vertex0);
+                            Index(vertex1);
+                            float distanceAcross2 = Vector3.SqrMagnitude(result.verts[vertex0] - result.verts[vertex2]);
+                            float distanceAcross3 = Vector3.SqrMagnitude(result.verts[vertex1] - result.verts[vertex3]);
                             if (distanceAcross2 > distanceAcross3)
                             {
-                                Index(arg3);
-                                Index(arg1);
+                                Index(vertex3);
+                                Index(vertex1);
                             }
                             else
                             {
-                                Index(arg2);
-                                Index(arg0);
+                                Index(vertex2);
+                                Index(vertex0);
                             }
-                            Index(arg2);
-                            Index(arg3);
+                            Index(vertex2);
+                            Index(vertex3);
                             break;
                         // Faces of any other size are skipped, and the warning is logged only once
                         // per file.

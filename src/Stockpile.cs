@@ -40,11 +40,11 @@ public class Stockpile {
       return;
     }
 
-    int num;
-    if (this.Spots.Contains(toAdd.Type, out num)) {
-      this.Spots.SetValueAtIndex(num, this.Spots.GetValueAtIndex(num) + toAdd.Amount);
+    int index;
+    if (this.Spots.Contains(toAdd.Type, out index)) {
+      this.Spots.SetValueAtIndex(index, this.Spots.GetValueAtIndex(index) + toAdd.Amount);
     } else {
-      this.Spots.Add(toAdd.Type, toAdd.Amount, num);
+      this.Spots.Add(toAdd.Type, toAdd.Amount, index);
     }
 
     this.DataVersion++;
@@ -59,10 +59,10 @@ public class Stockpile {
       return;
     }
 
-    int num;
-    if (this.Spots.Contains(item.Type, out num)) {
-      int num2 = this.Spots.GetValueAtIndex(num);
-      this.Spots.SetValueAtIndex(num, Welremex.Math.Max(0, num2 - item.Amount));
+    int index;
+    if (this.Spots.Contains(item.Type, out index)) {
+      int currentAmount = this.Spots.GetValueAtIndex(index);
+      this.Spots.SetValueAtIndex(index, Welremex.Math.Max(0, currentAmount - item.Amount));
     }
 
     this.DataVersion++;
@@ -85,13 +85,13 @@ public class Stockpile {
   /// stock each time, not the sum.
   /// </summary>
   public bool Contains(List<InventoryItem> requirements) {
-    int num = 0;
-    while (num < requirements.Count) {
-      InventoryItem inventoryItem = requirements[num];
+    int i = 0;
+    while (i < requirements.Count) {
+      InventoryItem inventoryItem = requirements[i];
       if (this.GetAmount(inventoryItem.Type) < inventoryItem.Amount) {
 	return false;
       }
-      num++;
+      i++;
     }
     return true;
   }
@@ -124,8 +124,8 @@ public class Stockpile {
     // the step above rather than here.
     for (int i = 0; i < this.Spots.Count; i++) {
       ushort keyAtIndex = this.Spots.GetKeyAtIndex(i);
-      int num = this.Spots.GetValueAtIndex(i);
-      if (!this.newSpots.TryGetValue(keyAtIndex, out num)) {
+      int amount = this.Spots.GetValueAtIndex(i);
+      if (!this.newSpots.TryGetValue(keyAtIndex, out amount)) {
 	this.Spots.SetValueAtIndex(i, 0);
       }
     }
@@ -145,7 +145,7 @@ public class Stockpile {
   /// </summary>
   public long TotalMeals {
     get {
-      return this.Spots.Sum((KeyValuePair<ushort, int> pair) => ItemTypes.GetType(pair.Key).ColonyPointsMeal > 0 ? (long)pair.Value : 0L);
+      return this.Spots.Sum((KeyValuePair<ushort, int> pair) => ItemTypes.GetType(pair.Key).ColonyPointsMeal > 0 ? pair.Value : 0L);
     }
   }
 
@@ -162,34 +162,34 @@ public class Stockpile {
     }
 
     ItemTypes.ItemType type = ItemTypes.GetType(a);
-    ItemTypes.ItemType type2 = ItemTypes.GetType(b);
+    ItemTypes.ItemType otherType = ItemTypes.GetType(b);
     for (int i = 0; ; i++) {
       string category = GetCategory(type, i);
-      string category2 = GetCategory(type2, i);
-      int num = GetPreferredIndex(category).CompareTo(GetPreferredIndex(category2));
-      if (num != 0) {
-	return num;
+      string otherCategory = GetCategory(otherType, i);
+      int categoryComparison = GetPreferredIndex(category).CompareTo(GetPreferredIndex(otherCategory));
+      if (categoryComparison != 0) {
+	return categoryComparison;
       }
       if (category == null) {
-	if (category2 == null) {
+	if (otherCategory == null) {
 	  break;
 	}
 	return -1;
       }
-      num = category.CompareTo(category2);
-      if (num != 0) {
-	return num;
+      categoryComparison = category.CompareTo(otherCategory);
+      if (categoryComparison != 0) {
+	return categoryComparison;
       }
     }
 
-    int num2 = type.ColonyPointsMeal.CompareTo(type2.ColonyPointsMeal);
-    if (num2 != 0) {
-      return num2;
+    int mealComparison = type.ColonyPointsMeal.CompareTo(otherType.ColonyPointsMeal);
+    if (mealComparison != 0) {
+      return mealComparison;
     }
 
-    int num3 = Welremex.UI.Localization.Locale.GetTypeTranslation(type).CompareTo(Welremex.UI.Localization.Locale.GetTypeTranslation(type2));
-    if (num3 != 0) {
-      return num3;
+    int nameComparison = Welremex.UI.Localization.Locale.GetTypeTranslation(type).CompareTo(Welremex.UI.Localization.Locale.GetTypeTranslation(otherType));
+    if (nameComparison != 0) {
+      return nameComparison;
     }
 
     return a.CompareTo(b);

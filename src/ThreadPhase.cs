@@ -31,7 +31,7 @@ public static class ThreadPhase {
 		if (!ThreadManager.IsMainThread) {
 			return;
 		}
-		bool flag = IsReadOnlyPhase;
+		bool isReadOnly = IsReadOnlyPhase;
 	}
 
 	/// <summary>

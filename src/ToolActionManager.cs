@@ -153,8 +153,8 @@ public static class ToolActionManager
     public static void ParseBlocksToLimitMapping(ByteReader reader)
     {
         // The count comes first, then pairs of block type and NPC type in that order.
-        int num = (int)reader.ReadVariableUInt();
-        for (int i = 0; i < num; i++)
+        int mappingCount = (int)reader.ReadVariableUInt();
+        for (int i = 0; i < mappingCount; i++)
         {
             ToolActionManager.RegisterCraftingLimitsInterface(reader.ReadVariableUShort(), reader.ReadVariableUShort());
         }

@@ -47,8 +47,8 @@ public static class WorldRenderer
     {
         foreach (var drawChunk in managedDraws)
         {
-            var del = drawChunk.Handle;
-            del.Free();
+            var handle = drawChunk.Handle;
+            handle.Free();
         }
         managedDraws.Clear();
 
@@ -312,11 +312,11 @@ public static class WorldRenderer
                     // freed only in WorldRenderer.Dispose.
                     if(index >= managedDraws.Count)
                     {
-                        var array = new Matrix4x4[MAX_DRAW_COUNT];
-                        var handle = GCHandle.Alloc(array, GCHandleType.Pinned);
+                        var matrices = new Matrix4x4[MAX_DRAW_COUNT];
+                        var handle = GCHandle.Alloc(matrices, GCHandleType.Pinned);
                         managedDraws.Add(new()
                         {
-                            Array = array,
+                            Array = matrices,
                             Handle = handle,
                         });
                     }
@@ -384,8 +384,8 @@ public static class WorldRenderer
             // the chunk dictionaries while jobs read them.
             renderer.chunksLock.EnterWriteLock();
 
-            bool test = renderer.ShouldTryRender(ticks, selectedType, shouldShowAreaJobForcesOnly);
-            if (!test)
+            bool shouldRender = renderer.ShouldTryRender(ticks, selectedType, shouldShowAreaJobForcesOnly);
+            if (!shouldRender)
             {
                 // Unassigned slots are skipped by every job and by the finish step.
                 context.Contexts.GetRef(i).IsAssigned = false;
@@ -413,7 +413,7 @@ public static class WorldRenderer
 
         // Runs between the two Burst jobs. It needs the draw call counts from step 1 and must hand
         // out managed pinned buffers, which Burst code cannot do.
-        JobHandle z = new CullerBridgeJob()
+        JobHandle jobHandle = new CullerBridgeJob()
         {
             Contexts = context.Contexts,
             InputDrawCalls = context.InputDrawCalls,
@@ -423,15 +423,15 @@ public static class WorldRenderer
 
         // Parallel over renderer slots. Each index touches only its own input and output lists, so
         // the slots can run at the same time.
-        z = new CullerStep2()
+        jobHandle = new CullerStep2()
         {
             Contexts = context.Contexts,
             InputDrawCalls = context.InputDrawCalls,
             OutputDrawCalls = context.OutputDrawCalls,
             Origin = (int3)FloatingOrigin.Origin,
-        }.Schedule(context.Contexts.Length, 1, z);
+        }.Schedule(context.Contexts.Length, 1, jobHandle);
 
-        context.Job = z;
+        context.Job = jobHandle;
         // Flushes the schedule to the workers now. Results are only collected in
         // FinishRenderInstancedMeshes.
         JobHandle.ScheduleBatchedJobs();
@@ -1157,11 +1157,11 @@ public static class WorldRenderer
                         // shadows are enabled.
                         bool castsShadows = (cameraTest && chunksForIndex.AlwaysUseShadows) && cullShadows || shadowTest;
 
-                        int managed = 0;
+                        int instanceCount = 0;
                         for (int j = 0; j < group.Data.Count; j++)
                         {
                             ref var data = ref group.Data.GetRef(j);
-                            managed += data.Positions.Count;
+                            instanceCount += data.Positions.Count;
                         }
 
                         if (castsShadows)
@@ -1169,18 +1169,18 @@ public static class WorldRenderer
                             if (cameraTest)   // what is culled by the players camera, but still casts a shadow
                             {
                                 group.VisibleState = MeshedBlockListRenderer.ChunkData.EVisibleState.Both;
-                                mixedInstances += managed;
+                                mixedInstances += instanceCount;
                             }
                             else   // only casts a shadow
                             {
                                 group.VisibleState = MeshedBlockListRenderer.ChunkData.EVisibleState.ShadowsOnly;
-                                shadowInstances += managed;
+                                shadowInstances += instanceCount;
                             }
                         }
                         else    // only visible to the camera
                         {
                             group.VisibleState = MeshedBlockListRenderer.ChunkData.EVisibleState.VisibleOnly;
-                            cameraOnlyInstances += managed;
+                            cameraOnlyInstances += instanceCount;
                         }
 
                         if(!chunksForIndex.VisibleChunks.IsAllocated)
@@ -1190,7 +1190,7 @@ public static class WorldRenderer
                         chunksForIndex.VisibleChunks.Add(new CullerChunk
                         {
                             Chunk = key,
-                            TotalIndices = managed * chunksForIndex.IndicesPerInstance,
+                            TotalIndices = instanceCount * chunksForIndex.IndicesPerInstance,
                             DistSquared = distToChunkSqr,
                         });
                     }
@@ -1337,23 +1337,23 @@ public static class WorldRenderer
                     // it unchanged, so the lookup cannot fail.
                     Hint.Assume(context.Chunks.TryGetValue((Welremex.Vector3Int)culled.Chunk, out var chunk));
 
-                    int managed = 0;
-                    for (int list = 0; list < chunk.Data.Count; list++)
+                    int instanceCount = 0;
+                    for (int dataIndex = 0; dataIndex < chunk.Data.Count; dataIndex++)
                     {
-                        ref var data = ref chunk.Data.GetRef(list);
-                        managed += data.Positions.Count;
+                        ref var data = ref chunk.Data.GetRef(dataIndex);
+                        instanceCount += data.Positions.Count;
                     }
 
                     switch (chunk.VisibleState)
                     {
                         case MeshedBlockListRenderer.ChunkData.EVisibleState.ShadowsOnly:
-                            shadowInstances += managed;
+                            shadowInstances += instanceCount;
                             break;
                         case MeshedBlockListRenderer.ChunkData.EVisibleState.VisibleOnly:
-                            cameraOnlyInstances += managed;
+                            cameraOnlyInstances += instanceCount;
                             break;
                         case MeshedBlockListRenderer.ChunkData.EVisibleState.Both:
-                            mixedInstances += managed;
+                            mixedInstances += instanceCount;
                             break;
                     }
                 }

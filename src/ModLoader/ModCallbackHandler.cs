@@ -65,8 +65,8 @@ namespace ModLoader
 				}
 				byPriority.Sort((a, b) =>
 				{
-					int c = a.description.Priority.CompareTo(b.description.Priority);
-					return c != 0 ? c : index[a.description].CompareTo(index[b.description]);
+					int comparison = a.description.Priority.CompareTo(b.description.Priority);
+					return comparison != 0 ? comparison : index[a.description].CompareTo(index[b.description]);
 				});
 
 				// For each entry the entries that must run before it; unknown names are ignored.
@@ -81,27 +81,27 @@ namespace ModLoader
 					{
 						continue;
 					}
-					if (!byName.TryGetValue(name, out var list))
+					if (!byName.TryGetValue(name, out var indices))
 					{
-						byName[name] = list = new List<int>();
+						byName[name] = indices = new List<int>();
 					}
-					list.Add(i);
+					indices.Add(i);
 				}
 				for (int i = 0; i < count; i++)
 				{
 					var description = byPriority[i].description;
 					foreach (string name in description.DependsOn)
 					{
-						if (byName.TryGetValue(name, out var list))
+						if (byName.TryGetValue(name, out var indices))
 						{
-							before[i].AddRange(list);
+							before[i].AddRange(indices);
 						}
 					}
 					foreach (string name in description.ProvidesFor)
 					{
-						if (byName.TryGetValue(name, out var list))
+						if (byName.TryGetValue(name, out var indices))
 						{
-							foreach (int j in list)
+							foreach (int j in indices)
 							{
 								before[j].Add(i);
 							}
@@ -143,12 +143,12 @@ namespace ModLoader
 
 		Delegate[] ToArray()
 		{
-			var array = new Delegate[Entries.Count];
-			for (int i = 0; i < array.Length; i++)
+			var callbacks = new Delegate[Entries.Count];
+			for (int i = 0; i < callbacks.Length; i++)
 			{
-				array[i] = Entries[i].callback;
+				callbacks[i] = Entries[i].callback;
 			}
-			return array;
+			return callbacks;
 		}
 
 		/// <summary>
