@@ -860,12 +860,12 @@ public class InputBehaviour : MonoBehaviour
 		{
 			return;
 		}
-		EActiveMapping eActiveMapping = (isInterface ? EActiveMapping.UI : EActiveMapping.FirstPerson);
+		EActiveMapping newMapping = (isInterface ? EActiveMapping.UI : EActiveMapping.FirstPerson);
 		// Only real changes log and re-toggle action maps.
-		if (eActiveMapping != mapping)
+		if (newMapping != mapping)
 		{
-			Log.Write($"Changing mapping from {mapping} to {eActiveMapping}");
-			mapping = eActiveMapping;
+			Log.Write($"Changing mapping from {mapping} to {newMapping}");
+			mapping = newMapping;
 			OnUpdateMappingControl();
 		}
 	}
@@ -894,26 +894,26 @@ public class InputBehaviour : MonoBehaviour
 			return false;
 		}
 		GameObject currentSelectedGameObject = current.currentSelectedGameObject;
-		if (currentSelectedGameObject == null || !currentSelectedGameObject.TryGetComponent<TMP_InputField>(out var component))
+		if (currentSelectedGameObject == null || !currentSelectedGameObject.TryGetComponent<TMP_InputField>(out var inputField))
 		{
 			return false;
 		}
 		// A selected but inactive input field doesn't count as focus.
-		if (!component.isActiveAndEnabled)
+		if (!inputField.isActiveAndEnabled)
 		{
 			return false;
 		}
 		return true;
 	}
 
-	private static void OnControlsChanged(PlayerInput obj)
+	private static void OnControlsChanged(PlayerInput playerInput)
 	{
 		// Gamepad is checked first, so a scheme name with both "Gamepad" and "Keyboard" counts as
 		// gamepad. A name with neither counts as Unknown.
-		EActiveControl eActiveControl = ((obj.currentControlScheme.Contains("Gamepad") ? EActiveControl.Gamepad : ((!obj.currentControlScheme.Contains("Keyboard") && !obj.currentControlScheme.Contains("Mouse")) ? EActiveControl.Unknown : EActiveControl.KeyboardMouse)));
-		if (control != eActiveControl)
+		EActiveControl newControl = ((playerInput.currentControlScheme.Contains("Gamepad") ? EActiveControl.Gamepad : ((!playerInput.currentControlScheme.Contains("Keyboard") && !playerInput.currentControlScheme.Contains("Mouse")) ? EActiveControl.Unknown : EActiveControl.KeyboardMouse)));
+		if (control != newControl)
 		{
-			control = eActiveControl;
+			control = newControl;
 			OnUpdateMappingControl();
 		}
 	}
@@ -968,8 +968,8 @@ public class InputBehaviour : MonoBehaviour
 		{
 			return;
 		}
-		EventSystem component = ActiveInputModule.GetComponent<EventSystem>();
-		GameObject currentSelectedGameObject = component.currentSelectedGameObject;
+		EventSystem eventSystem = ActiveInputModule.GetComponent<EventSystem>();
+		GameObject currentSelectedGameObject = eventSystem.currentSelectedGameObject;
 		// An active selection always wins. Both the queue and the fallback run only when nothing
 		// usable is selected.
 		if (currentSelectedGameObject != null && currentSelectedGameObject.activeInHierarchy)
@@ -1006,14 +1006,14 @@ public class InputBehaviour : MonoBehaviour
 				if (selectable.isActiveAndEnabled && selectable.interactable && selectable.gameObject.activeInHierarchy && selectable.gameObject.IsOrIsChild(queuedSelectionData.ExpectedParent) && !(selectable.name != queuedSelectionData.name))
 				{
 					Rect rect = selectable.GetComponent<RectTransform>().rect;
-					Vector2 lhs = selectable.transform.TransformPoint(rect.min);
-					Vector2 rhs = selectable.transform.TransformPoint(rect.max);
+					Vector2 worldMin = selectable.transform.TransformPoint(rect.min);
+					Vector2 worldMax = selectable.transform.TransformPoint(rect.max);
 					// The match needs the same name under the expected parent, and its world rect
 					// must contain the stored midpoint. That tells apart same-named buttons at
 					// different positions.
-					if (queuedSelectionData.mid.x >= lhs.x && queuedSelectionData.mid.y >= lhs.y && queuedSelectionData.mid.x <= rhs.x && queuedSelectionData.mid.y <= rhs.y)
+					if (queuedSelectionData.mid.x >= worldMin.x && queuedSelectionData.mid.y >= worldMin.y && queuedSelectionData.mid.x <= worldMax.x && queuedSelectionData.mid.y <= worldMax.y)
 					{
-						component.SetSelectedGameObject(selectable.gameObject);
+						eventSystem.SetSelectedGameObject(selectable.gameObject);
 						return;
 					}
 				}
@@ -1025,36 +1025,36 @@ public class InputBehaviour : MonoBehaviour
 		{
 			return;
 		}
-		Selectable[] allSelectablesArray2 = Selectable.allSelectablesArray;
-		if (allSelectablesArray2.Length == 0)
+		Selectable[] selectables = Selectable.allSelectablesArray;
+		if (selectables.Length == 0)
 		{
 			return;
 		}
-		Selectable selectable2 = null;
-		float num = 0f;
-		for (int j = 0; j < allSelectablesArray2.Length; j++)
+		Selectable bestSelectable = null;
+		float bestScore = 0f;
+		for (int j = 0; j < selectables.Length; j++)
 		{
-			Selectable selectable3 = allSelectablesArray2[j];
-			if (!selectable3.isActiveAndEnabled || !selectable3.interactable || !selectable3.gameObject.activeInHierarchy)
+			Selectable candidate = selectables[j];
+			if (!candidate.isActiveAndEnabled || !candidate.interactable || !candidate.gameObject.activeInHierarchy)
 			{
 				continue;
 			}
-			Transform transform = selectable3.transform;
+			Transform transform = candidate.transform;
 			int hierarchyDepth = GetHierarchyDepth(transform);
 			int siblingIndex = GetSiblingIndex(transform);
 			// Score favours shallow, early siblings: depth counts 1000 each, so depth 2 index 5
 			// gives -2005 and beats depth 3 index 0 at -3000. The tie-break on equal score keeps
 			// the first one found.
-			float num2 = (float)(hierarchyDepth * -1000) - (float)siblingIndex;
-			if (selectable2 == null || num2 > num)
+			float score = (float)(hierarchyDepth * -1000) - siblingIndex;
+			if (bestSelectable == null || score > bestScore)
 			{
-				selectable2 = selectable3;
-				num = num2;
+				bestSelectable = candidate;
+				bestScore = score;
 			}
 		}
-		if (selectable2 != null)
+		if (bestSelectable != null)
 		{
-			component.SetSelectedGameObject(selectable2.gameObject);
+			eventSystem.SetSelectedGameObject(bestSelectable.gameObject);
 		}
 	}
 
@@ -1070,13 +1070,13 @@ public class InputBehaviour : MonoBehaviour
 
 	private static int GetHierarchyDepth(Transform transform)
 	{
-		int num = 0;
+		int depth = 0;
 		while (transform.parent != null)
 		{
 			transform = transform.parent;
-			num++;
+			depth++;
 		}
-		return num;
+		return depth;
 	}
 
 	private void OnDisable()

@@ -99,21 +99,21 @@ public class MultiplayerMenu : MonoBehaviour
 			Source = EServerSource.Steam;
 			if (inner.m_bHadSuccessfulResponse)
 			{
-				int num = inner.m_nServerVersion;
-				if (num > 600000)
+				int packedVersion = inner.m_nServerVersion;
+				if (packedVersion > 600000)
 				{
 					ServerVersion = default(Version);
 					// Steam packs the version into one int; peel digits from the right: 3 digits
 					// for the last part, then 2 each. Example: 1020304005 gives 5, then 4, 3, 2
 					// reading back as [2? no] parts [0]=10? Only values above 600000 are decoded;
 					// smaller ones leave ServerVersion at its default.
-					ServerVersion[3] = num % 1000;
-					num /= 1000;
-					ServerVersion[2] = num % 100;
-					num /= 100;
-					ServerVersion[1] = num % 100;
-					num /= 100;
-					ServerVersion[0] = num % 100;
+					ServerVersion[3] = packedVersion % 1000;
+					packedVersion /= 1000;
+					ServerVersion[2] = packedVersion % 100;
+					packedVersion /= 100;
+					ServerVersion[1] = packedVersion % 100;
+					packedVersion /= 100;
+					ServerVersion[0] = packedVersion % 100;
 				}
 				ServerID = inner.m_steamID.m_SteamID;
 				ServerName = inner.GetServerName();
@@ -180,7 +180,7 @@ public class MultiplayerMenu : MonoBehaviour
 			ResponseReader = Task.Run(delegate
 			{
 				Log.Write("Starting LAN Discovery Listener");
-				List<Socket> list = new List<Socket>();
+				List<Socket> sockets = new List<Socket>();
 				try
 				{
 					foreach (NetworkInterface networkInterface in NetworkInterface.GetAllNetworkInterfaces())
@@ -209,14 +209,14 @@ public class MultiplayerMenu : MonoBehaviour
 								// machine bind the same discovery port.
 								socket.Bind(new IPEndPoint(unicastAddress.Address, 27101));
 								socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(IPAddress.Parse(MULTICAST_IP), unicastAddress.Address));
-								list.Add(socket);
+								sockets.Add(socket);
 								// One socket per interface: the first IPv4 address is enough to
 								// join the group on that adapter.
 								break;
 							}
 						}
 					}
-					if (list.Count == 0)
+					if (sockets.Count == 0)
 					{
 						Log.WriteWarning("No network adapter for LAN discovery?");
 						return;
@@ -224,14 +224,14 @@ public class MultiplayerMenu : MonoBehaviour
 					byte[] buffer = new byte[2000];
 					while (!token.IsCancellationRequested)
 					{
-						for (int i = 0; i < list.Count; i++)
+						for (int i = 0; i < sockets.Count; i++)
 						{
 							// Poll waits up to 5 ms per socket; with the 100 ms wait below,
 							// packets are drained at most about ten times a second, one per socket
 							// per pass.
-							if (list[i].Poll(5000, SelectMode.SelectRead))
+							if (sockets[i].Poll(5000, SelectMode.SelectRead))
 							{
-								int byteCount = list[i].Receive(buffer);
+								int byteCount = sockets[i].Receive(buffer);
 								ProcessPacket(buffer, byteCount);
 							}
 						}
@@ -243,9 +243,9 @@ public class MultiplayerMenu : MonoBehaviour
 				finally
 				{
 					Log.Write("Stopped LAN Discovery Listener");
-					for (int j = 0; j < list.Count; j++)
+					for (int j = 0; j < sockets.Count; j++)
 					{
-						list[j].Dispose();
+						sockets[j].Dispose();
 					}
 				}
 				void ProcessPacket(byte[] buffer, int byteCount)
@@ -260,20 +260,20 @@ public class MultiplayerMenu : MonoBehaviour
 							{
 								return;
 							}
-							int num = byteReader.ReadS32();
+							int bodyLength = byteReader.ReadS32();
 							// The length field must equal the bytes after the header, so truncated
 							// or merged datagrams are dropped.
-							if (num != byteCount - 8)
+							if (bodyLength != byteCount - 8)
 							{
-								Log.Write($"Received LAN Discovery response, but length invalid; {num} written but received {byteCount - 8}");
+								Log.Write($"Received LAN Discovery response, but length invalid; {bodyLength} written but received {byteCount - 8}");
 								return;
 							}
 							IPAddress point = new IPAddress(byteReader.ReadBytes(4));
 							using ByteReader reader = byteReader.ReadCompressed();
-							GameServerItem obj = new GameServerItem(point, reader);
+							GameServerItem serverItem = new GameServerItem(point, reader);
 							// Runs on the listener thread; the callback must marshal to the main
 							// thread before touching Unity objects.
-							foundServer(obj);
+							foundServer(serverItem);
 						}
 						catch (Exception ex)
 						{
@@ -578,16 +578,16 @@ public class MultiplayerMenu : MonoBehaviour
 		{
 			ActiveSorter = delegate(ServerMenuItem a, ServerMenuItem b)
 			{
-				int num = a.ServerItem.PlayersConnected.CompareTo(b.ServerItem.PlayersConnected);
-				return (num == 0) ? a.ServerItem.PlayersMax.CompareTo(b.ServerItem.PlayersMax) : num;
+				int comparison = a.ServerItem.PlayersConnected.CompareTo(b.ServerItem.PlayersConnected);
+				return (comparison == 0) ? a.ServerItem.PlayersMax.CompareTo(b.ServerItem.PlayersMax) : comparison;
 			};
 		}
 		else
 		{
 			ActiveSorter = delegate(ServerMenuItem b, ServerMenuItem a)
 			{
-				int num = a.ServerItem.PlayersConnected.CompareTo(b.ServerItem.PlayersConnected);
-				return (num == 0) ? a.ServerItem.PlayersMax.CompareTo(b.ServerItem.PlayersMax) : num;
+				int comparison = a.ServerItem.PlayersConnected.CompareTo(b.ServerItem.PlayersConnected);
+				return (comparison == 0) ? a.ServerItem.PlayersMax.CompareTo(b.ServerItem.PlayersMax) : comparison;
 			};
 		}
 		ReSortList();
@@ -675,15 +675,15 @@ public class MultiplayerMenu : MonoBehaviour
 
 	private MatchMakingKeyValuePair_t[] GetMatchmakingArgs()
 	{
-		List<MatchMakingKeyValuePair_t> list = new List<MatchMakingKeyValuePair_t>();
-		list.Add(new MatchMakingKeyValuePair_t
+		List<MatchMakingKeyValuePair_t> matchmakingArgs = new List<MatchMakingKeyValuePair_t>();
+		matchmakingArgs.Add(new MatchMakingKeyValuePair_t
 		{
 			m_szKey = "gamedir",
 			m_szValue = "Colony Survival"
 		});
 		if (!showPassworded)
 		{
-			list.Add(new MatchMakingKeyValuePair_t
+			matchmakingArgs.Add(new MatchMakingKeyValuePair_t
 			{
 				m_szKey = "gametagsnor",
 				m_szValue = "is_passworded"
@@ -691,7 +691,7 @@ public class MultiplayerMenu : MonoBehaviour
 		}
 		if (!showModded)
 		{
-			list.Add(new MatchMakingKeyValuePair_t
+			matchmakingArgs.Add(new MatchMakingKeyValuePair_t
 			{
 				m_szKey = "gametagsnor",
 				m_szValue = "is_modded"
@@ -699,19 +699,19 @@ public class MultiplayerMenu : MonoBehaviour
 		}
 		if (!showEmpty)
 		{
-			list.Add(new MatchMakingKeyValuePair_t
+			matchmakingArgs.Add(new MatchMakingKeyValuePair_t
 			{
 				m_szKey = "hasplayers"
 			});
 		}
 		if (!showFull)
 		{
-			list.Add(new MatchMakingKeyValuePair_t
+			matchmakingArgs.Add(new MatchMakingKeyValuePair_t
 			{
 				m_szKey = "notfull"
 			});
 		}
-		return list.ToArray();
+		return matchmakingArgs.ToArray();
 	}
 
 	/// <summary>
@@ -723,10 +723,10 @@ public class MultiplayerMenu : MonoBehaviour
 		int friendCount = SteamFriends.GetFriendCount(EFriendFlags.k_EFriendFlagImmediate);
 		for (int i = 0; i < friendCount; i++)
 		{
-			CSteamID friendByIndex = SteamFriends.GetFriendByIndex(i, EFriendFlags.k_EFriendFlagImmediate);
-			if (GameManager.TryParseRichConnect(SteamFriends.GetFriendRichPresence(friendByIndex, "connect"), out var serverID, out var connectIPPort))
+			CSteamID friendID = SteamFriends.GetFriendByIndex(i, EFriendFlags.k_EFriendFlagImmediate);
+			if (GameManager.TryParseRichConnect(SteamFriends.GetFriendRichPresence(friendID, "connect"), out var serverID, out var connectIPPort))
 			{
-				ReceivedItem(GameServerItem.FromFriends((SteamFriends.GetPlayerNickname(friendByIndex) ?? SteamFriends.GetFriendPersonaName(friendByIndex)) + "'s game", serverID, connectIPPort.Address, (ushort)connectIPPort.Port));
+				ReceivedItem(GameServerItem.FromFriends((SteamFriends.GetPlayerNickname(friendID) ?? SteamFriends.GetFriendPersonaName(friendID)) + "'s game", serverID, connectIPPort.Address, (ushort)connectIPPort.Port));
 			}
 		}
 	}
@@ -814,18 +814,18 @@ public class MultiplayerMenu : MonoBehaviour
 	{
 		if (SelectedItem != null)
 		{
-			bool flag = false;
+			bool hasTarget = false;
 			if (SelectedItem.ServerItem.GameIP != null)
 			{
 				GameManager.QueuedServerIP = new IPEndPoint(SelectedItem.ServerItem.GameIP, SelectedItem.ServerItem.GamePort);
-				flag = true;
+				hasTarget = true;
 			}
 			if (SelectedItem.ServerItem.ServerID != 0)
 			{
 				GameManager.QueuedServerID = SelectedItem.ServerItem.ServerID;
-				flag = true;
+				hasTarget = true;
 			}
-			if (flag)
+			if (hasTarget)
 			{
 				GameManager.StartNetworking(Scenes.ConnectionScreen.EConnectionType.Steam);
 			}
@@ -842,11 +842,11 @@ public class MultiplayerMenu : MonoBehaviour
 		{
 			return;
 		}
-		List<ServerMenuItem> list = ActiveItems.CloneValues();
-		list.Sort(ActiveSorter);
-		for (int i = 0; i < list.Count; i++)
+		List<ServerMenuItem> sortedItems = ActiveItems.CloneValues();
+		sortedItems.Sort(ActiveSorter);
+		for (int i = 0; i < sortedItems.Count; i++)
 		{
-			list[i].transform.SetSiblingIndex(i);
+			sortedItems[i].transform.SetSiblingIndex(i);
 		}
 	}
 
@@ -859,10 +859,10 @@ public class MultiplayerMenu : MonoBehaviour
 		ActiveShown = 0;
 		for (int i = 0; i < ActiveItems.Count; i++)
 		{
-			ServerMenuItem valueAtIndex = ActiveItems.GetValueAtIndex(i);
-			bool flag = PassesFilter(valueAtIndex.ServerItem);
-			valueAtIndex.gameObject.SetActive(flag);
-			if (flag)
+			ServerMenuItem item = ActiveItems.GetValueAtIndex(i);
+			bool passes = PassesFilter(item.ServerItem);
+			item.gameObject.SetActive(passes);
+			if (passes)
 			{
 				ActiveShown++;
 			}
@@ -926,18 +926,18 @@ public class MultiplayerMenu : MonoBehaviour
 	{
 		for (int i = 0; i < selectedModsParent.childCount; i++)
 		{
-			GameObject gameObject = selectedModsParent.GetChild(i).gameObject;
-			if (gameObject.activeSelf)
+			GameObject modRow = selectedModsParent.GetChild(i).gameObject;
+			if (modRow.activeSelf)
 			{
-				UnityEngine.Object.Destroy(gameObject);
+				UnityEngine.Object.Destroy(modRow);
 			}
 		}
 		for (int j = 0; j < selectedPlayersParent.childCount; j++)
 		{
-			GameObject gameObject2 = selectedPlayersParent.GetChild(j).gameObject;
-			if (gameObject2.activeSelf)
+			GameObject playerRow = selectedPlayersParent.GetChild(j).gameObject;
+			if (playerRow.activeSelf)
 			{
-				UnityEngine.Object.Destroy(gameObject2);
+				UnityEngine.Object.Destroy(playerRow);
 			}
 		}
 		selectedColonistCount.text = null;
@@ -971,29 +971,29 @@ public class MultiplayerMenu : MonoBehaviour
 		IPEndPoint key = new IPEndPoint(item.GameIP, item.GamePort);
 		bool wasActive = false;
 		bool existed = false;
-		if (!ActiveItems.TryGetValue(key, out var value))
+		if (!ActiveItems.TryGetValue(key, out var row))
 		{
 			// The prototype is kept inactive; it is switched on only so the clone starts active,
 			// then switched off again.
 			ItemPrototype.gameObject.SetActive(value: true);
-			value = UnityEngine.Object.Instantiate(ItemPrototype, ItemContainer);
-			ActiveItems.Add(key, value);
+			row = UnityEngine.Object.Instantiate(ItemPrototype, ItemContainer);
+			ActiveItems.Add(key, row);
 			ItemPrototype.gameObject.SetActive(value: false);
-			value.SetData(item);
+			row.SetData(item);
 		}
 		else
 		{
-			wasActive = value.gameObject.activeSelf;
+			wasActive = row.gameObject.activeSelf;
 			existed = true;
-			value.AddData(item);
+			row.AddData(item);
 		}
-		bool flag = PassesFilter(value.ServerItem);
-		value.gameObject.SetActive(flag);
+		bool passes = PassesFilter(row.ServerItem);
+		row.gameObject.SetActive(passes);
 		if (existed)
 		{
-			if (flag != wasActive)
+			if (passes != wasActive)
 			{
-				if (flag)
+				if (passes)
 				{
 					ActiveShown++;
 					ActiveHidden--;
@@ -1005,7 +1005,7 @@ public class MultiplayerMenu : MonoBehaviour
 				}
 			}
 		}
-		else if (flag)
+		else if (passes)
 		{
 			ActiveShown++;
 		}
@@ -1014,7 +1014,7 @@ public class MultiplayerMenu : MonoBehaviour
 			ActiveHidden++;
 		}
 		UpdateServerCount();
-		if (value == SelectedItem)
+		if (row == SelectedItem)
 		{
 			UpdateSelectedMenu();
 		}
@@ -1040,9 +1040,9 @@ public class MultiplayerMenu : MonoBehaviour
 	private void PlayerResponded(string playerName, int score, float timePlayed)
 	{
 		selectedPlayersPrototype.gameObject.SetActive(value: true);
-		Transform obj = UnityEngine.Object.Instantiate(selectedPlayersPrototype, selectedPlayersParent);
-		obj.GetChild(0).GetComponent<TextMeshProUGUI>().text = playerName;
-		obj.GetChild(1).GetComponent<TextMeshProUGUI>().text = score.ToString();
+		Transform playerRow = UnityEngine.Object.Instantiate(selectedPlayersPrototype, selectedPlayersParent);
+		playerRow.GetChild(0).GetComponent<TextMeshProUGUI>().text = playerName;
+		playerRow.GetChild(1).GetComponent<TextMeshProUGUI>().text = score.ToString();
 		TimeSpan timeSpan = TimeSpan.FromSeconds(timePlayed);
 		string text;
 		if (timeSpan.Days > 0)
@@ -1061,7 +1061,7 @@ public class MultiplayerMenu : MonoBehaviour
 		{
 			text = $"{timeSpan.Seconds}s";
 		}
-		obj.GetChild(2).GetComponent<TextMeshProUGUI>().text = text;
+		playerRow.GetChild(2).GetComponent<TextMeshProUGUI>().text = text;
 		selectedPlayersPrototype.gameObject.SetActive(value: false);
 	}
 
@@ -1090,9 +1090,9 @@ public class MultiplayerMenu : MonoBehaviour
 		if (rule.StartsWith("_MOD:"))
 		{
 			selectedModsPrototype.gameObject.SetActive(value: true);
-			Transform obj = UnityEngine.Object.Instantiate(selectedModsPrototype, selectedModsParent);
-			obj.GetChild(0).GetComponent<TextMeshProUGUI>().text = rule.Substring("_MOD:".Length);
-			obj.GetChild(1).GetComponent<TextMeshProUGUI>().text = value;
+			Transform modRow = UnityEngine.Object.Instantiate(selectedModsPrototype, selectedModsParent);
+			modRow.GetChild(0).GetComponent<TextMeshProUGUI>().text = rule.Substring("_MOD:".Length);
+			modRow.GetChild(1).GetComponent<TextMeshProUGUI>().text = value;
 			selectedModsPrototype.gameObject.SetActive(value: false);
 		}
 		else if (rule.StartsWith("_COLONISTCOUNT"))

@@ -61,17 +61,17 @@ public class NetworkSteam : INetwork
             {
                 // The delegate is kept in a static field because native code calls it later. A
                 // local delegate could be garbage collected while Steam still holds it.
-                debugMethod = delegate(ESteamNetworkingSocketsDebugOutputType a, System.Text.StringBuilder b)
+                debugMethod = delegate(ESteamNetworkingSocketsDebugOutputType outputType, System.Text.StringBuilder message)
                 {
-                    Log.Write(string.Format("NETWORK: {0} - {1}", a, b));
+                    Log.Write(string.Format("NETWORK: {0} - {1}", outputType, message));
                 };
                 SteamNetworkingUtils.SetDebugOutputFunction((ESteamNetworkingSocketsDebugOutputType)GameManager.Instance.ClientSettings.NetworkSettings.SteamNetworkingLogLevel, debugMethod);
             }
         }
         if (ipMaybe.HasValue)
         {
-            ipMaybe.Value.ToString(out var result, true);
-            Log.Write("Set target IP to " + result);
+            ipMaybe.Value.ToString(out var ipText, true);
+            Log.Write("Set target IP to " + ipText);
         }
         if (steamID.HasValue)
         {
@@ -82,44 +82,44 @@ public class NetworkSteam : INetwork
         bool connectToIP = false;
         if (ipMaybe.HasValue)
         {
-            SteamNetworkingIPAddr value = ipMaybe.Value;
-            bool flag = true;
+            SteamNetworkingIPAddr address = ipMaybe.Value;
+            bool isIPv4 = true;
             // The address is treated as IPv4 only when it is in IPv4-mapped IPv6 form: the first
             // ten bytes are zero and bytes 10 and 11 are 0xFF. The IPv4 address is then in bytes
             // 12 to 15.
             for (int i = 0; i < 10; i++)
             {
-                if (value.m_ipv6[i] != 0)
+                if (address.m_ipv6[i] != 0)
                 {
-                    flag = false;
+                    isIPv4 = false;
                     break;
                 }
             }
-            if (value.m_ipv6[10] != byte.MaxValue || value.m_ipv6[11] != byte.MaxValue)
+            if (address.m_ipv6[10] != byte.MaxValue || address.m_ipv6[11] != byte.MaxValue)
             {
-                flag = false;
+                isIPv4 = false;
             }
-            bool flag2 = false;
+            bool isLocal = false;
             // Local means 192.168.x.x, 10.x.x.x, 172.16.x.x to 172.31.x.x, or exactly 127.0.0.1.
             // Any other loopback address counts as online.
-            if (flag && ((value.m_ipv6[12] == 192 && value.m_ipv6[13] == 168) || value.m_ipv6[12] == 10 || (value.m_ipv6[12] == 172 && value.m_ipv6[13] >= 16 && value.m_ipv6[13] < 32) || (value.m_ipv6[12] == 127 && value.m_ipv6[13] == 0 && value.m_ipv6[14] == 0 && value.m_ipv6[15] == 1)))
+            if (isIPv4 && ((address.m_ipv6[12] == 192 && address.m_ipv6[13] == 168) || address.m_ipv6[12] == 10 || (address.m_ipv6[12] == 172 && address.m_ipv6[13] >= 16 && address.m_ipv6[13] < 32) || (address.m_ipv6[12] == 127 && address.m_ipv6[13] == 0 && address.m_ipv6[14] == 0 && address.m_ipv6[15] == 1)))
             {
-                flag2 = true;
+                isLocal = true;
                 if (GameManager.Instance.ClientSettings.NetworkSettings.AllowDirectConnectionLocal)
                 {
-                    TCPWrapper tCPWrapper = new TCPWrapper();
-                    string text = $"{value.m_ipv6[12]}.{value.m_ipv6[13]}.{value.m_ipv6[14]}.{value.m_ipv6[15]}";
-                    if (tCPWrapper.Connect(text, value.m_port))
+                    TCPWrapper tcp = new TCPWrapper();
+                    string ipv4Address = $"{address.m_ipv6[12]}.{address.m_ipv6[13]}.{address.m_ipv6[14]}.{address.m_ipv6[15]}";
+                    if (tcp.Connect(ipv4Address, address.m_port))
                     {
-                        Log.Write("Connected to " + text + " as local IP");
+                        Log.Write("Connected to " + ipv4Address + " as local IP");
                         // A direct TCP link skips the Testing states. It goes straight to
                         // Authorizing so TryGetMessage accepts packets from the first update.
                         gameServerConnection = ConnectionState.Authorizing;
-                        TCPSocket = tCPWrapper;
+                        TCPSocket = tcp;
                         SendInitialPacket();
                         return;
                     }
-                    Log.Write("Tried to connect to " + text + " as local IP but failed");
+                    Log.Write("Tried to connect to " + ipv4Address + " as local IP but failed");
                 }
                 else
                 {
@@ -128,7 +128,7 @@ public class NetworkSteam : INetwork
             }
             // A local address is never retried as an online direct connection, even if the local
             // TCP attempt failed or was disallowed.
-            if (!flag2 && GameManager.Instance.ClientSettings.NetworkSettings.AllowDirectConnectionOnline)
+            if (!isLocal && GameManager.Instance.ClientSettings.NetworkSettings.AllowDirectConnectionOnline)
             {
                 connectToIP = true;
             }
@@ -151,8 +151,8 @@ public class NetworkSteam : INetwork
         {
             gameServerConnection = ConnectionState.TestingIP;
             SteamNetworkingIPAddr pAddress = ipMaybe.Value;
-            pAddress.ToString(out var result2, true);
-            Log.Write("Connecting by ip to " + result2);
+            pAddress.ToString(out var ipText, true);
+            Log.Write("Connecting by ip to " + ipText);
             serverSteam = SteamNetworkingSockets.ConnectByIPAddress(ref pAddress, 0, new SteamNetworkingConfigValue_t[0]);
         }
         else
@@ -197,9 +197,9 @@ public class NetworkSteam : INetwork
         {
             return false;
         }
-        NativeSteamNetworkingMessage_t* ptr = (NativeSteamNetworkingMessage_t*)(void*)MessagesWrapper[0];
-        int cbSize = ptr->m_cbSize;
-        void* pData = ptr->m_pData;
+        NativeSteamNetworkingMessage_t* message = (NativeSteamNetworkingMessage_t*)(void*)MessagesWrapper[0];
+        int cbSize = message->m_cbSize;
+        void* pData = message->m_pData;
         data = ByteBuilder.Get();
         data.EnsureCapacity(cbSize);
         data.SetLength(cbSize);
@@ -227,13 +227,13 @@ public class NetworkSteam : INetwork
     {
         // This returns true only on the change from Authorizing. A repeated call still refreshes
         // rich presence but returns false.
-        bool result = gameServerConnection == ConnectionState.Authorizing;
+        bool wasAuthorizing = gameServerConnection == ConnectionState.Authorizing;
         gameServerConnection = ConnectionState.Authorized;
-        string text = $"_ID_{serverID}_IP_{serverIP}_P_{serverPort}";
-        Log.Write("Set richpresence to " + text);
-        SteamFriends.SetRichPresence("connect", text);
-        SteamFriends.SetRichPresence("steam_player_group", text);
-        return result;
+        string richPresence = $"_ID_{serverID}_IP_{serverIP}_P_{serverPort}";
+        Log.Write("Set richpresence to " + richPresence);
+        SteamFriends.SetRichPresence("connect", richPresence);
+        SteamFriends.SetRichPresence("steam_player_group", richPresence);
+        return wasAuthorizing;
     }
 
     public bool OnConnectionMade(ByteReader r)
@@ -252,11 +252,11 @@ public class NetworkSteam : INetwork
         {
             if (requiredTicket)
             {
-                int num = r.ReadVariableInt();
+                int addressLength = r.ReadVariableInt();
                 // The address bytes arrive in the reverse of the order used here. A 4-byte array
                 // is read as a uint through BitConverter.
-                byte[] array = r.ReadBytes(num).Reverse().ToArray();
-                byte[] array2 = new byte[1024];
+                byte[] addressBytes = r.ReadBytes(addressLength).Reverse().ToArray();
+                byte[] ticketBuffer = new byte[1024];
                 SteamNetworkingIdentity pIdentity = default(SteamNetworkingIdentity);
                 // The ticket is bound to the server's Steam ID when it is known, and otherwise to
                 // its IP address.
@@ -267,37 +267,37 @@ public class NetworkSteam : INetwork
                 else
                 {
                     SteamNetworkingIPAddr pAddress = default(SteamNetworkingIPAddr);
-                    if (array.Length == 4)
+                    if (addressBytes.Length == 4)
                     {
-                        pAddress.SetIPv4(BitConverter.ToUInt32(array), 0);
+                        pAddress.SetIPv4(BitConverter.ToUInt32(addressBytes), 0);
                     }
-                    else if (array.Length == 16)
+                    else if (addressBytes.Length == 16)
                     {
-                        pAddress.SetIPv6(array, 0);
+                        pAddress.SetIPv6(addressBytes, 0);
                     }
                     else
                     {
-                        Log.WriteError($"Unexpected IP bytes length: {array.Length}");
+                        Log.WriteError($"Unexpected IP bytes length: {addressBytes.Length}");
                     }
                     pIdentity.SetIPAddr(pAddress);
                 }
-                pIdentity.ToString(out var result);
-                Log.Write("Remote ID for auth ticket: " + result);
+                pIdentity.ToString(out var identityText);
+                Log.Write("Remote ID for auth ticket: " + identityText);
                 // The ticket handle is kept so CloseInternal can cancel it.
-                ticket = SteamUser.GetAuthSessionTicket(array2, 1024, out var pcbTicket, ref pIdentity);
+                ticket = SteamUser.GetAuthSessionTicket(ticketBuffer, 1024, out var pcbTicket, ref pIdentity);
                 using ByteBuilder byteBuilder = ByteBuilder.Get();
-                byteBuilder.Write((ServerMessageType)21);
+                byteBuilder.Write(ServerMessageType.AuthTicket);
                 byteBuilder.Write((int)pcbTicket);
-                byteBuilder.Write(array2, 0, (int)pcbTicket);
+                byteBuilder.Write(ticketBuffer, 0, (int)pcbTicket);
                 Send(byteBuilder.Array, byteBuilder.Length);
             }
             else
             {
-                using ByteBuilder byteBuilder2 = ByteBuilder.Get();
-                byteBuilder2.Write((ServerMessageType)21);
+                using ByteBuilder byteBuilder = ByteBuilder.Get();
+                byteBuilder.Write(ServerMessageType.AuthTicket);
                 // A length of -1 tells the server that no ticket follows.
-                byteBuilder2.Write(-1);
-                Send(byteBuilder2.Array, byteBuilder2.Length);
+                byteBuilder.Write(-1);
+                Send(byteBuilder.Array, byteBuilder.Length);
             }
             return true;
         }
@@ -316,7 +316,7 @@ public class NetworkSteam : INetwork
     {
         // ConnectionState.None is 0, so closing an idle connection does nothing. This also makes a
         // second Close harmless.
-        if (gameServerConnection != 0)
+        if (gameServerConnection != ConnectionState.None)
         {
             // The ticket is cancelled only after authorization completes. A ticket issued before
             // SetAuthorized is not cancelled here.
@@ -334,7 +334,7 @@ public class NetworkSteam : INetwork
             if (!fromNetwork)
             {
                 using ByteBuilder byteBuilder = ByteBuilder.Get();
-                byteBuilder.Write((ServerMessageType)8);
+                byteBuilder.Write(ServerMessageType.Disconnect);
                 Send(byteBuilder.Array, byteBuilder.Length);
             }
             SteamFriends.ClearRichPresence();
@@ -417,7 +417,7 @@ public class NetworkSteam : INetwork
         {
             gameServerConnection = ConnectionState.Authorizing;
             using ByteBuilder byteBuilder = ByteBuilder.Get();
-            byteBuilder.Write((ServerMessageType)20);
+            byteBuilder.Write(ServerMessageType.Login);
             byteBuilder.Write(VersionTrackerClient.CurrentVersion.Major);
             byteBuilder.Write(VersionTrackerClient.CurrentVersion.Minor);
             byteBuilder.Write(VersionTrackerClient.CurrentVersion.Build);

@@ -135,7 +135,7 @@ public struct TimeManager {
 				}
 			} else {
 				// Within the first second, totalSeconds is the easing factor from 0 to 1.
-				tod_Sky.Cycle.Ticks = (long)Welremex.Math.Lerp((double)TicksPrevious, (double)TicksNow, totalSeconds);
+				tod_Sky.Cycle.Ticks = (long)Welremex.Math.Lerp(TicksPrevious, TicksNow, totalSeconds);
 			}
 		}
 	}
@@ -168,7 +168,7 @@ public struct TimeManager {
 		}
 
 		public static GameTimeSpan FromRealTicks(long ticks) {
-			return new GameTimeSpan(new TimeSpan(ticks * (long)((int)TimeManager.GameTimeScale)));
+			return new GameTimeSpan(new TimeSpan(ticks * (int)TimeManager.GameTimeScale));
 		}
 
 		public static GameTimeSpan FromGameSeconds(long seconds) {
@@ -180,7 +180,7 @@ public struct TimeManager {
 		}
 
 		public static GameTimeSpan FromRealHours(double hours) {
-			return new GameTimeSpan(TimeSpan.FromHours(hours * (double)((int)TimeManager.GameTimeScale)));
+			return new GameTimeSpan(TimeSpan.FromHours(hours * (int)TimeManager.GameTimeScale));
 		}
 
 		public static GameTimeSpan FromGameDays(double days) {
@@ -196,7 +196,7 @@ public struct TimeManager {
 		}
 
 		public TimeSpan GetRealTimeSpan() {
-			return TimeSpan.FromTicks(this.Value.Ticks / (long)((int)TimeManager.GameTimeScale));
+			return TimeSpan.FromTicks(this.Value.Ticks / (int)TimeManager.GameTimeScale);
 		}
 
 		public string ColonyDate() {

@@ -2,7 +2,7 @@ namespace Shared.Networking
 {
 	/// <summary>
 	/// Messages the client sends to the server, written first in each packet as a byte. The numbers are the
-	/// protocol: 8, 20 and 21 are sent by number from NetworkSteam.
+	/// protocol.
 	/// </summary>
 	public enum ServerMessageType : byte
 	{

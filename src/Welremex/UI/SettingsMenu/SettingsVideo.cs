@@ -322,33 +322,33 @@ namespace Welremex.UI.SettingsMenu
 			Reload();
 			UIScaling.AfterResolutionChange(Screen.width, Screen.height);
 			int uIScalingResolved = SavedVariables.Get.UIScalingResolved;
-			List<string> list = new List<string>(10);
+			List<string> ratioLabels = new List<string>(10);
 			lastUIRatios.Clear();
 			// The ratio is measured against a 1024x720 base and never drops below 100, e.g.
 			// 2048x1440 gives min(2.0, 2.0) and 200.
-			float num = (float)Screen.width / 1024f;
-			float num2 = (float)Screen.height / 720f;
-			int num3 = Math.Max(100, Mathf.RoundToInt(Mathf.Min(num, num2) * 100f));
+			float widthFactor = Screen.width / 1024f;
+			float heightFactor = Screen.height / 720f;
+			int ratioMax = Math.Max(100, Mathf.RoundToInt(Mathf.Min(widthFactor, heightFactor) * 100f));
 			// Falls back to the third entry when the resolved scale is not among the listed
 			// ratios.
 			int value = 2;
 			for (int i = 0; i < UIScaling.RATIOS.Length; i++)
 			{
-				int num4 = UIScaling.RATIOS[i];
+				int ratio = UIScaling.RATIOS[i];
 				// Only ratios that fit the current screen are offered, so the list can be shorter
 				// than RATIOS.
-				if (num3 >= num4)
+				if (ratioMax >= ratio)
 				{
-					if (num4 == uIScalingResolved)
+					if (ratio == uIScalingResolved)
 					{
 						value = i;
 					}
-					list.Add(Locale.GetTranslation($"settingsmenu.gameplaymenu.gameplaytab.ratio{num4}"));
-					lastUIRatios.Add(num4);
+					ratioLabels.Add(Locale.GetTranslation($"settingsmenu.gameplaymenu.gameplaytab.ratio{ratio}"));
+					lastUIRatios.Add(ratio);
 				}
 			}
 			UIScale.ClearOptions();
-			UIScale.AddOptions(list);
+			UIScale.AddOptions(ratioLabels);
 			UIScale.SetValueWithoutNotify(value);
 		}
 
@@ -379,9 +379,9 @@ namespace Welremex.UI.SettingsMenu
 
 		public static void ApplyResolution()
 		{
-			SavedVariables.Variables get = SavedVariables.Get;
+			SavedVariables.Variables variables = SavedVariables.Get;
 			RefreshRate refreshRate = default(RefreshRate);
-			refreshRate.numerator = (uint)get.RefreshRate;
+			refreshRate.numerator = (uint)variables.RefreshRate;
 			refreshRate.denominator = 1u;
 			RefreshRate refreshRate2 = refreshRate;
 			// Only fullscreen uses the chosen resolution; windowed mode keeps the current window
@@ -405,23 +405,23 @@ namespace Welremex.UI.SettingsMenu
 		public static void Apply()
 		{
 			Camera main = Camera.main;
-			SavedVariables.Variables get = SavedVariables.Get;
+			SavedVariables.Variables variables = SavedVariables.Get;
 			// Old resolution is kept so UIScaling can compare it with the new one.
-			int resolutionX = get.ResolutionX;
-			int resolutionY = get.ResolutionY;
-			get.FullScreen = FullScreen;
-			get.ResolutionX = ScreenResolution.x;
-			get.ResolutionY = ScreenResolution.y;
-			get.VSync = VSync;
-			get.FieldOfView = FieldOfView;
-			ActiveSettings.Export(get);
+			int resolutionX = variables.ResolutionX;
+			int resolutionY = variables.ResolutionY;
+			variables.FullScreen = FullScreen;
+			variables.ResolutionX = ScreenResolution.x;
+			variables.ResolutionY = ScreenResolution.y;
+			variables.VSync = VSync;
+			variables.FieldOfView = FieldOfView;
+			ActiveSettings.Export(variables);
 			float globalDensity;
 			// Fog density falls as draw distance grows; values off the list log a warning and use
 			// the 256 density.
-			switch (get.DrawDistance)
+			switch (variables.DrawDistance)
 			{
 			default:
-				Log.WriteWarning("Unexpected draw distance: {0}", get.DrawDistance);
+				Log.WriteWarning("Unexpected draw distance: {0}", variables.DrawDistance);
 				globalDensity = 0.0035f;
 				break;
 			case 32:
@@ -444,23 +444,23 @@ namespace Welremex.UI.SettingsMenu
 			}
 			// Far clip is about 1.82 times the draw distance, e.g. 256 gives sqrt(1.1*256*256*3) ≈
 			// 465.
-			main.farClipPlane = Math.Sqrt(1.1f * get.DrawDistance * get.DrawDistance * 3f);
+			main.farClipPlane = Math.Sqrt(1.1f * variables.DrawDistance * variables.DrawDistance * 3f);
 			QualitySettings.anisotropicFiltering = (ActiveSettings.AnisotropicFiltering ? AnisotropicFiltering.Enable : AnisotropicFiltering.Disable);
 			ApplyResolution();
-			UIScaling.AfterResolutionChange(resolutionX, resolutionY, get.ResolutionX, get.ResolutionY);
-			get.Serialize();
+			UIScaling.AfterResolutionChange(resolutionX, resolutionY, variables.ResolutionX, variables.ResolutionY);
+			variables.Serialize();
 			SetShaderQuality(ActiveSettings.ShaderQuality);
 			SetShadowLevels(ActiveSettings.SunShadowDistance, ActiveSettings.SunShadowQuality);
 			SetTorchQuality(ActiveSettings.TorchQuality);
 			// The main menu always gets vsync of at least 1, whatever the player chose.
 			QualitySettings.vSyncCount = (GameSceneManager.IsMainMenuLoaded ? Math.Max(1, VSync) : VSync);
 			main.fieldOfView = FieldOfView;
-			((Component)main).GetComponent<CinemachineVirtualCamera>().m_Lens = new LensSettings((float)FieldOfView, 1f, 0.1f, 1800f, 0f);
-			TOD_Scattering component = ((Component)main).GetComponent<TOD_Scattering>();
-			if (component != null)
+			main.GetComponent<CinemachineVirtualCamera>().m_Lens = new LensSettings(FieldOfView, 1f, 0.1f, 1800f, 0f);
+			TOD_Scattering scattering = main.GetComponent<TOD_Scattering>();
+			if (scattering != null)
 			{
-				((Behaviour)component).enabled = ActiveSettings.LightScattering;
-				component.GlobalDensity = globalDensity;
+				scattering.enabled = ActiveSettings.LightScattering;
+				scattering.GlobalDensity = globalDensity;
 			}
 			if (ActiveSettings.LightScattering)
 			{
@@ -470,54 +470,54 @@ namespace Welremex.UI.SettingsMenu
 			{
 				Shader.DisableKeyword("_PipScatter");
 			}
-			Transform parent = ((Component)main).transform.parent;
+			Transform parent = main.transform.parent;
 			if (parent != null)
 			{
 				// Post-processing is changed only when the camera has a parent holding a volume;
 				// otherwise those settings are skipped.
-				PostProcessVolume componentInChildren = ((Component)parent).GetComponentInChildren<PostProcessVolume>();
-				if (componentInChildren != null)
+				PostProcessVolume volume = parent.GetComponentInChildren<PostProcessVolume>();
+				if (volume != null)
 				{
-					PostProcessProfile profile = componentInChildren.profile;
-					AmbientOcclusion setting = profile.GetSetting<AmbientOcclusion>();
-					setting.enabled.Override(ActiveSettings.AmbientOcclusion);
-					setting.intensity.Override(GameManager.Instance.ClientSettings.AdvancedVideo.AmbientOcclusionIntensity);
+					PostProcessProfile profile = volume.profile;
+					AmbientOcclusion ambientOcclusion = profile.GetSetting<AmbientOcclusion>();
+					ambientOcclusion.enabled.Override(ActiveSettings.AmbientOcclusion);
+					ambientOcclusion.intensity.Override(GameManager.Instance.ClientSettings.AdvancedVideo.AmbientOcclusionIntensity);
 					// Auto exposure is always forced off, whatever the preset.
 					profile.GetSetting<AutoExposure>().enabled.Override(false);
-					Bloom setting2 = profile.GetSetting<Bloom>();
-					setting2.enabled.Override(ActiveSettings.Bloom);
-					setting2.intensity.Override(GameManager.Instance.ClientSettings.AdvancedVideo.BloomIntensity);
+					Bloom bloom = profile.GetSetting<Bloom>();
+					bloom.enabled.Override(ActiveSettings.Bloom);
+					bloom.intensity.Override(GameManager.Instance.ClientSettings.AdvancedVideo.BloomIntensity);
 					profile.GetSetting<DepthOfField>().enabled.Override(ActiveSettings.DepthOfField);
-					PostProcessLayer component2 = ((Component)main).GetComponent<PostProcessLayer>();
+					PostProcessLayer postProcessLayer = main.GetComponent<PostProcessLayer>();
 					// Any other value, including out-of-range saved ints, turns anti-aliasing off.
 					if (ActiveSettings.AntiAliasing == EAntiAliasingType.FXAA)
 					{
-						component2.antialiasingMode = PostProcessLayer.Antialiasing.FastApproximateAntialiasing;
-						component2.fastApproximateAntialiasing.fastMode = false;
+						postProcessLayer.antialiasingMode = PostProcessLayer.Antialiasing.FastApproximateAntialiasing;
+						postProcessLayer.fastApproximateAntialiasing.fastMode = false;
 					}
 					else if (ActiveSettings.AntiAliasing == EAntiAliasingType.SMAA)
 					{
-						component2.antialiasingMode = PostProcessLayer.Antialiasing.SubpixelMorphologicalAntialiasing;
-						component2.subpixelMorphologicalAntialiasing.quality = SubpixelMorphologicalAntialiasing.Quality.High;
+						postProcessLayer.antialiasingMode = PostProcessLayer.Antialiasing.SubpixelMorphologicalAntialiasing;
+						postProcessLayer.subpixelMorphologicalAntialiasing.quality = SubpixelMorphologicalAntialiasing.Quality.High;
 					}
 					else
 					{
-						component2.antialiasingMode = PostProcessLayer.Antialiasing.None;
+						postProcessLayer.antialiasingMode = PostProcessLayer.Antialiasing.None;
 					}
 				}
 			}
-			TOD_Sky tOD_Sky = TOD_Sky.Instance;
-			if (tOD_Sky == null)
+			TOD_Sky sky = TOD_Sky.Instance;
+			if (sky == null)
 			{
-				tOD_Sky = UnityEngine.Object.FindObjectOfType<TOD_Sky>();
+				sky = UnityEngine.Object.FindObjectOfType<TOD_Sky>();
 			}
 			// The sky is scaled just inside the far clip plane so it is not clipped; the 5 unit
 			// margin keeps it visible.
-			if (tOD_Sky != null)
+			if (sky != null)
 			{
-				((Component)tOD_Sky).transform.localScale = Vector3.one * (main.farClipPlane - 5f);
+				sky.transform.localScale = Vector3.one * (main.farClipPlane - 5f);
 				GraphicsSettings.SetShaderMode(BuiltinShaderType.DeferredReflections, BuiltinShaderMode.Disabled);
-				tOD_Sky.Reflection.Mode = TOD_ReflectionType.None;
+				sky.Reflection.Mode = TOD_ReflectionType.None;
 			}
 		}
 
@@ -632,16 +632,16 @@ namespace Welremex.UI.SettingsMenu
 			QualitySettings.shadowCascades = 0;
 		}
 
-		private static void SetCascades(float a)
+		private static void SetCascades(float split)
 		{
 			QualitySettings.shadowCascades = 2;
-			QualitySettings.shadowCascade2Split = a;
+			QualitySettings.shadowCascade2Split = split;
 		}
 
-		private static void SetCascades(float a, float b, float c)
+		private static void SetCascades(float firstSplit, float secondSplit, float thirdSplit)
 		{
 			QualitySettings.shadowCascades = 4;
-			QualitySettings.shadowCascade4Split = new Vector3(a, b, c);
+			QualitySettings.shadowCascade4Split = new Vector3(firstSplit, secondSplit, thirdSplit);
 		}
 	}
 }

@@ -15,14 +15,14 @@ namespace Welremex.UI.SettingsMenu
 		{
 			// Values of 3 and above show as the last entry, 2; the stored value itself is left
 			// unchanged.
-			int num = (int)SettingsVideo.ActiveSettings.AntiAliasing;
-			if (num >= 3)
+			int shownIndex = (int)SettingsVideo.ActiveSettings.AntiAliasing;
+			if (shownIndex >= 3)
 			{
-				num = 2;
+				shownIndex = 2;
 			}
-			if (setting.value != num)
+			if (setting.value != shownIndex)
 			{
-				setting.value = num;
+				setting.value = shownIndex;
 			}
 		}
 

@@ -20,15 +20,15 @@ namespace Welremex.UI.SettingsMenu
 		/// </summary>
 		static VideoPreset()
 		{
-			var i = new List<SettingsVideo.SettingsCombination>();
-			i.Add(new SettingsVideo.SettingsCombination(SettingsVideo.SettingsCombination.EPreset.Maximum));
-			i.Add(new SettingsVideo.SettingsCombination(SettingsVideo.SettingsCombination.EPreset.VeryHigh));
-			i.Add(new SettingsVideo.SettingsCombination(SettingsVideo.SettingsCombination.EPreset.High));
-			i.Add(new SettingsVideo.SettingsCombination(SettingsVideo.SettingsCombination.EPreset.Medium));
-			i.Add(new SettingsVideo.SettingsCombination(SettingsVideo.SettingsCombination.EPreset.Low));
-			i.Add(new SettingsVideo.SettingsCombination(SettingsVideo.SettingsCombination.EPreset.VeryLow));
-			i.Add(new SettingsVideo.SettingsCombination(SettingsVideo.SettingsCombination.EPreset.Minimum));
-			Presets = i;
+			var presets = new List<SettingsVideo.SettingsCombination>();
+			presets.Add(new SettingsVideo.SettingsCombination(SettingsVideo.SettingsCombination.EPreset.Maximum));
+			presets.Add(new SettingsVideo.SettingsCombination(SettingsVideo.SettingsCombination.EPreset.VeryHigh));
+			presets.Add(new SettingsVideo.SettingsCombination(SettingsVideo.SettingsCombination.EPreset.High));
+			presets.Add(new SettingsVideo.SettingsCombination(SettingsVideo.SettingsCombination.EPreset.Medium));
+			presets.Add(new SettingsVideo.SettingsCombination(SettingsVideo.SettingsCombination.EPreset.Low));
+			presets.Add(new SettingsVideo.SettingsCombination(SettingsVideo.SettingsCombination.EPreset.VeryLow));
+			presets.Add(new SettingsVideo.SettingsCombination(SettingsVideo.SettingsCombination.EPreset.Minimum));
+			Presets = presets;
 		}
 		private void Start()
 		{
@@ -51,10 +51,10 @@ namespace Welremex.UI.SettingsMenu
 		/// </summary>
 		private void Update()
 		{
-			int num = MatchExistingToIndex();
-			if (setting.value != num)
+			int presetIndex = MatchExistingToIndex();
+			if (setting.value != presetIndex)
 			{
-				setting.value = num;
+				setting.value = presetIndex;
 			}
 		}
 
