@@ -19,7 +19,7 @@ namespace NetworkUI
             
             float height = rt.rect.height;
             // leave space for the scrollbar and some margin between the edge and the items
-            float width = rt.rect.width - 17f - table.InternalMarginHorizontal * 2;
+            float width = rt.rect.width - Table.SCROLL_BAR_WIDTH - table.InternalMarginHorizontal * 2;
 
             // Build the header, get its height
             CommonMethods.SetInsetAndSize(HeaderRect, table.InternalMarginHorizontal, 0f, width, 0f);
@@ -75,7 +75,7 @@ namespace NetworkUI
             if(cachedTotalContentHeight <= viewportHeight)
             {
                 // turn off the scrollbar and put the area it occupied back
-                rt.sizeDelta = new Vector2(rt.sizeDelta.x - 17f, rt.sizeDelta.y);
+                rt.sizeDelta = new Vector2(rt.sizeDelta.x - Table.SCROLL_BAR_WIDTH, rt.sizeDelta.y);
                 StartCoroutine(DelayedDisableScrollRect());
             }
             
