@@ -87,7 +87,7 @@ namespace Shared
             }
 
 			// Remember the item in the first inventory slot
-			var currentDraggedItem = Inventory.GetAt(0);
+			var firstSlotItem = Inventory.GetAt(0);
 			InventoryStockpileMenu.OnClickInventory(0, true, false, true);
 			Inventory.RedoAddAt(0, itemToMake.Type, itemToMake.Amount);
 			ItemManagementAction item = CreateInventoryProduced(0, InventoryItem.Empty, itemToMake);
@@ -102,7 +102,7 @@ namespace Shared
 				InventoryStockpileMenu.OnClickStockpile(0, 0, true, false, false);
 			}
 			// Pick up the item we started with.
-			InventoryStockpileMenu.OnClickStockpile(currentDraggedItem.Type, currentDraggedItem.Amount, true, false, false);
+			InventoryStockpileMenu.OnClickStockpile(firstSlotItem.Type, firstSlotItem.Amount, true, false, false);
 			InventoryStockpileMenu.OnClickInventory(0, true, false, false);
 			// ..or put back whatever else we picked up, if we were out of room.
 			if (draggedItem.Amount > 0) 
