@@ -337,9 +337,9 @@ new Welremex.Vector3Int(FloatingOrigin.FakeToReal(this.usedBodyTransform.positio
   public static void UpdateBytes(ByteReader data) {
     int playerIDShort = data.ReadVariableInt();
     NPCType type = new NPCType(data.ReadU16());
-    Vector3 vector = data.ReadVector3Single();
+    Vector3 position = data.ReadVector3Single();
     // Raises the received position by 0.2 units before use.
-    vector.y += 0.2f;
+    position.y += 0.2f;
     Vector3 eulerAngles = new Vector3((float)data.ReadVariableUInt(), (float)data.ReadVariableUInt(), (float)data.ReadVariableUInt());
     Quaternion headRotation = Quaternion.Euler(eulerAngles);
     // The body turns only around the vertical axis; the head keeps the full rotation.
@@ -357,12 +357,12 @@ new Welremex.Vector3Int(FloatingOrigin.FakeToReal(this.usedBodyTransform.positio
     for (int bodyIndex = 0; bodyIndex < NetworkBody.BodyCollection.Count; bodyIndex++) {
       NetworkBody body = NetworkBody.BodyCollection[bodyIndex];
       if (body.usedPlayerIDShort.Equals(playerIDShort)) {
-	body.ReceiveUpdate(vector, rotation, headRotation, vehicle, col);
+	body.ReceiveUpdate(position, rotation, headRotation, vehicle, col);
 	return;
       }
     }
 
-    var nbody = new NetworkBody(type, vector, playerIDShort, rotation, headRotation, vehicle, col);
+    var nbody = new NetworkBody(type, position, playerIDShort, rotation, headRotation, vehicle, col);
     NetworkBody.BodyCollection.Add(nbody);
   }
 

@@ -52,15 +52,15 @@ namespace Lighting
                 injectionPoints = new UnsafeNativeList<InjectionPoint, UnsafePersistentAllocator>(points.Count);
                 for (int i = 0; i < points.Count; i++)
                 {
-                    JObject obj = points[i] as JObject;
+                    JObject point = points[i] as JObject;
                     injectionPoints.PrepareAdd() = new InjectionPoint
                     {
-                        InjectEvenIfOpaque = obj.GetAsOrDefault("injectEvenIfOpaque", false),
-                        OffsetX = obj.GetAsOrDefault("offsetX", 0),
-                        OffsetY = obj.GetAsOrDefault("offsetY", 0),
-                        OffsetZ = obj.GetAsOrDefault("offsetZ", 0),
-                        StartValue = obj.GetAsOrDefault("startValue", this.Radius),
-                        PreventSpread = obj.GetAsOrDefault("preventSpread", false)
+                        InjectEvenIfOpaque = point.GetAsOrDefault("injectEvenIfOpaque", false),
+                        OffsetX = point.GetAsOrDefault("offsetX", 0),
+                        OffsetY = point.GetAsOrDefault("offsetY", 0),
+                        OffsetZ = point.GetAsOrDefault("offsetZ", 0),
+                        StartValue = point.GetAsOrDefault("startValue", this.Radius),
+                        PreventSpread = point.GetAsOrDefault("preventSpread", false)
                     };
                 }
                 return;

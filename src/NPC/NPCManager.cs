@@ -278,8 +278,8 @@ namespace NPC
                         // world units.
                         Vector3 extendOri = rotInv * (ray.origin - pos);
                         Vector3 extendDir = rotInv * ray.direction;
-                        Ray vector = new Ray(extendOri, extendDir);
-                        if (bounds.IntersectRay(vector, out float updatedDist) && updatedDist < collision.Distance)
+                        Ray localRay = new Ray(extendOri, extendDir);
+                        if (bounds.IntersectRay(localRay, out float updatedDist) && updatedDist < collision.Distance)
                         {
                             collision.Distance = updatedDist;
                             collision.Identifier = client.Identifier;

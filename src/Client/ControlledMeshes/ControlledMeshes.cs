@@ -336,10 +336,10 @@ namespace Client.ControlledMeshes
 				}
 				case EMeshedUpdateType.Delete:
 				{
-					MeshType type2 = new MeshType(reader.ReadVariableUShort());
+					MeshType meshType = new MeshType(reader.ReadVariableUShort());
 					int meshID = reader.ReadVariableInt();
 					
-					MeshTypeInstancesList list = TryGetInstanceList(type2);
+					MeshTypeInstancesList list = TryGetInstanceList(meshType);
 					if (list == null)
 					{
 						return;

@@ -116,12 +116,12 @@ namespace Welremex.Tools
             for (int i = 0; i < sizeY; i++)
             {
                 ushort type = yTypes[i];
-                ushort type2 = yTypes[i + 1];
+                ushort typeAbove = yTypes[i + 1];
                 // Match when the block two above passes as air, the block at i has every required
                 // fertility flag, and the block at i+1 has an allowed name.
                 if (ItemTypes.GetType(yTypes[i + 2]).PathingImpactAsAir && (filterFilter & ItemTypes.GetType(type).BlockFertility) == filterFilter)
                 {
-                    string name = ItemTypes.IndexLookup.GetName(type2);
+                    string name = ItemTypes.IndexLookup.GetName(typeAbove);
                     for (int j = 0; j < allowedTypes.Length; j++)
                     {
                         // Ordinal comparison: block names must match exactly, case included.

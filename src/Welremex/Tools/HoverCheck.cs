@@ -75,8 +75,8 @@ namespace Welremex.Tools
                     return;
                 }
                 // waterDistanceBelow defaults to 1, matching the one-argument IsWaterNear.
-                int asOrDefault = data.GetAsOrDefault("waterDistanceBelow", 1);
-                if (CommonCalculations.IsWaterNear(positionBuild, asOrDefault) == ECanPlaceWaterGathererJobResult.Success)
+                int waterDistanceBelow = data.GetAsOrDefault("waterDistanceBelow", 1);
+                if (CommonCalculations.IsWaterNear(positionBuild, waterDistanceBelow) == ECanPlaceWaterGathererJobResult.Success)
                 {
                     color = Color.green;
                     ManagementObject.ShowSelectionSize(show: false);

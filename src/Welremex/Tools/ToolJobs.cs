@@ -521,8 +521,8 @@ namespace Welremex.Tools
                                             PopupItemSelector.Show(640, 480, replacementTypes, (ushort typeIdx) =>
                                             {
                                                 SelectedItems.Add(typeIdx);
-                                                JObject obj = constructionTool.GetJobJSON();
-                                                AreaTracker.MakeArea("welremex.constructionarea", obj, box.min, box.max, selectionAColony);
+                                                JObject jobJSON = constructionTool.GetJobJSON();
+                                                AreaTracker.MakeArea("welremex.constructionarea", jobJSON, box.min, box.max, selectionAColony);
                                                 // Unless the multi-area input is held, the tool
                                                 // reverts to the default construction tool after one
                                                 // area is made.
@@ -580,8 +580,8 @@ namespace Welremex.Tools
                                 PopupItemSelector.Show(640, 480, items, (ushort typeIdx) =>
                                 {
                                     SelectedItems.Add(typeIdx);
-                                    JObject obj = constructionTool.GetJobJSON();
-                                    AreaTracker.MakeArea("welremex.constructionarea", obj, box.min, box.max, selectionAColony);
+                                    JObject jobJSON = constructionTool.GetJobJSON();
+                                    AreaTracker.MakeArea("welremex.constructionarea", jobJSON, box.min, box.max, selectionAColony);
                                     if (!InputBehaviour.IsMultiAreaHeld)
                                     {
                                         SetAreaType(AreaDescriptions[EAreaType.ConstructionArea]);

@@ -139,12 +139,12 @@ namespace ColonySurvival.Client.UI.Ingame
                     SelectionHightlightInstance = Object.Instantiate(SelectionHightlightObjectPrefab);
                 }
                 SelectionHightlightInstance.gameObject.SetActive(value: true);
-                RectTransform component = SelectionHightlightInstance.GetComponent<RectTransform>();
+                RectTransform highlightRect = SelectionHightlightInstance.GetComponent<RectTransform>();
                 // Reparented under the selected entry and reset so it sits centred at normal
                 // scale.
-                component.SetParent(base.transform);
-                component.localPosition = Vector3.zero;
-                component.localScale = Vector3.one;
+                highlightRect.SetParent(base.transform);
+                highlightRect.localPosition = Vector3.zero;
+                highlightRect.localScale = Vector3.one;
             }
             else if (SelectionHightlightInstance != null)
             {

@@ -274,11 +274,11 @@ namespace ColonySurvival.Client.UI.Ingame
           StockpileItem.SelectionHightlightInstance = UnityEngine.Object.Instantiate<GameObject>(this.SelectionHightlightObjectPrefab);
         }
         StockpileItem.SelectionHightlightInstance.gameObject.SetActive(true);
-        RectTransform component = StockpileItem.SelectionHightlightInstance.GetComponent<RectTransform>();
+        RectTransform highlightRect = StockpileItem.SelectionHightlightInstance.GetComponent<RectTransform>();
         // Reparented to this slot's parent so the local position lines up with the slot.
-        component.SetParent(this.transform.parent);
-        component.localPosition = this.transform.localPosition;
-        component.localScale = Vector3.one;
+        highlightRect.SetParent(this.transform.parent);
+        highlightRect.localPosition = this.transform.localPosition;
+        highlightRect.localScale = Vector3.one;
         InventoryStockpileMenu componentInParent = this.gameObject.GetComponentInParent<InventoryStockpileMenu>();
         if ((UnityEngine.Object) componentInParent == (UnityEngine.Object) null)
           return;
