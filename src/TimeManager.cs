@@ -48,7 +48,8 @@ public struct TimeManager {
 
 	/// <summary>
 	/// Without a sky yet, the setting is kept and applied by Update once one exists. The three
-	/// setters share the same pending flag.
+	/// setters share the same pending flag, and each marks its own value as set, so Update
+	/// applies only the values that were set.
 	/// </summary>
 	public static void SetShadowResolution(LightShadowResolution shadowRes) {
 		TOD_Sky instance = TOD_Sky.Instance;

@@ -63,7 +63,7 @@ namespace ColonySurvival.Client.UI.Ingame {
                     }
 
                     // Pooled indicators are skipped; they get a fresh position when taken out of
-                    // the pool.
+                    // the pool. So are indicators on an NPC, which move with its body.
                     element.transform.position -= shiftVector;
                 }
             }
